@@ -1,0 +1,6 @@
+namespace Talrodex.Models
+{
+    class MetroBigCricleRing
+    {
+    }
+}

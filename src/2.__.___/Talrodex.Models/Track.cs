@@ -634,7 +634,7 @@ namespace Talrodex.Models
                 Tag tag_next = tags.ElementAtOrDefault(i+1);
                 if (tag is not null && tag_next is not null && tag.Valid && tag_next.Valid)
                 {
-                    PotreeAnnotation markData = new PotreeAnnotation(tag.Mileage, tag.StartMileageFormatString);
+                    PotreeAnnotation markData = new PotreeAnnotation(tag.Mileage, tag.StartMileageFormatString, leftTrackPoint2D, rightTrackPoint2D);
                     markDataToProject.Add(markData);
 
 

@@ -14,8 +14,6 @@ using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Text.RegularExpressions;
 using Talrodex.Core;
-using Talrodex.Models.Properties;
-using Talrodex.ScannerService.Extensions;
 
 namespace Talrodex.Models
 {

@@ -61,7 +61,7 @@ namespace Talrodex.Models
                         var startTag = new Tag((int)(x + (width * 0.5)), fileIndex);
                         var endTag = new Tag((int)(x + (width * 0.5)), fileIndex);
                         int _startIndex = 0, _endIndex = 0;
-                        Tag.CalculateUniformColIndex(mileageOrder, startTag, endTag, ref _startIndex, ref _endIndex);
+                        Tag.CalculateUniformColIndex(mileageOrder, startTag, endTag, out _startIndex, out _endIndex);
                         var currentIndex = (_startIndex + _endIndex) / 2;
                         var slice = ScannerReaderFactory.CurrentScannerReader.GetSyncSlice(currentIndex, pos, initialTransform, mileageOrder);
                         if (slice != null)

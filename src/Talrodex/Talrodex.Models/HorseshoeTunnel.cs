@@ -41,7 +41,7 @@ namespace Talrodex.Models
                 try
                 {
                     List<Slice> slices = scannerReaderFactory.GetUniformSlices(tagBegin, tagEnd, true, null, null);
-                    string newFile = scannerWorkStatus.MileageOrder == MileageOrder.ASC ? Path.Combine(projectDirectory.ImageDirectory.FullName, $"{tagBegin.StartMileageFormatString}.png") : Path.Combine(projectDirectory.ImageDirectory.FullName, $"{tagEnd.StartMileageFormatString}.png");
+                    string newFile = scannerWorkStatus.MileageOrder == MileageOrder.Increase ? Path.Combine(projectDirectory.ImageDirectory.FullName, $"{tagBegin.StartMileageFormatString}.png") : Path.Combine(projectDirectory.ImageDirectory.FullName, $"{tagEnd.StartMileageFormatString}.png");
                     Orthoprojection.SerializeUniversalProjectionImage(slices, projection, rightTrackBaltIndex, leftTrackBaltIndex, newFile);
                     TrackBalt.SaveTrackBaltImage(slices, tagBegin, scannerWorkStatus, projectDirectory.TrackDirectory, trackCenter, standardGauge);
                 }

@@ -314,7 +314,7 @@ namespace Talrodex.Models
                             ExportPorteeFile(ScanDirectoryInfo.DefaultLasFilePathName(projectDirectory.ScanFiles[firstTag.FileIndex].ScanFilePathName.FullName), format);
                         }
                     }
-                    var span = scannerWorkStatus.MileageOrder == MileageOrder.Reciprocal ? lastTag.Mileage - startMileage : endMileage - firstTag.Mileage;
+                    var span = scannerWorkStatus.MileageOrder == MileageOrder.Decrease ? lastTag.Mileage - startMileage : endMileage - firstTag.Mileage;
                     ProgressChanged?.Invoke(new Progress { Complete = (int)span, Total = (int)(endMileage - startMileage), CurrentFile = firstTag.MiddleMileageFormatString });
                 }
                 if (!segmentation)

@@ -11,7 +11,6 @@ using netDxf.Collections;
 using netDxf.Header;
 using netDxf.Tables;
 using Talrodex.Core;
-using Talrodex.ScannerService.TcpIpClientService;
 using YUI.WPF.YControls;
 using DxfVersion = netDxf.Header.DxfVersion;
 using Point = MathNet.Spatial.Euclidean.Point2D;

@@ -1,5 +1,4 @@
 using Accord.Math;
-using Accord.Math.Geometry;
 using MathNet.Numerics;
 using MathNet.Numerics.LinearAlgebra.Double;
 using MathNet.Spatial.Euclidean;
@@ -10,7 +9,6 @@ using netDxf.Entities;
 using netDxf.Header;
 using NetTopologySuite.Densify;
 using NetTopologySuite.IO;
-using NetTopologySuite.IO.ShapeFile.Extended;
 using NetTopologySuite.Triangulate;
 using NPOI.HSSF.Record;
 using NPOI.HSSF.UserModel;

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using MathNet.Numerics.LinearAlgebra;
 using MathNet.Spatial.Euclidean;
 
@@ -12,7 +13,19 @@ namespace Talrodex.Core
     {
         public Slice(int lineIndex, double mileage, Matrix<double> coord2D, byte[] intensity, double scanAngle, int scanPointNumber, byte[] classification)
         {
-            throw new NotImplementedException("issue 6");
+            LineIndex = lineIndex;
+            Mileage = mileage;
+            Coord2D = coord2D;
+            CoordX = coord2D.Column(0);
+            CoordY = coord2D.Column(1);
+            Intensity = intensity;
+            ScanAngle = scanAngle;
+            ScanPointNumber = scanPointNumber;
+            SrcScanPointNumber = coord2D.RowCount;
+            ScanInterval = scanPointNumber > 0 ? scanAngle / scanPointNumber : 0;
+            Classification = classification;
+            var step = Math.Max(1, coord2D.RowCount / 600);
+            ZipCoord2D = Matrix<double>.Build.DenseOfRowVectors(Enumerable.Range(0, coord2D.RowCount / step).Select(i => coord2D.Row(i * step)));
         }
 
         public int LineIndex { get; set; }
@@ -33,17 +46,53 @@ namespace Talrodex.Core
 
         public Slice Clone()
         {
-            throw new NotImplementedException("issue 6");
+            var slice = (Slice)MemberwiseClone();
+            slice.Coord2D = Coord2D?.Clone();
+            slice.CoordX = CoordX?.Clone();
+            slice.CoordY = CoordY?.Clone();
+            slice.CoordXYZ = CoordXYZ?.Clone();
+            slice.ZipCoord2D = ZipCoord2D?.Clone();
+            slice.Intensity = (byte[])Intensity?.Clone();
+            slice.Classification = (byte[])Classification?.Clone();
+            slice.PseudoColor = PseudoColor?.Clone();
+            return slice;
         }
 
+        /// <summary>
+        /// 从起始行到终止行（含）的断面点，终止行小于起始行时跨过最后一点回到首点
+        /// </summary>
         public Matrix<double> GetCoord(int startRowIndex, int endRowIndex)
         {
-            throw new NotImplementedException("issue 6");
+            var count = (endRowIndex - startRowIndex + Coord2D.RowCount) % Coord2D.RowCount + 1;
+            return Matrix<double>.Build.DenseOfRowVectors(Enumerable.Range(startRowIndex, count).Select(i => Coord2D.Row(i % Coord2D.RowCount)));
         }
 
+        /// <summary>
+        /// 轨道中心以上给定高度处，轨道中心到左右断面的水平距离；该高度处无断面点时为NaN
+        /// </summary>
         public void CalculateRailwayPlatformHalfWidth(double height, ref double leftHalfWidth, ref double rightHalfWidth, double trackCenterX, double trackCenterY, double minOffset)
         {
-            throw new NotImplementedException("issue 6");
+            leftHalfWidth = double.NaN;
+            rightHalfWidth = double.NaN;
+            var y = trackCenterY + height;
+            for (var i = 0; i < Coord2D.RowCount; i++)
+            {
+                var a = Coord2D.Row(i);
+                var b = Coord2D.Row((i + 1) % Coord2D.RowCount);
+                if ((a[1] - y) * (b[1] - y) > 0 || a[1] == b[1] || Math.Abs(a[0] - b[0]) > minOffset)
+                {
+                    continue;
+                }
+                var offset = a[0] + (y - a[1]) / (b[1] - a[1]) * (b[0] - a[0]) - trackCenterX;
+                if (offset < 0 && !(leftHalfWidth <= -offset))
+                {
+                    leftHalfWidth = -offset;
+                }
+                else if (offset > 0 && !(rightHalfWidth <= offset))
+                {
+                    rightHalfWidth = offset;
+                }
+            }
         }
 
         public Point3D ApplyTargetCoordTransform(CoordTransform initialTransform, Pos pos, Point2D point2D, List<ControlPoint> controlPoints, out double azimuth, out double longitudinalSlope, out double crossSlope)

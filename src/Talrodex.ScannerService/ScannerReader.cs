@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
+using MathNet.Numerics.LinearAlgebra;
 using Talrodex.Core;
 
 namespace Talrodex.ScannerService
@@ -16,16 +18,38 @@ namespace Talrodex.ScannerService
     }
 
     /// <summary>
-    /// Z+F扫描文件读取
+    /// Z+F扫描文件(.zfs)读取：文件头为"ZFS1"、每线点数(int)、起始角(double,度)、角度间隔(double,度)；
+    /// 其后每条扫描线为GPS时间(UTC Ticks,long)、各点距离(float,米)、各点强度(byte)。每个文件最多5000条扫描线。
     /// </summary>
     public class ZfsReader : ScannerReader
     {
+        private const int HeaderBytes = 4 + 4 + 8 + 8;
+        private readonly List<(string File, int Points, double StartAngle, double Step, int Lines)> files = new List<(string, int, double, double, int)>();
+
         public ZfsReader(DirectoryInfo scanDirectory, ScannerWorkStatus scannerWorkStatus)
         {
-            throw new NotImplementedException("issue 6");
+            Status = scannerWorkStatus;
+            foreach (var file in scanDirectory.GetFiles("*.zfs").OrderBy(f => f.Name))
+            {
+                using (var reader = new BinaryReader(file.OpenRead()))
+                {
+                    reader.ReadChars(4);
+                    var points = reader.ReadInt32();
+                    var startAngle = reader.ReadDouble();
+                    var step = reader.ReadDouble();
+                    var lines = (int)((file.Length - HeaderBytes) / (8 + 5L * points));
+                    files.Add((file.FullName, points, startAngle, step, lines));
+                }
+            }
+            Lines = files.Count == 0 ? 0 : (files.Count - 1) * Tag.LinesPerFile + files.Last().Lines;
         }
 
+        /// <summary>
+        /// 所有扫描文件的扫描线总数（全局线号上限）
+        /// </summary>
         public int Lines { get; }
+
+        private ScannerWorkStatus Status { get; }
 
         public override bool Sync()
         {
@@ -36,27 +60,99 @@ namespace Talrodex.ScannerService
         {
             throw new NotImplementedException("issue 8");
         }
+
+        /// <summary>
+        /// 读取全局扫描线：filter去除无回波及超出量程的点，denoise去除孤立点；超出扫描线范围时为null
+        /// </summary>
+        internal Slice ReadSlice(int lineIndex, double mileage, bool leftHandSystem, bool filter, bool denoise)
+        {
+            var fileIndex = lineIndex / Tag.LinesPerFile;
+            if (lineIndex < 0 || fileIndex >= files.Count || lineIndex % Tag.LinesPerFile >= files[fileIndex].Lines)
+            {
+                return null;
+            }
+            var file = files[fileIndex];
+            var ranges = new float[file.Points];
+            byte[] intensities;
+            long ticks;
+            using (var reader = new BinaryReader(File.OpenRead(file.File)))
+            {
+                reader.BaseStream.Position = HeaderBytes + (lineIndex % Tag.LinesPerFile) * (8 + 5L * file.Points);
+                ticks = reader.ReadInt64();
+                for (var i = 0; i < file.Points; i++)
+                {
+                    ranges[i] = reader.ReadSingle();
+                }
+                intensities = reader.ReadBytes(file.Points);
+            }
+            var keep = Enumerable.Range(0, file.Points).Where(i => !filter || (ranges[i] > 0.1 && ranges[i] < 100)).ToList();
+            if (denoise)
+            {
+                keep = keep.Where((i, k) => Neighbour(i, k - 1) || Neighbour(i, k + 1)).ToList();
+            }
+            double X(int i) => (leftHandSystem ? 1 : -1) * ranges[i] * Math.Sin((file.StartAngle + i * file.Step) * Math.PI / 180);
+            double Y(int i) => -ranges[i] * Math.Cos((file.StartAngle + i * file.Step) * Math.PI / 180);
+            bool Neighbour(int i, int k) => k >= 0 && k < keep.Count && Math.Abs(ranges[keep[k]] - ranges[i]) < 0.05;
+            var coord = Matrix<double>.Build.Dense(keep.Count, 2, (r, c) => c == 0 ? X(keep[r]) : Y(keep[r]));
+            return new Slice(lineIndex, mileage, coord, keep.Select(i => intensities[i]).ToArray(), file.Step * keep.Count, keep.Count, null)
+            {
+                GPSTime = new DateTime(ticks, DateTimeKind.Utc)
+            };
+        }
     }
 
     public class ScannerReaderFactory
     {
         public ScannerReaderFactory(DirectoryInfo scanDirectory, ScannerWorkStatus scannerWorkStatus, int fileIndex = 0)
         {
-            throw new NotImplementedException("issue 6");
+            CurrentStatus = scannerWorkStatus;
+            TagList = Tag.LoadTagFile(scanDirectory, scannerWorkStatus.ScanOrder);
+            CurrentScannerReader = new ZfsReader(scanDirectory, scannerWorkStatus);
         }
 
         public static ScannerReader CurrentScannerReader { get; private set; }
         public ScannerWorkStatus CurrentStatus { get; }
         public List<Tag> TagList { get; }
 
+        private ZfsReader Reader => (ZfsReader)CurrentScannerReader;
+
+        /// <summary>
+        /// 两个标记之间的扫描线，里程在两个标记的里程间线性插值
+        /// </summary>
         public List<Slice> GetUniformSlices(Tag tagStart, Tag tagEnd, bool leftHandSystem = true, Pos pos = null, CoordTransform initialTransform = null, bool filter = true, bool denoise = true)
         {
-            throw new NotImplementedException("issue 6");
+            if (tagStart == null || tagEnd == null)
+            {
+                return null;
+            }
+            var start = tagStart.FileIndex * Tag.LinesPerFile + tagStart.ColIndex;
+            var end = tagEnd.FileIndex * Tag.LinesPerFile + tagEnd.ColIndex;
+            var direction = Math.Sign(end - start);
+            var slices = new List<Slice>();
+            for (var line = start; ; line += direction)
+            {
+                var mileage = end == start ? tagStart.Mileage : tagStart.Mileage + (tagEnd.Mileage - tagStart.Mileage) * (line - start) / (end - start);
+                var slice = Reader.ReadSlice(line, mileage, leftHandSystem, filter, denoise);
+                if (slice != null)
+                {
+                    slices.Add(slice);
+                }
+                if (line == end)
+                {
+                    break;
+                }
+            }
+            return slices;
         }
 
+        /// <summary>
+        /// 给定里程处的扫描线，超出已标记范围时为null
+        /// </summary>
         public Slice GetUniformSliceAtMileage(double mileage)
         {
-            throw new NotImplementedException("issue 6");
+            var tags = Tag.InterpolateTagByMileage(TagList, CurrentStatus.MileageOrder, mileage, mileage, 1);
+            var tag = tags?.FirstOrDefault();
+            return tag == null ? null : Reader.ReadSlice(tag.FileIndex * Tag.LinesPerFile + tag.ColIndex, mileage, true, true, true);
         }
     }
 }

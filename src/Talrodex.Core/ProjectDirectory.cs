@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
@@ -59,7 +60,7 @@ namespace Talrodex.Core
         public void ClearComputeResultFiles()
         {
             var files = SliceDirectory.GetFiles("*.rls").Concat(GetOrderdSingleOrthoImageFiles()).Concat(GetOrderdSingleTrackOrthoImageFiles())
-                .Concat(new[] { RingSliceDxf, RingDislocationDxf });
+                .Concat(OrderdSingleRingFiles(CadDirectory, ".dxf")).Concat(new[] { RingSliceDxf, RingDislocationDxf });
             foreach (var file in files.Where(f => f.Exists))
             {
                 file.Delete();
@@ -79,19 +80,19 @@ namespace Talrodex.Core
         /// </summary>
         public FileInfo[] GetOrderdSingleOrthoImageFiles()
         {
-            return OrderdSingleRingImages(ImageDirectory);
+            return OrderdSingleRingFiles(ImageDirectory, ".png");
         }
 
         public FileInfo[] GetOrderdSingleTrackOrthoImageFiles()
         {
-            return OrderdSingleRingImages(TrackDirectory);
+            return OrderdSingleRingFiles(TrackDirectory, ".png");
         }
 
-        private static FileInfo[] OrderdSingleRingImages(DirectoryInfo directory)
+        private static FileInfo[] OrderdSingleRingFiles(DirectoryInfo directory, string extension)
         {
-            var pattern = new Regex(@"^(-?)K(\d+)\+([\d.]+)_\d{4}\.png$");
-            return directory.GetFiles("*.png").Select(f => (file: f, match: pattern.Match(f.Name))).Where(p => p.match.Success)
-                .OrderBy(p => (p.match.Groups[1].Value == "-" ? -1 : 1) * (double.Parse(p.match.Groups[2].Value) * 1000 + double.Parse(p.match.Groups[3].Value)))
+            var pattern = new Regex(@"^(-?)K(\d+)\+([\d.]+)_\d{4,}\" + extension + "$");
+            return directory.GetFiles("*" + extension).Select(f => (file: f, match: pattern.Match(f.Name))).Where(p => p.match.Success)
+                .OrderBy(p => (p.match.Groups[1].Value == "-" ? -1 : 1) * (double.Parse(p.match.Groups[2].Value, CultureInfo.InvariantCulture) * 1000 + double.Parse(p.match.Groups[3].Value, CultureInfo.InvariantCulture)))
                 .Select(p => p.file).ToArray();
         }
 
@@ -136,7 +137,7 @@ namespace Talrodex.Core
                 return null;
             }
             return File.ReadAllLines(file).Select(l => l.Split(',')).Where(p => p.Length >= 4)
-                .Select(p => new ControlPoint { PointName = p[0].Trim(), Coord3DX = double.Parse(p[1]), Coord3DY = double.Parse(p[2]), Coord3DZ = double.Parse(p[3]) }).ToList();
+                .Select(p => new ControlPoint { PointName = p[0].Trim(), Coord3DX = double.Parse(p[1], CultureInfo.InvariantCulture), Coord3DY = double.Parse(p[2], CultureInfo.InvariantCulture), Coord3DZ = double.Parse(p[3], CultureInfo.InvariantCulture) }).ToList();
         }
     }
 }

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using MathNet.Numerics.LinearAlgebra;
@@ -62,7 +63,7 @@ namespace Talrodex.Core
         {
             var value = Math.Round(Math.Abs(mileage), decimals);
             var km = (int)Math.Floor(value / 1000);
-            var meters = (value - km * 1000).ToString("000." + new string('0', decimals)).TrimEnd('.');
+            var meters = (value - km * 1000).ToString("000." + new string('0', decimals), CultureInfo.InvariantCulture).TrimEnd('.');
             return $"{(mileage < 0 ? "-" : "")}K{km}+{meters}";
         }
 
@@ -117,7 +118,7 @@ namespace Talrodex.Core
         }
 
         /// <summary>
-        /// 给定里程区间内的标记：按间隔插值扫描线；间隔为0时取区间内的标记本身。超出已标记范围时为空。
+        /// 给定里程区间内的标记：按间隔插值扫描线；间隔为0时取区间内的标记本身。超出已标记范围时为空。按里程增减方向排序。
         /// </summary>
         public static List<Tag> InterpolateTagByMileage(List<Tag> tags, MileageOrder mileageOrder, double startMileage, double endMileage, double intervalOfMileage = 0)
         {
@@ -127,17 +128,21 @@ namespace Talrodex.Core
             }
             var sorted = tags.Where(t => t != null).OrderBy(t => t.Mileage).ToList();
             var result = new List<Tag>();
-            if (sorted.Count == 0 || Math.Min(startMileage, endMileage) < sorted.First().Mileage - 1e-6 || Math.Max(startMileage, endMileage) > sorted.Last().Mileage + 1e-6)
+            var min = Math.Min(startMileage, endMileage);
+            var max = Math.Max(startMileage, endMileage);
+            if (sorted.Count == 0 || min < sorted.First().Mileage - 1e-6 || max > sorted.Last().Mileage + 1e-6)
             {
                 return result;
             }
             if (intervalOfMileage <= 0)
             {
-                return sorted.Where(t => t.Mileage >= Math.Min(startMileage, endMileage) - 1e-6 && t.Mileage <= Math.Max(startMileage, endMileage) + 1e-6).ToList();
+                result = sorted.Where(t => t.Mileage >= min - 1e-6 && t.Mileage <= max + 1e-6).ToList();
             }
-            for (var mileage = Math.Min(startMileage, endMileage); mileage <= Math.Max(startMileage, endMileage) + 1e-6; mileage += intervalOfMileage)
+            for (var k = 0; intervalOfMileage > 0 && min + k * intervalOfMileage <= max + 1e-6; k++)
             {
+                var mileage = min + k * intervalOfMileage;
                 var next = sorted.FindIndex(t => t.Mileage >= mileage - 1e-9);
+                next = next < 0 ? sorted.Count - 1 : next;
                 var a = sorted[Math.Max(0, next - 1)];
                 var b = sorted[next];
                 var ratio = b.Mileage == a.Mileage ? 0 : (mileage - a.Mileage) / (b.Mileage - a.Mileage);
@@ -146,8 +151,11 @@ namespace Talrodex.Core
                 tag.FileIndex = line / LinesPerFile;
                 tag.ColIndex = line % LinesPerFile;
                 tag.Mileage = mileage;
-                tag.RingNumber = a.RingNumber;
                 result.Add(tag);
+            }
+            if (mileageOrder == MileageOrder.Decrease)
+            {
+                result.Reverse();
             }
             return result;
         }

@@ -689,7 +689,7 @@ namespace Talrodex.Models
                         var scanFile = projectDirectory.ScanFiles[i];
                         var tlsScanFilePath = scanFile.ScanFilePathName.FullName;
                         var scanFileName = scanFile.Name;
-                        var annotFilePath = Path.Combine(Path.Combine(tlsScanFilePath, scanFileName + ".potree"), "annotations.json");
+                        var annotFilePath = Path.Combine(Path.Combine(Path.GetDirectoryName(tlsScanFilePath), scanFileName + ".potree"), "annotations.json");
                         var fileInfo = new FileInfo(annotFilePath);
                         try
                         {

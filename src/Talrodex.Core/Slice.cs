@@ -95,9 +95,24 @@ namespace Talrodex.Core
             }
         }
 
+        /// <summary>
+        /// 断面点在本断面GPS时刻的世界坐标(X=N，Y=E，Z=H)，输出该时刻的航向角、纵坡角、横坡角（度）；
+        /// 给出控制点时，按平面上最近控制点与该处轨迹位置之差改正
+        /// </summary>
         public Point3D ApplyTargetCoordTransform(CoordTransform initialTransform, Pos pos, Point2D point2D, List<ControlPoint> controlPoints, out double azimuth, out double longitudinalSlope, out double crossSlope)
         {
-            throw new NotImplementedException("issue 8");
+            var pose = pos.PoseAt(GPSTime);
+            azimuth = pose.Heading;
+            longitudinalSlope = pose.Pitch;
+            crossSlope = pose.Roll;
+            var point = initialTransform.ToWorld(point2D.X, point2D.Y, pose, true);
+            var control = controlPoints?.OrderBy(c => Math.Pow(c.Coord3DX - point.X, 2) + Math.Pow(c.Coord3DY - point.Y, 2)).FirstOrDefault();
+            if (control == null)
+            {
+                return point;
+            }
+            var station = pos.ClosestPose(control.Coord3DX, control.Coord3DY);
+            return new Point3D(point.X + control.Coord3DX - station.N, point.Y + control.Coord3DY - station.E, point.Z + control.Coord3DZ - station.H);
         }
     }
 }

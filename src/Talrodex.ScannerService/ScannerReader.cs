@@ -51,14 +51,34 @@ namespace Talrodex.ScannerService
 
         private ScannerWorkStatus Status { get; }
 
+        /// <summary>
+        /// 按GPS时间与轨迹同步：仅Z+F扫描仪在GNSS+IMU同步扫描模式下、且各扫描文件的扫描线带GPS时间时可同步
+        /// </summary>
         public override bool Sync()
         {
-            throw new NotImplementedException("issue 8");
+            var zf = Status.ScannerType == Scanner.ZF || Status.ScannerType == Scanner.ZFImager5016;
+            var withImu = Status.ScanMode == ScanMode.ContinuousScanWithImuIns || Status.ScanMode == ScanMode.StaticIntervalContinuousScanWithImuIns;
+            return zf && withImu && files.Count > 0
+                && Enumerable.Range(0, files.Count).All(i => ReadSlice(i * Tag.LinesPerFile, 0, true, false, false).GPSTime.Ticks > 0);
         }
 
+        /// <summary>
+        /// 全局扫描线及其GPS时间，里程取轨迹在该时刻的里程；with3D时CoordXYZ为各点世界坐标(E,N,H)。超出扫描线范围时为null
+        /// </summary>
         public override Slice GetSyncSlice(int lineIndex, Pos pos, CoordTransform initialTransform, MileageOrder mileageOrder, bool with3D = true, bool leftHandSystem = true)
         {
-            throw new NotImplementedException("issue 8");
+            var slice = ReadSlice(lineIndex, double.NaN, leftHandSystem, true, false);
+            if (slice == null || pos == null)
+            {
+                return slice;
+            }
+            var pose = pos.PoseAt(slice.GPSTime);
+            slice.Mileage = pose.Mileage;
+            if (with3D && initialTransform != null)
+            {
+                slice.CoordXYZ = initialTransform.ToWorld(slice.Coord2D, pose, leftHandSystem);
+            }
+            return slice;
         }
 
         /// <summary>
@@ -135,6 +155,10 @@ namespace Talrodex.ScannerService
                 var slice = Reader.ReadSlice(line, mileage, leftHandSystem, filter, denoise);
                 if (slice != null)
                 {
+                    if (pos != null && initialTransform != null)
+                    {
+                        slice.CoordXYZ = initialTransform.ToWorld(slice.Coord2D, pos.PoseAt(slice.GPSTime), leftHandSystem);
+                    }
                     slices.Add(slice);
                 }
                 if (line == end)

@@ -1,9 +1,11 @@
 // Stand-in for the profile scanner (Z+F / Leica) and its operator: a device that cannot be had here.
 // It measures, for each scan line, a range and an intensity at each angle step around the scanner by intersecting
 // the beams with a simulated tunnel, writes them to scan files (.zfs, format in the README) with each line's GPS
-// time, and writes the tag file of the ring joints as the operator marks them.
+// time, and writes the tag file of the ring joints as the operator marks them. It stands for the GNSS/IMU unit too:
+// it writes the trajectory of its run (straight or on a curve), whose times match the scan lines' GPS times.
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using Newtonsoft.Json;
@@ -50,6 +52,20 @@ namespace ScannerStandIn
         public DateTime StartTimeUtc { get; set; } = new DateTime(2026, 1, 1, 8, 0, 0, DateTimeKind.Utc);
         public int Seed { get; set; } = 1;
         public int LinesPerFile { get; set; } = 5000;
+        /// <summary>The route of the scanner: start position (m), start heading (degrees clockwise from north),
+        /// curve radius (m, 0 straight, positive curving right), gradient (per mille), latitude/longitude of the start.</summary>
+        public double StartNorthing { get; set; } = 3400000;
+        public double StartEasting { get; set; } = 500000;
+        public double StartHeight { get; set; } = 20;
+        public double Heading { get; set; } = 30;
+        public double CurveRadius { get; set; }
+        public double Gradient { get; set; }
+        public double StartLatitude { get; set; } = 30.7;
+        public double StartLongitude { get; set; } = 114.3;
+        /// <summary>Offset of the scanner from the trajectory's reference point: right, forward, up (m).</summary>
+        public (double Right, double Forward, double Up) LeverArm { get; set; }
+        /// <summary>Where the trajectory goes; by default "trajectory.txt" in the Sensor folder beside the scan folder, when there is one.</summary>
+        public string TrajectoryFile { get; set; }
     }
 
     public static class ProfileScanner
@@ -117,7 +133,46 @@ namespace ScannerStandIn
                 };
             });
             File.WriteAllText(Path.Combine(scanDirectory, "tags.tag"), JsonConvert.SerializeObject(tags, Formatting.Indented));
+            var sensor = Path.Combine(Path.GetDirectoryName(Path.GetFullPath(scanDirectory).TrimEnd(Path.DirectorySeparatorChar)), "Sensor");
+            var trajectory = run.TrajectoryFile ?? (Directory.Exists(sensor) ? Path.Combine(sensor, "trajectory.txt") : null);
+            if (trajectory != null)
+            {
+                WriteTrajectory(run, lines / run.LinesPerSecond, trajectory);
+            }
             return files;
+        }
+
+        /// <summary>
+        /// The GNSS/IMU unit's solved trajectory of the run, 20 epochs a second from 1 s before the first line to 1 s after the last:
+        /// "UTC time,N,E,H,latitude,longitude,heading,pitch,roll,mileage" (README), of the reference point the lever arm away from the scanner.
+        /// </summary>
+        private static void WriteTrajectory(ScanRun run, double seconds, string file)
+        {
+            var text = new System.Text.StringBuilder("# UTC time,N,E,H,latitude,longitude,heading,pitch,roll,mileage\n");
+            for (var t = -1.0; t <= seconds + 1; t += 0.05)
+            {
+                var s = run.Speed * t;
+                var h0 = run.Heading * Math.PI / 180;
+                var h = run.CurveRadius == 0 ? h0 : h0 + s / run.CurveRadius;
+                var n = run.StartNorthing + (run.CurveRadius == 0 ? s * Math.Cos(h0) : run.CurveRadius * (Math.Sin(h) - Math.Sin(h0)));
+                var e = run.StartEasting + (run.CurveRadius == 0 ? s * Math.Sin(h0) : -run.CurveRadius * (Math.Cos(h) - Math.Cos(h0)));
+                var pitch = Math.Atan(run.Gradient / 1000);
+                // the reference point: the scanner minus the lever arm turned by pitch and heading
+                var forward = run.LeverArm.Forward * Math.Cos(pitch) - run.LeverArm.Up * Math.Sin(pitch);
+                var up = run.LeverArm.Forward * Math.Sin(pitch) + run.LeverArm.Up * Math.Cos(pitch);
+                n -= -run.LeverArm.Right * Math.Sin(h) + forward * Math.Cos(h);
+                e -= run.LeverArm.Right * Math.Cos(h) + forward * Math.Sin(h);
+                var height = run.StartHeight + s * run.Gradient / 1000 - up;
+                var latitude = run.StartLatitude + (n - run.StartNorthing) / 6378137 * 180 / Math.PI;
+                var longitude = run.StartLongitude + (e - run.StartEasting) / (6378137 * Math.Cos(run.StartLatitude * Math.PI / 180)) * 180 / Math.PI;
+                text.AppendLine(string.Join(",", run.StartTimeUtc.AddSeconds(t).ToString("yyyy-MM-ddTHH:mm:ss.fffZ", CultureInfo.InvariantCulture),
+                    n.ToString("F4", CultureInfo.InvariantCulture), e.ToString("F4", CultureInfo.InvariantCulture), height.ToString("F4", CultureInfo.InvariantCulture),
+                    latitude.ToString("F9", CultureInfo.InvariantCulture), longitude.ToString("F9", CultureInfo.InvariantCulture),
+                    ((h * 180 / Math.PI % 360 + 360) % 360).ToString("F5", CultureInfo.InvariantCulture), (pitch * 180 / Math.PI).ToString("F5", CultureInfo.InvariantCulture),
+                    "0.00000", (run.StartMileage + s).ToString("F4", CultureInfo.InvariantCulture)));
+            }
+            Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(file)));
+            File.WriteAllText(file, text.ToString());
         }
 
         /// <summary>Range and intensity of one beam at a mileage; range 0 where nothing returns.</summary>

@@ -320,7 +320,7 @@ namespace Talrodex.Models
         /// <returns>坐标点所对应的里程信息</returns>
         public static double InverseMileage(PolyLine3D pilePolyline3D,Point2D point2D)
         {
-            if (pilePolyline3D == default(PolyLine3D) || point2D.Equals(new Point2D()))
+            if ((object)pilePolyline3D == default(PolyLine3D) || point2D.Equals(new Point2D()))
                 return double.NaN;
 
             PolyLine2D temppkLine = new PolyLine2D(pilePolyline3D.Vertices.Select(pile => new Point2D(pile.X, pile.Y)));

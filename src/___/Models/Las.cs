@@ -375,9 +375,9 @@ namespace Talrodex.Models
                     byte verSionSmall = 1;
                     writer.Write(verSionSmall); //Small版本
                     string systemId = "TALRODEX SOFTWARE CONTOSO GEOSPATIAL";
-                    writer.Write(System.Text.Encoding.ASCII.GetBytes(systemId));
+                    writer.Write(System.Text.Encoding.ASCII.GetBytes(systemId), 0, 32);
                     string softWareId = "TALRODEX SOFTWARE CONTOSO GEOSPATIAL";
-                    writer.Write(System.Text.Encoding.ASCII.GetBytes(softWareId));
+                    writer.Write(System.Text.Encoding.ASCII.GetBytes(softWareId), 0, 32);
                     ushort creationDay = (ushort)(DateTime.Now.DayOfYear);
                     writer.Write(creationDay);
                     ushort creationYear = (ushort)DateTime.Now.Year;
@@ -560,7 +560,7 @@ namespace Talrodex.Models
             switch (format)
             {
                 case LidarFormat.Las:
-                    File.Delete(outFile);
+                    if (Directory.Exists(outFile)) Directory.Delete(outFile, true);
                     return;
                 case LidarFormat.LasPotree:
                     CreatePotree(lasFilePathName, outFile);

@@ -24,8 +24,9 @@ namespace Talrodex.Core
             SrcScanPointNumber = coord2D.RowCount;
             ScanInterval = scanPointNumber > 0 ? scanAngle / scanPointNumber : 0;
             Classification = classification;
+            PseudoColor = Vector<double>.Build.Dense(coord2D.RowCount);
             var step = Math.Max(1, coord2D.RowCount / 600);
-            ZipCoord2D = Matrix<double>.Build.DenseOfRowVectors(Enumerable.Range(0, coord2D.RowCount / step).Select(i => coord2D.Row(i * step)));
+            ZipCoord2D = Matrix<double>.Build.Dense(coord2D.RowCount / step, 2, (r, c) => coord2D[r * step, c]);
         }
 
         public int LineIndex { get; set; }

@@ -401,7 +401,7 @@ namespace Talrodex.Models
                 book.Write(fs);
             }
 
-            SaveProfileDxf(firstMileage);
+            SaveProfileDxf(firstMileage, false);
         }
         public static void CreateRailwayPlatformClearanceMeasureReport(ProjectDirectory projectDirectory, ScannerWorkStatus scannerWorkStatus, HorizontalCurveForRailwayClearance curveForRailwayClearance,
             double trackCenterX, double trackCenterY, double intervalOfMileage = 5, double height = 1.25, double limit = 1.75, double minOffset = 0.1)

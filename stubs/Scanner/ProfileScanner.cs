@@ -51,7 +51,6 @@ namespace ScannerStandIn
         public double NoiseMm { get; set; } = 2;
         public DateTime StartTimeUtc { get; set; } = new DateTime(2026, 1, 1, 8, 0, 0, DateTimeKind.Utc);
         public int Seed { get; set; } = 1;
-        public int LinesPerFile { get; set; } = 5000;
         /// <summary>The route of the scanner: start position (m), start heading (degrees clockwise from north),
         /// curve radius (m, 0 straight, positive curving right), gradient (per mille), latitude/longitude of the start.</summary>
         public double StartNorthing { get; set; } = 3400000;
@@ -70,6 +69,9 @@ namespace ScannerStandIn
 
     public static class ProfileScanner
     {
+        /// <summary>Lines a scan file, as the scanner writes them.</summary>
+        private const int LinesPerFile = 5000;
+
         /// <summary>
         /// Scans the tunnel from the start mileage to one ring past the last ring joint, into scanDirectory:
         /// scan files "scan_0000.zfs", … and the tag file "tags.tag". Returns the scan files.
@@ -86,10 +88,10 @@ namespace ScannerStandIn
             BinaryWriter writer = null;
             for (var k = 0; k < lines; k++)
             {
-                if (k % run.LinesPerFile == 0)
+                if (k % LinesPerFile == 0)
                 {
                     writer?.Dispose();
-                    var file = Path.Combine(scanDirectory, $"scan_{k / run.LinesPerFile:0000}.zfs");
+                    var file = Path.Combine(scanDirectory, $"scan_{k / LinesPerFile:0000}.zfs");
                     files.Add(file);
                     writer = new BinaryWriter(File.Create(file));
                     writer.Write("ZFS1".ToCharArray());
@@ -121,8 +123,8 @@ namespace ScannerStandIn
                 var line = (int)Math.Round((mileage - run.StartMileage) / spacing);
                 return new
                 {
-                    ColIndex = line % run.LinesPerFile,
-                    FileIndex = line / run.LinesPerFile,
+                    ColIndex = line % LinesPerFile,
+                    FileIndex = line / LinesPerFile,
                     RingNumber = j + 1,
                     Mileage = mileage,
                     DefCenterX = tunnel.CenterX,

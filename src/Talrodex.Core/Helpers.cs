@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Linq;
+using netDxf.Blocks;
 using netDxf.Entities;
 
 namespace Talrodex.Core
@@ -44,7 +45,7 @@ namespace Talrodex.Core
         /// </summary>
         public static LwPolyline LoadLwPolylineFromFile(string dxfFileName)
         {
-            throw new NotImplementedException("issue 3");
+            return Block.Load(dxfFileName).Entities.FirstOrDefault(e => e.Type == EntityType.LwPolyline) as LwPolyline;
         }
     }
 }

@@ -155,9 +155,22 @@ namespace Talrodex.Core
         /// <summary>
         /// 衬砌环块布置：各环块接缝角度处中心断面点的行号
         /// </summary>
+        /// <param name="slice">环片的中心断面</param>
+        /// <param name="circle">设计圆：[0]圆心X,[1]圆心Y,[2]直径；以拟合圆心为准,拟合失败时用设计圆心</param>
+        /// <param name="defaultSegments">衬砌环块配置,起始角自X轴正向逆时针(度)</param>
         public Segment[] InitialMetroCircleRingSegmentInfos(Slice slice, Vector<double> circle, Segment[] defaultSegments)
         {
-            throw new NotImplementedException("issue 7");
+            var fit = LeastSquareFit.CircleFit(slice.Coord2D, circle, out _, true, 4, 5, 5, 1.5) ?? circle;
+            var angles = Enumerable.Range(0, slice.Coord2D.RowCount)
+                .Select(i => Math.Atan2(slice.Coord2D[i, 1] - fit[1], slice.Coord2D[i, 0] - fit[0]) * 180 / Math.PI).ToArray();
+            return defaultSegments.Select(s => new Segment
+            {
+                Name = s.Name,
+                Index = s.Index,
+                StartAngle = s.StartAngle,
+                WedgeAngle = s.WedgeAngle,
+                RowIndex = Enumerable.Range(0, angles.Length).OrderBy(i => Math.Abs((angles[i] - s.StartAngle + 540) % 360 - 180)).First()
+            }).ToArray();
         }
     }
 }

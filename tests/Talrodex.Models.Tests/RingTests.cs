@@ -46,6 +46,127 @@ namespace Talrodex.Models.Tests
             }
         }
 
+        /// <summary>Three standard (A), two adjacent (B) and a key segment (K) at the crown; joints counted like the beams.</summary>
+        private static readonly double[] Joints = { 33.75, 101.25, 168.75, 191.25, 258.75, 326.25 };
+
+        /// <summary>The same layout as the ring's segments: start angles from the X axis anticlockwise.</summary>
+        private static Segment[] Segments()
+        {
+            var names = new[] { "A1", "B1", "K", "B2", "A2", "A3" };
+            return names.Select((name, i) => new Segment
+            {
+                Name = name, Index = i, StartAngle = Joints[i] - 90, WedgeAngle = (Joints[(i + 1) % 6] - Joints[i] + 360) % 360
+            }).ToArray();
+        }
+
+        /// <summary>
+        /// Rings of 1.2 m, diameter 5.5 m: the key segment of the first ring stands in by 5 mm, the third ring is shifted 20 mm to the right.
+        /// The tags carry an (empty) segment list, which the job fills; the project has a clearance outline.
+        /// </summary>
+        private static ProjectDirectory ScanMetroRings()
+        {
+            var tunnel = new TunnelModel { JointAngles = Joints, JointStep = (0, 2, 0.005), RingShift = (2, 0.02, 0) };
+            var project = Scan(tunnel, 3, 0.5);
+            project.GuagePolyline = new PolyLine2D(new[] { new Point2D(-1.6, 0), new Point2D(-1.6, 3.5), new Point2D(1.6, 3.5), new Point2D(1.6, 0) });
+            var tagFile = Path.Combine(project.ScanDirectory.FullName, "tags.tag");
+            var tags = Newtonsoft.Json.Linq.JArray.Parse(File.ReadAllText(tagFile));
+            foreach (var tag in tags)
+            {
+                tag["SegmentInfos"] = new Newtonsoft.Json.Linq.JArray();
+            }
+            File.WriteAllText(tagFile, tags.ToString());
+            return project;
+        }
+
+        private static ScannerWorkStatus MetroStatus()
+        {
+            return new ScannerWorkStatus { ScanRadInterval = 1, SaveTrackBaltImage = true, SaveTunnelImage = true, RightTrackEndIndex = 70 };
+        }
+
+        private static void ProcessMetro(ProjectDirectory project, string parallel)
+        {
+            Console.SetIn(new StringReader(parallel));
+            MetroCircleRing.BatchProcessMetroCircleScanFile(project, MetroStatus(), Segments(), new Point2D(0, -0.4), 1.435, true, true, false,
+                1.5, 0.008, 360, 360, 0.01, 0);
+        }
+
+        [Fact]
+        public void MetroRingsFromScansFindTheStepAndTheDislocationTheSameEitherWay()
+        {
+            var project = ScanMetroRings();
+            Console.SetOut(new StringWriter());
+
+            ProcessMetro(project, "y\n");
+
+            var rls = project.SliceDirectory.GetFiles("*.rls").OrderBy(f => f.Name).ToArray();
+            Assert.Equal(new[] { "K0+000.100_0001.rls", "K0+001.300_0002.rls", "K0+002.500_0003.rls" }, rls.Select(f => f.Name));
+            var rings = rls.Select(f => MetroCircleRing.DeserializeFromRls(f.FullName)).ToArray();
+            Assert.All(rings, r => Assert.InRange(r.FitDiameter, 5.496, 5.504));
+            //the key segment's joints are seen by the first and last sample slices of the first ring only
+            Assert.InRange(rings[0].SliceFitPara[0][2, 4], 0.002, 0.005);
+            Assert.InRange(rings[0].SliceFitPara[4][2, 4], 0.002, 0.005);
+            Assert.Equal(0, rings[1].SliceFitPara[0][2, 4]);
+            //the shifted ring against the one before it, not the first two
+            Assert.True(double.IsNaN(rings[1].RingDislocation[3]));
+            Assert.InRange(rings[2].RingDislocation[3], 8, 20);
+            Assert.True(rings[2].RingDislocation[2] >= 1.5);
+            Assert.True(File.Exists(project.RingSliceDxf.FullName) && File.Exists(project.RingDislocationDxf.FullName));
+            Assert.Equal(3, project.GetOrderdSingleOrthoImageFiles().Length);
+            Assert.Equal(3, project.GetOrderdSingleTrackOrthoImageFiles().Length);
+            var ortho = project.GetOrderdSingleOrthoImageFiles()[0].FullName;
+            Assert.Equal(120, SizeOf(ortho).Width); //1.2 m at 1 cm
+            Assert.InRange(SizeOf(ortho).Height, (int)(5.5 * Math.PI * 359 / 360 / 0.01), (int)(5.5 * Math.PI / 0.01)); //the circle but the last beam's gap
+            //the tag file now holds the segments, the key segment starting at the point seen at 173° from straight down
+            var tags = Tag.LoadTagFile(project.ScanDirectory, ScanOrder.FwdRwdNAscending);
+            Assert.Equal(4, tags.Count);
+            Assert.InRange(tags[0].SegmentInfos[2].RowIndex, 172, 174);
+            Assert.Equal("K", tags[0].SegmentInfos[2].Name);
+
+            //the same scans solved on one core
+            var again = ScanMetroRings();
+            ProcessMetro(again, "n\n");
+            Assert.Equal(rls.Select(f => File.ReadAllText(f.FullName)), again.SliceDirectory.GetFiles("*.rls").OrderBy(f => f.Name).Select(f => File.ReadAllText(f.FullName)));
+        }
+
+        [Fact]
+        public void MetroRingsWithoutScanFilesSayWhatIsMissing()
+        {
+            var project = new ProjectDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString()));
+            var output = new StringWriter();
+            Console.SetOut(output);
+
+            Assert.Throws<System.ComponentModel.Win32Exception>(() => ProcessMetro(project, "y\n"));
+
+            Assert.Contains("未导入扫描文件或无法识别读取", output.ToString());
+            Assert.Empty(project.SliceDirectory.GetFiles());
+        }
+
+        [Fact]
+        public void RingBuiltFromTwoTagsProcessesUpdatesItsEllipseAngleAndClones()
+        {
+            var project = ScanMetroRings();
+            var status = MetroStatus();
+            status.SaveTrackBaltImage = false;
+            var factory = new ScannerReaderFactory(project.ScanDirectory, status);
+            var ring = new MetroCircleRing(factory, factory.TagList[1], factory.TagList[2], project, new Point2D(0, -0.4), 1.435, Segments());
+
+            ring.Process(false, 0, 0.01);
+
+            Assert.InRange(ring.FitDiameter, 5.506, 5.514); //with the distance correction
+            Assert.Single(project.CadDirectory.GetFiles("*.dxf"));
+            Assert.Empty(project.SliceDirectory.GetFiles());
+            ring.FitEllipseAngle = 12.3;
+            ring.UpdateFitEllipseAngle();
+            Assert.Equal(12.3, ring.FitEllipseAngle);
+            ring.FitEllipseAngle = 0;
+            ring.UpdateFitEllipseAngle();
+            Assert.InRange(ring.FitEllipseAngle, 0.0001, 360); //recomputed from the end of the largest diameter
+            var clone = ring.Clone();
+            Assert.NotSame(ring, clone);
+            Assert.Equal(ring.FitDiameter, clone.FitDiameter);
+            Assert.Same(ring.TagRecord, clone.TagRecord);
+        }
+
         [Fact]
         public void HorseshoeProjectionUnrollsTheWallBetweenTheRowsOneImageARing()
         {

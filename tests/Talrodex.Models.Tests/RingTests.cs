@@ -61,6 +61,7 @@ namespace Talrodex.Models.Tests
 
         /// <summary>
         /// Rings of 1.2 m, diameter 5.5 m: the key segment of the first ring stands in by 5 mm, the third ring is shifted 20 mm to the right.
+        /// Range noise 0.5 mm: at 1° a point a joint's ±6° window holds only a few points a side.
         /// The tags carry an (empty) segment list, which the job fills; the project has a clearance outline.
         /// </summary>
         private static ProjectDirectory ScanMetroRings()

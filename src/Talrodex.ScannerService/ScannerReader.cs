@@ -112,7 +112,7 @@ namespace Talrodex.ScannerService
             }
             double X(int i) => (leftHandSystem ? 1 : -1) * ranges[i] * Math.Sin((file.StartAngle + i * file.Step) * Math.PI / 180);
             double Y(int i) => -ranges[i] * Math.Cos((file.StartAngle + i * file.Step) * Math.PI / 180);
-            bool Neighbour(int i, int k) => k >= 0 && k < keep.Count && Math.Abs(ranges[keep[k]] - ranges[i]) < 0.05;
+            bool Neighbour(int i, int k) => k >= 0 && k < keep.Count && Math.Abs(ranges[keep[k]] - ranges[i]) < Math.Max(0.05, 0.1 * ranges[i]);
             var coord = Matrix<double>.Build.Dense(keep.Count, 2, (r, c) => c == 0 ? X(keep[r]) : Y(keep[r]));
             return new Slice(lineIndex, mileage, coord, keep.Select(i => intensities[i]).ToArray(), file.Step * keep.Count, keep.Count, null)
             {

@@ -131,7 +131,8 @@ namespace ScannerStandIn
                     DefCenterY = tunnel.CenterY,
                     DefDiameter = tunnel.Diameter,
                     DefWidth = tunnel.RingWidth,
-                    Valid = true
+                    Valid = true,
+                    SegmentInfos = new object[0]
                 };
             });
             File.WriteAllText(Path.Combine(scanDirectory, "tags.tag"), JsonConvert.SerializeObject(tags, Formatting.Indented));

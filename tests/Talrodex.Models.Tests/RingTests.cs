@@ -62,20 +62,13 @@ namespace Talrodex.Models.Tests
         /// <summary>
         /// Rings of 1.2 m, diameter 5.5 m: the key segment of the first ring stands in by 5 mm, the third ring is shifted 20 mm to the right.
         /// Range noise 0.5 mm: at 1° a point a joint's ±6° window holds only a few points a side.
-        /// The tags carry an (empty) segment list, which the job fills; the project has a clearance outline.
+        /// The project has a clearance outline.
         /// </summary>
         private static ProjectDirectory ScanMetroRings()
         {
             var tunnel = new TunnelModel { JointAngles = Joints, JointStep = (0, 2, 0.005), RingShift = (2, 0.02, 0) };
             var project = Scan(tunnel, 3, 0.5);
             project.GuagePolyline = new PolyLine2D(new[] { new Point2D(-1.6, 0), new Point2D(-1.6, 3.5), new Point2D(1.6, 3.5), new Point2D(1.6, 0) });
-            var tagFile = Path.Combine(project.ScanDirectory.FullName, "tags.tag");
-            var tags = Newtonsoft.Json.Linq.JArray.Parse(File.ReadAllText(tagFile));
-            foreach (var tag in tags)
-            {
-                tag["SegmentInfos"] = new Newtonsoft.Json.Linq.JArray();
-            }
-            File.WriteAllText(tagFile, tags.ToString());
             return project;
         }
 
@@ -173,8 +166,7 @@ namespace Talrodex.Models.Tests
         {
             var arch = Enumerable.Range(0, 13).Select(i => new[] { 2.5 * Math.Cos(i * Math.PI / 12), 1.5 + 2.5 * Math.Sin(i * Math.PI / 12) });
             var outline = new[] { new[] { -2.5, -1.0 }, new[] { 2.5, -1.0 } }.Concat(arch).ToArray();
-            //without range noise the reader's denoising drops the same points of every line: the track image needs equal lines
-            var project = Scan(new TunnelModel { Outline = outline }, 2, 0);
+            var project = Scan(new TunnelModel { Outline = outline }, 2);
             var status = new ScannerWorkStatus
             {
                 MileageOrder = MileageOrder.Increase, ScanRadInterval = 1, RightTrackBaltIndex = 80, LeftTrackBaltIndex = 280,

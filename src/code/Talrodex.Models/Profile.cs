@@ -197,7 +197,7 @@ namespace Talrodex.Models
         {
             List<MathNet.Spatial.Euclidean.Point2D> insidePoint = new List<MathNet.Spatial.Euclidean.Point2D>();
             offsetGuagePolyline = guagePolyine;
-            if (coordX == null || coordY == null || guagePolyine == null || guagePolyine.VertexCount == 0 ||
+            if (coordX == null || coordY == null || (object)guagePolyine == null || guagePolyine.VertexCount == 0 ||
                 coordX?.Count != coordY?.Count || leftTrackPoint.Equals(new Point()) || rightTrackPoint.Equals(new Point()))
             {
                 offsetGuagePolyline = null;

@@ -94,7 +94,7 @@ namespace Talrodex.Models.Tests
             Console.SetOut(output);
 
             PerspectiveCamera.BatchExportPerspectiveVideo(project, new ScannerWorkStatus(), 0, 180, Camera(PerspectiveCameraCode.Forward),
-                new[] { Ring(1, 0.5, 0.01, 5), Ring(2, 2.0, 0.05, 12) }, true, "tester", 0, 100, "job");
+                new[] { Ring(1, 0.5, 0.01, 5), Ring(2, 2.0, 0.05, 12) }, true, "tester", 0, 100, "job", false);
 
             Assert.Equal("", output.ToString());
             // tags at 0.5, 2.0, 3.5 and 5.0 m; the view starts 1 m (FOV 90°) before the first, 1.7 m seen ahead, 0.35 m a frame:

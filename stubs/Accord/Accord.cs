@@ -23,11 +23,7 @@ namespace Accord.Video.FFMPEG
 {
     public enum VideoCodec
     {
-        Default,
-        MPEG4,
-        H264,
-        H265,
-        VP9
+        Default
     }
 
     public class VideoFileWriter
@@ -48,7 +44,7 @@ namespace Accord.Video.FFMPEG
             this.width = width;
             this.height = height;
             var arguments = $"-y -loglevel error -f rawvideo -pix_fmt bgr24 -s {width}x{height} -r {frameRate} -i - "
-                + $"-c:v {Encoder(codec)} -b:v {bitRate} -pix_fmt yuv420p \"{fileName}\"";
+                + $"-c:v mpeg4 -b:v {bitRate} -pix_fmt yuv420p \"{fileName}\"";
             ffmpeg = new Process
             {
                 StartInfo = new ProcessStartInfo("ffmpeg", arguments)
@@ -126,21 +122,6 @@ namespace Accord.Video.FFMPEG
         {
             lock (errors)
                 return errors.ToString().Trim();
-        }
-
-        private static string Encoder(VideoCodec codec)
-        {
-            switch (codec)
-            {
-                case VideoCodec.H264:
-                    return "libx264";
-                case VideoCodec.H265:
-                    return "libx265";
-                case VideoCodec.VP9:
-                    return "libvpx-vp9";
-                default:
-                    return "mpeg4";
-            }
         }
     }
 }

@@ -87,7 +87,7 @@ namespace netDxf.Entities
     /// <summary>VerticalCenter centres the paragraph like Center.</summary>
     public enum MTextParagraphAlignment
     {
-        Left, Center, Right, VerticalCenter
+        Center, Right, VerticalCenter
     }
 
     public class MTextParagraphOptions
@@ -126,8 +126,7 @@ namespace netDxf.Entities
 
         public void StartParagraph(MTextParagraphOptions options)
         {
-            var alignment = options?.Alignment ?? MTextParagraphAlignment.Left;
-            Value += alignment == MTextParagraphAlignment.Left ? @"\pql;" : alignment == MTextParagraphAlignment.Right ? @"\pqr;" : @"\pqc;";
+            Value += options.Alignment == MTextParagraphAlignment.Right ? @"\pqr;" : @"\pqc;";
         }
 
         /// <summary>Appends plain text (backslashes and braces escaped, line breaks made \P) in the given font.</summary>

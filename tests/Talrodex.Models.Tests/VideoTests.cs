@@ -5,7 +5,6 @@ using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
 using System.Linq;
-using Accord.Video.FFMPEG;
 using MathNet.Numerics.LinearAlgebra;
 using Newtonsoft.Json;
 using ScannerStandIn;
@@ -26,7 +25,7 @@ namespace Talrodex.Models.Tests
             return new PerspectiveCameraParameter
             {
                 CameraCode = code, FrameWidth = 160, FrameHeight = 120, FrameRate = 10, BitRate = 200000,
-                Codec = VideoCodec.MPEG4, FOV = 90, FarViewDistance = 1.7, FrameSpeed = 0.35
+                FOV = 90, FarViewDistance = 1.7, FrameSpeed = 0.35
             };
         }
 

@@ -47,7 +47,7 @@ namespace Talrodex.Core
         public string EndMileageFormatString => ConvertFormatMileageString(Mileage + DefWidth, LineUpDown);
 
         [JsonIgnore]
-        private int GlobalLine => FileIndex * LinesPerFile + ColIndex;
+        internal int GlobalLine => FileIndex * LinesPerFile + ColIndex;
 
         public Tag Clone()
         {

@@ -145,8 +145,8 @@ namespace Talrodex.ScannerService
             {
                 return null;
             }
-            var start = tagStart.FileIndex * Tag.LinesPerFile + tagStart.ColIndex;
-            var end = tagEnd.FileIndex * Tag.LinesPerFile + tagEnd.ColIndex;
+            var start = tagStart.GlobalLine;
+            var end = tagEnd.GlobalLine;
             var direction = Math.Sign(end - start);
             var slices = new List<Slice>();
             for (var line = start; ; line += direction)
@@ -176,7 +176,7 @@ namespace Talrodex.ScannerService
         {
             var tags = Tag.InterpolateTagByMileage(TagList, CurrentStatus.MileageOrder, mileage, mileage, 1);
             var tag = tags?.FirstOrDefault();
-            return tag == null ? null : Reader.ReadSlice(tag.FileIndex * Tag.LinesPerFile + tag.ColIndex, mileage, true, true, true);
+            return tag == null ? null : Reader.ReadSlice(tag.GlobalLine, mileage, true, true, true);
         }
     }
 }

@@ -177,23 +177,36 @@ namespace Talrodex.Core
             var rows = projection.RowIndexes.Length;
             var cols = Math.Max(1, (int)Math.Round(Math.Abs(slices.Last().Mileage - slices.First().Mileage) / projection.Resolution));
             var image = Matrix<double>.Build.Dense(rows, cols);
+            //各断面点的强度按其自身扫描角(自断面坐标)置于扫描点行号处,无回波及剔除的点处为0
+            var beams = slices.Select(s =>
+            {
+                var intensity = new double[(int)Math.Round(360 / s.ScanInterval) + 1];
+                for (var j = 0; j < s.Intensity.Length; j++)
+                {
+                    if (s.CoordX[j] != 0 || s.CoordY[j] != 0)
+                    {
+                        intensity[(int)Math.Round((Math.Atan2(s.CoordX[j], -s.CoordY[j]) * 180 / Math.PI + 360) % 360 / s.ScanInterval)] = s.Intensity[j];
+                    }
+                }
+                return intensity;
+            }).ToList();
             for (var col = 0; col < cols; col++)
             {
                 var position = cols == 1 ? 0 : (double)col * (slices.Count - 1) / (cols - 1);
-                var left = slices[(int)position];
-                var right = slices[Math.Min((int)position + 1, slices.Count - 1)];
+                var left = beams[(int)position];
+                var right = beams[Math.Min((int)position + 1, slices.Count - 1)];
                 var weight = position - (int)position;
                 for (var row = 0; row < rows; row++)
                 {
                     var k = projection.RowIndexes[row];
                     var k0 = (int)k;
-                    if (k < startRowIndex || k > lastRow || k0 + 1 >= left.Intensity.Length || k0 + 1 >= right.Intensity.Length)
+                    if (k < startRowIndex || k > lastRow || k0 + 1 >= left.Length || k0 + 1 >= right.Length)
                     {
                         continue;
                     }
                     var f = k - k0;
-                    var a = left.Intensity[k0] * (1 - f) + left.Intensity[k0 + 1] * f;
-                    var b = right.Intensity[k0] * (1 - f) + right.Intensity[k0 + 1] * f;
+                    var a = left[k0] * (1 - f) + left[k0 + 1] * f;
+                    var b = right[k0] * (1 - f) + right[k0 + 1] * f;
                     image[row, col] = a * (1 - weight) + b * weight;
                 }
             }

@@ -118,7 +118,7 @@ namespace Talrodex.Core
         }
 
         /// <summary>
-        /// 给定里程区间内的标记：按间隔插值扫描线；间隔为0时取区间内的标记本身。超出已标记范围时为空。按里程增减方向排序。
+        /// 给定里程区间内的标记：按间隔插值扫描线(环号取所在或落在的标记的)；间隔为0时取区间内的标记本身。超出已标记范围时为空。按里程增减方向排序。
         /// </summary>
         public static List<Tag> InterpolateTagByMileage(List<Tag> tags, MileageOrder mileageOrder, double startMileage, double endMileage, double intervalOfMileage = 0)
         {
@@ -147,7 +147,7 @@ namespace Talrodex.Core
                 var b = sorted[next];
                 var ratio = b.Mileage == a.Mileage ? 0 : (mileage - a.Mileage) / (b.Mileage - a.Mileage);
                 var line = (int)Math.Round(a.GlobalLine + ratio * (b.GlobalLine - a.GlobalLine));
-                var tag = a.Clone();
+                var tag = (Math.Abs(b.Mileage - mileage) < 1e-6 ? b : a).Clone();
                 tag.FileIndex = line / LinesPerFile;
                 tag.ColIndex = line % LinesPerFile;
                 tag.Mileage = mileage;

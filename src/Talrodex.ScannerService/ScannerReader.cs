@@ -82,7 +82,7 @@ namespace Talrodex.ScannerService
         }
 
         /// <summary>
-        /// 读取全局扫描线：filter去除无回波及超出量程的点，denoise去除孤立点；超出扫描线范围时为null
+        /// 读取全局扫描线,各点自正下方起按扫描角排列：filter去除无回波及超出量程的点，denoise去除孤立点；超出扫描线范围时为null
         /// </summary>
         internal Slice ReadSlice(int lineIndex, double mileage, bool leftHandSystem, bool filter, bool denoise)
         {
@@ -105,7 +105,8 @@ namespace Talrodex.ScannerService
                 }
                 intensities = reader.ReadBytes(file.Points);
             }
-            var keep = Enumerable.Range(0, file.Points).Where(i => !filter || (ranges[i] > 0.1 && ranges[i] < 100)).ToList();
+            var keep = Enumerable.Range(0, file.Points).OrderBy(i => Math.Round(file.StartAngle + i * file.Step, 6) % 360)
+                .Where(i => !filter || (ranges[i] > 0.1 && ranges[i] < 100)).ToList();
             if (denoise)
             {
                 keep = keep.Where((i, k) => Neighbour(i, k - 1) || Neighbour(i, k + 1)).ToList();

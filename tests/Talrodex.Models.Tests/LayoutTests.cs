@@ -87,8 +87,12 @@ namespace Talrodex.Models.Tests
                 HorseshoeTunnel.BatchMergeUniversalProjectionImage(project, project.ReportsDirectory.FullName, files.ToArray(), "1号线", "张三", new DateTime(2024, 5, 6), 2, 1.0, format);
 
                 Assert.Equal(new Size(40 * 2 + 200, 60 + 600), SizeOf(Path.Combine(project.ReportsDirectory.FullName, "K0+000.000-K0+002.400" + format)));
+                using (var last = new Bitmap(Path.Combine(project.ReportsDirectory.FullName, "K0+002.400-K0+003.600" + format)))
+                {
+                    Assert.Equal(Color.Gray.ToArgb(), last.GetPixel(120, 330).ToArgb()); //the last ring, alone in the second image
+                }
             }
-            Assert.Equal(3, project.ReportsDirectory.GetFiles().Length);
+            Assert.Equal(6, project.ReportsDirectory.GetFiles().Length);
             Assert.Equal("", output.ToString());
         }
 

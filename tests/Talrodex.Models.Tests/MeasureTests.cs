@@ -13,8 +13,8 @@ namespace Talrodex.Models.Tests
     public class MeasureTests
     {
         /// <summary>
-        /// One ring of the stand-in's tunnel (diameter 5.5 m, centre 1.6 m above the scanner), 360 points a line from the
-        /// right (90°) up over the top, so that row r of a line is the beam at 90° + r.
+        /// One ring of the stand-in's tunnel (diameter 5.5 m, centre 1.6 m above the scanner), 360 points a line that the scanner
+        /// starts on the right (90°); the reader gives them from straight down, so that row r of a line is the beam at r°.
         /// </summary>
         private static ProjectDirectory ScannedProject(double noiseMm)
         {
@@ -26,7 +26,7 @@ namespace Talrodex.Models.Tests
         /// <summary>Where the beam of row r meets the tunnel wall.</summary>
         private static double[] Wall(int row)
         {
-            var angle = (90 + row) * Math.PI / 180;
+            var angle = row * Math.PI / 180;
             var dx = Math.Sin(angle);
             var dy = -Math.Cos(angle);
             var range = dy * 1.6 + Math.Sqrt(dy * 1.6 * dy * 1.6 + 2.75 * 2.75 - 1.6 * 1.6);
@@ -61,11 +61,11 @@ namespace Talrodex.Models.Tests
             var labelFile = Talrodex.Core.ProjectDirectory.FindMatchRangeLable(project.ScanFiles[0].ScanFilePathName.FullName);
             File.WriteAllText(labelFile, JsonConvert.SerializeObject(new[]
             {
-                Label(RangingType.Relative, "R1", 0, 180),
-                Label(RangingType.Orthogonal, "O1", 0, 90, 180, 135),
-                Label(RangingType.Indirect, "I1", 20, 90, 160),
-                Label(RangingType.Triple, "T1", 10, 50, 90, 130, 170),
-                Label(RangingType.Track, "K1", 30, 60, 90, 120, 150),
+                Label(RangingType.Relative, "R1", 90, 270),
+                Label(RangingType.Orthogonal, "O1", 90, 180, 270, 225),
+                Label(RangingType.Indirect, "I1", 110, 180, 250),
+                Label(RangingType.Triple, "T1", 100, 140, 180, 220, 260),
+                Label(RangingType.Track, "K1", 120, 150, 180, 210, 240),
                 Label(RangingType.Dislocation, "D1", 0),
                 Label(RangingType.Relative, "X1", 0, 400)
             }));
@@ -110,15 +110,15 @@ namespace Talrodex.Models.Tests
             var project = ScannedProject(0);
             var strokes = new[]
             {
-                new StrokeInfo { FileIndex = 0, Data = "20,10,20,21", FeatureType = "box" },
-                new StrokeInfo { FileIndex = 0, Data = "20,150,20,21", FeatureType = "sign" },
+                new StrokeInfo { FileIndex = 0, Data = "20,100,20,21", FeatureType = "box" },
+                new StrokeInfo { FileIndex = 0, Data = "20,240,20,21", FeatureType = "sign" },
                 new StrokeInfo { FileIndex = 0, Data = "500,10,20,21", FeatureType = "past the scan" }
             };
             File.WriteAllText(project.FeatureFile.FullName, JsonConvert.SerializeObject(strokes));
 
             Assert.True(Profile.BatchProcessFeatureInfo(project, new ScannerWorkStatus(), 0, -0.4));
 
-            // rows 10-30 are the beams at 100°-120° on the right wall, rows 150-170 those at 240°-260° on the left wall
+            // rows 100-120 are the beams at 100°-120° on the right wall, rows 240-260 those at 240°-260° on the left wall
             var result = JsonConvert.DeserializeObject<List<StrokeInfo>>(File.ReadAllText(project.FeatureFile.FullName));
             Assert.Equal(new object[] { "右侧", 1.15, 2.49, 1.99, 0.84, 0.26 },
                 new object[] { result[0].Side, result[0].Height, result[0].MinHalfWidth, result[0].MaxHeightToTrack, result[0].MinHeightToTrack, result[0].Depth });

@@ -14,10 +14,10 @@ namespace Talrodex.Models.Tests
     public class RingTests
     {
         /// <summary>360 points a line (1° a point), 0.04 m a line, first ring joint at 0.1 m.</summary>
-        private static ProjectDirectory Scan(TunnelModel tunnel, int rings, double noiseMm = 2)
+        private static ProjectDirectory Scan(TunnelModel tunnel, int rings, double noiseMm = 2, double startAngle = 0)
         {
             var project = new ProjectDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString()));
-            ProfileScanner.Scan(tunnel, new ScanRun { PointsPerLine = 360, LinesPerSecond = 25, Rings = rings, NoiseMm = noiseMm }, project.ScanDirectory.FullName);
+            ProfileScanner.Scan(tunnel, new ScanRun { PointsPerLine = 360, StartAngle = startAngle, LinesPerSecond = 25, Rings = rings, NoiseMm = noiseMm }, project.ScanDirectory.FullName);
             return project;
         }
 
@@ -184,7 +184,7 @@ namespace Talrodex.Models.Tests
             Assert.Equal(new Size(120, (int)(polyline.Length / 0.01) + 1), SizeOf(image));
             Assert.Equal(0, Grey(image, 60, 0)); //the wall foot, seen by a row before the first one
             Assert.InRange(Grey(image, 60, SizeOf(image).Height / 2), 135, 165); //the crown of the lining
-            Assert.Equal(2, project.TrackDirectory.GetFiles("K0+00?.?00_000?.png").Length);
+            Assert.Equal(new[] { "K0+000.100_0001.png", "K0+001.300_0002.png" }, project.TrackDirectory.GetFiles().Select(f => f.Name).OrderBy(n => n)); //each named by the tag it starts on
         }
 
         [Fact]
@@ -208,12 +208,27 @@ namespace Talrodex.Models.Tests
             Assert.InRange(heights[0], 399, 400);
             Assert.InRange(heights[1], 272, 273);
             Assert.InRange(heights[2], 304, 305);
+
+            //a box tunnel, and the same open above 3 m: the reader leaves out the beams that return nothing
+            var walls = new[] { new[] { -3.0, 3 }, new[] { -3.0, -0.55 }, new[] { 3.0, -0.55 }, new[] { 3.0, 3 } };
+            var images = new[] { walls, walls.Concat(walls.Skip(1).Take(2).Reverse()).ToArray() }.Select(outline =>
+            {
+                var box = Scan(new TunnelModel { Outline = outline }, 1, 0.5);
+                HighSpeedRail.BatchCreateMiddleTrackbaltImage(box.ScanDirectory, status, 0.005);
+                using (var bitmap = new Bitmap(Path.Combine(box.ScanDirectory.FullName, "1.bmp")))
+                {
+                    return Enumerable.Range(0, bitmap.Height).Select(y => Enumerable.Range(0, bitmap.Width).Average(x => bitmap.GetPixel(x, y).R)).ToArray();
+                }
+            }).ToArray();
+            //the rows where the open line has returns show what the closed one does there, but three either side of the edge
+            Assert.InRange(images[1].Count(grey => grey == 0), 150, 160);
+            Assert.InRange(images[0].Zip(images[1], (closed, open) => open != 0 && Math.Abs(open - closed) >= 12).Count(wrong => wrong), 0, 6);
         }
 
         [Fact]
         public void TrackBaltImageOnlyWhenAskedWithTheRailsAtTheGauge()
         {
-            var project = Scan(new TunnelModel(), 1);
+            var project = Scan(new TunnelModel(), 1, 2, 90); //the reader gives each line from straight down, whatever its start angle
             var factory = new ScannerReaderFactory(project.ScanDirectory, new ScannerWorkStatus());
             var slices = factory.GetUniformSlices(factory.TagList[0], factory.TagList[1], true, null, null, false, false);
             var status = new ScannerWorkStatus { RightTrackEndIndex = 70 };

@@ -61,7 +61,7 @@ namespace Talrodex.Models
                 Image image = Image.FromFile(imageFiles[i].FullName);
                 var rowIndex = image.Width;
                 images.Add(image);
-                if (images.Count == ringsInImage || i == imageFiles.Count() - 2)
+                if (images.Count == ringsInImage || i == imageFiles.Count() - 1)
                 {
                     string exportFileNameBegin = Path.GetFileNameWithoutExtension(imageFiles[i + 1 - images.Count].FullName);
                     string exportFileNameEnd = Path.GetFileNameWithoutExtension(imageFiles[Math.Min(i + 1, imageFiles.Count() - 1)].FullName);

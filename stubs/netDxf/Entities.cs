@@ -144,6 +144,7 @@ namespace netDxf.Entities
         public LwPolylineVertex(double x, double y) => Position = new Vector2(x, y);
 
         public Vector2 Position { get; set; }
+        public double Bulge { get; internal set; } // group 42: the tangent of a quarter of the arc to the next vertex, > 0 counterclockwise
     }
 
     public class LwPolyline : EntityObject
@@ -151,10 +152,12 @@ namespace netDxf.Entities
         public LwPolyline(IEnumerable<LwPolylineVertex> vertexes) : base(EntityType.LwPolyline) => Vertexes = new List<LwPolylineVertex>(vertexes);
 
         public List<LwPolylineVertex> Vertexes { get; }
+        public bool IsClosed { get; internal set; } // group 70 bit 1
 
-        /// <summary>A copy with its own vertexes, on the same layer, in the same colour.</summary>
-        public object Clone() => new LwPolyline(Vertexes.Select(v => new LwPolylineVertex(v.Position.X, v.Position.Y)))
+        /// <summary>A copy with its own vertexes (with their bulges), closed or not, on the same layer, in the same colour.</summary>
+        public object Clone() => new LwPolyline(Vertexes.Select(v => new LwPolylineVertex(v.Position.X, v.Position.Y) { Bulge = v.Bulge }))
         {
+            IsClosed = IsClosed,
             Layer = Layer,
             Color = Color,
             LinetypeScale = LinetypeScale

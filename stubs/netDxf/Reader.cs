@@ -99,10 +99,20 @@ namespace netDxf
                     string value = string.Concat(record.Where(g => g.Code == 3).Select(g => Decode((string)g.Value))) + Text(record, 1);
                     entity = new MText(value, Vector(record, 10), Number(record, 40)) { RectangleWidth = Number(record, 41), Rotation = Number(record, 50) };
                     break;
-                case "LWPOLYLINE":
-                    var xs = record.Where(g => g.Code == 10).Select(g => Convert.ToDouble(g.Value, CultureInfo.InvariantCulture));
-                    var ys = record.Where(g => g.Code == 20).Select(g => Convert.ToDouble(g.Value, CultureInfo.InvariantCulture));
-                    entity = new LwPolyline(xs.Zip(ys, (x, y) => new LwPolylineVertex(x, y)));
+                case "LWPOLYLINE": // each vertex: 10, 20, and 42 its bulge
+                    var vertexes = new List<LwPolylineVertex>();
+                    LwPolylineVertex last = null;
+                    foreach (var (code, group) in record.Where(g => g.Code == 10 || g.Code == 20 || g.Code == 42))
+                    {
+                        double number = Convert.ToDouble(group, CultureInfo.InvariantCulture);
+                        if (code == 10)
+                            vertexes.Add(last = new LwPolylineVertex(number, 0));
+                        else if (code == 20 && last != null)
+                            last.Position = new Vector2(last.Position.X, number);
+                        else if (last != null)
+                            last.Bulge = number;
+                    }
+                    entity = new LwPolyline(vertexes) { IsClosed = (Convert.ToInt32(Value(record, 70) ?? 0, CultureInfo.InvariantCulture) & 1) == 1 };
                     break;
                 case "POLYLINE":
                     entity = new Polyline();

@@ -1,5 +1,6 @@
 // Minimal replacement of the netDxf library for Talrodex, written from its callers (not from netDxf's source):
-// the DXF writer, ASCII or binary, in the R12 manner (no handles, no subclass markers, no OBJECTS section).
+// the DXF writer, ASCII or binary, with what the declared version requires in its plainest form: handles and owners,
+// subclass markers, the nine tables, the model and paper space blocks with their records, and the root dictionary.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -20,17 +21,14 @@ namespace netDxf
     {
         internal static readonly byte[] BinarySentinel = Encoding.ASCII.GetBytes("AutoCAD Binary DXF\r\n\x1a\0");
         private static readonly string[] Versions = { "AC1021", "AC1024", "AC1027", "AC1032" };
-        private readonly BinaryWriter binary;
-        private readonly StreamWriter ascii;
+        private readonly Stream target;
+        private readonly bool isBinary;
+        private BinaryWriter binary;
+        private StreamWriter ascii;
         private int dimensionCount;
+        private int handles; // the last handle given
 
-        internal DxfWriter(Stream stream, bool isBinary)
-        {
-            if (isBinary)
-                (binary = new BinaryWriter(stream)).Write(BinarySentinel);
-            else
-                ascii = new StreamWriter(stream, new UTF8Encoding(false)) { NewLine = "\r\n" };
-        }
+        internal DxfWriter(Stream stream, bool isBinary) => (target, this.isBinary) = (stream, isBinary);
 
         /// <summary>The type of a group's value, which sets its size in a binary DXF.</summary>
         internal static GroupType TypeOf(int code)
@@ -51,69 +49,156 @@ namespace netDxf
         {
             var entities = document.Entities;
             var dimensions = entities.OfType<Dimension>().ToList();
+            var layers = document.Layers.ToList();
             var styles = new[] { TextStyle.Default }.Concat(entities.OfType<Text>().Select(t => t.Style).Where(s => s != null))
                 .GroupBy(s => s.Name, StringComparer.OrdinalIgnoreCase).Select(g => g.First()).ToList();
             var points = entities.SelectMany(Extent).ToList();
-
-            Begin("SECTION", "HEADER");
-            Write(9, "$ACADVER");
-            Write(1, Versions[(int)document.Version]);
-            if (points.Count > 0) // LibreOffice shows only what lies within these
+            Vector3 min = new Vector3(), max = new Vector3();
+            if (points.Count > 0)
             {
-                Write(9, "$EXTMIN");
-                Write(10, new Vector3(points.Min(p => p.X), points.Min(p => p.Y), points.Min(p => p.Z)));
-                Write(9, "$EXTMAX");
-                Write(10, new Vector3(points.Max(p => p.X), points.Max(p => p.Y), points.Max(p => p.Z)));
+                min = new Vector3(points.Min(p => p.X), points.Min(p => p.Y), points.Min(p => p.Z));
+                max = new Vector3(points.Max(p => p.X), points.Max(p => p.Y), points.Max(p => p.Z));
             }
-            Write(0, "ENDSEC");
+            var body = new MemoryStream(); // written first, for the header's $HANDSEED
+            Open(body);
 
             Begin("SECTION", "TABLES");
-            Begin("TABLE", "LTYPE", 1);
-            Begin("LTYPE", "CONTINUOUS", 0);
-            Write(3, "Solid line");
-            Write(72, 65);
-            Write(73, 0);
-            Write(40, 0.0);
-            Write(0, "ENDTAB");
-            Begin("TABLE", "LAYER", document.Layers.Count());
-            foreach (var layer in document.Layers)
+            Table("VPORT", "AcDbViewportTableRecord", new[] { "*Active" }, _ =>
             {
-                var color = layer.Color ?? AciColor.Default;
-                Begin("LAYER", layer.Name, 0);
-                Write(62, layer.IsVisible ? color.Index : -color.Index);
-                Write(6, "CONTINUOUS");
+                Write(12, new Vector2((min.X + max.X) / 2, (min.Y + max.Y) / 2)); // the view's centre and height: the drawing
+                Write(40, Math.Max(Math.Max(max.X - min.X, max.Y - min.Y) * 1.1, 1));
+            });
+            Table("LTYPE", "AcDbLinetypeTableRecord", new[] { "ByBlock", "ByLayer", "Continuous" }, i =>
+            {
+                Write(3, i == 2 ? "Solid line" : "");
+                Write(72, 65);
+                Write(73, 0);
+                Write(40, 0.0);
+            });
+            Table("LAYER", "AcDbLayerTableRecord", layers.Select(l => l.Name), i =>
+            {
+                var color = layers[i].Color ?? AciColor.Default;
+                Write(62, layers[i].IsVisible ? color.Index : -color.Index);
+                Write(6, "Continuous");
                 if (color.TrueColor != null)
                     Write(420, color.TrueColor.Value);
-            }
-            Write(0, "ENDTAB");
-            Begin("TABLE", "STYLE", styles.Count);
-            foreach (var style in styles)
+            });
+            Table("STYLE", "AcDbTextStyleTableRecord", styles.Select(s => s.Name), i =>
             {
-                Begin("STYLE", style.Name, 0);
                 Write(40, 0.0); // no fixed height
-                Write(3, style.Font);
-            }
-            Write(0, "ENDTAB");
+                Write(3, styles[i].Font);
+            });
+            Table("VIEW", "AcDbViewTableRecord", new string[0]);
+            Table("UCS", "AcDbUCSTableRecord", new string[0]);
+            Table("APPID", "AcDbRegAppTableRecord", new[] { "ACAD" });
+            Table("DIMSTYLE", "AcDbDimStyleTableRecord", new[] { "Standard" });
+            var blocks = new[] { "*Model_Space", "*Paper_Space" }.Concat(dimensions.Select((_, i) => "*D" + (i + 1))).ToList();
+            var records = Table("BLOCK_RECORD", "AcDbBlockTableRecord", blocks);
             Write(0, "ENDSEC");
 
             Begin("SECTION", "BLOCKS");
-            for (int i = 0; i < dimensions.Count; i++)
+            for (int i = 0; i < records.Count; i++)
             {
-                Begin("BLOCK", "*D" + (i + 1), 1, "0");
+                Entity("BLOCK", records[i], "0");
+                Write(100, "AcDbBlockBegin");
+                Write(2, blocks[i]);
+                Write(70, i < 2 ? 0 : 1); // the dimensions' blocks are anonymous
                 Write(10, new Vector3(0, 0, 0));
-                Write(3, "*D" + (i + 1));
-                WriteDimensionBlock(dimensions[i]);
-                Write(0, "ENDBLK");
-                Write(8, "0");
+                Write(3, blocks[i]);
+                Write(1, "");
+                if (i >= 2)
+                    WriteDimensionBlock(dimensions[i - 2], records[i]);
+                Entity("ENDBLK", records[i], "0");
+                Write(100, "AcDbBlockEnd");
             }
             Write(0, "ENDSEC");
 
             Begin("SECTION", "ENTITIES");
             foreach (var entity in entities.Where(e => e.Type != EntityType.Polyline)) // Polyline is only read
-                WriteEntity(entity);
+                WriteEntity(entity, records[0]);
+            Write(0, "ENDSEC");
+
+            Begin("SECTION", "OBJECTS"); // the root dictionary, with the (empty) dictionary of groups
+            string root = Handle(), groups = Handle();
+            Write(0, "DICTIONARY");
+            Write(5, root);
+            Write(330, "0");
+            Write(100, "AcDbDictionary");
+            Write(3, "ACAD_GROUP");
+            Write(350, groups);
+            Write(0, "DICTIONARY");
+            Write(5, groups);
+            Write(330, root);
+            Write(100, "AcDbDictionary");
             Write(0, "ENDSEC");
             Write(0, "EOF");
             (binary ?? (IDisposable)ascii).Dispose();
+
+            Open(target);
+            binary?.Write(BinarySentinel);
+            Begin("SECTION", "HEADER");
+            Write(9, "$ACADVER");
+            Write(1, Versions[(int)document.Version]);
+            Write(9, "$HANDSEED");
+            Write(5, (handles + 1).ToString("X"));
+            if (points.Count > 0) // LibreOffice shows only what lies within these
+            {
+                Write(9, "$EXTMIN");
+                Write(10, min);
+                Write(9, "$EXTMAX");
+                Write(10, max);
+            }
+            Write(0, "ENDSEC");
+            (binary ?? (IDisposable)ascii).Dispose();
+            body.WriteTo(target);
+        }
+
+        // Writes on to the stream (left open).
+        private void Open(Stream stream)
+        {
+            if (isBinary)
+                binary = new BinaryWriter(stream, Encoding.UTF8, true);
+            else
+                ascii = new StreamWriter(stream, new UTF8Encoding(false), 4096, true) { NewLine = "\r\n" };
+        }
+
+        private string Handle() => (++handles).ToString("X");
+
+        // A table and its entries (0 type, handle, owner, subclass markers, 2 name, 70 flags, then what write writes); their handles.
+        private List<string> Table(string type, string subclass, IEnumerable<string> names, Action<int> write = null)
+        {
+            string table = Handle();
+            var list = names.ToList();
+            Begin("TABLE", type);
+            Write(5, table);
+            Write(330, "0");
+            Write(100, "AcDbSymbolTable");
+            Write(70, list.Count);
+            var entries = new List<string>();
+            for (int i = 0; i < list.Count; i++)
+            {
+                entries.Add(Handle());
+                Write(0, type);
+                Write(type == "DIMSTYLE" ? 105 : 5, entries[i]);
+                Write(330, table);
+                Write(100, "AcDbSymbolTableRecord");
+                Write(100, subclass);
+                Write(2, list[i]);
+                Write(70, 0);
+                write?.Invoke(i);
+            }
+            Write(0, "ENDTAB");
+            return entries;
+        }
+
+        // 0 type, handle, owner (a block record), the AcDbEntity marker and 8 layer.
+        private void Entity(string type, string owner, string layer)
+        {
+            Write(0, type);
+            Write(5, Handle());
+            Write(330, owner);
+            Write(100, "AcDbEntity");
+            Write(8, layer);
         }
 
         private static IEnumerable<Vector3> Extent(EntityObject entity)
@@ -124,7 +209,14 @@ namespace netDxf
                 case Line line: return new[] { line.StartPoint, line.EndPoint };
                 case Text text: return new[] { text.Position };
                 case MText text: return new[] { text.Position };
-                case LwPolyline polyline: return polyline.Vertexes.Select(v => new Vector3(v.Position.X, v.Position.Y, 0));
+                case LwPolyline polyline: // the vertexes and the middle of each arc
+                    var vertexes = polyline.Vertexes;
+                    return vertexes.SelectMany((v, i) =>
+                    {
+                        Vector2 p = v.Position, q = vertexes[(i + 1) % vertexes.Count].Position;
+                        double mx = (p.X + q.X) / 2 + (q.Y - p.Y) * v.Bulge / 2, my = (p.Y + q.Y) / 2 - (q.X - p.X) * v.Bulge / 2;
+                        return new[] { new Vector3(p.X, p.Y, 0), new Vector3(mx, my, 0) };
+                    });
                 case Ellipse ellipse:
                     double r = Math.Max(ellipse.MajorAxis, ellipse.MinorAxis) / 2, x = ellipse.Center.X, y = ellipse.Center.Y;
                     return new[] { new Vector3(x - r, y - r, 0), new Vector3(x + r, y + r, 0) };
@@ -135,10 +227,9 @@ namespace netDxf
             }
         }
 
-        private void WriteEntity(EntityObject entity)
+        private void WriteEntity(EntityObject entity, string owner)
         {
-            Write(0, entity.Type.ToString().ToUpperInvariant());
-            Write(8, entity.Layer.Name);
+            Entity(entity.Type.ToString().ToUpperInvariant(), owner, entity.Layer.Name);
             var color = entity.Color ?? AciColor.ByLayer;
             if (color.Index != 256)
                 Write(62, color.Index);
@@ -146,6 +237,7 @@ namespace netDxf
                 Write(420, color.TrueColor.Value);
             if (entity.LinetypeScale != 1)
                 Write(48, entity.LinetypeScale);
+            Write(100, "AcDb" + (entity is LwPolyline ? "Polyline" : entity.Type.ToString()));
             switch (entity)
             {
                 case Point point:
@@ -171,6 +263,7 @@ namespace netDxf
                     Write(1, text.Value);
                     Write(50, text.Rotation);
                     Write(7, (text.Style ?? TextStyle.Default).Name);
+                    Write(100, "AcDbText");
                     break;
                 case MText text:
                     Write(10, text.Position);
@@ -186,8 +279,13 @@ namespace netDxf
                     break;
                 case LwPolyline polyline:
                     Write(90, polyline.Vertexes.Count);
-                    Write(70, 0);
-                    polyline.Vertexes.ForEach(v => Write(10, v.Position));
+                    Write(70, polyline.IsClosed ? 1 : 0);
+                    foreach (var vertex in polyline.Vertexes)
+                    {
+                        Write(10, vertex.Position);
+                        if (vertex.Bulge != 0)
+                            Write(42, vertex.Bulge);
+                    }
                     break;
                 case Dimension dimension:
                     var (_, b, middle, measurement) = dimension.Geometry();
@@ -197,17 +295,21 @@ namespace netDxf
                     Write(70, dimension.Kind);
                     Write(1, Format(measurement, dimension.Style));
                     Write(3, "Standard");
+                    Write(42, measurement);
+                    Write(100, "AcDbAlignedDimension");
                     Write(13, dimension.Start);
                     Write(14, dimension.End);
-                    Write(42, measurement);
                     if (dimension.Kind == 0)
+                    {
                         Write(50, dimension.Angle * 180 / Math.PI);
+                        Write(100, "AcDbRotatedDimension");
+                    }
                     break;
             }
         }
 
         // The dimension drawn on layer 0 (so it takes the dimension's layer): its line, extension lines, ticks and text.
-        private void WriteDimensionBlock(Dimension dimension)
+        private void WriteDimensionBlock(Dimension dimension, string owner)
         {
             var (a, b, middle, measurement) = dimension.Geometry();
             double dx = Math.Cos(dimension.Angle), dy = Math.Sin(dimension.Angle), height = dimension.Style.TextHeight, tick = height * 0.4;
@@ -216,7 +318,8 @@ namespace netDxf
                 lines.Add((new Vector3(p.X - (dx - dy) * tick, p.Y - (dy + dx) * tick, p.Z), new Vector3(p.X + (dx - dy) * tick, p.Y + (dy + dx) * tick, p.Z)));
             foreach (var (from, to) in lines)
             {
-                Begin("LINE", null, null, "0");
+                Entity("LINE", owner, "0");
+                Write(100, "AcDbLine");
                 Write(10, from);
                 Write(11, to);
             }
@@ -224,7 +327,8 @@ namespace netDxf
             rotation = rotation > 90 && rotation <= 270 ? rotation - 180 : rotation; // readable
             double r = rotation * Math.PI / 180;
             var position = new Vector3(middle.X - Math.Sin(r) * height / 2, middle.Y + Math.Cos(r) * height / 2, middle.Z);
-            Begin("TEXT", null, null, "0");
+            Entity("TEXT", owner, "0");
+            Write(100, "AcDbText");
             Write(10, position);
             Write(40, height);
             Write(1, Format(measurement, dimension.Style));
@@ -232,21 +336,16 @@ namespace netDxf
             Write(7, "Standard");
             Write(72, 1); // centred on group 11
             Write(11, position);
+            Write(100, "AcDbText");
         }
 
         private static string Format(double value, DimensionStyle style) =>
             value.ToString("F" + Math.Max((short)0, style.LengthPrecision), CultureInfo.InvariantCulture);
 
-        // 0 type, then 8 layer, 2 name and 70 flags as given.
-        private void Begin(string type, string name, int? flags = null, string layer = null)
+        private void Begin(string type, string name)
         {
             Write(0, type);
-            if (layer != null)
-                Write(8, layer);
-            if (name != null)
-                Write(2, name);
-            if (flags != null)
-                Write(70, flags.Value);
+            Write(2, name);
         }
 
         private void Write(int code, string value)

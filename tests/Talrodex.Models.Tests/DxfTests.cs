@@ -8,7 +8,6 @@ using MathNet.Spatial.Euclidean;
 using netDxf;
 using netDxf.Blocks;
 using netDxf.Entities;
-using netDxf.Header;
 using netDxf.Tables;
 using NPOI.HSSF.UserModel;
 using Xunit;
@@ -99,10 +98,11 @@ namespace Talrodex.Models.Tests
             var folder = NewFolder();
             var gauge = new PolyLine2D(new[] { new Point2D(-1.6, 0), new Point2D(1.6, 0), new Point2D(1.6, 3.5), new Point2D(-1.6, 3.5) });
             var tunnelDxf = Path.Combine(folder, "马蹄形.dxf");
-            var design = new DxfDocument(DxfVersion.AutoCad2010);
-            design.AddEntity(new Line(new Vector2(-3, 0), new Vector2(3, 0)));
-            design.AddEntity(new LwPolyline(new[] { new LwPolylineVertex(-2.5, 0), new LwPolylineVertex(-2.5, 2), new LwPolylineVertex(0, 4.5), new LwPolylineVertex(2.5, 2), new LwPolylineVertex(2.5, 0) }));
-            design.Save(tunnelDxf);
+            // the design outline as AutoCAD 2000 writes it: walls 2 m high, a half circle over them (bulge -1: clockwise), closed
+            File.WriteAllText(tunnelDxf, string.Join("\r\n", ("0 SECTION 2 HEADER 9 $ACADVER 1 AC1015 0 ENDSEC 0 SECTION 2 ENTITIES "
+                + "0 LINE 5 2A 100 AcDbEntity 8 0 100 AcDbLine 10 -3.0 20 0.0 30 0.0 11 3.0 21 0.0 31 0.0 "
+                + "0 LWPOLYLINE 5 2B 100 AcDbEntity 8 0 100 AcDbPolyline 90 4 70 1 43 0.0 "
+                + "10 -2.5 20 0.0 10 -2.5 20 2.0 42 -1.0 10 2.5 20 2.0 10 2.5 20 0.0 0 ENDSEC 0 EOF").Split(' ')) + "\r\n");
             Profile.BatchProcessTotalStationHorseshoeProfile(new string[0], gauge, tunnelDxf); // no files: nothing happens
             var files = new[] { WriteHorseshoeFile(folder, "K1+200.txt", 2.7), WriteHorseshoeFile(folder, "K1+210.txt", 2.75) };
             var console = new StringWriter();
@@ -142,8 +142,10 @@ namespace Talrodex.Models.Tests
             Assert.All(tunnels, t => Assert.Equal(AciColor.Cyan.Index, t.Color.Index));
             // the design outline set on the rails' middle (0.7175, -1.5), the second profile 15 m to the right
             Assert.Equal(0.7175 - 2.5, tunnels[0].Vertexes[0].Position.X, 6);
-            Assert.Equal(-1.5 + 4.5, tunnels[0].Vertexes[2].Position.Y, 6);
-            Assert.Equal(15 + 0.7175 + 2.5, tunnels[1].Vertexes[4].Position.X, 6);
+            Assert.Equal(-1.5 + 2, tunnels[0].Vertexes[1].Position.Y, 6);
+            Assert.Equal(15 + 0.7175 + 2.5, tunnels[1].Vertexes[3].Position.X, 6);
+            Assert.All(tunnels, t => Assert.Equal(new[] { 0, -1.0, 0, 0 }, t.Vertexes.Select(v => v.Bulge))); // the vault still an arc
+            Assert.All(tunnels, t => Assert.True(t.IsClosed));
             Assert.Equal(2, entities.OfType<LwPolyline>().Count(p => p.Layer.Name == "guage"));
             var label = entities.OfType<MText>().Select(t => t.Value).Single(v => v.Contains("K1+210"));
             Assert.Contains("BL = 2750mm", label);

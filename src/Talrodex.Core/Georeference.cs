@@ -174,11 +174,12 @@ namespace Talrodex.Core
         }
 
         /// <summary>
-        /// 断面点(x向右、y向上；右手系时x取反)在位姿处的世界坐标：X=N，Y=E，Z=H
+        /// 断面点(x向右、y向上；右手系时x取反)在位姿处的世界坐标,与点云(LAS、CoordXYZ)同序：X=E，Y=N，Z=H
         /// </summary>
         public static Point3D Apply(Point2D point, CoordTransform initialTransform, Slice syncSlice, bool leftHandSystem)
         {
-            return initialTransform.ToWorld(point.X, point.Y, ((PoseSlice)syncSlice).Pose, leftHandSystem);
+            var p = initialTransform.ToWorld(point.X, point.Y, ((PoseSlice)syncSlice).Pose, leftHandSystem);
+            return new Point3D(p.Y, p.X, p.Z);
         }
 
         internal Point3D ToWorld(double x, double y, Pose pose, bool leftHandSystem)

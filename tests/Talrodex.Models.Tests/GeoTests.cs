@@ -147,11 +147,10 @@ namespace Talrodex.Models.Tests
             Assert.Equal(12, features.Length); // left, right and centre of the 4 rings
             var center = World(1.3, 0, -0.4);
             Assert.Equal("center", features[5].Attributes["side"]);
-            var point = Point(features[5]).ToArray();
-            for (var i = 0; i < 3; i++)
-            {
-                Assert.Equal(center[i], point[i], 0.002);
-            }
+            var point = Point(features[5]).ToArray(); // E, N, H like the point clouds
+            Assert.Equal(center[1], point[0], 0.002);
+            Assert.Equal(center[0], point[1], 0.002);
+            Assert.Equal(center[2], point[2], 0.002);
             var annotations = JsonConvert.DeserializeObject<List<PotreeAnnotation>>(File.ReadAllText(Path.Combine(project.PotreeFile.FullName, "annotations.json")));
             Assert.Equal(new[] { "K0+000.100", "K0+001.300", "K0+002.500", "K0+003.700" }, annotations.Select(a => a.Title));
 
@@ -212,10 +211,11 @@ namespace Talrodex.Models.Tests
             var output = CaptureConsole();
 
             Assert.Null(Track.InitialPileTag(project, Status(Scanner.ZF), pos, transform));
+            Track.BatchCreateRoute(project, Status(Scanner.ZF), pos, transform, 0); // ends with the message
             Track.BatchCreateTrackFromPos(project, Status(mode: ScanMode.GNSS_IMU), pos, transform, LeftRail, RightRail, true);
             Track.BatchExportTrackCoordinate(project, Status(mode: ScanMode.ContinuousScan), pos, transform, LeftRail, RightRail, Start, Start.AddSeconds(1), 10, true);
 
-            Assert.Equal(2, output.ToString().Split(new[] { "仅支持Z+F扫描仪，GNSS+IMU同步观测模式！" }, StringSplitOptions.None).Length - 1);
+            Assert.Equal(3, output.ToString().Split(new[] { "仅支持Z+F扫描仪，GNSS+IMU同步观测模式！" }, StringSplitOptions.None).Length - 1);
             Assert.Contains("同步出错,当前仅支持Z+F扫描仪导出轨道三维坐标!", output.ToString());
             Assert.Empty(project.TrackDirectory.GetFiles());
         }

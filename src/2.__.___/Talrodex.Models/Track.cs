@@ -454,7 +454,7 @@ namespace Talrodex.Models
             }
 
             var inverseMileages = InitialPileTag(projectDirectory, scannerWorkStatus,pos, initialTransform);
-            if (inverseMileages == null)
+            if ((object)inverseMileages == null)
                 return;
             for (int i = 0; i < inverseMileages.VertexCount - 1; i++)
             {

@@ -106,6 +106,10 @@ namespace Talrodex.Models
             {
                 return;
             }
+            //终止里程前不足一个间距的剩余区域也读入
+            var endTag = Tag.InterpolateTagByMileage(tagList, scannerWorkStatus.MileageOrder, endMileage, endMileage, defaultWidth).FirstOrDefault();
+            if (readTagList.All(tag => endMileage - tag.Mileage >= cameraParameter.FrameSpeed))
+                readTagList.Insert(scannerWorkStatus.MileageOrder == MileageOrder.Decrease ? 0 : readTagList.Count, endTag);
             double viewZ = startMileage;
 
             try
@@ -119,6 +123,7 @@ namespace Talrodex.Models
                 videoFileWriter.Open(videoFilePath, cameraParameter.FrameWidth, cameraParameter.FrameHeight, cameraParameter.FrameRate,
                         cameraParameter.Codec, cameraParameter.BitRate);
 
+                ProcessSliceQueue = null; //每次导出从空队列开始
                 //从起始标记到终止标记
                 for (int idx = 0; idx < readTagList?.Count; idx++)
                 {

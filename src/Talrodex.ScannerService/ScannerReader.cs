@@ -138,13 +138,17 @@ namespace Talrodex.ScannerService
         private ZfsReader Reader => (ZfsReader)CurrentScannerReader;
 
         /// <summary>
-        /// 两个标记之间的扫描线，里程在两个标记的里程间线性插值
+        /// 两个标记之间的扫描线，自小里程至大里程(与扫描方向无关)，里程在两个标记的里程间线性插值
         /// </summary>
         public List<Slice> GetUniformSlices(Tag tagStart, Tag tagEnd, bool leftHandSystem = true, Pos pos = null, CoordTransform initialTransform = null, bool filter = true, bool denoise = true)
         {
             if (tagStart == null || tagEnd == null)
             {
                 return null;
+            }
+            if (tagStart.Mileage > tagEnd.Mileage)
+            {
+                (tagStart, tagEnd) = (tagEnd, tagStart);
             }
             var start = tagStart.GlobalLine;
             var end = tagEnd.GlobalLine;

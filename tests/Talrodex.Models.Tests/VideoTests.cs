@@ -102,6 +102,36 @@ namespace Talrodex.Models.Tests
         }
 
         [Fact]
+        public void ForwardVideoWithoutRingsRunsToTheEndTheSameEachTimeAndEitherWay()
+        {
+            var project = NewProject();
+            ProfileScanner.Scan(new TunnelModel { RingWidth = 1.5 }, new ScanRun { PointsPerLine = 180, FirstJointMileage = 0.5 }, project.ScanDirectory.FullName);
+            var video = project.GetVideoFileInfo(PerspectiveCameraCode.Forward).FullName;
+            var frames = new List<int>();
+            var colours = new List<double[]>();
+            void Export(ScannerWorkStatus status)
+            {
+                PerspectiveCamera.BatchExportPerspectiveVideo(project, status, 0, 180, Camera(PerspectiveCameraCode.Forward), null, false, "tester", 0, 100, "", false);
+                frames.Add(CountFrames(video));
+                colours.Add(FirstFrameColour(video));
+            }
+
+            Export(new ScannerWorkStatus());
+            Export(new ScannerWorkStatus()); // a second export, as the program makes one after another
+            // the same scan with its mileage decreasing along the lines
+            var tagFile = Path.Combine(project.ScanDirectory.FullName, "tags.tag");
+            var tags = JsonConvert.DeserializeObject<List<Tag>>(File.ReadAllText(tagFile));
+            tags.ForEach(t => t.Mileage = 10 - t.Mileage);
+            File.WriteAllText(tagFile, JsonConvert.SerializeObject(tags));
+            Export(new ScannerWorkStatus { ScannerType = Scanner.ZF, MileageOrder = MileageOrder.Decrease });
+
+            // tags over 4.5 m, less than the 5 m blocks read without rings
+            Assert.InRange(frames[0], 10, 30);
+            Assert.Equal(new[] { frames[0], frames[0], frames[0] }, frames);
+            Assert.All(colours, c => Assert.InRange(c[0], colours[0][0] - 2, colours[0][0] + 2)); // the tunnel ahead in each
+        }
+
+        [Fact]
         public void ForwardVideoNeedsTwoTagsAndIncreasingMileageOnALeicaScanner()
         {
             var project = NewProject();

@@ -152,6 +152,8 @@ namespace Talrodex.Models.Tests
             }
             var metadata = JObject.Parse(File.ReadAllText(Path.Combine(project.ScanDirectory.FullName, Path.GetFileNameWithoutExtension(file.Name) + ".potree", "metadata.json")));
             Assert.Equal(las.Count, (uint)metadata["points"]);
+            Las.ExportSpacePointCloudToLas(project, Status(), pos, transform, LidarFormat.Las, Start.AddSeconds(10).ToLocalTime(), Start.AddSeconds(11).ToLocalTime(), false, true, 10, 10);
+            Assert.Equal(las.Count, Read(file.FullName).Count); // the same window again: written anew
 
             file.Delete();
             Las.ExportSpacePointCloudToLas(project, Status(), pos, transform, LidarFormat.Las, Start.AddSeconds(10).ToLocalTime(), Start.AddSeconds(11).ToLocalTime(), true, true, 10, 10);

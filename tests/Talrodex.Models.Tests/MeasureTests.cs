@@ -122,7 +122,7 @@ namespace Talrodex.Models.Tests
             var result = JsonConvert.DeserializeObject<List<StrokeInfo>>(File.ReadAllText(project.FeatureFile.FullName));
             Assert.Equal(new object[] { "右侧", 1.15, 2.49, 1.99, 0.84, 0.26 },
                 new object[] { result[0].Side, result[0].Height, result[0].MinHalfWidth, result[0].MaxHeightToTrack, result[0].MinHeightToTrack, result[0].Depth });
-            Assert.Equal(new object[] { "左侧", 1.15, 2.75, 1.99, 0.84, 0.26 },
+            Assert.Equal(new object[] { "左侧", 1.15, 2.49, 1.99, 0.84, 0.26 }, // the mirror image, the nearest point as far
                 new object[] { result[1].Side, result[1].Height, result[1].MinHalfWidth, result[1].MaxHeightToTrack, result[1].MinHeightToTrack, result[1].Depth });
             // no scan line 30 past the scan: the stroke is left as it was
             Assert.Null(result[2].Side);

@@ -383,7 +383,7 @@ namespace Talrodex.Models
                             // 保存
                             feat.Side = (minX < trackCenterX ? "左侧" : "右侧");
                             feat.Height = Math.Round(maxY - minY, 2);
-                            feat.MinHalfWidth = Math.Round(Math.Abs(minX - trackCenterX), 2);
+                            feat.MinHalfWidth = Math.Round(coordList.Min(pt => Math.Abs(pt.X - trackCenterX)), 2);
                             feat.MaxHeightToTrack = Math.Round(maxY - trackCenterY, 2);
                             feat.MinHeightToTrack = Math.Round(minY - trackCenterY, 2);
                             feat.Depth = Math.Round(maxX - minX, 2);

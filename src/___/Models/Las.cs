@@ -96,16 +96,6 @@ namespace Talrodex.Models
                     try
                     {
                         ProgressStarted?.Invoke();
-                        try
-                        {
-                            File.Delete(lasFilePathName);
-                        }
-                        catch (Exception ex)
-                        {
-                            YMessageBox.ShowWindow("无法删除文件：\n" + lasFilePathName + "\n" + ex.Message, "导出点云", true);
-                            return;
-                        }
-
                         var totalTimeSpan = endDateTime - startDateTime;
                         var lasFileName1 = startDateTime.ToLongTimeString() + "to" + endDateTime.ToLongTimeString();
                         if (lasFileName== "")
@@ -116,6 +106,16 @@ namespace Talrodex.Models
                         {
                             lasFilePathName = Path.Combine(projectDirectory.ScanDirectory.FullName,  lasFileName+".las");
                         } 
+                        try
+                        {
+                            File.Delete(lasFilePathName);
+                        }
+                        catch (Exception ex)
+                        {
+                            YMessageBox.ShowWindow("无法删除文件：\n" + lasFilePathName + "\n" + ex.Message, "导出点云", true);
+                            return;
+                        }
+
                         var sliceList = new List<Slice>();
                         var slice1 = ScannerReaderFactory.CurrentScannerReader.GetSyncSlice(500, pos, initialTransform, mileageOrder, true, leftHandSystem);
                         var slice2 = ScannerReaderFactory.CurrentScannerReader.GetSyncSlice(zfs.Lines - 500, pos, initialTransform, mileageOrder, true, leftHandSystem);

@@ -476,7 +476,7 @@ namespace Talrodex.Models
                             intervalOfMileage = 5;
                             useStateCell5.SetCellValue(curveForRailwayClearance.LeftMinCurveRadius);
                             curveTypeCell.SetCellValue("曲线");
-                            limitValue = limit * 1000 + 40500 / curveForRailwayClearance.LeftMinCurveRadius + curveForRailwayClearance.LeftCurveOutTrackSuperHeight * 1000 / 1500 * rightMeasureResult * 1000;
+                            limitValue = limit * 1000 + 40500 / curveForRailwayClearance.LeftMinCurveRadius + curveForRailwayClearance.LeftCurveOutTrackSuperHeight * 1000 / 1500 * height * 1000;
                             offsetCell.SetCellValue(Math.Round(curveForRailwayClearance.LeftCurveOutTrackSuperHeight * 1000, 0));
                         }
                         if (curMileage >= curveForRailwayClearance.RightCurveStartMileage && curMileage < curveForRailwayClearance.RightCurveEndMileage)
@@ -484,7 +484,7 @@ namespace Talrodex.Models
                             intervalOfMileage = 5;
                             useStateCell5.SetCellValue(curveForRailwayClearance.RightMinCurveRadius);
                             curveTypeCell.SetCellValue("曲线");
-                            limitValue = limit * 1000 + 40500 / curveForRailwayClearance.RightMinCurveRadius + curveForRailwayClearance.RightCurveOutTrackSuperHeight * 1000 / 1500 * rightMeasureResult * 1000;
+                            limitValue = limit * 1000 + 40500 / curveForRailwayClearance.RightMinCurveRadius + curveForRailwayClearance.RightCurveOutTrackSuperHeight * 1000 / 1500 * height * 1000;
                             offsetCell.SetCellValue(Math.Round(curveForRailwayClearance.RightCurveOutTrackSuperHeight * 1000, 0));
                         }
                         LimitCell.SetCellValue(Math.Round(limitValue, 0));

@@ -107,9 +107,9 @@ namespace Talrodex.Models
                 return;
             }
             //终止里程前不足一个间距的剩余区域也读入
-            var endTag = Tag.InterpolateTagByMileage(tagList, scannerWorkStatus.MileageOrder, endMileage, endMileage, defaultWidth).FirstOrDefault();
             if (readTagList.All(tag => endMileage - tag.Mileage >= cameraParameter.FrameSpeed))
-                readTagList.Insert(scannerWorkStatus.MileageOrder == MileageOrder.Decrease ? 0 : readTagList.Count, endTag);
+                readTagList.Insert(scannerWorkStatus.MileageOrder == MileageOrder.Decrease ? 0 : readTagList.Count,
+                    Tag.InterpolateTagByMileage(tagList, scannerWorkStatus.MileageOrder, endMileage, endMileage, defaultWidth).FirstOrDefault());
             double viewZ = startMileage;
 
             try

@@ -81,7 +81,7 @@ namespace Talrodex.Models
             List<Tag> tagList, readTagList;
             ScannerReaderFactory scannerReaderFactory;
 
-            VideoFileWriter videoFileWriter;
+            VideoFileWriter videoFileWriter = null;
             string videoFilePath;
 
             tagList = Tag.LoadTagFile(projectDirectory.ScanDirectory, scannerWorkStatus.ScanOrder); //载入标记文件
@@ -160,6 +160,10 @@ namespace Talrodex.Models
             {
                 YMessageBox.ShowWindow(string.Format("导出前视图渲染视频出错\n{0}\n出错里程 = {1}", ex.Message, viewZ.ToString("0.000")), true);
             }
+            finally
+            {
+                videoFileWriter?.Close(); //出错时也关闭视频文件
+            }
         }
 
         /// <summary>
@@ -205,7 +209,7 @@ namespace Talrodex.Models
             double viewStartMileage = ProcessSliceQueue.Peek().Min(slice => slice.Mileage);
             double viewEndMileage = ProcessSliceQueue.Peek().Max(slice => slice.Mileage);
             double viewMaxMileage = ProcessSliceQueue.LastOrDefault().LastOrDefault().Mileage;
-            int slicesCount = slices == null ? (int)((viewEndMileage - viewStartMileage) / cameraParameter.FrameSpeed) : //最后一个标记
+            int slicesCount = slices == null ? Math.Max(1, (int)((viewEndMileage - viewStartMileage) / cameraParameter.FrameSpeed)) : //最后一个标记：至少一帧，断面组短于一帧步长时视点也前移
                 (int)((viewMaxMileage - viewZ - cameraParameter.FarViewDistance) / cameraParameter.FrameSpeed); //不是最后一个标记
 
             if (slicesCount > 0)
@@ -241,9 +245,10 @@ namespace Talrodex.Models
                 foreach (var item in frameArray)
                 {
                     writer.WriteVideoFrame(item.bmp);
+                    item.bmp.Dispose();
                 }
                 //移动视点
-                viewZ = viewZ + (slicesCount + 1) * cameraParameter.FrameSpeed;
+                viewZ = viewZ + slicesCount * cameraParameter.FrameSpeed;
                 //检查渲染完成量
                 if (viewZ > viewEndMileage) //超出一定区域即移除断面组
                 {
@@ -284,8 +289,9 @@ namespace Talrodex.Models
                 graphics.PixelOffsetMode = System.Drawing.Drawing2D.PixelOffsetMode.HighQuality;
 
                   
-                Pen pen = new Pen(Brushes.Gray, 2);
-                StringFormat format = new StringFormat()
+                using Pen pen = new Pen(Brushes.Gray, 2);
+                using Font font = new Font("微软雅黑", fontSize, FontStyle.Regular);
+                using StringFormat format = new StringFormat()
                 {
                     Alignment = StringAlignment.Center,
                     LineAlignment = StringAlignment.Center
@@ -294,7 +300,7 @@ namespace Talrodex.Models
                 //标记底部
                 Rectangle rectBottom = new Rectangle((int)(width * 0.3), (int)(height * 0.9), (int)(width * 0.4), borderHeight);
                 graphics.FillRectangle(Brushes.DimGray, rectBottom);
-                graphics.DrawString(locationDescription, new Font("微软雅黑", fontSize, FontStyle.Regular), Brushes.GhostWhite, rectBottom, format);
+                graphics.DrawString(locationDescription, font, Brushes.GhostWhite, rectBottom, format);
 
                 //①外界线
                 if (isLable)
@@ -307,7 +313,7 @@ namespace Talrodex.Models
                     Rectangle rectJobDesc = new Rectangle((int)(width * 0.6), (int)(height * 0.1), fontWidth * 5, borderHeight);
                     graphics.DrawRectangle(pen, rectJobDesc);
 
-                    graphics.DrawString(jobDescription, new Font("微软雅黑", fontSize, FontStyle.Regular), Brushes.Red, rectJobDesc, format);
+                    graphics.DrawString(jobDescription, font, Brushes.Red, rectJobDesc, format);
 
                     // ③环宽
                     Rectangle rectRingWidth = new Rectangle((int)(width * 0.6), (int)(height * 0.1) + borderHeight, fontWidth, borderHeight);
@@ -337,13 +343,13 @@ namespace Talrodex.Models
                     Rectangle rectRingNumber = new Rectangle((int)(width * 0.6) + fontWidth, (int)(height * 0.1) + borderHeight, fontWidth, borderHeight);
                     graphics.DrawRectangle(pen, rectRingNumber);
                     string strRingNumber = templateRing == null ? "" : templateRing.TagRecord.RingNumber.ToString("0000环");
-                    graphics.DrawString(strRingNumber, new Font("微软雅黑", fontSize, FontStyle.Regular), Brushes.Red, rectRingNumber, format);
+                    graphics.DrawString(strRingNumber, font, Brushes.Red, rectRingNumber, format);
 
                     //⑤拟合内径
                     Rectangle rectRingRadius = new Rectangle((int)(width * 0.6) + fontWidth * 2, (int)(height * 0.1) + borderHeight, fontWidth * 3, borderHeight);
                     graphics.DrawRectangle(pen, rectRingRadius);
                     string strFitDiameter = templateRing == null ? "" : templateRing.FitDiameter.ToString("0.0000（m）");
-                    graphics.DrawString(strFitDiameter, new Font("微软雅黑", fontSize, FontStyle.Regular), Brushes.Red, rectRingRadius, format);
+                    graphics.DrawString(strFitDiameter, font, Brushes.Red, rectRingRadius, format);
 
                     //⑥环片后错台
                     Rectangle rectRingDislocation = new Rectangle((int)(width * 0.6), (int)(height * 0.1) + (2 * borderHeight), fontWidth, borderHeight);
@@ -371,12 +377,12 @@ namespace Talrodex.Models
                     Rectangle rectRingDislocationAngle = new Rectangle((int)(width * 0.6) + fontWidth, (int)(height * 0.1) + (2 * borderHeight), fontWidth, borderHeight);
                     graphics.DrawRectangle(pen, rectRingDislocationAngle);
                     string strRingDislocationAngle = templateRing == null ? "" : templateRing.RingDislocation[0].ToString("000") + "-" + templateRing.RingDislocation[1].ToString("000") + "°";
-                    graphics.DrawString(strRingDislocationAngle, new Font("微软雅黑", fontSize, FontStyle.Regular), Brushes.Red, rectRingDislocationAngle, format);
+                    graphics.DrawString(strRingDislocationAngle, font, Brushes.Red, rectRingDislocationAngle, format);
 
                     Rectangle rectRingDislocationValue = new Rectangle((int)(width * 0.6) + (2 * fontWidth), (int)(height * 0.1) + (2 * borderHeight), fontWidth * 3, borderHeight);
                     graphics.DrawRectangle(pen, rectRingDislocationValue);
                     string strRingDislocationValue = templateRing == null ? "" : "弧长 = " + templateRing.RingDislocation[2].ToString("0.0000（m）, ") + "错台量 = " + templateRing.RingDislocation[3].ToString("00 (mm）");
-                    graphics.DrawString(strRingDislocationValue, new Font("微软雅黑", fontSize, FontStyle.Regular), Brushes.Red, rectRingDislocationValue, format);
+                    graphics.DrawString(strRingDislocationValue, font, Brushes.Red, rectRingDislocationValue, format);
 
                     //⑦里程
                     Rectangle rectMileage = new Rectangle((int)(width * 0.6), (int)(height * 0.1) + (3 * borderHeight), fontWidth, borderHeight);
@@ -396,7 +402,8 @@ namespace Talrodex.Models
                 Rectangle rectCopyright = new Rectangle(width - 5 * fontWidth, height - borderHeight, fontWidth * 5, borderHeight);
                 var copyRightStr = "©" + DateTime.Now.Year.ToString() + " " + worker + ". 版权所有.";
                 graphics.FillRectangle(Brushes.DodgerBlue, rectCopyright);
-                graphics.DrawString(copyRightStr, new Font("黑体", 8), Brushes.GhostWhite, rectCopyright, format);
+                using Font copyrightFont = new Font("黑体", 8);
+                graphics.DrawString(copyRightStr, copyrightFont, Brushes.GhostWhite, rectCopyright, format);
             }
         }
 
@@ -625,51 +632,61 @@ namespace Talrodex.Models
             int startWidth = 0;
             Bitmap nextImage = null;
             int totalCount = fileQueue.Count;
-            while (fileQueue.Count > 0)
+            try
             {
-                string fileFullName1 = fileQueue.Dequeue().FullName;
-                string fileFullName2 = fileQueue.Count > 0 ? fileQueue.Peek().FullName : null;
-
-                int imageWidth1 = image.Width;
-                while (startWidth+ imageWidth < imageWidth1)
+                while (fileQueue.Count > 0)
                 {
-                    var rect = new RectangleF(startWidth, startHeight, imageWidth, imageHeight);
-                    using (Graphics graphics = Graphics.FromImage(bitmap))
+                    string fileFullName1 = fileQueue.Dequeue().FullName;
+                    string fileFullName2 = fileQueue.Count > 0 ? fileQueue.Peek().FullName : null;
+
+                    int imageWidth1 = image.Width;
+                    while (startWidth+ imageWidth < imageWidth1)
                     {
-                        graphics.DrawImage(image, srcRect, rect, GraphicsUnit.Pixel);
+                        var rect = new RectangleF(startWidth, startHeight, imageWidth, imageHeight);
+                        using (Graphics graphics = Graphics.FromImage(bitmap))
+                        {
+                            graphics.DrawImage(image, srcRect, rect, GraphicsUnit.Pixel);
+                        }
+
+                        videoFileWriter.WriteVideoFrame(bitmap);
+                        startWidth += step;
                     }
-
-                    videoFileWriter.WriteVideoFrame(bitmap);
-                    startWidth += step;
-                }
-                if (fileFullName2 == null)
-                {
-                    break;
-                }
-                nextImage = new Bitmap(fileFullName2);
-                while (startWidth < imageWidth1)
-                {
-                    var rect1 = new Rectangle(startWidth, startHeight, imageWidth1 - startWidth, imageHeight);
-                    var rect2 = new Rectangle(1, startHeight, imageWidth - (imageWidth1 - startWidth), imageHeight);
-                    //两个图片拼接一起
-                    double rat = (imageWidth1 - startWidth) * 1.0 / imageWidth;
-
-                    var desRect1 = new RectangleF(0, 0, (float)(frameWidth * rat), frameHeight);
-                    var desRect2 = new RectangleF((float)(frameWidth * rat), 0, (float)(frameWidth * (1 - rat)), frameHeight);
-
-                    using (Graphics graphics = Graphics.FromImage(bitmap))
+                    if (fileFullName2 == null)
                     {
-                        graphics.DrawImage(image, desRect1, rect1, GraphicsUnit.Pixel);
-                        graphics.DrawImage(nextImage, desRect2, rect2, GraphicsUnit.Pixel);
+                        break;
                     }
-                    videoFileWriter.WriteVideoFrame(bitmap);
-                    startWidth += step;
+                    nextImage = new Bitmap(fileFullName2);
+                    while (startWidth < imageWidth1)
+                    {
+                        var rect1 = new Rectangle(startWidth, startHeight, imageWidth1 - startWidth, imageHeight);
+                        var rect2 = new Rectangle(1, startHeight, imageWidth - (imageWidth1 - startWidth), imageHeight);
+                        //两个图片拼接一起
+                        double rat = (imageWidth1 - startWidth) * 1.0 / imageWidth;
+
+                        var desRect1 = new RectangleF(0, 0, (float)(frameWidth * rat), frameHeight);
+                        var desRect2 = new RectangleF((float)(frameWidth * rat), 0, (float)(frameWidth * (1 - rat)), frameHeight);
+
+                        using (Graphics graphics = Graphics.FromImage(bitmap))
+                        {
+                            graphics.DrawImage(image, desRect1, rect1, GraphicsUnit.Pixel);
+                            graphics.DrawImage(nextImage, desRect2, rect2, GraphicsUnit.Pixel);
+                        }
+                        videoFileWriter.WriteVideoFrame(bitmap);
+                        startWidth += step;
+                    }
+                    startWidth -= imageWidth1;
+                    image.Dispose();
+                    image = nextImage; //本次循环完成后，重新开始循环
+                    ProgressChanged?.Invoke(new Progress() { Complete = totalCount - fileQueue.Count, Total = totalCount, CurrentFile = Path.GetFileName(fileFullName1) }); //汇报渲染进度
                 }
-                startWidth -= imageWidth1;
-                image = nextImage; //本次循环完成后，重新开始循环
-                ProgressChanged?.Invoke(new Progress() { Complete = totalCount - fileQueue.Count, Total = totalCount, CurrentFile = Path.GetFileName(fileFullName1) }); //汇报渲染进度
+                videoFileWriter.Close();
             }
-            videoFileWriter.Close();
+            finally
+            {
+                image.Dispose();
+                bitmap.Dispose();
+                videoFileWriter.Close(); //出错时也关闭视频文件
+            }
         }
 
         #endregion

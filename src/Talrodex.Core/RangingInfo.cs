@@ -21,7 +21,7 @@ namespace Talrodex.Core
         /// </summary>
         public bool Update(Slice slice, Vector<double> circle)
         {
-            if (Points.Any(p => p.Row < 0 || p.Row >= slice.ScanPointNumber) || (Type == RangingType.Track && circle == null))
+            if (Points.Any(p => p.Row < 0 || p.Row >= slice.CoordX.Count) || (Type == RangingType.Track && circle == null))
             {
                 return false;
             }

@@ -106,9 +106,9 @@ namespace Talrodex.Core
             var list = tags.Where(t => t != null).Select(t => t.Clone()).ToList();
             foreach (var tag in list)
             {
-                var line = tag.FileIndex * linesPerFile + tag.ColIndex;
-                tag.FileIndex = line / linesPerFile;
-                tag.ColIndex = line % linesPerFile;
+                var line = tag.GlobalLine;
+                tag.FileIndex = line / LinesPerFile;
+                tag.ColIndex = line % LinesPerFile;
             }
             foreach (var other in projectDirectory.ScanDirectory.GetFiles("*.tag"))
             {

@@ -128,14 +128,14 @@ namespace Talrodex.ScannerService
         {
             CurrentStatus = scannerWorkStatus;
             TagList = Tag.LoadTagFile(scanDirectory, scannerWorkStatus.ScanOrder);
-            CurrentScannerReader = new ZfsReader(scanDirectory, scannerWorkStatus);
+            CurrentScannerReader = Reader = new ZfsReader(scanDirectory, scannerWorkStatus);
         }
 
         public static ScannerReader CurrentScannerReader { get; private set; }
         public ScannerWorkStatus CurrentStatus { get; }
         public List<Tag> TagList { get; }
 
-        private ZfsReader Reader => (ZfsReader)CurrentScannerReader;
+        private ZfsReader Reader { get; }
 
         /// <summary>
         /// 两个标记之间的扫描线，自小里程至大里程(与扫描方向无关)，里程在两个标记的里程间线性插值

@@ -249,6 +249,9 @@ namespace Talrodex.Models.Tests
             Assert.Equal("0.0@0:4900 1.2@0:4960 2.4@1:20 3.6@1:40", Lines(Tag.LoadTagFile(project.ScanDirectory, ScanOrder.FwdRwdNAscending)));
             Assert.Equal(new[] { 4, 3, 2, 1 }, Tag.LoadTagFile(project.ScanDirectory, ScanOrder.FwdRwdNDescending).Select(t => t.RingNumber));
             Assert.Equal(1.2, Tag.LoadTagFile(project.ScanDirectory, ScanOrder.FwdRwdNAscending)[1].DefWidth);
+            // 写回时标记保持其全局扫描线（每文件5000线）
+            Tag.SerializeToTagFile(project, tags, true, 1000);
+            Assert.Equal("0.0@0:4900 1.2@0:4960 2.4@1:20 3.6@1:40", Lines(Tag.LoadTagFile(project.ScanDirectory, ScanOrder.FwdRwdNAscending)));
         }
     }
 }

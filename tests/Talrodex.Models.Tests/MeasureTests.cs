@@ -88,6 +88,9 @@ namespace Talrodex.Models.Tests
             // no row 400 in a line of 360 points: the label matches no slice and keeps its points
             Assert.Equal(0.0, labels[6].Points[0].X);
             Assert.False(File.Exists(Path.Combine(project.CadDirectory.FullName, "X1.dxf")));
+            // nor does a row past the points of a slice of 360 beams with 300 returns
+            var returns = new Slice(0, 0, Matrix<double>.Build.Dense(300, 2), new byte[300], 360, 360, null);
+            Assert.False(new RangingInfo { Type = RangingType.Relative, Points = new List<RangingPoint> { new RangingPoint { Row = 320 } } }.Update(returns, null));
 
             var cad = project.CadDirectory.FullName;
             Func<string, string, int> count = (remark, type) => Entities(Path.Combine(cad, remark + ".dxf")).TryGetValue(type, out var n) ? n : 0;

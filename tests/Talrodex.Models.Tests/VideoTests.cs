@@ -92,13 +92,23 @@ namespace Talrodex.Models.Tests
             var output = new StringWriter();
             Console.SetOut(output);
 
+            var rings = new[] { Ring(1, 0.5, 0.01, 5), Ring(2, 2.0, 0.05, 12) };
             PerspectiveCamera.BatchExportPerspectiveVideo(project, new ScannerWorkStatus(), 0, 180, Camera(PerspectiveCameraCode.Forward),
-                new[] { Ring(1, 0.5, 0.01, 5), Ring(2, 2.0, 0.05, 12) }, true, "tester", 0, 100, "job", false);
+                rings, true, "tester", 0, 100, "job", false);
 
             Assert.Equal("", output.ToString());
             // tags at 0.5, 2.0, 3.5 and 5.0 m; the view starts 1 m (FOV 90°) before the first, 1.7 m seen ahead, 0.35 m a frame:
-            // 2 + 3 + 3 frames while reading the rings, then 4 + 4 through the last two rings
-            Assert.Equal(16, CountFrames(project.GetVideoFileInfo(PerspectiveCameraCode.Forward).FullName));
+            // 2 + 4 + 4 frames while reading the rings, then 4 + 4 through the last two rings, every step from -0.5 m to 5.45 m
+            Assert.Equal(18, CountFrames(project.GetVideoFileInfo(PerspectiveCameraCode.Forward).FullName));
+
+            // a frame step longer than a ring: a frame at -0.5, 1.5, 3.5 and 5.5 m, and the export ends
+            var fast = Camera(PerspectiveCameraCode.Forward);
+            fast.FrameSpeed = 2.0;
+            var export = new System.Threading.Thread(() =>
+                PerspectiveCamera.BatchExportPerspectiveVideo(project, new ScannerWorkStatus(), 0, 180, fast, rings, true, "tester", 0, 100, "job", false)) { IsBackground = true };
+            export.Start();
+            Assert.True(export.Join(TimeSpan.FromSeconds(60)));
+            Assert.Equal(4, CountFrames(project.GetVideoFileInfo(PerspectiveCameraCode.Forward).FullName));
         }
 
         [Fact]

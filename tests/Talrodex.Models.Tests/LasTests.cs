@@ -63,6 +63,12 @@ namespace Talrodex.Models.Tests
             return las;
         }
 
+        /// <summary>A point's distance along the route (heading 30°) from the start.</summary>
+        private static double Along((double X, double Y, double Z, ushort Intensity) p)
+        {
+            return (p.X - 500000) * Math.Sin(Math.PI / 6) + (p.Y - 3400000) * Math.Cos(Math.PI / 6);
+        }
+
         private static Slice Slice(double mileage, double[,] points, byte[] intensity)
         {
             return new Slice(0, mileage, Matrix<double>.Build.DenseOfArray(points), intensity, 1, intensity.Length, null);
@@ -126,6 +132,11 @@ namespace Talrodex.Models.Tests
             Las.ExportPorteeFile(file, LidarFormat.Potree);
             Assert.True(File.Exists(Path.Combine(potree, "metadata.json")));
             Assert.False(File.Exists(file));
+
+            var spaced = Path.Combine(dir, "x y.las"); // a name with a space
+            Las.SerializeToLas(spaced, new List<Slice> { Slice(3, new[,] { { 0.5, 1.0 }, { -1.5, 0.5 } }, new byte[] { 100, 200 }) }, 2, 5, 5, 245);
+            Las.ExportPorteeFile(spaced, LidarFormat.LasPotree);
+            Assert.Equal(2, (int)JObject.Parse(File.ReadAllText(Path.Combine(dir, "x y.potree", "metadata.json")))["points"]);
         }
 
         [Fact]
@@ -142,6 +153,7 @@ namespace Talrodex.Models.Tests
             var las = Read(file.FullName);
             Assert.Equal(las.Count, (uint)las.Points.Count);
             Assert.True(las.Count > 1000);
+            Assert.InRange(las.Points.Min(Along), 1.999, 2.001); // from the line at the start time
             var h = 30 * Math.PI / 180;
             foreach (var p in las.Points)
             {
@@ -160,7 +172,30 @@ namespace Talrodex.Models.Tests
 
             Assert.Equal("scan_0000.las", project.ScanDirectory.GetFiles("*.las").Single().Name);
             Assert.True(Read(Path.Combine(project.ScanDirectory.FullName, "scan_0000.las")).Count > 1000);
+            Assert.InRange(Read(Path.Combine(project.ScanDirectory.FullName, "scan_0000.las")).Points.Min(Along), 1.999, 2.001);
             Assert.Contains("导出分段点云完毕!", output.ToString());
+        }
+
+        [Fact]
+        public void ExportSpacePointCloudToLasBySegmentsWritesEachScanFileToItsLastLineAndKeepsTheOthers()
+        {
+            // 5100 lines 1 mm apart, 50 a second: scan_0000.zfs holds lines 0-4999, scan_0001.zfs the rest
+            var project = new ProjectDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString()));
+            ProfileScanner.Scan(new TunnelModel { RingWidth = 4.9 }, new ScanRun { PointsPerLine = 8, Rings = 1, Speed = 0.05 }, project.ScanDirectory.FullName);
+            var pos = new Pos(Path.Combine(project.SensorDirectory.FullName, "trajectory.txt"));
+            Console.SetOut(new StringWriter());
+            var first = Path.Combine(project.ScanDirectory.FullName, "scan_0000.las");
+
+            Las.ExportSpacePointCloudToLas(project, Status(), pos, new CoordTransform(0, 0, 0, 0, 0, 0), LidarFormat.Las, Start.AddSeconds(99.8).ToLocalTime(), Start.AddSeconds(100.2).ToLocalTime(), true, true, 10, 10);
+
+            var las = Read(first);
+            Assert.InRange(las.Points.Min(Along), 4.9895, 4.9905); // line 4990, at the start time
+            Assert.InRange(las.Points.Max(Along), 4.9985, 4.9995); // line 4999, the file's last
+            Assert.True(File.Exists(Path.Combine(project.ScanDirectory.FullName, "scan_0001.las")));
+
+            Las.ExportSpacePointCloudToLas(project, Status(), pos, new CoordTransform(0, 0, 0, 0, 0, 0), LidarFormat.Las, Start.AddSeconds(101).ToLocalTime(), Start.AddSeconds(101.2).ToLocalTime(), true, true, 10, 10);
+
+            Assert.Equal(las.Count, Read(first).Count); // a window in scan_0001 leaves scan_0000.las
         }
 
         [Fact]

@@ -133,7 +133,8 @@ namespace Talrodex.Models
                             var sliceGpsTime = slice.GPSTime.ToLocalTime();
                             if (sliceGpsTime < startDateTime)
                             {
-                                i += 50;
+                                //其后第50条扫描线仍早于起始时间时才跳过这50条
+                                if (ScannerReaderFactory.CurrentScannerReader.GetSyncSlice(i + 50, pos, initialTransform, mileageOrder, false, leftHandSystem)?.GPSTime.ToLocalTime() < startDateTime) i += 50;
                                 continue;
                             }
 
@@ -179,7 +180,7 @@ namespace Talrodex.Models
                             var startIndex = j * 5000;
                             var endIndex = (j + 1) * 5000 - 1;
                             var sliceList = new List<Slice>();
-                            for (var i = startIndex; i < endIndex; i++)
+                            for (var i = startIndex; i <= endIndex; i++)
                             {
                                  
                                 var slice = ScannerReaderFactory.CurrentScannerReader.GetSyncSlice(i, pos, initialTransform, mileageOrder, true, leftHandSystem);
@@ -191,7 +192,8 @@ namespace Talrodex.Models
                                 datetime = slice.GPSTime.ToLocalTime();
                                 if (datetime < startDateTime)
                                 {
-                                     i += 50;
+                                    //其后第50条扫描线仍早于起始时间时才跳过这50条
+                                    if (ScannerReaderFactory.CurrentScannerReader.GetSyncSlice(i + 50, pos, initialTransform, mileageOrder, false, leftHandSystem)?.GPSTime.ToLocalTime() < startDateTime) i += 50;
                                     continue;
                                 }
                                 if (datetime > endDateTime)
@@ -200,6 +202,10 @@ namespace Talrodex.Models
                                 }
                                 sliceList.Add(slice);
  
+                            }
+                            if (sliceList.Count == 0)
+                            {
+                                continue; //该扫描文件无时间段内的扫描线，保留其点云文件
                             }
                             var lasFilePathName = ScanDirectoryInfo.DefaultLasFilePathName(projectDirectory.ScanFiles[j].ScanFilePathName.FullName);
                             try
@@ -218,7 +224,7 @@ namespace Talrodex.Models
                             ProgressChanged?.Invoke(new Progress { Complete = (int)span.TotalSeconds, Total = (int)totalTimeSpan.TotalSeconds, CurrentFile = datetime.ToLongTimeString() });
                             if (datetime > endDateTime)
                             {
-                                YMessageBox.ShowWindow("导出分段点云完毕!\n" + startDateTime.ToString("yyyy-M-d hh:mm:ss") + "到" + endDateTime.ToString("yyyy-M-d hh:mm:ss"), true);
+                                YMessageBox.ShowWindow("导出分段点云完毕!\n" + startDateTime.ToString("yyyy-M-d HH:mm:ss") + "到" + endDateTime.ToString("yyyy-M-d HH:mm:ss"), true);
 
                                 break;
                             }
@@ -333,16 +339,17 @@ namespace Talrodex.Models
 
         static public void SerializeToLas(string lasFilePathName, List<Slice> sliceList, double maxHorDistance, double maxVerDistance
             , double minIntensity, double maxIntensity, int colSampleRatio = 1, int rowSampleRatio = 1, double minRangeSquare = 0.09
-            , long maxPointNumberOfLasFile = 10000000000)
+            , long maxPointNumberOfLasFile = 4000000000)
         {
             if (sliceList == null || sliceList.Count == 0)
             {
                 return;
             }
             var has3DInf = sliceList.FirstOrDefault()?.CoordXYZ != null;
-            lasFilePathName = TotalLasFileCount <= 1 ? lasFilePathName : Path.GetDirectoryName(lasFilePathName) + "\\" + Path.GetFileNameWithoutExtension(lasFilePathName) + ".part" + TotalLasFileCount + ".las";
+            lasFilePathName = TotalLasFileCount <= 1 ? lasFilePathName : Path.Combine(Path.GetDirectoryName(lasFilePathName), Path.GetFileNameWithoutExtension(lasFilePathName) + ".part" + TotalLasFileCount + ".las");
             if (!File.Exists(lasFilePathName))
             {
+                BinaryWriter writer = null;
                 try
                 {
                     var dir = Path.GetDirectoryName(lasFilePathName);
@@ -351,7 +358,7 @@ namespace Talrodex.Models
                         Directory.CreateDirectory(dir);
                     }
 
-                    var writer = new BinaryWriter(File.Open(lasFilePathName, FileMode.Create, FileAccess.Write),
+                    writer = new BinaryWriter(File.Open(lasFilePathName, FileMode.Create, FileAccess.Write),
                         System.Text.Encoding.ASCII);
                     string lasFileSignature = "LASF";
                     writer.Write(System.Text.Encoding.ASCII.GetBytes(lasFileSignature)); // 文件签名，4个字节，正常应该为LASF字符串
@@ -447,6 +454,8 @@ namespace Talrodex.Models
                 }
                 catch (Exception)
                 {
+                    writer?.Close();
+                    throw;
                 }
             }
 
@@ -547,7 +556,7 @@ namespace Talrodex.Models
             stream.Write(BitConverter.GetBytes(minimumZ), 0, 8);
             stream.Close();
 
-            if (myNumofPointRecords >= maxPointNumberOfLasFile)
+            if (myNumofPointRecords >= maxPointNumberOfLasFile) //点数(LAS头中为32位无符号整数)达到上限后写入下一分块文件
             {
                 TotalLasFileCount++;
             }
@@ -577,7 +586,7 @@ namespace Talrodex.Models
 
             var exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "potree", "PotreeConverter.exe");
 
-            var arguments = "./" + Path.GetFileName(file) + " -o ./" + Path.GetFileName(outFile);
+            var arguments = "\"./" + Path.GetFileName(file) + "\" -o \"./" + Path.GetFileName(outFile) + "\"";
 
             var psi = new ProcessStartInfo(exe, arguments)
             {

@@ -105,6 +105,19 @@ namespace Talrodex.Models.Tests
         }
 
         [Fact]
+        public void RangeLabelFileThatCannotBeReadIsReported()
+        {
+            var project = ScannedProject(0);
+            File.WriteAllText(Talrodex.Core.ProjectDirectory.FindMatchRangeLable(project.ScanFiles[0].ScanFilePathName.FullName), "[{\"Type\": 0, \"Remark\": \"R1\"");
+            var output = new StringWriter();
+            Console.SetOut(output);
+
+            Profile.BatchProcessRangeInfo(project, new ScannerWorkStatus(), null, 3);
+
+            Assert.Contains("测线解算出错", output.ToString());
+        }
+
+        [Fact]
         public void FeatureStrokesGetTheirSizeAndHeightsToTheTrack()
         {
             var project = ScannedProject(0);
@@ -130,6 +143,23 @@ namespace Talrodex.Models.Tests
         }
 
         [Fact]
+        public void FeatureStrokeWithNoPointInTheDistanceWindowIsLeftAsItWas()
+        {
+            // the right wall 16 m away, past the 15 m the job reads: rows 90-99 look at it, rows 175-184 at the roof 4 m up
+            var project = new ProjectDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString()));
+            var hall = new TunnelModel { Outline = new[] { new[] { 16.0, -0.55 }, new[] { 16.0, 4.0 }, new[] { -3.0, 4.0 }, new[] { -3.0, -0.55 } } };
+            ProfileScanner.Scan(hall, new ScanRun { PointsPerLine = 360, StartAngle = 90, Rings = 1, NoiseMm = 0 }, project.ScanDirectory.FullName);
+            var strokes = new[] { new StrokeInfo { FileIndex = 0, Data = "20,90,10,10" }, new StrokeInfo { FileIndex = 0, Data = "20,175,10,10" } };
+            File.WriteAllText(project.FeatureFile.FullName, JsonConvert.SerializeObject(strokes));
+
+            Assert.True(Profile.BatchProcessFeatureInfo(project, new ScannerWorkStatus(), 0, -0.4));
+
+            var result = JsonConvert.DeserializeObject<List<StrokeInfo>>(File.ReadAllText(project.FeatureFile.FullName));
+            Assert.Null(result[0].Side);
+            Assert.Equal(4.4, result[1].MaxHeightToTrack);
+        }
+
+        [Fact]
         public void FeatureSurveyWithoutAFileOrWithABoxPastTheLine()
         {
             var project = ScannedProject(0);
@@ -140,7 +170,7 @@ namespace Talrodex.Models.Tests
 
             var json = JsonConvert.SerializeObject(new[] { new StrokeInfo { FileIndex = 0, Data = "20,350,20,21" } });
             File.WriteAllText(project.FeatureFile.FullName, json);
-            Assert.True(Profile.BatchProcessFeatureInfo(project, new ScannerWorkStatus(), 0, -0.4));
+            Assert.False(Profile.BatchProcessFeatureInfo(project, new ScannerWorkStatus(), 0, -0.4)); // failed, nothing saved
             Assert.Contains("地物调查计算错误！", output.ToString());
             Assert.Equal(json, File.ReadAllText(project.FeatureFile.FullName));
         }

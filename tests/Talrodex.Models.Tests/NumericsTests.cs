@@ -1,10 +1,12 @@
 using System;
 using System.Collections.Generic;
+using System.ComponentModel;
 using System.Globalization;
 using System.IO;
 using System.Linq;
 using MathNet.Numerics.LinearAlgebra;
 using MathNet.Spatial.Euclidean;
+using NPOI.HSSF.UserModel;
 using Talrodex.Core;
 using Xunit;
 
@@ -57,6 +59,36 @@ namespace Talrodex.Models.Tests
             Assert.Equal(5, offsetGauge.VertexCount);
             Assert.NotEmpty(inGauge);
             Assert.All(inGauge, p => Assert.True(p.X > 0.1 && p.X < 2.3175 && p.Y > -0.62 && p.Y < 0.4, p.ToString()));
+            Directory.Delete(folder, true);
+        }
+
+        [Fact]
+        public void BatchProcessTotalStationCircleProfileWritesFilesWithoutRailsOrOfTooFewPoints()
+        {
+            var folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
+            Directory.CreateDirectory(folder);
+            var head = new[] { "STATION, 0, 0, 0.6", "No, Code, X, Y", "R, RAIL, 1.435, -0.6" };
+            var full = Path.Combine(folder, "K1+200.csv"); // station 3 m above the rails: no rail line, no gauge
+            File.WriteAllLines(full, new[] { "STATION, 0, 0, 3", head[1] }.Concat(Circle(0.1, 1.9, t => 2.7, 36, 0.002, 7).Select((p, i) => string.Format(CultureInfo.InvariantCulture, "{0}, P, {1:0.0000}, {2:0.0000}", i + 1, p[0], p[1]))));
+            var few = Path.Combine(folder, "K1+210.csv");
+            File.WriteAllLines(few, head.Concat(new[] { "1, P, 2.8, 1.9", "2, P, -2.6, 1.9" }));
+            var gauge = new PolyLine2D(new[] { new Point2D(-1.6, 0), new Point2D(1.6, 0), new Point2D(1.6, 3.5), new Point2D(-1.6, 3.5) });
+            var console = new StringWriter();
+            var stdout = Console.Out;
+            Console.SetOut(console);
+            try
+            {
+                Assert.Throws<Win32Exception>(() => Profile.BatchProcessTotalStationCircleProfile(new[] { full, few }, 0, 2, 5.4, gauge)); // opening the folder
+            }
+            finally
+            {
+                Console.SetOut(stdout);
+            }
+
+            Assert.Equal("", console.ToString()); // no error message
+            using (var stream = File.OpenRead(Path.Combine(folder, "全断面拟合计算成果表.xls")))
+                Assert.Equal("K1+210", new HSSFWorkbook(stream).GetSheetAt(0).GetRow(2).GetCell(0).StringCellValue);
+            Assert.True(File.Exists(Path.Combine(folder, "限界测量展点图.dxf")));
             Directory.Delete(folder, true);
         }
 

@@ -77,7 +77,7 @@ namespace Talrodex.Models
             }
 
             List<LwPolylineVertex> vetrices = new List<LwPolylineVertex>();
-            var i = 0;
+            var i = 1;
             while (startPosition < line.Length)
             {
                 var point = line.GetPointAtLengthFromStart(startPosition);

@@ -161,7 +161,7 @@ namespace Talrodex.Models
 
                     //scan line
                     List<LwPolylineVertex> scanVertices = new List<LwPolylineVertex>();
-                    for (int k = 0; k < ccord.Length / 2; k++)
+                    for (int k = 0; k < ccord?.Length / 2; k++)
                     {
                         double x = ccord[k, 0] + xOffset;
                         double y = ccord[k, 1] + yOffset;
@@ -179,7 +179,7 @@ namespace Talrodex.Models
                         double y = circlePoly.Vertices.ElementAt(k).Y + yOffset;
                         guageVertices.Add(new netDxf.Entities.LwPolylineVertex(x, y));
                     }
-                    guageVertices.Add(guageVertices.FirstOrDefault());
+                    if (guageVertices.Count > 0) guageVertices.Add(guageVertices.FirstOrDefault());
                     LwPolyline guageLwPolyline = new LwPolyline(guageVertices);
                     guageLwPolyline.Layer = totalStationProfileDxf.Layers.FirstOrDefault(l => l.Name == "guage");
                     totalStationProfileDxf.AddEntity(guageLwPolyline);
@@ -243,7 +243,7 @@ namespace Talrodex.Models
             out double fitDiameter, out double ra, out double rb, out double scale,
             double cx = 0, double cy = 0, double defaultDiameter = 5.4, PolyLine2D guagePolyline = null)
         {
-            StreamReader reader = File.OpenText(coordFilePathName);
+            using StreamReader reader = File.OpenText(coordFilePathName);
             List<double> cAx = new List<double>();
             List<double> cAy = new List<double>();
             List<double> cAz = new List<double>();
@@ -261,7 +261,7 @@ namespace Talrodex.Models
             str = Regex.Replace(str, @"\s+", "");
             string[] split = str.Split(',');
             double height = Math.Abs(Convert.ToDouble(split[split.Length - 1]));
-            Point2D left = height > 2 ? default : new Point2D(0, -1 * height);
+            Point2D left = height >= 2 ? default : new Point2D(0, -1 * height);
 
             //轨面坐标
             leftTrackPoint = left;

@@ -317,6 +317,7 @@ namespace Talrodex.Models
                 }
                 catch (Exception)
                 {
+                    throw;
                 }
                 isRes = true;
             }
@@ -375,18 +376,22 @@ namespace Talrodex.Models
                                 coordList.Add(pt);
                             }
 
-                            double minX = coordList.Min(pt => pt.X);
-                            double maxX = coordList.Max(pt => pt.X);
-                            double minY = coordList.Min(pt => pt.Y);
-                            double maxY = coordList.Max(pt => pt.Y);
+                            // 框内无有效点时保留原值
+                            if (coordList.Count > 0)
+                            {
+                                double minX = coordList.Min(pt => pt.X);
+                                double maxX = coordList.Max(pt => pt.X);
+                                double minY = coordList.Min(pt => pt.Y);
+                                double maxY = coordList.Max(pt => pt.Y);
 
-                            // 保存
-                            feat.Side = (minX < trackCenterX ? "左侧" : "右侧");
-                            feat.Height = Math.Round(maxY - minY, 2);
-                            feat.MinHalfWidth = Math.Round(coordList.Min(pt => Math.Abs(pt.X - trackCenterX)), 2);
-                            feat.MaxHeightToTrack = Math.Round(maxY - trackCenterY, 2);
-                            feat.MinHeightToTrack = Math.Round(minY - trackCenterY, 2);
-                            feat.Depth = Math.Round(maxX - minX, 2);
+                                // 保存
+                                feat.Side = (minX < trackCenterX ? "左侧" : "右侧");
+                                feat.Height = Math.Round(maxY - minY, 2);
+                                feat.MinHalfWidth = Math.Round(coordList.Min(pt => Math.Abs(pt.X - trackCenterX)), 2);
+                                feat.MaxHeightToTrack = Math.Round(maxY - trackCenterY, 2);
+                                feat.MinHeightToTrack = Math.Round(minY - trackCenterY, 2);
+                                feat.Depth = Math.Round(maxX - minX, 2);
+                            }
 
                         }
                         // 每张显示进度
@@ -400,6 +405,7 @@ namespace Talrodex.Models
                 catch (Exception ex)
                 {
                     YMessageBox.ShowWindow("地物调查计算错误！" + "\n" + ex.Message, twoButton: true);
+                    return false;
                 }
                 isRes = true;
             }

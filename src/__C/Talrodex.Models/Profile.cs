@@ -342,6 +342,7 @@ namespace Talrodex.Models
             catch (Exception e)
             {
                 ProfileCount++;
+                throw;
             }
             SaveProfileDxf(Mileage);
         }

@@ -44,7 +44,7 @@ namespace Talrodex.Models
                                                      out Point rightTrackPoint,
                                                      out double[] rArray, out Point[] point2DArray, out double offsetD, PolyLine2D guagePolyline)
         {
-            var file = System.IO.File.OpenText(coordFilePathName);
+            using var file = System.IO.File.OpenText(coordFilePathName);
             List<double> px = new List<double>();
             List<double> py = new List<double>();
             List<double> pw = new List<double>();
@@ -60,7 +60,7 @@ namespace Talrodex.Models
             var guageLeft = Math.Abs(Convert.ToDouble(firstLineStrArray[firstLineStrArray.Length - 1]));
             offsetD = Math.Abs(Convert.ToDouble(firstLineStrArray[firstLineStrArray.Length - 2]));
 
-            leftTrackPoint = guageLeft > 2 ? new Point() : new Point(0, -1 * guageLeft);
+            leftTrackPoint = guageLeft >= 2 ? new Point() : new Point(0, -1 * guageLeft);
             offsetD = offsetD > 2 ? -0.168 : offsetD;
 
             file.ReadLine();

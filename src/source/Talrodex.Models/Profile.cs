@@ -363,7 +363,7 @@ namespace Talrodex.Models
                 OnBatchProcessProfile?.Invoke(new Progress
                 {
                     Complete = i + 1,
-                    Total = mileageTagList.Count - 1,
+                    Total = mileageTagList.Count,
                     CurrentFile = tag.StartMileageFormatString
                 });
             }
@@ -407,7 +407,7 @@ namespace Talrodex.Models
             double trackCenterX, double trackCenterY, double intervalOfMileage = 5, double height = 1.25, double limit = 1.75, double minOffset = 0.1)
         {
             var scannerReaderFactory = new ScannerReaderFactory(projectDirectory.ScanDirectory, scannerWorkStatus, 0);
-            if (Tag.LoadTagFile(projectDirectory.ScanDirectory, scannerWorkStatus.ScanOrder)?.Count < 2)
+            if ((Tag.LoadTagFile(projectDirectory.ScanDirectory, scannerWorkStatus.ScanOrder)?.Count ?? 0) < 2)
                 throw new Exception("里程未标记，请先标记里程再进行定距解算！");
             var templatePath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ReportTemplates", "铁路站台限界测量记录表.xlsx");
 

@@ -21,10 +21,10 @@ namespace Talrodex.Models.Tests
         private static readonly DateTime Start = new ScanRun().StartTimeUtc;
         private static readonly Point2D LeftRail = new Point2D(-0.7175, -0.4), RightRail = new Point2D(0.7175, -0.4);
 
-        private static (ProjectDirectory Project, Pos Pos, CoordTransform Transform) Scanned()
+        private static (ProjectDirectory Project, Pos Pos, CoordTransform Transform) Scanned(DateTime? startUtc = null)
         {
             var project = new ProjectDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString()));
-            var run = new ScanRun { PointsPerLine = 90, Rings = 4, Heading = Heading, Gradient = Gradient, LeverArm = (0.1, -0.3, 0.5) };
+            var run = new ScanRun { PointsPerLine = 90, Rings = 4, Heading = Heading, Gradient = Gradient, LeverArm = (0.1, -0.3, 0.5), StartTimeUtc = startUtc ?? Start };
             ProfileScanner.Scan(new TunnelModel(), run, project.ScanDirectory.FullName);
             var pos = new Pos(Path.Combine(project.SensorDirectory.FullName, "trajectory.txt"));
             return (project, pos, new CoordTransform(0.1, -0.3, 0.5, 0, 0, 0));
@@ -59,6 +59,9 @@ namespace Talrodex.Models.Tests
             double n = 0, e = 0, h = 0, lon = 0, lat = 0;
             pos.InterpolateAtUtcTime(Start.AddSeconds(1.5), ref n, ref e, ref h, ref lon, ref lat);
             File.WriteAllText(Path.Combine(project.ScanDirectory.FullName, "control.txt"), $"CP1,{n:F4},{e:F4},{h + 0.01:F4}");
+            var xls = new FileInfo(Path.Combine(project.TrackDirectory.FullName, "轨道三维坐标.xls"));
+            Track.BatchExportTrackCoordinate(project, Status(), pos, transform, LeftRail, RightRail, Start.AddSeconds(1), Start.AddSeconds(2), 1, true); // an earlier export, every line
+            var earlier = new FileInfo(xls.FullName).Length;
             var output = CaptureConsole();
 
             Track.BatchExportTrackCoordinate(project, Status(), pos, transform, LeftRail, RightRail, Start.AddSeconds(1), Start.AddSeconds(2), 10, true);
@@ -72,6 +75,7 @@ namespace Talrodex.Models.Tests
             }
             var sheet = book.GetSheetAt(0);
             Assert.Equal(8, sheet.LastRowNum); // lines 50, 60, … 100 in rows 3 to 8
+            Assert.True(new FileInfo(xls.FullName).Length < earlier); // nothing left of the earlier, longer file
             var row = sheet.GetRow(3);
             var left = World(1.0, LeftRail.X, LeftRail.Y);
             var center = World(1.0, 0, -0.4);
@@ -195,13 +199,26 @@ namespace Talrodex.Models.Tests
             Assert.Equal(Math.Round(lon, 8), stroke.Longitude);
             Assert.Equal(Math.Round(lat, 8), stroke.Latitude);
             Assert.Equal(Start.AddSeconds(2).ToLocalTime(), stroke.LocalDateTime);
-            Assert.Equal($"{Start.AddSeconds(2).ToLocalTime():yyyyMMddhhmmss}.jpg", stroke.CurrentPanoImage);
+            Assert.Equal($"{Start.AddSeconds(2).ToLocalTime():yyyyMMddHHmmss}.jpg", stroke.CurrentPanoImage);
             Assert.Equal(2.0, double.Parse(stroke.LocalMileage.Substring(3), CultureInfo.InvariantCulture), 1);
             Assert.Equal(new[] { "XHJ00002S", "XHJ00001S" }, result.Select(s => s.Guid));
 
             var output = CaptureConsole();
             Assert.Throws<Win32Exception>(() => Highway.BatchProcessFeatureInfo(project, Status(), null, null, LineCode.有轨电车线, features));
             Assert.Contains("请先加载IE解算轨迹文件", output.ToString());
+        }
+
+        [Fact]
+        public void BatchProcessFeatureInfoNamesThePanoImageOnTheTwentyFourHourClock()
+        {
+            var (project, pos, transform) = Scanned(new DateTime(2026, 1, 1, 15, 0, 0, DateTimeKind.Local).ToUniversalTime());
+            File.WriteAllText(project.FeatureFile.FullName, JsonConvert.SerializeObject(new[] { new StrokeInfo { FileIndex = 0, Data = "95,10,10,4", FeatureType = "信号机" } }));
+            var features = new List<RailwayTrackSideEquipmentFeature> { new RailwayTrackSideEquipmentFeature { Name = "信号机", Code = "XHJ" } };
+
+            Assert.True(Highway.BatchProcessFeatureInfo(project, Status(), pos, transform, LineCode.有轨电车线, features));
+
+            // line 100, two seconds after 15:00 local time
+            Assert.Equal("20260101150002.jpg", JsonConvert.DeserializeObject<List<StrokeInfo>>(File.ReadAllText(project.FeatureFile.FullName))[0].CurrentPanoImage);
         }
 
         [Fact]

@@ -297,7 +297,7 @@ namespace Talrodex.Models
                 }
 
                 dxf.Save(dxfDirPath, true);
-                using (FileStream fs = File.OpenWrite(xlsDirPath))
+                using (FileStream fs = File.Create(xlsDirPath))
                 {
                     wk.Write(fs);//向打开的这个xls文件中写入数据 
                 }
@@ -567,9 +567,8 @@ namespace Talrodex.Models
                     sortedTrackCenterPointStrOfMileage += $"{p.Mileage:F3},{p.Point.X:F3},{p.Point.Y:F3},{p.Point.Z:F3}\n";
                 }
 
-                var sw = new StreamWriter(Path.Combine(projectDirectory.TrackDirectory.FullName, @"标记点中心里程坐标.trk"));
-                sw.Write(sortedTrackCenterPointStrOfMileage);
-                sw.Close();
+                using (var sw = new StreamWriter(Path.Combine(projectDirectory.TrackDirectory.FullName, @"标记点中心里程坐标.trk")))
+                    sw.Write(sortedTrackCenterPointStrOfMileage);
                 YMessageBox.ShowWindow("生成标记点中线坐标文件成功！", true);
                 return;
             }

@@ -131,6 +131,7 @@ namespace Talrodex.Models
             if (Directory.Exists(scanDirectory.FullName) == false)
             {
                 YMessageBox.ShowWindow("未导入扫描文件或无法识别读取！请检查！", true);
+                return;
             }
             ScannerReaderFactory scannerReaderFactory = new ScannerReaderFactory(scanDirectory, scannerWorkStatus, 0);
             List<Tag> tags = Tag.LoadTagFile(scanDirectory, scannerWorkStatus.ScanOrder);
@@ -165,19 +166,22 @@ namespace Talrodex.Models
                 double[] tempX = slice.CoordX.SubVector(index, count).ToArray();
                 double[] tempY = slice.CoordY.SubVector(index, count).ToArray();
                 List<Point2D> pts = new List<Point2D>();
+                List<int> ids = new List<int>();//pts各点在窗口内的序号
                 for (int i = 0; i < count; i++)
                 {
                     Point2D pt = new Point2D(tempX[i], tempY[i]);
                     if (pt.DistanceTo(originPt) >= 0.05)
                     {
                         pts.Add(pt);
+                        ids.Add(i);
                     }
                 }
-                double topY = tempY.Max();
+                if (pts.Count == 0) return rightPt;
+                double topY = pts.Max(pt => pt.Y);
                 Point2D startPoint = pts.FirstOrDefault(pt => Math.Abs(pt.Y - topY) <= 0.003);
                 Point2D endPoint = pts.LastOrDefault(pt => Math.Abs(pt.Y - topY) <= 0.003);
-                int startIndex = pts.FindIndex(pt => pt.DistanceTo(startPoint) <= 0.003);
-                int endIndex = pts.FindIndex(pt => pt.DistanceTo(endPoint) <= 0.003);
+                int startIndex = ids[pts.FindIndex(pt => pt.DistanceTo(startPoint) <= 0.003)];
+                int endIndex = ids[pts.FindIndex(pt => pt.DistanceTo(endPoint) <= 0.003)];
                 byte[] cl = new byte[] { 0, 0, 255, 0 };
                 int color = BitConverter.ToInt32(cl, 0);
                 for (int i = index + startIndex; i < index + endIndex; i++)
@@ -201,19 +205,22 @@ namespace Talrodex.Models
                 double[] tempX = slice.CoordX.SubVector(index, count).ToArray();
                 double[] tempY = slice.CoordY.SubVector(index, count).ToArray();
                 List<Point2D> pts = new List<Point2D>();
+                List<int> ids = new List<int>();//pts各点在窗口内的序号
                 for (int i = 0; i < count; i++)
                 {
                     Point2D pt = new Point2D(tempX[i], tempY[i]);
                     if (pt.DistanceTo(originPt) >= 0.05)
                     {
                         pts.Add(pt);
+                        ids.Add(i);
                     }
                 }
+                if (pts.Count == 0) return leftPt;
                 double topY = pts.Max(pt => pt.Y);
                 Point2D startPoint = pts.FirstOrDefault(pt => Math.Abs(pt.Y - topY) <= 0.003);
                 Point2D endPoint = pts.LastOrDefault(pt => Math.Abs(pt.Y - topY) <= 0.003);
-                int startIndex = pts.FindIndex(pt => pt.DistanceTo(startPoint) <= 0.003);
-                int endIndex = pts.FindIndex(pt => pt.DistanceTo(endPoint) <= 0.003);
+                int startIndex = ids[pts.FindIndex(pt => pt.DistanceTo(startPoint) <= 0.003)];
+                int endIndex = ids[pts.FindIndex(pt => pt.DistanceTo(endPoint) <= 0.003)];
                 byte[] cl = new byte[] { 0, 0, 254, 0 };
                 int color = BitConverter.ToInt32(cl, 0);
                 for (int i = index + startIndex; i < index + endIndex; i++)
@@ -234,19 +241,22 @@ namespace Talrodex.Models
             double[] tempX = slice.CoordX.SubVector(index, count).ToArray();
             double[] tempY = slice.CoordY.SubVector(index, count).ToArray();
             List<Point2D> pts = new List<Point2D>();
+            List<int> ids = new List<int>();//pts各点在窗口内的序号
             for (int i = 0; i < count; i++)
             {
                 Point2D pt = new Point2D(tempX[i], tempY[i]);
                 if (pt.DistanceTo(originPt) >= 4.0)
                 {
                     pts.Add(pt);
+                    ids.Add(i);
                 }
             }
+            if (pts.Count == 0) return catenaryPt;
             double bottomY = pts.Min(pt => pt.Y);
             Point2D startPoint = pts.FirstOrDefault(pt => Math.Abs(pt.Y - bottomY) <= 0.05);
             Point2D endPoint = pts.LastOrDefault(pt => Math.Abs(pt.Y - bottomY) <= 0.05);
-            int startIndex = pts.FindIndex(pt => pt.DistanceTo(startPoint) <= 0.01);
-            int endIndex = pts.FindIndex(pt => pt.DistanceTo(endPoint) <= 0.01);
+            int startIndex = ids[pts.FindIndex(pt => pt.DistanceTo(startPoint) <= 0.01)];
+            int endIndex = ids[pts.FindIndex(pt => pt.DistanceTo(endPoint) <= 0.01)];
 
             byte[] cl = new byte[] { 0, 0, 0, 254 };
             int color = BitConverter.ToInt32(cl, 0);
@@ -255,7 +265,7 @@ namespace Talrodex.Models
             int leftIndex = index + startIndex - 30;
             int rightIndex = index + endIndex + 30;
 
-            Vector<double> vec_CatenaryIntensity = Vector<double>.Build.Dense(slice.ScanPointNumber, color); ;
+            Vector<double> vec_CatenaryIntensity = slice.PseudoColor;
             for (int i = leftIndex; i < rightIndex; i++)
             {
                 vec_CatenaryIntensity[i] = color;
@@ -388,7 +398,7 @@ namespace Talrodex.Models
         {
             double[] hs = new double[] { -1.26, -1.42, -1.48, -1.49, -1.51, -1.53 };
             double[] cs = new double[] { 254, 220, 150, 90, 30, 00 };
-            LinearSpline ls = LinearSpline.InterpolateSorted(hs, cs);
+            LinearSpline ls = LinearSpline.Interpolate(hs, cs);
             if (height >= hs[0] || height <= hs[5])
             {
                 return 0;

@@ -33,13 +33,13 @@ namespace Talrodex.Models
             {
                 YMessageBox.ShowWindow("同步出错,当前仅支持Z+F扫描仪导出3D道路设施调查!", "3D设施调查");
                 Process.Start(projectDirectory.ScanDirectory.FullName);
-                return true;
+                return false;
             }
             if (pos == null || initialTransform == null)
             {
                 YMessageBox.ShowWindow("同步出错,请先加载IE解算轨迹文件!", "3D设施调查");
                 Process.Start(projectDirectory.SensorDirectory.FullName);
-                return true;
+                return false;
             }
             if (File.Exists(strokeJsonFileName))
             {
@@ -82,7 +82,7 @@ namespace Talrodex.Models
                             featureInfo.LocalMileage = Tag.ConvertFormatMileageString(Track.InverseMileage(referenceLine, new Point2D(featureInfo.CoordN, featureInfo.CoordE)), (int)lineCode);
                             //如果当前全景影像为空，则将其设为本地时间字符串又加上jpg后缀,如20210101010101.jpg
                             if (string.IsNullOrEmpty(featureInfo.CurrentPanoImage))
-                                featureInfo.CurrentPanoImage = $"{slice.GPSTime.ToLocalTime().ToString("yyyyMMddhhmmss")}.jpg";
+                                featureInfo.CurrentPanoImage = $"{slice.GPSTime.ToLocalTime().ToString("yyyyMMddHHmmss")}.jpg";
                         }
                         OnBatchProcessFeature?.Invoke(new Progress() { Complete = i + 1, Total = strokeInfos.Count, CurrentFile = projectDirectory.ScanFiles[fileIndex].Name });
                     }
@@ -102,6 +102,7 @@ namespace Talrodex.Models
                 catch (Exception ex)
                 {
                     YMessageBox.ShowWindow($"道路设施调查计算错误！\n{ex.Message}", true);
+                    return false;
                 }
                 result = true;
             }

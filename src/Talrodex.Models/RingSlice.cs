@@ -125,14 +125,14 @@ namespace Talrodex.Models {
             temSliceCoordXy.Add(ZipCoord2D(slice5.Coord2D, circle, 600, 0.1, 3));
             SliceCoordXY = temSliceCoordXy;
 
-            //初始化衬砌环块信息
-            TagRecord = InitialTagRecord(TagRecord, slice3, circle, defaultSegments);
-
             //计算接触网信息和拱顶净空信息
             CalculateCatenaryAndVault(slice3, projectDirectory.GuagePolyline, trackCenter, hasCatenary, standardGauge);
 
             //应用去道床
             ApplyFilterTrackBalt(temSlices, CurrentScannerWorkStatus);
+
+            //初始化衬砌环块信息,行号按去道床后的断面
+            TagRecord = InitialTagRecord(TagRecord, Slices[(int)(Slices.Count * 0.50)], circle, defaultSegments);
 
             //滤波去噪
             if (TagRecord != null && TagRecord.Valid && Slices != null && Slices.Count > 0) {
@@ -596,7 +596,7 @@ namespace Talrodex.Models {
         private void ApplyFilterTrackBalt(List<Slice> srcSlices, ScannerWorkStatus scannerWorkStatus) {
             var slices = new List<Slice>();
             var tmpRightTrackBaltIndex = Math.Max(0, scannerWorkStatus.RightTrackBaltIndex);
-            var tmpLeftTrackBaltIndex = Math.Min(TagRecord.ScanPointNumber, scannerWorkStatus.LeftTrackBaltIndex);
+            var tmpLeftTrackBaltIndex = Math.Min(TagRecord.ScanPointNumber - 1, scannerWorkStatus.LeftTrackBaltIndex);
             tmpRightTrackBaltIndex = Math.Min(tmpRightTrackBaltIndex, tmpLeftTrackBaltIndex);
             tmpLeftTrackBaltIndex = Math.Max(tmpRightTrackBaltIndex, tmpLeftTrackBaltIndex);
 
@@ -614,7 +614,7 @@ namespace Talrodex.Models {
                     var newCoordXY = Matrix.Build.Dense(newPointNumber, 2);
                     var newIntensity = new byte[newPointNumber];
 
-                    for (var i = tmpRightTrackBaltIndex; i < tmpLeftTrackBaltIndex; i++) {
+                    for (var i = tmpRightTrackBaltIndex; i <= tmpLeftTrackBaltIndex; i++) {
                         var newi = i - tmpRightTrackBaltIndex;
                         newCoordXY[newi, 0] = temCoordX[i];
                         newCoordXY[newi, 1] = temCoordY[i];
@@ -750,8 +750,8 @@ namespace Talrodex.Models {
                     var fitEllipseRb = Math.Max(sliceFitPara[segmentCount + 1, 3], sliceFitPara[segmentCount + 1, 1]);
                     var designDiameter = ring.TagRecord.DefDiameter;
                     var scale = Math.Round((fitEllipseRa - fitEllipseRb) / designDiameter, 4);
-                    ring.SliceFitPara[2][segmentCount + 1, 2] = ring.FitEllipseRa;
-                    ring.SliceFitPara[2][segmentCount + 1, 3] = ring.FitEllipseRb;
+                    ring.SliceFitPara[2][segmentCount + 1, 2] = fitEllipseRa;
+                    ring.SliceFitPara[2][segmentCount + 1, 3] = fitEllipseRb;
                     ring.FitEllipseRa = fitEllipseRa;
                     ring.FitEllipseRb = fitEllipseRb;
                     ring.FitEllipseScale = scale;
@@ -1193,6 +1193,7 @@ namespace Talrodex.Models {
             using (var g = Graphics.FromImage(bmp)) {
                 var orthoImage = ImageEnhance.CreateImageFromMatrix(newOrtho, PixelFormat.Format8bppIndexed);
                 g.DrawImage(orthoImage, 0, 0);
+                orthoImage.Dispose();
 
                 var lableX = (int)(width * 0.05);
                 var lableY = (int)(height * 0.96);
@@ -1210,6 +1211,8 @@ namespace Talrodex.Models {
                 stringF.Alignment = StringAlignment.Center;
                 stringF.LineAlignment = StringAlignment.Center;
                 var p = new Pen(Brushes.Red);
+                var tagFont = new Font("微软雅黑", lableTagHeight);
+                var segmentFont = new Font("微软雅黑", lableHeight);
 
                 ///影像标题
                 var rectTitle = new Rectangle(lableX, lableY, labelTitleWidth, (labelTitleHeight * 5));
@@ -1222,51 +1225,51 @@ namespace Talrodex.Models {
                 g.DrawRectangle(p, rectTitleOne);
                 var lineUpDown = (LineCode)TagRecord.LineUpDown;
                 string titleOne = $"{TagRecord.Zone}{lineUpDown.AsString(EnumFormat.Description)}";
-                g.DrawString(titleOne, new Font("微软雅黑", lableTagHeight), brushMessage, rectTitleOne, stringF);
+                g.DrawString(titleOne, tagFont, brushMessage, rectTitleOne, stringF);
 
                 ///绘制标记号
                 var rectTagNumberLable = new Rectangle(lableX, lableY + labelTitleHeight, lableTagWidth, labelTitleHeight);
                 g.DrawRectangle(p, rectTagNumberLable);
                 string tagNumberLable = "标记号 = ";
-                g.DrawString(tagNumberLable, new Font("微软雅黑", lableTagHeight), brushMessage, rectTagNumberLable, stringF);
+                g.DrawString(tagNumberLable, tagFont, brushMessage, rectTagNumberLable, stringF);
 
                 ///绘制标记号的值
                 var rectTagNumberValue = new Rectangle(lableX + lableTagWidth, lableY + labelTitleHeight, lableTagWidth, labelTitleHeight);
                 g.DrawRectangle(p, rectTagNumberValue);
                 string tagNumberValue = TagRecord.RingNumber.ToString("0000");
-                g.DrawString(tagNumberValue, new Font("微软雅黑", lableTagHeight), brushMessage, rectTagNumberValue, stringF);
+                g.DrawString(tagNumberValue, tagFont, brushMessage, rectTagNumberValue, stringF);
 
                 ///绘制里程
                 var rectMileageLable = new Rectangle(lableX + (2 * lableTagWidth), lableY + labelTitleHeight, lableTagWidth, labelTitleHeight);
                 g.DrawRectangle(p, rectMileageLable);
                 string labelMileageTitle = $"里程 = ";
-                g.DrawString(labelMileageTitle, new Font("微软雅黑", lableTagHeight), brushMessage, rectMileageLable, stringF);
+                g.DrawString(labelMileageTitle, tagFont, brushMessage, rectMileageLable, stringF);
 
                 //绘制里程值
                 var rectMileageValue = new Rectangle(lableX + (3 * lableTagWidth), lableY + labelTitleHeight, lableTagWidth, labelTitleHeight);
                 g.DrawRectangle(p, rectMileageValue);
                 string labelMileageValue = TagRecord.MiddleMileageFormatString;
                 if (labelMileage) {
-                    g.DrawString(labelMileageValue, new Font("微软雅黑", lableTagHeight), brushMessage, rectMileageValue, stringF);
+                    g.DrawString(labelMileageValue, tagFont, brushMessage, rectMileageValue, stringF);
                 }
 
                 //绘制直径
                 var rectDiameterLable = new Rectangle(lableX + (4 * lableTagWidth), lableY + labelTitleHeight, lableTagWidth, labelTitleHeight);
                 g.DrawRectangle(p, rectDiameterLable);
                 string labelDiameterTitle = $"直径 = ";
-                g.DrawString(labelDiameterTitle, new Font("微软雅黑", lableTagHeight), brushMessage, rectDiameterLable, stringF);
+                g.DrawString(labelDiameterTitle, tagFont, brushMessage, rectDiameterLable, stringF);
 
                 //绘制直径值
                 var rectDiameterValue = new Rectangle(lableX + (5 * lableTagWidth), lableY + labelTitleHeight, labelTitleWidth - (5 * lableTagWidth), labelTitleHeight);
                 g.DrawRectangle(p, rectDiameterValue);
                 string labelDiameterValue = $"{FitDiameter:0.000m}";
-                g.DrawString(labelDiameterValue, new Font("微软雅黑", lableTagHeight), brushMessage, rectDiameterValue, stringF);
+                g.DrawString(labelDiameterValue, tagFont, brushMessage, rectDiameterValue, stringF);
                 for (var i = 0; i < TagRecord.SegmentInfos.Length; i++) {
                     ///绘制环块名称
                     var rectSegmentLable = new Rectangle(lableX + (lableWidth * i), lableY + (labelTitleHeight * 2), lableWidth, labelTitleHeight);
                     g.DrawRectangle(p, rectSegmentLable);
                     string labelSegmentName = $"{TagRecord.SegmentInfos[i].Name}-{TagRecord.SegmentInfos[(i + 1) % TagRecord.SegmentInfos.Length].Name}";
-                    g.DrawString(labelSegmentName, new Font("微软雅黑", lableHeight), brushMessage, rectSegmentLable, stringF);
+                    g.DrawString(labelSegmentName, segmentFont, brushMessage, rectSegmentLable, stringF);
 
                     ///绘制环块错台信息
                     var rectSegmentDislocation = new Rectangle(lableX + (lableWidth * i), lableY + (labelTitleHeight * 3), lableWidth, labelTitleHeight);
@@ -1280,7 +1283,7 @@ namespace Talrodex.Models {
                             labelSegmentDislocationValue = $"{temFixDislocation:0mm}";
                         }
 
-                        g.DrawString(labelSegmentDislocationValue, new Font("微软雅黑", lableHeight), brushMessage, rectSegmentDislocation, stringF);
+                        g.DrawString(labelSegmentDislocationValue, segmentFont, brushMessage, rectSegmentDislocation, stringF);
                     }
                 }
 
@@ -1290,11 +1293,18 @@ namespace Talrodex.Models {
                 g.DrawRectangle(p, rectDislocation);
                 if (!double.IsNaN(RingDislocation[2])) {
                     var line5 = $"椭圆度 = {Math.Round(FitEllipseScale * 1000, 1):0.0}‰，环间最大错台位置： {RingDislocation[0]:000}-{RingDislocation[1]:000}°， 弧长= {RingDislocation[2]:0.00}m， 错台量= {RingDislocation[3]:0}mm";
-                    g.DrawString(line5, new Font("微软雅黑", lableTagHeight), brushMessage, rectDislocation, stringF);
+                    g.DrawString(line5, tagFont, brushMessage, rectDislocation, stringF);
                 }
+
+                tagFont.Dispose();
+                segmentFont.Dispose();
+                p.Dispose();
+                brushMessage.Dispose();
+                stringF.Dispose();
             }
 
             bmp.Save(orthoFile, ImageFormat.Png);
+            bmp.Dispose();
         }
 
         #endregion 封装正射影像
@@ -1493,7 +1503,7 @@ namespace Talrodex.Models {
                 for (var i = 0; i < sampleSliceList.Count; i++) {
                     var temp = sliceFitParaTmp[i];
                     var validPercent = temp[segmentCount, 3];
-                    var diameter = temp[segmentCount, 4];
+                    var diameter = temp[segmentCount, 2];
                     if (validPercent > 0.99 && diameter >= maxDiameter) {
                         selectIndex = i;
                         maxDiameter = diameter;
@@ -1505,7 +1515,7 @@ namespace Talrodex.Models {
                 for (var i = 0; i < sampleSliceList.Count; i++) {
                     var temp = sliceFitParaTmp[i];
                     var validPercent = temp[segmentCount, 3];
-                    var diameter = temp[segmentCount, 4];
+                    var diameter = temp[segmentCount, 2];
                     if (validPercent >= 0.9 && diameter >= maxDiameter) {
                         selectIndex = i;
                         maxDiameter = diameter;
@@ -1531,7 +1541,7 @@ namespace Talrodex.Models {
                     var temp = sliceFitParaTmp[i];
                     var diameter = temp[segmentCount, 2];
                     var validPercent = temp[segmentCount, 3];
-                    if (validPercent >= 0.9 && i != defaultSliceNumber && !double.IsNaN(diameter)) {
+                    if (validPercent >= 0.9 && i != selectIndex && !double.IsNaN(diameter)) {
                         diameterList.Add(diameter);
                     }
                 }
@@ -1555,6 +1565,10 @@ namespace Talrodex.Models {
                 FitDiameterDiff = Math.Round(FitDiameter - TagRecord.DefDiameter, 4);
                 DiameterLeftIntersectPoint = leftIntersectPointArray[selectIndex];
                 DiameterRightIntersectPoint = rightIntersectPointArray[selectIndex];
+                //衬砌环块的固有错台取所选断面的结果
+                for (var i = 0; calculateSegmentDislocation && i < segmentCount; i++) {
+                    Dislocation[TagRecord.SegmentInfos[i].Index] = selectSlice[i, 4];
+                }
 
                 var coordXy = sliceCoordXyTmp[selectIndex];
                 List<double> xList = new(), yList = new();
@@ -1820,12 +1834,12 @@ namespace Talrodex.Models {
             for (var i = Convert.ToInt32(270); i < 630; i++) {
                 var newAngle = i % 360;
                 if (!double.IsNaN(ringDislocation[newAngle])) {
-                    if (newAngle > 270) {
+                    if (newAngle >= 270) {
                         minCircle = i - 360;
                         break;
                     }
 
-                    minCircle = i;
+                    minCircle = newAngle;
                     break;
                 }
             }
@@ -2110,8 +2124,8 @@ namespace Talrodex.Models {
                             var newXEnd = (int)(temImageBgLeft + image.Width * 0.1);
                             var newXCenter = (int)(temImageBgLeft);
 
-                            var beginY = Math.Min((int)(300 + (bitmap.Height * 0.5) + ((cirAngleB / 180.0) * Math.PI * lt.DefDiameter * 0.5 / 0.0015)), image.Height + 300);
-                            var endY = Math.Max((int)(300 + (bitmap.Height * 0.5) + ((cirAngleE / 180.0) * Math.PI * lt.DefDiameter * 0.5 / 0.0015)), 300);
+                            var beginY = Math.Max((int)(300 + (image.Height * 0.5) - ((cirAngleB / 180.0) * Math.PI * lt.DefDiameter * 0.5 / 0.0015)), 300);
+                            var endY = Math.Min((int)(300 + (image.Height * 0.5) - ((cirAngleE / 180.0) * Math.PI * lt.DefDiameter * 0.5 / 0.0015)), image.Height + 300);
                             var beginPoint = new System.Drawing.Point(newX, beginY);
                             var beginPointBottom = new System.Drawing.Point(newX, endY);
                             var endPoint = new System.Drawing.Point(newXEnd, beginY);
@@ -2239,7 +2253,9 @@ namespace Talrodex.Models {
                         g.DrawString(dateTime.ToString("yyyy-MM-dd"), new Font("宋体", (int)(50 * labelScale)), Brushes.Black, dateRect, sformat);
                     }
                     if (imageScale < 1) {
-                        bitmap = new Bitmap(bitmap, new Size((int)(realWidth * imageScale), (int)(realHeight * imageScale)));
+                        using (var fullBitmap = bitmap) {
+                            bitmap = new Bitmap(fullBitmap, new Size((int)(realWidth * imageScale), (int)(realHeight * imageScale)));
+                        }
                         bitmap.SetResolution(96, 96);
                     }
                     if (imageFormat.Equals("bmp")) {
@@ -2254,11 +2270,12 @@ namespace Talrodex.Models {
                         bitmap.Save(imageFullFile, ImageFormat.Png);
                     }
                     if (!imageFormat.Equals("bmp") && !imageFormat.Equals("png")) {
-                        var newFile = $"{headText}{startTag?.StartMileageFormatString}-{endTag?.EndMileageFormatString}({startTag?.RingNumber:0000}-{endTag?.RingNumber:0000}){imageFormat}";
+                        var newFile = $"{headText}{startTag?.StartMileageFormatString}-{endTag?.EndMileageFormatString}({startTag?.RingNumber:0000}-{endTag?.RingNumber:0000}).{imageFormat}";
                         string imageFullFile = Path.Combine(imageDir, newFile);
                         bitmap.Save(imageFullFile, ImageFormat.Tiff);
                     }
                     bitmap.Dispose();
+                    tmpImageList.ForEach(image => image.Dispose());
                     tmpImageList.Clear();
                     tmpTagList.Clear();
                     tmpRingList.Clear();

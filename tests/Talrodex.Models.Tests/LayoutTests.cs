@@ -159,6 +159,33 @@ namespace Talrodex.Models.Tests
             Assert.Equal("", output.ToString());
         }
 
+        [Fact]
+        public void MergeMetroCircleOrthoImagesMarksTheRingDislocationWhereItIs()
+        {
+            var project = NewProject();
+            var tags = new[] { RingTag(1, 0, 0), RingTag(2, 1.2, 60) };
+            foreach (var tag in tags)
+            {
+                tag.DefDiameter = 0.3; //the whole circle is 628 rows at 1.5 mm
+                using (var bitmap = new Bitmap(100, 628))
+                {
+                    bitmap.Save(Path.Combine(project.ImageDirectory.FullName, $"{tag.StartMileageFormatString}_{tag.RingNumber:0000}.png"), ImageFormat.Png);
+                }
+                //100°-150° clockwise from the crown: the lower right, rows 352-439 (the right side is the upper half)
+                var dislocation = tag.RingNumber == 1 ? new[] { 150.0, 100, 0.5, 20 } : new[] { double.NaN, double.NaN, double.NaN, double.NaN };
+                File.WriteAllText(Path.Combine(project.SliceDirectory.FullName, $"{tag.StartMileageFormatString}_{tag.RingNumber:0000}.rls"), JsonConvert.SerializeObject(new { TagRecord = tag, RingDislocation = dislocation }));
+            }
+            CaptureConsole("");
+
+            MetroCircleRing.BatchMergeMetroCircleOrthoImages(project, "", "", new DateTime(2024, 5, 6), 2, 1, "bmp", true);
+
+            using (var merged = new Bitmap(Path.Combine(project.ImageDirectory.FullName, "K0+000.000-K0+002.400(0001-0002).bmp")))
+            {
+                Assert.Equal(Color.DarkOrange.ToArgb(), merged.GetPixel(190, 396).ToArgb()); //the mark 10 px before the end of the ring's image
+                Assert.NotEqual(Color.DarkOrange.ToArgb(), merged.GetPixel(190, 832).ToArgb()); //not on the left side
+            }
+        }
+
         private static ProjectDirectory ProjectWithPointClouds(out string[] clouds, out string annotation)
         {
             var project = NewProject();

@@ -77,10 +77,10 @@ namespace Talrodex.Models.Tests
             return new ScannerWorkStatus { ScanRadInterval = 1, SaveTrackBaltImage = true, SaveTunnelImage = true, RightTrackEndIndex = 70 };
         }
 
-        private static void ProcessMetro(ProjectDirectory project, string parallel)
+        private static void ProcessMetro(ProjectDirectory project, string parallel, ScannerWorkStatus status = null)
         {
             Console.SetIn(new StringReader(parallel));
-            MetroCircleRing.BatchProcessMetroCircleScanFile(project, MetroStatus(), Segments(), new Point2D(0, -0.4), 1.435, true, true, false,
+            MetroCircleRing.BatchProcessMetroCircleScanFile(project, status ?? MetroStatus(), Segments(), new Point2D(0, -0.4), 1.435, true, true, false,
                 1.5, 0.008, 360, 360, 0.01, 0);
         }
 
@@ -123,6 +123,28 @@ namespace Talrodex.Models.Tests
         }
 
         [Fact]
+        public void MetroRingsWithoutTheTrackBedAndTheLowerRightWallStillFindTheDislocation()
+        {
+            var project = ScanMetroRings();
+            var status = MetroStatus();
+            status.IsFilterTrackBalt = true;
+            status.RightTrackBaltIndex = 125; //the wall from just above the right end of the horizontal diameter
+            status.LeftTrackBaltIndex = 288; //to the left end of the track bed
+            var factory = new ScannerReaderFactory(project.ScanDirectory, status);
+            factory.TagList[0].ScanPointNumber = 360; //as the batch sets it
+            var ring = new MetroCircleRing(factory, factory.TagList[0], factory.TagList[1], project, new Point2D(0, -0.4), 1.435, Segments());
+            Assert.Equal(288 - 125 + 1, ring.Slices[0].Coord2D.RowCount);
+            Assert.NotEqual(0, ring.Slices[0].Intensity.Last()); //the beam at the left index, not an empty point
+            Console.SetOut(new StringWriter());
+
+            ProcessMetro(project, "n\n", status);
+
+            var rings = project.SliceDirectory.GetFiles("*.rls").OrderBy(f => f.Name).Select(f => MetroCircleRing.DeserializeFromRls(f.FullName)).ToArray();
+            Assert.InRange(rings[2].RingDislocation[3], 8, 20);
+            Assert.True(rings[2].RingDislocation[2] >= 1.5);
+        }
+
+        [Fact]
         public void MetroRingsWithoutScanFilesSayWhatIsMissing()
         {
             var project = new ProjectDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString()));
@@ -159,6 +181,37 @@ namespace Talrodex.Models.Tests
             Assert.NotSame(ring, clone);
             Assert.Equal(ring.FitDiameter, clone.FitDiameter);
             Assert.Same(ring.TagRecord, clone.TagRecord);
+        }
+
+        [Fact]
+        public void RingWhoseMiddleSliceFitsBadlyTakesTheWidestWellFittedSliceAndItsSegmentSteps()
+        {
+            var project = Scan(new TunnelModel { JointAngles = Joints, JointStep = (0, 2, 0.005) }, 1, 0);
+            var status = MetroStatus();
+            status.SaveTrackBaltImage = false;
+            var factory = new ScannerReaderFactory(project.ScanDirectory, status);
+            var ring = new MetroCircleRing(factory, factory.TagList[0], factory.TagList[1], project, new Point2D(0, -0.4), 1.435, Segments());
+            void NoReturns(Slice slice, Func<double, double, bool> where)
+            {
+                for (var i = 0; i < slice.Coord2D.RowCount; i++)
+                {
+                    if (where(slice.Coord2D[i, 0], slice.Coord2D[i, 1]))
+                    {
+                        slice.Coord2D[i, 0] = slice.Coord2D[i, 1] = 0;
+                    }
+                }
+            }
+            //the first sample slice (1/10) reads 4.7 mm wider and has no returns low on the right wall (fewer points fitted);
+            //the middle one has none at its horizontal diameter
+            var first = ring.Slices[(int)(ring.Slices.Count * 0.1)];
+            first.Coord2D = first.Coord2D * (1 + 0.0047 / 5.5);
+            NoReturns(first, (x, y) => x > 0 && y > -0.3 && y < 0.5);
+            NoReturns(ring.Slices[(int)(ring.Slices.Count * 0.5)], (x, y) => Math.Abs(y - 1.6) < 0.2);
+
+            ring.Process(false, 0, 0, null, true);
+
+            Assert.InRange(ring.FitDiameter, 5.504, 5.5055); //that slice alone: 4.7 mm off the mean of the others
+            Assert.InRange(ring.Dislocation[2], 0.002, 0.006); //the key segment's step seen by that slice
         }
 
         [Fact]

@@ -50,6 +50,8 @@ namespace Talrodex.Models.Tests
             Assert.Equal(5.52, loaded.FitEllipseRa);
             Assert.Equal(5.48, loaded.FitEllipseRb);
             Assert.Equal(Math.Round(0.04 / 5.5, 4), loaded.FitEllipseScale);
+            Assert.Equal(5.52, loaded.SliceFitPara[2][3, 2]); //the table keeps the new diameters, not the old 5.51/5.49
+            Assert.Equal(5.48, loaded.SliceFitPara[2][3, 3]);
         }
 
         [Fact]

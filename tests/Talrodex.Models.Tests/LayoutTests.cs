@@ -137,6 +137,12 @@ namespace Talrodex.Models.Tests
 
             Assert.Equal(new Size(40 * 2 + 200, 60 + 600), SizeOf(Path.Combine(project.TrackDirectory.FullName, "1号线K0+000.000-K0+002.400.tiff")));
             Assert.Equal(new Size(40 * 2 + 200, 60 + 600), SizeOf(Path.Combine(project.TrackDirectory.FullName, "1号线K0+002.400-K0+003.600.tiff")));
+
+            //the last ring's image missing (another's in its place): the rings before it are merged all the same
+            File.Delete(Path.Combine(project.TrackDirectory.FullName, "K0+002.400_0003.png"));
+            WriteImage(Path.Combine(project.TrackDirectory.FullName, "K0+003.600_0004.png"), Color.DimGray);
+            TrackBalt.BatchMergeTrackBaltImages(project, "2号线", new DateTime(2024, 5, 6), "张三", 3);
+            Assert.Equal(new Size(40 * 3 + 200, 60 + 600), SizeOf(Path.Combine(project.TrackDirectory.FullName, "2号线K0+000.000-K0+002.400.tiff")));
         }
 
         [Fact]

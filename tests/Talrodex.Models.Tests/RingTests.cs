@@ -245,6 +245,13 @@ namespace Talrodex.Models.Tests
             Assert.InRange(Grey(file, 600, 1099 + 750), 200, 240); //the right rail's head, 0.72-0.79 m out
             Assert.InRange(Grey(file, 600, 1099 - 1 - 750), 200, 240); //the left rail's head
             Assert.InRange(Grey(file, 600, 1099 + 300), 75, 105); //the bed
+
+            //an end index past the line's points: the failure is told
+            var output = new StringWriter();
+            Console.SetOut(output);
+            status.RightTrackEndIndex = 400;
+            TrackBalt.SaveTrackBaltImage(slices, factory.TagList[1], status, project.TrackDirectory, new Point2D(0, -0.4), 1.435);
+            Assert.Contains("制作轨道影像失败", output.ToString());
         }
     }
 }

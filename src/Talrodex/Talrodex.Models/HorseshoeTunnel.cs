@@ -23,6 +23,7 @@ namespace Talrodex.Models
             if (!Directory.Exists(scanDirectory.FullName))
             {
                 YMessageBox.ShowWindow("未导入扫描文件或无法识别读取！请检查！", true);
+                return;
             }
             var tagList = Tag.InterpolateTagByMileage(Tag.LoadTagFile(scanDirectory, scannerWorkStatus.ScanOrder), scannerWorkStatus.MileageOrder, startMileage, endMileage, intervalOfMileage);
             if (tagList != null && !tagList.Any())
@@ -81,6 +82,7 @@ namespace Talrodex.Models
                     if ((long)imageWidth * imageHeight > 0x20000000L)
                     {
                         YMessageBox.ShowWindow($"拼接后影像文件大于2Gb，请减少单幅影像的标记号数量！", true);
+                        images.ForEach(img => img.Dispose());
                         return;
                     }
 
@@ -103,7 +105,9 @@ namespace Talrodex.Models
                             var tag = (tags != null) ? tags.FirstOrDefault(t => t.RingNumber == ringNumber) : null;
                             if (tag != null)
                             {
-                                graphics.DrawString(tag.MiddleMileageFormatString, new Font("微软雅黑", 30), Brushes.Black, rectangle, new StringFormat() { Alignment = StringAlignment.Center });
+                                using (Font ringFont = new Font("微软雅黑", 30))
+                                using (StringFormat ringFormat = new StringFormat() { Alignment = StringAlignment.Center })
+                                    graphics.DrawString(tag.MiddleMileageFormatString, ringFont, Brushes.Black, rectangle, ringFormat);
                                 if (j == 0)
                                 {
                                     exportFileNameBegin = tag.StartMileageFormatString;
@@ -114,7 +118,9 @@ namespace Talrodex.Models
                                 }
                             }
                             else
-                                graphics.DrawString(ringNumString, new Font("微软雅黑", 30), Brushes.Black, rectangle, new StringFormat() { Alignment = StringAlignment.Near });
+                                using (Font ringFont = new Font("微软雅黑", 30))
+                                using (StringFormat ringFormat = new StringFormat() { Alignment = StringAlignment.Near })
+                                    graphics.DrawString(ringNumString, ringFont, Brushes.Black, rectangle, ringFormat);
 
                             sumWidth += ringImage.Width;
                         }
@@ -163,7 +169,8 @@ namespace Talrodex.Models
 
                     if (imageScale < 1.00)
                     {
-                        bitmap = new Bitmap(bitmap, new Size((int)(imageWidth * imageScale), (int)(imageHeight * imageScale)));
+                        using (Bitmap fullBitmap = bitmap)
+                            bitmap = new Bitmap(fullBitmap, new Size((int)(imageWidth * imageScale), (int)(imageHeight * imageScale)));
                         bitmap.SetResolution(96f, 96f);
                     }
 
@@ -185,6 +192,7 @@ namespace Talrodex.Models
                             break;
                     }
                     bitmap.Dispose();
+                    images.ForEach(img => img.Dispose());
                     images.Clear();
                 }
             }

@@ -195,7 +195,7 @@ namespace Talrodex.Models
             if (hasCatenay)
             {
                 var orderedPts = topPts.OrderBy(pt => pt.Y).ToList();
-                for (int i = 0; i < orderedPts.Count - 11; i++)
+                for (int i = 0; i <= orderedPts.Count - 10; i++)
                 {
                     var lowerPts = orderedPts.GetRange(i, 5);
                     var upperPts = orderedPts.GetRange(i + 5, 5);
@@ -302,6 +302,7 @@ namespace Talrodex.Models
             }
             catch (Exception e)
             {
+                YMessageBox.ShowWindow($"制作轨道影像失败！\n{e.Message}", true);
             }
             return outputImg;
         }
@@ -335,6 +336,8 @@ namespace Talrodex.Models
                 }
                 //影像保存
                 outputImg.Save(outputPath, ImageFormat.Png);
+                if (outputImg != EmptyTrackImage)
+                    outputImg.Dispose();
             }
         }
 
@@ -373,7 +376,10 @@ namespace Talrodex.Models
                     var img = Image.FromFile(imgPath);
                     images.Add(img);
                     tags.Add(circleRing.TagRecord);
-
+                }
+                //无配对影像的环也可结束一组
+                if (images.Count > 0)
+                {
                     bool isOne = true;
                     if (i < circleRings.Count() - 1)
                     {
@@ -435,11 +441,14 @@ namespace Talrodex.Models
 
                                 var zoomP1 = new Point(100 + j * a_width, 300 + a_height);
                                 var zoomP2 = new Point(100 + j * a_width, 330 + a_height);
-                                g.DrawLine(new Pen(Brushes.Blue, 3), zoomP1, zoomP2);
+                                using (var zoomPen = new Pen(Brushes.Blue, 3))
+                                    g.DrawLine(zoomPen, zoomP1, zoomP2);
 
                                 var zoomSF = new StringFormat();
                                 zoomSF.Alignment = StringAlignment.Near;
-                                g.DrawString(tag.MiddleMileageFormatString, new Font("宋体", 20), Brushes.Black, rectangleF_zoom, zoomSF);
+                                using (zoomSF)
+                                using (var zoomFont = new Font("宋体", 20))
+                                    g.DrawString(tag.MiddleMileageFormatString, zoomFont, Brushes.Black, rectangleF_zoom, zoomSF);
 
                             }
 
@@ -454,7 +463,7 @@ namespace Talrodex.Models
                             RectangleF rectangle = new RectangleF((int)(width * 0.4), 80, (int)(width * 0.3), 200);
                             var topSf = new StringFormat();
                             topSf.Alignment = StringAlignment.Center;
-                            g.DrawString(top_text, new Font("黑体", 100), Brushes.Black, rectangle);
+                            g.DrawString(top_text, new Font("黑体", 100), Brushes.Black, rectangle, topSf);
 
                             var pen = new Pen(Brushes.Blue, 3);
                             var mainSf = new StringFormat();
@@ -530,6 +539,7 @@ namespace Talrodex.Models
                         composite.Save(outputPath, System.Drawing.Imaging.ImageFormat.Tiff);
                         composite.Dispose();
 
+                        images.ForEach(image => image.Dispose());
                         images.Clear();
                         tags.Clear();
                     }

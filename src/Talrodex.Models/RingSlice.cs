@@ -2035,14 +2035,16 @@ namespace Talrodex.Models {
                 //查找影像
                 var filePath = images.FirstOrDefault(f => Path.GetFileNameWithoutExtension(f.FullName).Contains(sourceRing.TagRecord.StartMileageFormatString)
                 || Path.GetFileNameWithoutExtension(f.FullName).Contains(sourceRing.TagRecord.RingNumber.ToString("0000")))?.FullName;
-                if (filePath == null) {//如果当前环片正射影像图片不存在则跳过
+                if (filePath == null && tmpImageList.Count == 0) {//如果当前环片正射影像图片不存在且无待合并影像则跳过
                     continue;
                 }
 
-                System.Drawing.Image ringImage = System.Drawing.Image.FromFile(filePath);
-                tmpImageList.Add(ringImage);
-                tmpTagList.Add(sourceRing.TagRecord);
-                tmpRingList.Add(sourceRing);
+                if (filePath != null) {//无影像的环也可结束一组
+                    System.Drawing.Image ringImage = System.Drawing.Image.FromFile(filePath);
+                    tmpImageList.Add(ringImage);
+                    tmpTagList.Add(sourceRing.TagRecord);
+                    tmpRingList.Add(sourceRing);
+                }
                 var isContinuous = true;
                 if (i < (segedRings.Count() - 1)) {
                     var next = segedRings[i + 1];

@@ -163,6 +163,12 @@ namespace Talrodex.Models.Tests
             Assert.Equal(new Size(40 * 2 + 200, 60 + 600), SizeOf(Path.Combine(project.ImageDirectory.FullName, "1号线K0+002.400-K0+003.600(0003-0003).png")));
             Assert.Equal(3, project.GetOrderdSingleOrthoImageFiles().Length);
             Assert.Equal("", output.ToString());
+
+            //the last ring's image missing (another's in its place): the rings before it are merged all the same
+            File.Delete(Path.Combine(project.ImageDirectory.FullName, "K0+002.400_0003.png"));
+            WriteImage(Path.Combine(project.ImageDirectory.FullName, "K0+003.600_0004.png"), Color.SlateGray);
+            MetroCircleRing.BatchMergeMetroCircleOrthoImages(project, "2号线", "张三", new DateTime(2024, 5, 6), 3, 1, "png");
+            Assert.True(File.Exists(Path.Combine(project.ImageDirectory.FullName, "2号线K0+000.000-K0+002.400(0001-0002).png")));
         }
 
         [Fact]

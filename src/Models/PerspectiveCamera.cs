@@ -679,13 +679,12 @@ namespace Talrodex.Models
                     image = nextImage; //本次循环完成后，重新开始循环
                     ProgressChanged?.Invoke(new Progress() { Complete = totalCount - fileQueue.Count, Total = totalCount, CurrentFile = Path.GetFileName(fileFullName1) }); //汇报渲染进度
                 }
-                videoFileWriter.Close();
             }
             finally
             {
                 image.Dispose();
                 bitmap.Dispose();
-                videoFileWriter.Close(); //出错时也关闭视频文件
+                videoFileWriter.Close(); //关闭视频文件，出错时也关闭
             }
         }
 

@@ -179,14 +179,14 @@ namespace ScannerStandIn
         }
 
         /// <summary>Range and intensity of one beam at a mileage; range 0 where nothing returns.</summary>
-        private static (double, int) Measure(TunnelModel t, ScanRun run, double mileage, double angle)
+        private static (double, int) Measure(TunnelModel tunnel, ScanRun run, double mileage, double angle)
         {
             var rad = angle * Math.PI / 180;
             var dx = Math.Sin(rad);
             var dy = -Math.Cos(rad);
-            var ring = (int)Math.Floor((mileage - run.FirstJointMileage) / t.RingWidth);
-            var inRing = mileage - run.FirstJointMileage - ring * t.RingWidth;
-            var nearRingJoint = inRing < 0.01 || inRing > t.RingWidth - 0.01;
+            var ring = (int)Math.Floor((mileage - run.FirstJointMileage) / tunnel.RingWidth);
+            var inRing = mileage - run.FirstJointMileage - ring * tunnel.RingWidth;
+            var nearRingJoint = inRing < 0.01 || inRing > tunnel.RingWidth - 0.01;
             var best = double.MaxValue;
             var intensity = 0;
             void Hit(double distance, int value)
@@ -198,30 +198,30 @@ namespace ScannerStandIn
                 }
             }
 
-            if (t.Outline != null)
+            if (tunnel.Outline != null)
             {
-                for (var i = 0; i < t.Outline.Length; i++)
+                for (var i = 0; i < tunnel.Outline.Length; i++)
                 {
-                    var a = t.Outline[i];
-                    var b = t.Outline[(i + 1) % t.Outline.Length];
+                    var a = tunnel.Outline[i];
+                    var b = tunnel.Outline[(i + 1) % tunnel.Outline.Length];
                     Hit(RaySegment(dx, dy, a[0], a[1], b[0], b[1]), nearRingJoint ? 60 : 150);
                 }
             }
             else
             {
-                var cx = t.CenterX;
-                var cy = t.CenterY;
-                var radius = t.Diameter / 2;
-                if (t.RingShift?.Ring == ring)
+                var cx = tunnel.CenterX;
+                var cy = tunnel.CenterY;
+                var radius = tunnel.Diameter / 2;
+                if (tunnel.RingShift?.Ring == ring)
                 {
-                    cx += t.RingShift.Value.Dx;
-                    cy += t.RingShift.Value.Dy;
+                    cx += tunnel.RingShift.Value.Dx;
+                    cy += tunnel.RingShift.Value.Dy;
                 }
                 // the angle of the hit point around the centre, counted like the beams
                 var d0 = RayCircle(dx, dy, cx, cy, radius);
                 var around = (Math.Atan2(dx * d0 - cx, -(dy * d0 - cy)) * 180 / Math.PI + 360) % 360;
-                var joints = t.JointAngles.OrderBy(j => j).ToArray();
-                if (t.JointStep is { } step && step.Ring == ring)
+                var joints = tunnel.JointAngles.OrderBy(j => j).ToArray();
+                if (tunnel.JointStep is { } step && step.Ring == ring)
                 {
                     var from = joints[step.Joint];
                     var to = joints[(step.Joint + 1) % joints.Length];
@@ -236,15 +236,15 @@ namespace ScannerStandIn
             // track bed, rails and catenary
             if (dy < 0)
             {
-                Hit(t.BedY / dy, 90);
+                Hit(tunnel.BedY / dy, 90);
             }
             foreach (var side in new[] { 1, -1 })
             {
-                var inner = side * t.Gauge / 2;
-                var outer = side * (t.Gauge / 2 + t.RailHeadWidth);
-                Hit(RayBox(dx, dy, Math.Min(inner, outer), t.BedY, Math.Max(inner, outer), t.RailTopY), 220);
+                var inner = side * tunnel.Gauge / 2;
+                var outer = side * (tunnel.Gauge / 2 + tunnel.RailHeadWidth);
+                Hit(RayBox(dx, dy, Math.Min(inner, outer), tunnel.BedY, Math.Max(inner, outer), tunnel.RailTopY), 220);
             }
-            if (t.Catenary is { } wire)
+            if (tunnel.Catenary is { } wire)
             {
                 Hit(RayBox(dx, dy, wire.X - 0.02, wire.Y - 0.02, wire.X + 0.02, wire.Y + 0.02), 240);
             }

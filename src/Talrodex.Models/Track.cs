@@ -323,20 +323,20 @@ namespace Talrodex.Models
             if ((object)pilePolyline3D == default(PolyLine3D) || point2D.Equals(new Point2D()))
                 return double.NaN;
 
-            PolyLine2D temppkLine = new PolyLine2D(pilePolyline3D.Vertices.Select(pile => new Point2D(pile.X, pile.Y)));
+            PolyLine2D pilePolyline2D = new PolyLine2D(pilePolyline3D.Vertices.Select(pile => new Point2D(pile.X, pile.Y)));
             var inverseMileages = new List<double>(pilePolyline3D.Vertices.Select(pile => pile.Z));
 
-            var vertices = temppkLine.Vertices.ToList();
+            var vertices = pilePolyline2D.Vertices.ToList();
             var parameter = new List<double>();
             parameter.Add(0);
             for (int i = 2; i <= vertices.Count; i++)
             {
-                double pkLine = new PolyLine2D(vertices.Take(i)).Length;
-                parameter.Add(pkLine);
+                double pkLength = new PolyLine2D(vertices.Take(i)).Length;
+                parameter.Add(pkLength);
             }
             var interpolation = CubicSpline.InterpolateAkima(parameter, inverseMileages);
 
-            Point2D closestPoint2D = temppkLine.ClosestPointTo(point2D);
+            Point2D closestPoint2D = pilePolyline2D.ClosestPointTo(point2D);
             Point2D closestPkpoint2D = vertices.OrderBy(v => v.DistanceTo(closestPoint2D)).FirstOrDefault();
 
             int idx = vertices.IndexOf(closestPkpoint2D);
@@ -345,12 +345,11 @@ namespace Talrodex.Models
             Point2D p2 = vertices.ElementAt(Math.Min(vertices.Count - 1, idx + 1));
             Point2D p = closestPoint2D;
 
-            List<Point2D> temp = vertices.Take(idx).ToList();             //桩顶点到起算点的子线画
-            double templen = 0;
-            if (temp.Count >= 2)
+            List<Point2D> precedingVertices = vertices.Take(idx).ToList();             //桩顶点到起算点的子线画
+            double precedingLength = 0;
+            if (precedingVertices.Count >= 2)
             {
-                PolyLine2D t01 = new PolyLine2D(temp);
-                templen = t01.Length;
+                precedingLength = new PolyLine2D(precedingVertices).Length;
             }
 
             double p0p = p0.DistanceTo(p);
@@ -364,9 +363,9 @@ namespace Talrodex.Models
             if(p0p<1e-5)
                 inverseMileage = double.NaN;
             if (Math.Abs(p0p + ppp1 - p0p1) < 1e-3)
-                inverseMileage = interpolation.Interpolate(templen + p0p);
+                inverseMileage = interpolation.Interpolate(precedingLength + p0p);
             if (Math.Abs(p1p + pp2 - p1p2) < 1e-3)
-                inverseMileage = interpolation.Interpolate(templen + p0p1 + p1p);
+                inverseMileage = interpolation.Interpolate(precedingLength + p0p1 + p1p);
             if (pp2 < 1e-5)
                 inverseMileage = double.NaN;
             return inverseMileage;

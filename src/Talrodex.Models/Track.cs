@@ -408,12 +408,11 @@ namespace Talrodex.Models
                 var tag = tags[i];
                 int minColIndex, maxColIndex;
                 Tag.CalculateUniformColIndex(scannerWorkStatus.MileageOrder, tag, tag, out minColIndex, out maxColIndex);
-                Slice p = ScannerReaderFactory.CurrentScannerReader.GetSyncSlice(minColIndex, pos, initialTransform, order, false, true);
-                double mx = Statistics.Median(p.CoordX.Take(5)), my = Statistics.Median(p.CoordY.Take(5));
+                Slice slice = ScannerReaderFactory.CurrentScannerReader.GetSyncSlice(minColIndex, pos, initialTransform, order, false, true);
+                double mx = Statistics.Median(slice.CoordX.Take(5)), my = Statistics.Median(slice.CoordY.Take(5));
 
                 double dist = 0, hz = 0, vr = 0;
-                Point2D temp = new Point2D(mx, my);
-                var xyz = p.ApplyTargetCoordTransform(initialTransform, pos, temp, ctrlPts, out dist, out hz, out vr);
+                var xyz = slice.ApplyTargetCoordTransform(initialTransform, pos, new Point2D(mx, my), ctrlPts, out dist, out hz, out vr);
 
                 Point2D p1 = new Point2D(xyz.Y, xyz.X);
                 Point2D pilePt = pos.RoutePolyline2D.ClosestPointTo(p1);
@@ -530,23 +529,23 @@ namespace Talrodex.Models
                     Tag tag = tags[i];
                     int minColIndex, maxColIndex;
                     Tag.CalculateUniformColIndex(scannerWorkStatus.MileageOrder, tag, tag, out minColIndex, out maxColIndex);
-                    Slice p = ScannerReaderFactory.CurrentScannerReader.GetSyncSlice(minColIndex, pos, initialTransform, order, false, leftHandSystem);
+                    Slice slice = ScannerReaderFactory.CurrentScannerReader.GetSyncSlice(minColIndex, pos, initialTransform, order, false, leftHandSystem);
 
                     double dist = 0, hz = 0, vr = 0;
-                    var pl = p.ApplyTargetCoordTransform(initialTransform, pos, leftTrackPoint2D, ctrlPts, out dist, out hz, out vr);
+                    var pl = slice.ApplyTargetCoordTransform(initialTransform, pos, leftTrackPoint2D, ctrlPts, out dist, out hz, out vr);
                     netDxf.Entities.Point leftRailpoint = new netDxf.Entities.Point(pl.X, pl.Y, pl.Z);
                     leftRailpoint.Layer = leftLayer;
                     leftRailpoint.Color = leftLayer.Color;
                     dxf.AddEntity(leftRailpoint);
 
-                    var pr = p.ApplyTargetCoordTransform(initialTransform, pos, rightTrackPoint2D, ctrlPts, out vr, out hz, out dist);
+                    var pr = slice.ApplyTargetCoordTransform(initialTransform, pos, rightTrackPoint2D, ctrlPts, out vr, out hz, out dist);
                     netDxf.Entities.Point rightRailpoint = new netDxf.Entities.Point(pr.X, pr.Y, pr.Z);
                     rightRailpoint.Layer = rightLayer;
                     rightRailpoint.Color = rightLayer.Color;
                     dxf.AddEntity(rightRailpoint);
 
                     Point2D temPt = new Point2D((leftTrackPoint2D.X + rightTrackPoint2D.X) * 0.5, (leftTrackPoint2D.Y + rightTrackPoint2D.Y) * 0.5);
-                    var pm = p.ApplyTargetCoordTransform(initialTransform, pos, temPt, ctrlPts, out dist, out hz, out vr);
+                    var pm = slice.ApplyTargetCoordTransform(initialTransform, pos, temPt, ctrlPts, out dist, out hz, out vr);
                     netDxf.Entities.Point centerPoint = new netDxf.Entities.Point(pm.X, pm.Y, pm.Z);
                     centerPoint.Layer = centerLayer;
                     centerPoint.Color = centerLayer.Color;

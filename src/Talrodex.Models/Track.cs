@@ -226,8 +226,8 @@ namespace Talrodex.Models
                     rightRailpoint.Color = rightLayer.Color;
                     dxf.AddEntity(rightRailpoint);
 
-                    Point2D temPt = new Point2D((leftTrackPoint2D.X + rightTrackPoint2D.X) * 0.5, (leftTrackPoint2D.Y + rightTrackPoint2D.Y) * 0.5);
-                    var mxyz = slice.ApplyTargetCoordTransform(initialTransform, pos, temPt, ctrlPts, out dist, out hz, out vr);
+                    Point2D centerTrackPoint2D = new Point2D((leftTrackPoint2D.X + rightTrackPoint2D.X) * 0.5, (leftTrackPoint2D.Y + rightTrackPoint2D.Y) * 0.5);
+                    var mxyz = slice.ApplyTargetCoordTransform(initialTransform, pos, centerTrackPoint2D, ctrlPts, out dist, out hz, out vr);
                     netDxf.Entities.Point centerPoint = new netDxf.Entities.Point(mxyz.X, mxyz.Y, mxyz.Z);
                     centerPoint.Layer = centerLayer;
                     centerPoint.Color = centerLayer.Color;
@@ -544,8 +544,8 @@ namespace Talrodex.Models
                     rightRailpoint.Color = rightLayer.Color;
                     dxf.AddEntity(rightRailpoint);
 
-                    Point2D temPt = new Point2D((leftTrackPoint2D.X + rightTrackPoint2D.X) * 0.5, (leftTrackPoint2D.Y + rightTrackPoint2D.Y) * 0.5);
-                    var pm = slice.ApplyTargetCoordTransform(initialTransform, pos, temPt, ctrlPts, out dist, out hz, out vr);
+                    Point2D centerTrackPoint2D = new Point2D((leftTrackPoint2D.X + rightTrackPoint2D.X) * 0.5, (leftTrackPoint2D.Y + rightTrackPoint2D.Y) * 0.5);
+                    var pm = slice.ApplyTargetCoordTransform(initialTransform, pos, centerTrackPoint2D, ctrlPts, out dist, out hz, out vr);
                     netDxf.Entities.Point centerPoint = new netDxf.Entities.Point(pm.X, pm.Y, pm.Z);
                     centerPoint.Layer = centerLayer;
                     centerPoint.Color = centerLayer.Color;
@@ -597,7 +597,7 @@ namespace Talrodex.Models
             if (tags is not null && !tags.Any())
                 return;
 
-            Point2D temPt = new Point2D((leftTrackPoint2D.X + rightTrackPoint2D.X) * 0.5, (leftTrackPoint2D.Y + rightTrackPoint2D.Y) * 0.5);      //拟合左右轨道的中心里程坐标
+            Point2D centerTrackPoint2D = new Point2D((leftTrackPoint2D.X + rightTrackPoint2D.X) * 0.5, (leftTrackPoint2D.Y + rightTrackPoint2D.Y) * 0.5);      //拟合左右轨道的中心里程坐标
 
             var shpPath = Path.Combine(projectDirectory.PotreeFile.FullName, "shp");        //桩记号标注导出路径
             if (!Directory.Exists(shpPath)) Directory.CreateDirectory(shpPath);
@@ -710,7 +710,7 @@ namespace Talrodex.Models
                             tmp_attributesTable.Add("mileage", mileage.ToString("0.000"));
                             tmp_attributesTable.Add("side", "center");
                             tmp_attributesTable.Add("color", "#00FF00");
-                            tmp_coordinates = new CoordinateZ(temPt.X, mileage, temPt.Y);
+                            tmp_coordinates = new CoordinateZ(centerTrackPoint2D.X, mileage, centerTrackPoint2D.Y);
                             tmp_pointDtm = factory.CreatePoint(tmp_coordinates);
                             tmp_geometryDtm = shpWriter.Factory.CreateGeometry(tmp_pointDtm);
                             features.Add(new Feature(tmp_geometryDtm, tmp_attributesTable));
@@ -746,7 +746,7 @@ namespace Talrodex.Models
                             tmp_geometryDtm = shpWriter.Factory.CreateGeometry(tmp_pointDtm);
                             features.Add(new Feature(tmp_geometryDtm, tmp_attributesTable));
 
-                            var center = CoordTransform.Apply(temPt, initialTransform, syncSlice, true);
+                            var center = CoordTransform.Apply(centerTrackPoint2D, initialTransform, syncSlice, true);
 
                             tmp_attributesTable = new AttributesTable();
                             tmp_attributesTable.Add("mileage", mileage.ToString("0.000"));

@@ -451,14 +451,14 @@ namespace Talrodex.Models
                 dxf.AddEntity(point);
             }
 
-            var inverseMileages = InitialPileTag(projectDirectory, scannerWorkStatus,pos, initialTransform);
-            if ((object)inverseMileages == null)
+            var pilePolyline3D = InitialPileTag(projectDirectory, scannerWorkStatus,pos, initialTransform);
+            if ((object)pilePolyline3D == null)
                 return;
-            for (int i = 0; i < inverseMileages.VertexCount - 1; i++)
+            for (int i = 0; i < pilePolyline3D.VertexCount - 1; i++)
             {
-                var p0 = inverseMileages.Vertices.ElementAt(i);
+                var p0 = pilePolyline3D.Vertices.ElementAt(i);
                 p0 = new Point3D(p0.Y, p0.X, p0.Z);
-                var p1 = inverseMileages.Vertices.ElementAt(i + 1);
+                var p1 = pilePolyline3D.Vertices.ElementAt(i + 1);
                 p1 = new Point3D(p1.Y, p1.X, p1.Z);
                 double mileage = p0.Z;
 

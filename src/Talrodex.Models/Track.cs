@@ -603,12 +603,12 @@ namespace Talrodex.Models
             if (!Directory.Exists(shpPath)) Directory.CreateDirectory(shpPath);
             var shpFilePath = Path.Combine(shpPath, $"track.shp");
             var path = Path.GetTempFileName();
-            var ctype = 1393;
+            var srid = 1393;
 
             //声明一个PrecisionModel和SRID, 为了后面创建factory用
             CoordinateSequenceFactory csFactory = new DotSpatialAffineCoordinateSequenceFactory(Ordinates.XYZ);
             GeometryFactory factory = new GeometryFactory(new PrecisionModel(PrecisionModels.Floating),
-                ctype, csFactory);
+                srid, csFactory);
             ShapefileWriter shpWriter = new ShapefileWriter(factory, path, ShapeGeometryType.PointZ);
             ShapefileDataWriter dtWriter = new ShapefileDataWriter(shpFilePath, factory);
 

@@ -719,8 +719,7 @@ namespace Talrodex.Models
 
                         if (pos is not null && initialTransform is not null)
                         {
-                            double mileageOfTag = mileage;
-                            var syncSlice = pos.InterpolateAtMileage(mileageOfTag);
+                            var syncSlice = pos.InterpolateAtMileage(mileage);
 
                             var left = CoordTransform.Apply(leftTrackPoint2D, initialTransform, syncSlice, true);
                             Coordinate tmp_coordinates;

@@ -107,8 +107,7 @@ namespace Talrodex.Models
             cs.SetFont(font);
             var cell = rowt.CreateCell(0);
             cell.CellStyle = cs;
-            string rowValue = "轨道三维坐标";
-            cell.SetCellValue(rowValue);
+            cell.SetCellValue("轨道三维坐标");
             sheet.AddMergedRegion(new NPOI.SS.Util.CellRangeAddress(0, 0, 0, 12));
             //分割线
             cs = wk.CreateCellStyle();
@@ -244,8 +243,7 @@ namespace Talrodex.Models
                     mTextH.Position = new netDxf.Vector3(mxyz.X, mxyz.Y, 0);
                     dxf.AddEntity(mTextH);
 
-                    dis = mxyz.Z;
-                    MText mTextD = new MText(dis.ToString("0.0000m"));
+                    MText mTextD = new MText(mxyz.Z.ToString("0.0000m"));
                     mTextD.Layer = heightLayer;
                     mTextD.Height = 0.025;
                     mTextD.Position = new netDxf.Vector3(mxyz.X, mxyz.Y, 0);

@@ -196,7 +196,7 @@ namespace Talrodex.Models
                 }
 
 
-                double dist = 0, hz = 0, vr = 0;
+                double azimuth = 0, longitudinalSlope = 0, crossSlope = 0;
                 int rowindex = 3;
                 //依据GPS时间判断
                 int syncIndex = 0;
@@ -226,20 +226,20 @@ namespace Talrodex.Models
                     dxf.AddEntity(rightRailpoint);
 
                     Point2D centerTrackPoint2D = new Point2D((leftTrackPoint2D.X + rightTrackPoint2D.X) * 0.5, (leftTrackPoint2D.Y + rightTrackPoint2D.Y) * 0.5);
-                    var mxyz = slice.ApplyTargetCoordTransform(initialTransform, pos, centerTrackPoint2D, ctrlPts, out dist, out hz, out vr);
+                    var mxyz = slice.ApplyTargetCoordTransform(initialTransform, pos, centerTrackPoint2D, ctrlPts, out azimuth, out longitudinalSlope, out crossSlope);
                     netDxf.Entities.Point centerPoint = new netDxf.Entities.Point(mxyz.X, mxyz.Y, mxyz.Z);
                     centerPoint.Layer = centerLayer;
                     centerPoint.Color = centerLayer.Color;
                     dxf.AddEntity(centerPoint);
 
-                    double centerH = Math.Round(Math.Sin(vr / 180 * Math.PI) * 1000, 1);
-                    double centerV = Math.Round(Math.Sin(hz / 180 * Math.PI) * 1000, 1);
+                    double centerH = Math.Round(Math.Sin(crossSlope / 180 * Math.PI) * 1000, 1);
+                    double centerV = Math.Round(Math.Sin(longitudinalSlope / 180 * Math.PI) * 1000, 1);
                     string tempH = "H = " + centerH.ToString("0.0") + "‰";
                     string tempV = "V = " + centerV.ToString("0.0") + "‰";
                     MText mTextH = new MText(tempH + "," + tempV);
                     mTextH.Layer = dimLayer;
                     mTextH.Height = 0.025;
-                    mTextH.Rotation = Math.Abs(270 - dist);
+                    mTextH.Rotation = Math.Abs(270 - azimuth);
                     mTextH.Position = new netDxf.Vector3(mxyz.X, mxyz.Y, 0);
                     dxf.AddEntity(mTextH);
 
@@ -409,8 +409,8 @@ namespace Talrodex.Models
                 Slice slice = ScannerReaderFactory.CurrentScannerReader.GetSyncSlice(minColIndex, pos, initialTransform, order, false, true);
                 double mx = Statistics.Median(slice.CoordX.Take(5)), my = Statistics.Median(slice.CoordY.Take(5));
 
-                double dist = 0, hz = 0, vr = 0;
-                var xyz = slice.ApplyTargetCoordTransform(initialTransform, pos, new Point2D(mx, my), ctrlPts, out dist, out hz, out vr);
+                double azimuth = 0, longitudinalSlope = 0, crossSlope = 0;
+                var xyz = slice.ApplyTargetCoordTransform(initialTransform, pos, new Point2D(mx, my), ctrlPts, out azimuth, out longitudinalSlope, out crossSlope);
 
                 Point2D p1 = new Point2D(xyz.Y, xyz.X);
                 Point2D pilePt = pos.RoutePolyline2D.ClosestPointTo(p1);
@@ -529,21 +529,21 @@ namespace Talrodex.Models
                     Tag.CalculateUniformColIndex(scannerWorkStatus.MileageOrder, tag, tag, out minColIndex, out maxColIndex);
                     Slice slice = ScannerReaderFactory.CurrentScannerReader.GetSyncSlice(minColIndex, pos, initialTransform, order, false, leftHandSystem);
 
-                    double dist = 0, hz = 0, vr = 0;
-                    var pl = slice.ApplyTargetCoordTransform(initialTransform, pos, leftTrackPoint2D, ctrlPts, out dist, out hz, out vr);
+                    double azimuth = 0, longitudinalSlope = 0, crossSlope = 0;
+                    var pl = slice.ApplyTargetCoordTransform(initialTransform, pos, leftTrackPoint2D, ctrlPts, out azimuth, out longitudinalSlope, out crossSlope);
                     netDxf.Entities.Point leftRailpoint = new netDxf.Entities.Point(pl.X, pl.Y, pl.Z);
                     leftRailpoint.Layer = leftLayer;
                     leftRailpoint.Color = leftLayer.Color;
                     dxf.AddEntity(leftRailpoint);
 
-                    var pr = slice.ApplyTargetCoordTransform(initialTransform, pos, rightTrackPoint2D, ctrlPts, out vr, out hz, out dist);
+                    var pr = slice.ApplyTargetCoordTransform(initialTransform, pos, rightTrackPoint2D, ctrlPts, out crossSlope, out longitudinalSlope, out azimuth);
                     netDxf.Entities.Point rightRailpoint = new netDxf.Entities.Point(pr.X, pr.Y, pr.Z);
                     rightRailpoint.Layer = rightLayer;
                     rightRailpoint.Color = rightLayer.Color;
                     dxf.AddEntity(rightRailpoint);
 
                     Point2D centerTrackPoint2D = new Point2D((leftTrackPoint2D.X + rightTrackPoint2D.X) * 0.5, (leftTrackPoint2D.Y + rightTrackPoint2D.Y) * 0.5);
-                    var pm = slice.ApplyTargetCoordTransform(initialTransform, pos, centerTrackPoint2D, ctrlPts, out dist, out hz, out vr);
+                    var pm = slice.ApplyTargetCoordTransform(initialTransform, pos, centerTrackPoint2D, ctrlPts, out azimuth, out longitudinalSlope, out crossSlope);
                     netDxf.Entities.Point centerPoint = new netDxf.Entities.Point(pm.X, pm.Y, pm.Z);
                     centerPoint.Layer = centerLayer;
                     centerPoint.Color = centerLayer.Color;

@@ -119,9 +119,9 @@ namespace Talrodex.Models
                         var sliceList = new List<Slice>();
                         var slice1 = ScannerReaderFactory.CurrentScannerReader.GetSyncSlice(500, pos, initialTransform, mileageOrder, true, leftHandSystem);
                         var slice2 = ScannerReaderFactory.CurrentScannerReader.GetSyncSlice(zfs.Lines - 500, pos, initialTransform, mileageOrder, true, leftHandSystem);
-                        var perLineSec = (slice2.GPSTime - slice1.GPSTime).TotalSeconds; 
+                        var sampledSeconds = (slice2.GPSTime - slice1.GPSTime).TotalSeconds; 
                         var estimateLines = zfs.Lines - 500-500; 
-                        for (int i = (int)((startDateTime.ToUniversalTime()-slice1.GPSTime).TotalSeconds/perLineSec*estimateLines); i < zfs.Lines; i++)
+                        for (int i = (int)((startDateTime.ToUniversalTime()-slice1.GPSTime).TotalSeconds/sampledSeconds*estimateLines); i < zfs.Lines; i++)
                         {
                             var slice = ScannerReaderFactory.CurrentScannerReader.GetSyncSlice(i, pos, initialTransform, mileageOrder, true, leftHandSystem);
                             if (slice == null)

@@ -97,10 +97,10 @@ namespace Talrodex.Models
                     {
                         ProgressStarted?.Invoke();
                         var totalTimeSpan = endDateTime - startDateTime;
-                        var lasFileName1 = startDateTime.ToLongTimeString() + "to" + endDateTime.ToLongTimeString();
+                        var timeRangeLasFileName = startDateTime.ToLongTimeString() + "to" + endDateTime.ToLongTimeString();
                         if (lasFileName== "")
                         {
-                            lasFilePathName = Path.Combine(projectDirectory.ScanDirectory.FullName, lasFileName1.Replace(':', '_') + ".las");
+                            lasFilePathName = Path.Combine(projectDirectory.ScanDirectory.FullName, timeRangeLasFileName.Replace(':', '_') + ".las");
                         }
                         else
                         {

@@ -267,17 +267,17 @@ namespace Talrodex.Models
                 var tagList = Tag.LoadTagFile(projectDirectory.ScanDirectory, scannerWorkStatus.ScanOrder);
                 startMileage = Math.Max(startMileage, tagList.Min(tag => tag.Mileage));
                 endMileage = Math.Min(endMileage, tagList.Max(tag => tag.Mileage));
-                var tagList2 = Tag.InterpolateTagByMileage(tagList, scannerWorkStatus.MileageOrder, startMileage, endMileage);
-                if (tagList2 == null || tagList2.Any() == false)
+                var interpolatedTags = Tag.InterpolateTagByMileage(tagList, scannerWorkStatus.MileageOrder, startMileage, endMileage);
+                if (interpolatedTags == null || interpolatedTags.Any() == false)
                 {
                     return;
                 }
 
-                File.Delete(ScanDirectoryInfo.DefaultLasFilePathName(projectDirectory.ScanFiles[tagList2.First().FileIndex].ScanFilePathName.FullName));
-                for (var i = 0; i < tagList2.Count; i++)
+                File.Delete(ScanDirectoryInfo.DefaultLasFilePathName(projectDirectory.ScanFiles[interpolatedTags.First().FileIndex].ScanFilePathName.FullName));
+                for (var i = 0; i < interpolatedTags.Count; i++)
                 {
-                    var firstTag = tagList2.ElementAtOrDefault(i);
-                    var lastTag = tagList2.ElementAtOrDefault(i + 1);
+                    var firstTag = interpolatedTags.ElementAtOrDefault(i);
+                    var lastTag = interpolatedTags.ElementAtOrDefault(i + 1);
                     try
                     {
                         if (firstTag == null || lastTag == null)

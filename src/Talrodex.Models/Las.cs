@@ -36,9 +36,9 @@ namespace Talrodex.Models
             for (int i = 1; i < rows; i++)
             {
                 var row = sheet.GetRow(i);
-                var name = row.GetCell(0).StringCellValue.ToString();
-                var sTime = row.GetCell(3).StringCellValue.ToString();
-                var eTime = row.GetCell(4).StringCellValue.ToString();
+                var name = row.GetCell(0).StringCellValue;
+                var sTime = row.GetCell(3).StringCellValue;
+                var eTime = row.GetCell(4).StringCellValue;
                 List<char> invalids = new List<char>(){'\\', '/', '*', '?', '"', '<', '>', '|', ':',' ' };
                 string new_name = invalids.Aggregate(name, (current, c) => current.Replace(c, '_'));
                 string new_sTime = invalids.Aggregate(sTime, (current, c) => current.Replace(c, '_'));

@@ -36,9 +36,9 @@ namespace Talrodex.Models
             for (int i = 1; i < rows; i++)
             {
                 var row = sheet.GetRow(i);
-                var name = row.GetCell(0).StringCellValue.ToString();
-                var sTime = row.GetCell(3).StringCellValue.ToString();
-                var eTime = row.GetCell(4).StringCellValue.ToString();
+                var name = row.GetCell(0).StringCellValue;
+                var sTime = row.GetCell(3).StringCellValue;
+                var eTime = row.GetCell(4).StringCellValue;
                 List<char> invalids = new List<char>(){'\\', '/', '*', '?', '"', '<', '>', '|', ':',' ' };
                 string new_name = invalids.Aggregate(name, (current, c) => current.Replace(c, '_'));
                 string new_sTime = invalids.Aggregate(sTime, (current, c) => current.Replace(c, '_'));
@@ -97,10 +97,10 @@ namespace Talrodex.Models
                     {
                         ProgressStarted?.Invoke();
                         var totalTimeSpan = endDateTime - startDateTime;
-                        var lasFileName1 = startDateTime.ToLongTimeString() + "to" + endDateTime.ToLongTimeString();
+                        var timeRangeLasFileName = startDateTime.ToLongTimeString() + "to" + endDateTime.ToLongTimeString();
                         if (lasFileName== "")
                         {
-                            lasFilePathName = Path.Combine(projectDirectory.ScanDirectory.FullName, lasFileName1.Replace(':', '_') + ".las");
+                            lasFilePathName = Path.Combine(projectDirectory.ScanDirectory.FullName, timeRangeLasFileName.Replace(':', '_') + ".las");
                         }
                         else
                         {
@@ -119,9 +119,9 @@ namespace Talrodex.Models
                         var sliceList = new List<Slice>();
                         var slice1 = ScannerReaderFactory.CurrentScannerReader.GetSyncSlice(500, pos, initialTransform, mileageOrder, true, leftHandSystem);
                         var slice2 = ScannerReaderFactory.CurrentScannerReader.GetSyncSlice(zfs.Lines - 500, pos, initialTransform, mileageOrder, true, leftHandSystem);
-                        var perLineSec = (slice2.GPSTime - slice1.GPSTime).TotalSeconds; 
+                        var sampledSeconds = (slice2.GPSTime - slice1.GPSTime).TotalSeconds; 
                         var estimateLines = zfs.Lines - 500-500; 
-                        for (int i = (int)((startDateTime.ToUniversalTime()-slice1.GPSTime).TotalSeconds/perLineSec*estimateLines); i < zfs.Lines; i++)
+                        for (int i = (int)((startDateTime.ToUniversalTime()-slice1.GPSTime).TotalSeconds/sampledSeconds*estimateLines); i < zfs.Lines; i++)
                         {
                             var slice = ScannerReaderFactory.CurrentScannerReader.GetSyncSlice(i, pos, initialTransform, mileageOrder, true, leftHandSystem);
                             if (slice == null)
@@ -267,17 +267,17 @@ namespace Talrodex.Models
                 var tagList = Tag.LoadTagFile(projectDirectory.ScanDirectory, scannerWorkStatus.ScanOrder);
                 startMileage = Math.Max(startMileage, tagList.Min(tag => tag.Mileage));
                 endMileage = Math.Min(endMileage, tagList.Max(tag => tag.Mileage));
-                var tagList2 = Tag.InterpolateTagByMileage(tagList, scannerWorkStatus.MileageOrder, startMileage, endMileage);
-                if (tagList2 == null || tagList2.Any() == false)
+                var interpolatedTags = Tag.InterpolateTagByMileage(tagList, scannerWorkStatus.MileageOrder, startMileage, endMileage);
+                if (interpolatedTags == null || interpolatedTags.Any() == false)
                 {
                     return;
                 }
 
-                File.Delete(ScanDirectoryInfo.DefaultLasFilePathName(projectDirectory.ScanFiles[tagList2.First().FileIndex].ScanFilePathName.FullName));
-                for (var i = 0; i < tagList2.Count; i++)
+                File.Delete(ScanDirectoryInfo.DefaultLasFilePathName(projectDirectory.ScanFiles[interpolatedTags.First().FileIndex].ScanFilePathName.FullName));
+                for (var i = 0; i < interpolatedTags.Count; i++)
                 {
-                    var firstTag = tagList2.ElementAtOrDefault(i);
-                    var lastTag = tagList2.ElementAtOrDefault(i + 1);
+                    var firstTag = interpolatedTags.ElementAtOrDefault(i);
+                    var lastTag = interpolatedTags.ElementAtOrDefault(i + 1);
                     try
                     {
                         if (firstTag == null || lastTag == null)

@@ -107,8 +107,7 @@ namespace Talrodex.Models
             cs.SetFont(font);
             var cell = rowt.CreateCell(0);
             cell.CellStyle = cs;
-            string rowValue = "轨道三维坐标";
-            cell.SetCellValue(rowValue);
+            cell.SetCellValue("轨道三维坐标");
             sheet.AddMergedRegion(new NPOI.SS.Util.CellRangeAddress(0, 0, 0, 12));
             //分割线
             cs = wk.CreateCellStyle();
@@ -197,7 +196,7 @@ namespace Talrodex.Models
                 }
 
 
-                double dist = 0, hz = 0, vr = 0;
+                double azimuth = 0, longitudinalSlope = 0, crossSlope = 0;
                 int rowindex = 3;
                 //依据GPS时间判断
                 int syncIndex = 0;
@@ -226,26 +225,25 @@ namespace Talrodex.Models
                     rightRailpoint.Color = rightLayer.Color;
                     dxf.AddEntity(rightRailpoint);
 
-                    Point2D temPt = new Point2D((leftTrackPoint2D.X + rightTrackPoint2D.X) * 0.5, (leftTrackPoint2D.Y + rightTrackPoint2D.Y) * 0.5);
-                    var mxyz = slice.ApplyTargetCoordTransform(initialTransform, pos, temPt, ctrlPts, out dist, out hz, out vr);
+                    Point2D centerTrackPoint2D = new Point2D((leftTrackPoint2D.X + rightTrackPoint2D.X) * 0.5, (leftTrackPoint2D.Y + rightTrackPoint2D.Y) * 0.5);
+                    var mxyz = slice.ApplyTargetCoordTransform(initialTransform, pos, centerTrackPoint2D, ctrlPts, out azimuth, out longitudinalSlope, out crossSlope);
                     netDxf.Entities.Point centerPoint = new netDxf.Entities.Point(mxyz.X, mxyz.Y, mxyz.Z);
                     centerPoint.Layer = centerLayer;
                     centerPoint.Color = centerLayer.Color;
                     dxf.AddEntity(centerPoint);
 
-                    double centerH = Math.Round(Math.Sin(vr / 180 * Math.PI) * 1000, 1);
-                    double centerV = Math.Round(Math.Sin(hz / 180 * Math.PI) * 1000, 1);
+                    double centerH = Math.Round(Math.Sin(crossSlope / 180 * Math.PI) * 1000, 1);
+                    double centerV = Math.Round(Math.Sin(longitudinalSlope / 180 * Math.PI) * 1000, 1);
                     string tempH = "H = " + centerH.ToString("0.0") + "‰";
                     string tempV = "V = " + centerV.ToString("0.0") + "‰";
                     MText mTextH = new MText(tempH + "," + tempV);
                     mTextH.Layer = dimLayer;
                     mTextH.Height = 0.025;
-                    mTextH.Rotation = Math.Abs(270 - dist);
+                    mTextH.Rotation = Math.Abs(270 - azimuth);
                     mTextH.Position = new netDxf.Vector3(mxyz.X, mxyz.Y, 0);
                     dxf.AddEntity(mTextH);
 
-                    dis = mxyz.Z;
-                    MText mTextD = new MText(dis.ToString("0.0000m"));
+                    MText mTextD = new MText(mxyz.Z.ToString("0.0000m"));
                     mTextD.Layer = heightLayer;
                     mTextD.Height = 0.025;
                     mTextD.Position = new netDxf.Vector3(mxyz.X, mxyz.Y, 0);
@@ -323,20 +321,20 @@ namespace Talrodex.Models
             if ((object)pilePolyline3D == default(PolyLine3D) || point2D.Equals(new Point2D()))
                 return double.NaN;
 
-            PolyLine2D temppkLine = new PolyLine2D(pilePolyline3D.Vertices.Select(pile => new Point2D(pile.X, pile.Y)));
+            PolyLine2D pilePolyline2D = new PolyLine2D(pilePolyline3D.Vertices.Select(pile => new Point2D(pile.X, pile.Y)));
             var inverseMileages = new List<double>(pilePolyline3D.Vertices.Select(pile => pile.Z));
 
-            var vertices = temppkLine.Vertices.ToList();
+            var vertices = pilePolyline2D.Vertices.ToList();
             var parameter = new List<double>();
             parameter.Add(0);
             for (int i = 2; i <= vertices.Count; i++)
             {
-                double pkLine = new PolyLine2D(vertices.Take(i)).Length;
-                parameter.Add(pkLine);
+                double pkLength = new PolyLine2D(vertices.Take(i)).Length;
+                parameter.Add(pkLength);
             }
             var interpolation = CubicSpline.InterpolateAkima(parameter, inverseMileages);
 
-            Point2D closestPoint2D = temppkLine.ClosestPointTo(point2D);
+            Point2D closestPoint2D = pilePolyline2D.ClosestPointTo(point2D);
             Point2D closestPkpoint2D = vertices.OrderBy(v => v.DistanceTo(closestPoint2D)).FirstOrDefault();
 
             int idx = vertices.IndexOf(closestPkpoint2D);
@@ -345,12 +343,11 @@ namespace Talrodex.Models
             Point2D p2 = vertices.ElementAt(Math.Min(vertices.Count - 1, idx + 1));
             Point2D p = closestPoint2D;
 
-            List<Point2D> temp = vertices.Take(idx).ToList();             //桩顶点到起算点的子线画
-            double templen = 0;
-            if (temp.Count >= 2)
+            List<Point2D> precedingVertices = vertices.Take(idx).ToList();             //桩顶点到起算点的子线画
+            double precedingLength = 0;
+            if (precedingVertices.Count >= 2)
             {
-                PolyLine2D t01 = new PolyLine2D(temp);
-                templen = t01.Length;
+                precedingLength = new PolyLine2D(precedingVertices).Length;
             }
 
             double p0p = p0.DistanceTo(p);
@@ -364,9 +361,9 @@ namespace Talrodex.Models
             if(p0p<1e-5)
                 inverseMileage = double.NaN;
             if (Math.Abs(p0p + ppp1 - p0p1) < 1e-3)
-                inverseMileage = interpolation.Interpolate(templen + p0p);
+                inverseMileage = interpolation.Interpolate(precedingLength + p0p);
             if (Math.Abs(p1p + pp2 - p1p2) < 1e-3)
-                inverseMileage = interpolation.Interpolate(templen + p0p1 + p1p);
+                inverseMileage = interpolation.Interpolate(precedingLength + p0p1 + p1p);
             if (pp2 < 1e-5)
                 inverseMileage = double.NaN;
             return inverseMileage;
@@ -409,12 +406,11 @@ namespace Talrodex.Models
                 var tag = tags[i];
                 int minColIndex, maxColIndex;
                 Tag.CalculateUniformColIndex(scannerWorkStatus.MileageOrder, tag, tag, out minColIndex, out maxColIndex);
-                Slice p = ScannerReaderFactory.CurrentScannerReader.GetSyncSlice(minColIndex, pos, initialTransform, order, false, true);
-                double mx = Statistics.Median(p.CoordX.Take(5)), my = Statistics.Median(p.CoordY.Take(5));
+                Slice slice = ScannerReaderFactory.CurrentScannerReader.GetSyncSlice(minColIndex, pos, initialTransform, order, false, true);
+                double mx = Statistics.Median(slice.CoordX.Take(5)), my = Statistics.Median(slice.CoordY.Take(5));
 
-                double dist = 0, hz = 0, vr = 0;
-                Point2D temp = new Point2D(mx, my);
-                var xyz = p.ApplyTargetCoordTransform(initialTransform, pos, temp, ctrlPts, out dist, out hz, out vr);
+                double azimuth = 0, longitudinalSlope = 0, crossSlope = 0;
+                var xyz = slice.ApplyTargetCoordTransform(initialTransform, pos, new Point2D(mx, my), ctrlPts, out azimuth, out longitudinalSlope, out crossSlope);
 
                 Point2D p1 = new Point2D(xyz.Y, xyz.X);
                 Point2D pilePt = pos.RoutePolyline2D.ClosestPointTo(p1);
@@ -453,14 +449,14 @@ namespace Talrodex.Models
                 dxf.AddEntity(point);
             }
 
-            var inverseMileages = InitialPileTag(projectDirectory, scannerWorkStatus,pos, initialTransform);
-            if ((object)inverseMileages == null)
+            var pilePolyline3D = InitialPileTag(projectDirectory, scannerWorkStatus,pos, initialTransform);
+            if ((object)pilePolyline3D == null)
                 return;
-            for (int i = 0; i < inverseMileages.VertexCount - 1; i++)
+            for (int i = 0; i < pilePolyline3D.VertexCount - 1; i++)
             {
-                var p0 = inverseMileages.Vertices.ElementAt(i);
+                var p0 = pilePolyline3D.Vertices.ElementAt(i);
                 p0 = new Point3D(p0.Y, p0.X, p0.Z);
-                var p1 = inverseMileages.Vertices.ElementAt(i + 1);
+                var p1 = pilePolyline3D.Vertices.ElementAt(i + 1);
                 p1 = new Point3D(p1.Y, p1.X, p1.Z);
                 double mileage = p0.Z;
 
@@ -531,23 +527,23 @@ namespace Talrodex.Models
                     Tag tag = tags[i];
                     int minColIndex, maxColIndex;
                     Tag.CalculateUniformColIndex(scannerWorkStatus.MileageOrder, tag, tag, out minColIndex, out maxColIndex);
-                    Slice p = ScannerReaderFactory.CurrentScannerReader.GetSyncSlice(minColIndex, pos, initialTransform, order, false, leftHandSystem);
+                    Slice slice = ScannerReaderFactory.CurrentScannerReader.GetSyncSlice(minColIndex, pos, initialTransform, order, false, leftHandSystem);
 
-                    double dist = 0, hz = 0, vr = 0;
-                    var pl = p.ApplyTargetCoordTransform(initialTransform, pos, leftTrackPoint2D, ctrlPts, out dist, out hz, out vr);
+                    double azimuth = 0, longitudinalSlope = 0, crossSlope = 0;
+                    var pl = slice.ApplyTargetCoordTransform(initialTransform, pos, leftTrackPoint2D, ctrlPts, out azimuth, out longitudinalSlope, out crossSlope);
                     netDxf.Entities.Point leftRailpoint = new netDxf.Entities.Point(pl.X, pl.Y, pl.Z);
                     leftRailpoint.Layer = leftLayer;
                     leftRailpoint.Color = leftLayer.Color;
                     dxf.AddEntity(leftRailpoint);
 
-                    var pr = p.ApplyTargetCoordTransform(initialTransform, pos, rightTrackPoint2D, ctrlPts, out vr, out hz, out dist);
+                    var pr = slice.ApplyTargetCoordTransform(initialTransform, pos, rightTrackPoint2D, ctrlPts, out crossSlope, out longitudinalSlope, out azimuth);
                     netDxf.Entities.Point rightRailpoint = new netDxf.Entities.Point(pr.X, pr.Y, pr.Z);
                     rightRailpoint.Layer = rightLayer;
                     rightRailpoint.Color = rightLayer.Color;
                     dxf.AddEntity(rightRailpoint);
 
-                    Point2D temPt = new Point2D((leftTrackPoint2D.X + rightTrackPoint2D.X) * 0.5, (leftTrackPoint2D.Y + rightTrackPoint2D.Y) * 0.5);
-                    var pm = p.ApplyTargetCoordTransform(initialTransform, pos, temPt, ctrlPts, out dist, out hz, out vr);
+                    Point2D centerTrackPoint2D = new Point2D((leftTrackPoint2D.X + rightTrackPoint2D.X) * 0.5, (leftTrackPoint2D.Y + rightTrackPoint2D.Y) * 0.5);
+                    var pm = slice.ApplyTargetCoordTransform(initialTransform, pos, centerTrackPoint2D, ctrlPts, out azimuth, out longitudinalSlope, out crossSlope);
                     netDxf.Entities.Point centerPoint = new netDxf.Entities.Point(pm.X, pm.Y, pm.Z);
                     centerPoint.Layer = centerLayer;
                     centerPoint.Color = centerLayer.Color;
@@ -599,18 +595,18 @@ namespace Talrodex.Models
             if (tags is not null && !tags.Any())
                 return;
 
-            Point2D temPt = new Point2D((leftTrackPoint2D.X + rightTrackPoint2D.X) * 0.5, (leftTrackPoint2D.Y + rightTrackPoint2D.Y) * 0.5);      //拟合左右轨道的中心里程坐标
+            Point2D centerTrackPoint2D = new Point2D((leftTrackPoint2D.X + rightTrackPoint2D.X) * 0.5, (leftTrackPoint2D.Y + rightTrackPoint2D.Y) * 0.5);      //拟合左右轨道的中心里程坐标
 
             var shpPath = Path.Combine(projectDirectory.PotreeFile.FullName, "shp");        //桩记号标注导出路径
             if (!Directory.Exists(shpPath)) Directory.CreateDirectory(shpPath);
             var shpFilePath = Path.Combine(shpPath, $"track.shp");
             var path = Path.GetTempFileName();
-            var ctype = 1393;
+            var srid = 1393;
 
             //声明一个PrecisionModel和SRID, 为了后面创建factory用
             CoordinateSequenceFactory csFactory = new DotSpatialAffineCoordinateSequenceFactory(Ordinates.XYZ);
             GeometryFactory factory = new GeometryFactory(new PrecisionModel(PrecisionModels.Floating),
-                ctype, csFactory);
+                srid, csFactory);
             ShapefileWriter shpWriter = new ShapefileWriter(factory, path, ShapeGeometryType.PointZ);
             ShapefileDataWriter dtWriter = new ShapefileDataWriter(shpFilePath, factory);
 
@@ -712,7 +708,7 @@ namespace Talrodex.Models
                             tmp_attributesTable.Add("mileage", mileage.ToString("0.000"));
                             tmp_attributesTable.Add("side", "center");
                             tmp_attributesTable.Add("color", "#00FF00");
-                            tmp_coordinates = new CoordinateZ(temPt.X, mileage, temPt.Y);
+                            tmp_coordinates = new CoordinateZ(centerTrackPoint2D.X, mileage, centerTrackPoint2D.Y);
                             tmp_pointDtm = factory.CreatePoint(tmp_coordinates);
                             tmp_geometryDtm = shpWriter.Factory.CreateGeometry(tmp_pointDtm);
                             features.Add(new Feature(tmp_geometryDtm, tmp_attributesTable));
@@ -721,8 +717,7 @@ namespace Talrodex.Models
 
                         if (pos is not null && initialTransform is not null)
                         {
-                            double mileageOfTag = mileage;
-                            var syncSlice = pos.InterpolateAtMileage(mileageOfTag);
+                            var syncSlice = pos.InterpolateAtMileage(mileage);
 
                             var left = CoordTransform.Apply(leftTrackPoint2D, initialTransform, syncSlice, true);
                             Coordinate tmp_coordinates;
@@ -748,7 +743,7 @@ namespace Talrodex.Models
                             tmp_geometryDtm = shpWriter.Factory.CreateGeometry(tmp_pointDtm);
                             features.Add(new Feature(tmp_geometryDtm, tmp_attributesTable));
 
-                            var center = CoordTransform.Apply(temPt, initialTransform, syncSlice, true);
+                            var center = CoordTransform.Apply(centerTrackPoint2D, initialTransform, syncSlice, true);
 
                             tmp_attributesTable = new AttributesTable();
                             tmp_attributesTable.Add("mileage", mileage.ToString("0.000"));

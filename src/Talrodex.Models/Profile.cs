@@ -148,16 +148,16 @@ namespace Talrodex.Models
                     LoadTotalStationCircleProfile(path,
                         out double[,] ccord,
                         out PolyLine2D circlePoly, out List<Point2D> vioPoints,
-                        out Point2D ctkPoint, out Point2D ztkPoint,
+                        out Point2D leftTrackPoint, out Point2D rightTrackPoint,
                         out double fitDiameter, out double ra, out double rb, out double scale,
                         cx, cy, defaultDiameter, guagePolyline);
 
-                    NPOI.SS.UserModel.IRow cacheRow = sheet.CreateRow(i + 1);
-                    cacheRow.CreateCell(0).SetCellValue(Path.GetFileNameWithoutExtension(path));
-                    cacheRow.CreateCell(1).SetCellValue(fitDiameter);
-                    cacheRow.CreateCell(2).SetCellValue(ra);
-                    cacheRow.CreateCell(3).SetCellValue(rb);
-                    cacheRow.CreateCell(4).SetCellValue(scale);
+                    NPOI.SS.UserModel.IRow dataRow = sheet.CreateRow(i + 1);
+                    dataRow.CreateCell(0).SetCellValue(Path.GetFileNameWithoutExtension(path));
+                    dataRow.CreateCell(1).SetCellValue(fitDiameter);
+                    dataRow.CreateCell(2).SetCellValue(ra);
+                    dataRow.CreateCell(3).SetCellValue(rb);
+                    dataRow.CreateCell(4).SetCellValue(scale);
 
                     //scan line
                     List<LwPolylineVertex> scanVertices = new List<LwPolylineVertex>();
@@ -322,22 +322,22 @@ namespace Talrodex.Models
                 a0[2] = defaultDiameter;
 
                 Matrix<double> iter;
-                Vector<double> a_ver = LeastSquareFit.CircleFit(m, a0,
+                Vector<double> circle = LeastSquareFit.CircleFit(m, a0,
                     out iter,
                     false,
                     1, 10, 5, 1.5);
 
-                Vector<double> a_Ver2 = LeastSquareFit.EllipseFit(m, a_ver,
+                Vector<double> ellipse = LeastSquareFit.EllipseFit(m, circle,
                     1, 20, 0.1, 3);
 
-                ra = Math.Round(a_Ver2[2], 3);
-                rb = Math.Round(a_Ver2[3], 3);
+                ra = Math.Round(ellipse[2], 3);
+                rb = Math.Round(ellipse[3], 3);
                 scale = Math.Round((ra - rb) / defaultDiameter * 1000, 1);
 
                 double fAngle = double.NaN;
                 Point2D ip = default;
                 Point2D ipMaxOut = default;
-                fitDiameter = Math.Round(LeastSquareFit.CalculateDiameter(m, a_ver, double.NaN, 2, 0.1, ref fAngle, ref ip, ref ipMaxOut), 3);
+                fitDiameter = Math.Round(LeastSquareFit.CalculateDiameter(m, circle, double.NaN, 2, 0.1, ref fAngle, ref ip, ref ipMaxOut), 3);
 
                 //计算限界距离
                 inGuagePoints = CalculateGuage(cVAx, cVAy,

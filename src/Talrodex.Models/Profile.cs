@@ -261,10 +261,9 @@ namespace Talrodex.Models
             str = Regex.Replace(str, @"\s+", "");
             string[] split = str.Split(',');
             double height = Math.Abs(Convert.ToDouble(split[split.Length - 1]));
-            Point2D left = height >= 2 ? default : new Point2D(0, -1 * height);
 
             //轨面坐标
-            leftTrackPoint = left;
+            leftTrackPoint = height >= 2 ? default : new Point2D(0, -1 * height);
 
             reader.ReadLine();
 

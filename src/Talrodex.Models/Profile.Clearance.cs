@@ -216,7 +216,7 @@ namespace Talrodex.Models
             cell.CellStyle = headerStyle;
             string startMileageString = "";
             string endMileageString = "";
-            var firstMileage = 0.0;
+            var lastMileage = 0.0;
             int begin = 2;
             int end = begin;
             MathNet.Numerics.LinearAlgebra.Vector<double> leftMinGuagePoint = MathNet.Numerics.LinearAlgebra.Vector<double>.Build.Dense(heightList.Count, double.MaxValue);
@@ -238,9 +238,9 @@ namespace Talrodex.Models
                     if (i == 0)
                         startMileageString = mileageFormatString;
                     endMileageString = mileageFormatString;
-                    firstMileage = tag.Mileage;
+                    lastMileage = tag.Mileage;
                     Profile profile = new Profile(projectDirectory, slice, projectDirectory.GuagePolyline, new Point2D(trackCenterX, trackCenterY), standardGauge, hasCatenary);
-                    profile.AddToDxfCurveFit(mileageFormatString, heightList, leftLimitList, rightLimitList, profilePerRow, unit, defCircle, out var pointsList, hasCatenary, out var catenaryDrop, out var rightPullOut, out var smallestClearanceValue, trackCenterX, trackCenterY, leftSpecifiedHeightTolerance, rightSpecifiedHeightTolerance);
+                    profile.AddToDxfCurveFit(mileageFormatString, heightList, leftLimitList, rightLimitList, profilePerRow, unit, defCircle, out var pointsList, hasCatenary, out var catenaryPullOut, out var catenaryVerDistance, out var vaultDistanceToTrack, trackCenterX, trackCenterY, leftSpecifiedHeightTolerance, rightSpecifiedHeightTolerance);
                     var rows = sheet.CreateRow(1 + i);
                     cell = rows.CreateCell(0);
                     cell.SetCellValue(i + 1);
@@ -251,20 +251,20 @@ namespace Talrodex.Models
                     cell.CellStyle = dataStyle;
 
                     cell = rows.CreateCell(2);
-                    if (!double.IsNaN(smallestClearanceValue))
-                        cell.SetCellValue(smallestClearanceValue);
+                    if (!double.IsNaN(vaultDistanceToTrack))
+                        cell.SetCellValue(vaultDistanceToTrack);
                     cell.CellStyle = dataStyle;
 
 
                     cell = rows.CreateCell(3);
-                    if (!double.IsNaN(rightPullOut) && hasCatenary)
-                        cell.SetCellValue(rightPullOut);
+                    if (!double.IsNaN(catenaryVerDistance) && hasCatenary)
+                        cell.SetCellValue(catenaryVerDistance);
                     cell.CellStyle = dataStyle;
 
 
                     cell = rows.CreateCell(4);
-                    if (!double.IsNaN(catenaryDrop) && hasCatenary)
-                        cell.SetCellValue(catenaryDrop);
+                    if (!double.IsNaN(catenaryPullOut) && hasCatenary)
+                        cell.SetCellValue(catenaryPullOut);
                     cell.CellStyle = dataStyle;
                     for (int j = 0; j < heightList?.Count; j++)
                     {
@@ -346,9 +346,9 @@ namespace Talrodex.Models
                     cell.SetCellValue("拱顶至轨面净高(mm)");
                     cell.CellStyle = headerStyle;
                     cell = row5.CreateCell(3);
-                    if (!double.IsNaN(smallestClearanceValue))
+                    if (!double.IsNaN(vaultDistanceToTrack))
                     {
-                        cell.SetCellValue(smallestClearanceValue * 1000);
+                        cell.SetCellValue(vaultDistanceToTrack * 1000);
                     }
                     cell.CellStyle = headerDataStyle;
                     cell = row5.CreateCell(4);
@@ -401,7 +401,7 @@ namespace Talrodex.Models
                 book.Write(fs);
             }
 
-            SaveProfileDxf(firstMileage, false);
+            SaveProfileDxf(lastMileage, false);
         }
         public static void CreateRailwayPlatformClearanceMeasureReport(ProjectDirectory projectDirectory, ScannerWorkStatus scannerWorkStatus, HorizontalCurveForRailwayClearance curveForRailwayClearance,
             double trackCenterX, double trackCenterY, double intervalOfMileage = 5, double height = 1.25, double limit = 1.75, double minOffset = 0.1)
@@ -460,7 +460,7 @@ namespace Talrodex.Models
                         ICell useStateCell2 = row.GetCell(6);
                         useStateCell2.SetCellValue("");
 
-                        ICell useStateCell5 = row.GetCell(7);
+                        ICell curveRadiusCell = row.GetCell(7);
                         ICell offsetCell = row.GetCell(8);
                         ICell curveTypeCell = row.GetCell(9);
 
@@ -474,7 +474,7 @@ namespace Talrodex.Models
                         if (curMileage >= curveForRailwayClearance.LeftCurveStartMileage && curMileage < curveForRailwayClearance.LeftCurveEndMileage)
                         {
                             intervalOfMileage = 5;
-                            useStateCell5.SetCellValue(curveForRailwayClearance.LeftMinCurveRadius);
+                            curveRadiusCell.SetCellValue(curveForRailwayClearance.LeftMinCurveRadius);
                             curveTypeCell.SetCellValue("曲线");
                             limitValue = limit * 1000 + 40500 / curveForRailwayClearance.LeftMinCurveRadius + curveForRailwayClearance.LeftCurveOutTrackSuperHeight * 1000 / 1500 * height * 1000;
                             offsetCell.SetCellValue(Math.Round(curveForRailwayClearance.LeftCurveOutTrackSuperHeight * 1000, 0));
@@ -482,7 +482,7 @@ namespace Talrodex.Models
                         if (curMileage >= curveForRailwayClearance.RightCurveStartMileage && curMileage < curveForRailwayClearance.RightCurveEndMileage)
                         {
                             intervalOfMileage = 5;
-                            useStateCell5.SetCellValue(curveForRailwayClearance.RightMinCurveRadius);
+                            curveRadiusCell.SetCellValue(curveForRailwayClearance.RightMinCurveRadius);
                             curveTypeCell.SetCellValue("曲线");
                             limitValue = limit * 1000 + 40500 / curveForRailwayClearance.RightMinCurveRadius + curveForRailwayClearance.RightCurveOutTrackSuperHeight * 1000 / 1500 * height * 1000;
                             offsetCell.SetCellValue(Math.Round(curveForRailwayClearance.RightCurveOutTrackSuperHeight * 1000, 0));

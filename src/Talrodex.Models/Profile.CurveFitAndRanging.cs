@@ -43,14 +43,14 @@ namespace Talrodex.Models
                 InitialProfileDxf(Mileage);
             }
             arcLengthList = new List<double>();
-            string index;
+            string mileageText;
             catenaryPullout = vaultDistanceToTrack = catenaryVerDistance = 0.0;
             if (ScanSlice == null)
             {
                 ProfileCount++;
                 return;
             }
-            index = $"断面里程 = {middleFormatMileage}";
+            mileageText = $"断面里程 = {middleFormatMileage}";
             try
             {
                 double x = ProfileCount % profilePerRow * unit;
@@ -90,8 +90,8 @@ namespace Talrodex.Models
                 #region 左右断面轮廓线CacheFilter处理
 
                 Matrix filtered = null;
-                var thetaListTemp = new List<double>();
-                var rTempList = new List<double>();
+                var outlineYList = new List<double>();
+                var outlineXList = new List<double>();
                 if (defCircle != null)
                 {
                     filtered = LeastSquareFit.CircleFilter(ScanSlice.Coord2D, defCircle);
@@ -108,12 +108,12 @@ namespace Talrodex.Models
                     var interpolationX = CubicSpline.InterpolateAkima(thetaList, filtered.Column(0));
                     var interpolationY = CubicSpline.InterpolateAkima(thetaList, filtered.Column(1));
 
-                    var max2 = thetaList.Max();
-                    var min2 = thetaList.Min();
-                    for (var o = min2; o < max2; o += 0.001)
+                    var maxTheta = thetaList.Max();
+                    var minTheta = thetaList.Min();
+                    for (var o = minTheta; o < maxTheta; o += 0.001)
                     {
-                        rTempList.Add(interpolationX.Interpolate(o));
-                        thetaListTemp.Add(interpolationY.Interpolate(o));
+                        outlineXList.Add(interpolationX.Interpolate(o));
+                        outlineYList.Add(interpolationY.Interpolate(o));
                     }
                 }
                 else
@@ -131,8 +131,8 @@ namespace Talrodex.Models
                     for (var o = 0.0; o < pLineLength; o += 0.01)
                     {
                         var tempPoint = pLine.GetPointAtLengthFromStart(o);
-                        rTempList.Add(tempPoint.X);
-                        thetaListTemp.Add(tempPoint.Y);
+                        outlineXList.Add(tempPoint.X);
+                        outlineYList.Add(tempPoint.Y);
                     }
                 }
                 #endregion
@@ -150,80 +150,80 @@ namespace Talrodex.Models
                     List<double> leftPointList = new List<double>();
                     List<double> rightPointList = new List<double>();
 
-                    for (int s0 = 0; s0 < rTempList.Count; s0++)
+                    for (int s0 = 0; s0 < outlineXList.Count; s0++)
                     {
-                        if (Math.Abs(thetaListTemp[s0] - spAcceptHeight) < leftSpecifiedHeightTolerance && rTempList[s0] < trackCenterX)
+                        if (Math.Abs(outlineYList[s0] - spAcceptHeight) < leftSpecifiedHeightTolerance && outlineXList[s0] < trackCenterX)
                         {
-                            leftPointList.Add(rTempList[s0]);
+                            leftPointList.Add(outlineXList[s0]);
                         }
-                        if (Math.Abs(thetaListTemp[s0] - spAcceptHeight) < rightSpecifiedHeightTolerance && rTempList[s0] > trackCenterX)
+                        if (Math.Abs(outlineYList[s0] - spAcceptHeight) < rightSpecifiedHeightTolerance && outlineXList[s0] > trackCenterX)
                         {
-                            rightPointList.Add(rTempList[s0]);
+                            rightPointList.Add(outlineXList[s0]);
                         }
                     }
-                    Point2D _acceptPoint = new Point2D(0, 0);
+                    Point2D rightAcceptPoint = new Point2D(0, 0);
                     if (rightPointList.Count >= 2)
                     {
                         if (double.TryParse(rightLimitInMM, out double _rtemp))
                         {
                             //求的是分散点的中位数
-                            _acceptPoint = new Point2D(Statistics.Median(rightPointList), spAcceptHeight);
+                            rightAcceptPoint = new Point2D(Statistics.Median(rightPointList), spAcceptHeight);
                         }
                     }
-                    Point2D _uAcceptPoint = new Point2D(0, 0);
+                    Point2D leftAcceptPoint = new Point2D(0, 0);
                     if (leftPointList.Count >= 2)
                     {
                         if (double.TryParse(leftLimitInMM, out double _ltemp))
                         {
-                            _uAcceptPoint = new Point2D(Statistics.Median(leftPointList), spAcceptHeight);
+                            leftAcceptPoint = new Point2D(Statistics.Median(leftPointList), spAcceptHeight);
                         }
                     }
                     //求的点云离轨道绝对值最近的点坐标
                     for (int r0 = 0; r0 < coordXTemp.Count; r0++)
                     {
                         //容差在10mm之内，按理说不会出现这种情况。
-                        if (coordXTemp[r0] < trackCenterX && Math.Abs(coordYTemp[r0] - spAcceptHeight) < leftSpecifiedHeightTolerance && leftSpecifiedHeightTolerance <= 0.01 && coordXTemp[r0] > _uAcceptPoint.X)
+                        if (coordXTemp[r0] < trackCenterX && Math.Abs(coordYTemp[r0] - spAcceptHeight) < leftSpecifiedHeightTolerance && leftSpecifiedHeightTolerance <= 0.01 && coordXTemp[r0] > leftAcceptPoint.X)
                         {
-                            _uAcceptPoint = new Point2D(coordXTemp[r0], spAcceptHeight);
+                            leftAcceptPoint = new Point2D(coordXTemp[r0], spAcceptHeight);
                         }
-                        if (coordXTemp[r0] > trackCenterX && Math.Abs(coordYTemp[r0] - spAcceptHeight) < rightSpecifiedHeightTolerance && rightSpecifiedHeightTolerance <= 0.01 && coordXTemp[r0] < _acceptPoint.X)
+                        if (coordXTemp[r0] > trackCenterX && Math.Abs(coordYTemp[r0] - spAcceptHeight) < rightSpecifiedHeightTolerance && rightSpecifiedHeightTolerance <= 0.01 && coordXTemp[r0] < rightAcceptPoint.X)
                         {
-                            _acceptPoint = new Point2D(coordXTemp[r0], spAcceptHeight);
+                            rightAcceptPoint = new Point2D(coordXTemp[r0], spAcceptHeight);
                         }
                     }
-                    double lineLeftLengthInMM = _uAcceptPoint.Equals(new Point2D(), 0.01) ? double.NaN : Math.Round(trackCenter.X - _uAcceptPoint.X, 3);
-                    double lineRightLengthInMM = _acceptPoint.Equals(new Point2D(), 0.01) ? double.NaN : Math.Round(_acceptPoint.X - trackCenter.X, 3);
-                    var arcLength = lineLeftLengthInMM + lineRightLengthInMM;
+                    double lineLeftLength = leftAcceptPoint.Equals(new Point2D(), 0.01) ? double.NaN : Math.Round(trackCenter.X - leftAcceptPoint.X, 3);
+                    double lineRightLength = rightAcceptPoint.Equals(new Point2D(), 0.01) ? double.NaN : Math.Round(rightAcceptPoint.X - trackCenter.X, 3);
+                    var arcLength = lineLeftLength + lineRightLength;
                     arcLengthList.Add(arcLength);
-                    arcLengthList.Add(lineLeftLengthInMM);
-                    arcLengthList.Add(lineRightLengthInMM);
+                    arcLengthList.Add(lineLeftLength);
+                    arcLengthList.Add(lineRightLength);
                     s += arcLength.ToString("0.000m") + ",";
-                    Text leftText = new Text("L" + j, new Vector3(_uAcceptPoint.X + x - 0.4, _uAcceptPoint.Y + y, 0), textHeight);
+                    Text leftText = new Text("L" + j, new Vector3(leftAcceptPoint.X + x - 0.4, leftAcceptPoint.Y + y, 0), textHeight);
                     leftText.Layer = guageLayer;
 
-                    Text rightText = new Text("R" + j, new Vector3(_acceptPoint.X + x + 0.2, _acceptPoint.Y + y, 0), textHeight);
+                    Text rightText = new Text("R" + j, new Vector3(rightAcceptPoint.X + x + 0.2, rightAcceptPoint.Y + y, 0), textHeight);
                     rightText.Layer = guageLayer;
 
-                    Line lineLeft = new Line(new Vector2(_uAcceptPoint.X + x, _uAcceptPoint.Y + y), new Vector2(trackCenter.X + x, trackCenter.Y + y));
+                    Line lineLeft = new Line(new Vector2(leftAcceptPoint.X + x, leftAcceptPoint.Y + y), new Vector2(trackCenter.X + x, trackCenter.Y + y));
                     lineLeft.Layer = guageLayer;
                     AlignedDimension dimensionLeft = new AlignedDimension(lineLeft, legendLength, netDxf.Tables.DimensionStyle.Default);
                     netDxf.Tables.DimensionStyle.Default.LengthPrecision = 3;
                     netDxf.Tables.DimensionStyle.Default.TextHeight = 0.05;
                     dimensionLeft.Layer = guageLayer;
 
-                    if (!_uAcceptPoint.Equals(new Point2D(), 0.01))
+                    if (!leftAcceptPoint.Equals(new Point2D(), 0.01))
                     {
                         ProfileDxfDocument.AddEntity(leftText);
                         ProfileDxfDocument.AddEntity(lineLeft);
                         ProfileDxfDocument.AddEntity(dimensionLeft);
                     }
 
-                    Line lineRight = new Line(new Vector2(trackCenter.X + x, trackCenter.Y + y), new Vector2(_acceptPoint.X + x, _acceptPoint.Y + y));
+                    Line lineRight = new Line(new Vector2(trackCenter.X + x, trackCenter.Y + y), new Vector2(rightAcceptPoint.X + x, rightAcceptPoint.Y + y));
                     lineRight.Layer = guageLayer;
                     AlignedDimension dimensionRight = new AlignedDimension(lineRight, legendLength);
                     dimensionRight.Layer = guageLayer;
 
-                    if (!_acceptPoint.Equals(new Point2D(), 0.01))
+                    if (!rightAcceptPoint.Equals(new Point2D(), 0.01))
                     {
                         ProfileDxfDocument.AddEntity(rightText);
                         ProfileDxfDocument.AddEntity(lineRight);
@@ -234,13 +234,13 @@ namespace Talrodex.Models
                 s = s.TrimEnd(',');
                 if (GuagePolyline?.VertexCount > 0)
                 {
-                    Point leftPoint = new Point(TrackCenter.X + x, TrackCenter.Y + y, 0);
+                    Point centerPoint = new Point(TrackCenter.X + x, TrackCenter.Y + y, 0);
+                    centerPoint.Layer = trackLayer;
+                    ProfileDxfDocument.AddEntity(centerPoint);
+
+                    Point leftPoint = new Point(LeftInTrackPoint.X + x, LeftInTrackPoint.Y + y, 0);
                     leftPoint.Layer = trackLayer;
                     ProfileDxfDocument.AddEntity(leftPoint);
-
-                    Point interPoint = new Point(LeftInTrackPoint.X + x, LeftInTrackPoint.Y + y, 0);
-                    interPoint.Layer = trackLayer;
-                    ProfileDxfDocument.AddEntity(interPoint);
 
                     Point rightPoint = new Point(RightInTrackPoint.X + x, RightInTrackPoint.Y + y, 0);
                     rightPoint.Layer = trackLayer;
@@ -254,9 +254,9 @@ namespace Talrodex.Models
                     {
                         if (!this.CatenaryPoint.Equals(new Point2D(), 0.01))
                         {
-                            Text crownText = new Text("T", new Vector3(TrackCenter.X + x, TrackCenter.Y + y, 0), textHeight);
-                            crownText.Layer = ProfileDxfDocument.Layers.FirstOrDefault(l => l.Name == "catenary");
-                            ProfileDxfDocument.AddEntity(crownText);
+                            Text trackCenterText = new Text("T", new Vector3(TrackCenter.X + x, TrackCenter.Y + y, 0), textHeight);
+                            trackCenterText.Layer = ProfileDxfDocument.Layers.FirstOrDefault(l => l.Name == "catenary");
+                            ProfileDxfDocument.AddEntity(trackCenterText);
                             Text upPointText = new Text("C", new Vector3(TrackCenter.X + x, this.CatenaryPoint.Y + y + 0.2, 0), textHeight);
                             upPointText.Layer = ProfileDxfDocument.Layers.FirstOrDefault(l => l.Name == "catenary");
                             ProfileDxfDocument.AddEntity(upPointText);
@@ -302,7 +302,7 @@ namespace Talrodex.Models
                     AlignedDimension dimensionVault = new AlignedDimension(lineVault, legendLength);
                     dimensionVault.Layer = vaultLayer;
                     ProfileDxfDocument.AddEntity(dimensionVault);
-                    var soItemList = CalculateGuage(CoordX, CoordY, GuagePolyline, LeftInTrackPoint, RightInTrackPoint, out var fitPolyline, 5);
+                    var inGuagePoints = CalculateGuage(CoordX, CoordY, GuagePolyline, LeftInTrackPoint, RightInTrackPoint, out var fitPolyline, 5);
                     var polyPoints = new List<netDxf.Entities.LwPolylineVertex>();
                     for (var u = 0; u < fitPolyline.VertexCount; u++)
                     {
@@ -314,10 +314,10 @@ namespace Talrodex.Models
                     polyLine.Color = AciColor.Green;
                     polyLine.Layer = guageLayer;
                     ProfileDxfDocument.AddEntity(polyLine);
-                    for (var u = 0; u < soItemList.Count; u++)
+                    for (var u = 0; u < inGuagePoints.Count; u++)
                     {
-                        var tempX = soItemList[u].X;
-                        var tempY = soItemList[u].Y;
+                        var tempX = inGuagePoints[u].X;
+                        var tempY = inGuagePoints[u].Y;
                         var guagePoint = new netDxf.Entities.Point(tempX + x, tempY + y, 0);
                         guagePoint.Color = AciColor.Red;
                         guagePoint.Layer = guageLayer;
@@ -327,7 +327,7 @@ namespace Talrodex.Models
                 catenaryPullout = CatenaryPullOut;
                 catenaryVerDistance = CatenaryVerDistance;
                 vaultDistanceToTrack = VaultDistanceToTrack;
-                string content = index + s;
+                string content = mileageText + s;
                 MText mText = new MText();
                 mText.Position = new Vector3(x - 0.5 * unit, y - 0.3 * unit - 0.2, 0);
                 mText.RectangleWidth = unit;
@@ -440,24 +440,24 @@ namespace Talrodex.Models
             }
             string _save = Path.Combine(cadFileDirectory, $"{rangeLable.Remark}.dxf");
             DxfDocument target = new DxfDocument(DxfVersion.AutoCad2010);
-            Layer lineLeft = new Layer("左断面")
+            Layer leftLayer = new Layer("左断面")
             {
                 Color = new AciColor(System.Drawing.Color.Green)
             };
-            target.Layers.Add(lineLeft);
+            target.Layers.Add(leftLayer);
 
-            Layer lineRight = new Layer("右断面")
+            Layer rightLayer = new Layer("右断面")
             {
                 Color = new AciColor(System.Drawing.Color.Red)
             };
-            target.Layers.Add(lineRight);
+            target.Layers.Add(rightLayer);
 
             var xCoord = leftSlice.CoordX;
             var yCoord = leftSlice.CoordY;
             for (int i = 0; i < leftSlice.ScanPointNumber; i++)
             {
                 Point point = new Point(xCoord[i], yCoord[i], 0);
-                point.Layer = lineLeft;
+                point.Layer = leftLayer;
                 target.AddEntity(point);
             }
             xCoord = rightSlice.CoordX;
@@ -465,7 +465,7 @@ namespace Talrodex.Models
             for (int i = 0; i < rightSlice.ScanPointNumber; i++)
             {
                 Point point = new Point(xCoord[i], yCoord[i], 0);
-                point.Layer = lineRight;
+                point.Layer = rightLayer;
                 target.AddEntity(point);
             }
             target.Save(_save);

@@ -208,7 +208,7 @@ namespace Talrodex.Models
                     lineLeft.Layer = guageLayer;
                     AlignedDimension dimensionLeft = new AlignedDimension(lineLeft, legendLength, netDxf.Tables.DimensionStyle.Default);
                     netDxf.Tables.DimensionStyle.Default.LengthPrecision = 3;
-                    netDxf.Tables.DimensionStyle.Default.TextHeight = 0.05;
+                    netDxf.Tables.DimensionStyle.Default.TextHeight = textHeight;
                     dimensionLeft.Layer = guageLayer;
 
                     if (!leftAcceptPoint.Equals(new Point2D(), 0.01))

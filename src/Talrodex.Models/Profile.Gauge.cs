@@ -57,14 +57,14 @@ namespace Talrodex.Models
 
             // ReSharper disable once AssignNullToNotNullAttribute
             string[] firstLineStrArray = Regex.Replace(file.ReadLine(), @"\s+", "").Split(',');
-            var guageLeft = Math.Abs(Convert.ToDouble(firstLineStrArray[firstLineStrArray.Length - 1]));
+            var height = Math.Abs(Convert.ToDouble(firstLineStrArray[firstLineStrArray.Length - 1]));
             offsetD = Math.Abs(Convert.ToDouble(firstLineStrArray[firstLineStrArray.Length - 2]));
 
-            leftTrackPoint = guageLeft >= 2 ? new Point() : new Point(0, -1 * guageLeft);
+            leftTrackPoint = height >= 2 ? new Point() : new Point(0, -1 * height);
             offsetD = offsetD > 2 ? -0.168 : offsetD;
 
             file.ReadLine();
-            if (guageLeft < 2)
+            if (height < 2)
             {
                 // ReSharper disable once AssignNullToNotNullAttribute
                 string[] thirdLineStrArray = Regex.Replace(file.ReadLine(), @"\s+", "").Split(',');
@@ -129,8 +129,8 @@ namespace Talrodex.Models
             Circle2D circleOuter = Circle2D.FromPoints(point1, point2, point3);
 
             double radiusO3 = circleOuter.Radius;
-            double bottomX = Math.Sqrt(circleOuter.Radius * circleOuter.Radius - (ptO1.X - circleOuter.Center.X) * (ptO1.X - circleOuter.Center.X)) + circleOuter.Center.Y;
-            var ptO1_O2 = new MathNet.Spatial.Euclidean.Point2D(ptO1.X, bottomX);
+            double topY = Math.Sqrt(circleOuter.Radius * circleOuter.Radius - (ptO1.X - circleOuter.Center.X) * (ptO1.X - circleOuter.Center.X)) + circleOuter.Center.Y;
+            var ptO1_O2 = new MathNet.Spatial.Euclidean.Point2D(ptO1.X, topY);
             double O3_O2 = ptO1.DistanceTo(ptO1_O2);
 
             double x1 = circleOuter.Center.X - circleOuter.Radius * Math.Sin(60.065 * (Math.PI / 180));
@@ -338,7 +338,7 @@ namespace Talrodex.Models
         public bool PolygonIsConvex(PolyLine2D polyLine2D)
         {
             //标记
-            bool c1 = false, c2 = false;
+            bool counterClockwise = false, clockwise = false;
             var points = polyLine2D.Vertices.ToList();
             int length = points.Count;//点的数量
             for (int i = 0; i < length; i++)
@@ -348,11 +348,11 @@ namespace Talrodex.Models
                 double CrossProduct = CrossProductLength(points[i].X, points[i].Y, points[l].X, points[l].Y,
                     points[ll].X, points[ll].Y);
                 if (CrossProduct < 0)
-                    c1 = true;         //标记为真  此时逆时针
+                    counterClockwise = true;         //标记为真  此时逆时针
                 else if (CrossProduct > 0)
-                    c2 = true;         //标记为真  此时顺时针
+                    clockwise = true;         //标记为真  此时顺时针
                 //不能标记相反
-                if (c1 && c2)
+                if (counterClockwise && clockwise)
                 {
                     return false;      //结果为凹多边形
                 }

@@ -33,12 +33,12 @@ namespace Talrodex.Models
             DxfDocument doc = new DxfDocument(DxfVersion.AutoCad2010);
 
             // 添加图层 y,z, 测量值
-            var l0 = new netDxf.Tables.Layer("scan");
-            doc.Layers.Add(l0);
+            var scanLayer = new netDxf.Tables.Layer("scan");
+            doc.Layers.Add(scanLayer);
 
-            var l1 = new netDxf.Tables.Layer("lable");
-            l1.Color = new AciColor(Color.Green);
-            doc.Layers.Add(l1);
+            var lableLayer = new netDxf.Tables.Layer("lable");
+            lableLayer.Color = new AciColor(Color.Green);
+            doc.Layers.Add(lableLayer);
 
             // 扫描坐标点
             int n = slice.ScanPointNumber;
@@ -68,7 +68,7 @@ namespace Talrodex.Models
                 RangingPoint p2 = rangeLable.Points[1];
 
                 var line = new Line(new netDxf.Vector2(p1.X, p1.Y), new netDxf.Vector2(p2.X, p2.Y));
-                line.Layer = l1;
+                line.Layer = lableLayer;
                 line.Color = new AciColor(Color.Green);
                 doc.AddEntity(line);
 
@@ -77,11 +77,11 @@ namespace Talrodex.Models
                 doc.AddEntity(dim);
 
                 var tR = new netDxf.Entities.Text("R", new Vector3(p1.X, p1.Y, 0), textHeight);
-                tR.Layer = l1;
+                tR.Layer = lableLayer;
                 doc.AddEntity(tR);
 
                 var tL = new netDxf.Entities.Text("L", new Vector3(p2.X, p2.Y, 0), textHeight);
-                tL.Layer = l1;
+                tL.Layer = lableLayer;
                 doc.AddEntity(tL);
             }
             else if (rangeLable.Type == RangingType.Orthogonal)
@@ -93,10 +93,10 @@ namespace Talrodex.Models
 
                 var lineH = new Line(new netDxf.Vector2(p1.X, p1.Y), new netDxf.Vector2(p2.X, p2.Y));
                 var lineV = new Line(new netDxf.Vector2(p3.X, p3.Y), new netDxf.Vector2(p4.X, p4.Y));
-                lineH.Layer = l1;
+                lineH.Layer = lableLayer;
                 lineV.Color = new AciColor(Color.Green);
                 doc.AddEntity(lineH);
-                lineV.Layer = l1;
+                lineV.Layer = lableLayer;
                 lineV.Color = new AciColor(Color.Red);
                 doc.AddEntity(lineV);
 
@@ -108,19 +108,19 @@ namespace Talrodex.Models
                 doc.AddEntity(dimV);
 
                 var tR = new netDxf.Entities.Text("R", new Vector3(p1.X, p1.Y, 0), textHeight);
-                tR.Layer = l1;
+                tR.Layer = lableLayer;
                 doc.AddEntity(tR);
 
                 var tL = new netDxf.Entities.Text("L", new Vector3(p2.X, p2.Y, 0), textHeight);
-                tL.Layer = l1;
+                tL.Layer = lableLayer;
                 doc.AddEntity(tL);
 
                 var tT = new netDxf.Entities.Text("T", new Vector3(p3.X, p3.Y, 0), textHeight);
-                tT.Layer = l1;
+                tT.Layer = lableLayer;
                 doc.AddEntity(tT);
 
                 var tB = new netDxf.Entities.Text("B", new Vector3(p4.X, p4.Y, 0), textHeight);
-                tB.Layer = l1;
+                tB.Layer = lableLayer;
                 doc.AddEntity(tB);
             }
             else if (rangeLable.Type == RangingType.Indirect)  // 三角
@@ -132,13 +132,13 @@ namespace Talrodex.Models
                 var lineH = new Line(new netDxf.Vector2(p1.X, p1.Y), new netDxf.Vector2(p3.X, p3.Y));
                 var lineV = new Line(new netDxf.Vector2(p2.X, p2.Y), new netDxf.Vector2(p3.X, p3.Y));
                 var lineH2 = new Line(new netDxf.Vector2(p2.X, p2.Y), new netDxf.Vector2(p1.X, p1.Y));
-                lineH.Layer = l1;
+                lineH.Layer = lableLayer;
                 lineV.Color = new AciColor(Color.Green);
                 doc.AddEntity(lineH);
-                lineV.Layer = l1;
+                lineV.Layer = lableLayer;
                 lineV.Color = new AciColor(Color.Red);
                 doc.AddEntity(lineV);
-                lineH2.Layer = l1;
+                lineH2.Layer = lableLayer;
                 lineH2.Color = new AciColor(Color.Blue);
                 doc.AddEntity(lineH2);
 
@@ -153,15 +153,15 @@ namespace Talrodex.Models
                 doc.AddEntity(dimH2);
 
                 var tR = new netDxf.Entities.Text("R", new Vector3(p1.X, p1.Y, 0), textHeight);
-                tR.Layer = l1;
+                tR.Layer = lableLayer;
                 doc.AddEntity(tR);
 
                 var tL = new netDxf.Entities.Text("L", new Vector3(p3.X, p3.Y, 0), textHeight);
-                tL.Layer = l1;
+                tL.Layer = lableLayer;
                 doc.AddEntity(tL);
 
                 var tT = new netDxf.Entities.Text("T", new Vector3(p2.X, p2.Y, 0), textHeight);
-                tT.Layer = l1;
+                tT.Layer = lableLayer;
                 doc.AddEntity(tT);
             }
             else if (rangeLable.Type == RangingType.Triple)   // 轨距错牙
@@ -176,19 +176,19 @@ namespace Talrodex.Models
                 var line2 = new Line(new netDxf.Vector2(p2.X, p2.Y), new netDxf.Vector2(p4.X, p4.Y));
                 var line3 = new Line(new netDxf.Vector2(p1.X, p1.Y), new netDxf.Vector2(p3.X, p3.Y));
                 var line4 = new Line(new netDxf.Vector2(p5.X, p5.Y), new netDxf.Vector2(p3.X, p3.Y));
-                line1.Layer = l1;
+                line1.Layer = lableLayer;
                 line1.Color = new AciColor(Color.Red);
                 doc.AddEntity(line1);
 
-                line2.Layer = l1;
+                line2.Layer = lableLayer;
                 line2.Color = new AciColor(Color.Blue);
                 doc.AddEntity(line2);
 
-                line3.Layer = l1;
+                line3.Layer = lableLayer;
                 line3.Color = new AciColor(Color.Yellow);
                 doc.AddEntity(line3);
 
-                line4.Layer = l1;
+                line4.Layer = lableLayer;
                 line4.Color = new AciColor(Color.Green);
                 doc.AddEntity(line4);
 
@@ -206,23 +206,23 @@ namespace Talrodex.Models
                 doc.AddEntity(dim4);
 
                 var t1 = new netDxf.Entities.Text("R1", new Vector3(p1.X, p1.Y, 0), textHeight);
-                t1.Layer = l1;
+                t1.Layer = lableLayer;
                 doc.AddEntity(t1);
 
                 var t2 = new netDxf.Entities.Text("R2", new Vector3(p2.X, p2.Y, 0), textHeight);
-                t2.Layer = l1;
+                t2.Layer = lableLayer;
                 doc.AddEntity(t2);
 
                 var tT = new netDxf.Entities.Text("T", new Vector3(p3.X, p3.Y, 0), textHeight);
-                tT.Layer = l1;
+                tT.Layer = lableLayer;
                 doc.AddEntity(tT);
 
                 var tL2 = new netDxf.Entities.Text("L2", new Vector3(p4.X, p4.Y, 0), textHeight);
-                tL2.Layer = l1;
+                tL2.Layer = lableLayer;
                 doc.AddEntity(tL2);
 
                 var tL1 = new netDxf.Entities.Text("L1", new Vector3(p5.X, p5.Y, 0), textHeight);
-                tL1.Layer = l1;
+                tL1.Layer = lableLayer;
                 doc.AddEntity(tL1);
             }
             else if (rangeLable.Type == RangingType.Track)
@@ -233,13 +233,13 @@ namespace Talrodex.Models
                 {
                     RangingPoint pt = rangeLable.Points[i];
                     var line = new Line(new netDxf.Vector2(pt.X, pt.Y), center);
-                    line.Layer = l1;
+                    line.Layer = lableLayer;
                     doc.AddEntity(line);
 
                     var disPoint = rangeLable.Distances[i];
                     double dis = disPoint == null ? double.NaN : Math.Round(disPoint.Distance * 1000, 1);
                     var mtext = new netDxf.Entities.MText(pt.Name + "， 错台 = " + dis.ToString("0.0mm"), new Vector3(pt.X, pt.Y, 0), textHeight);
-                    mtext.Layer = l1;
+                    mtext.Layer = lableLayer;
                     doc.AddEntity(mtext);
                 }
 
@@ -305,9 +305,9 @@ namespace Talrodex.Models
                             Tag tagBeginRight = new Tag(feat.Points[0].Column - foot + labelColError, fileIndex);
                             Tag tagEndLeft = new Tag(feat.Points[0].Column + foot, fileIndex);
                             Tag tagEndRight = new Tag(feat.Points[0].Column + foot + labelColError, fileIndex);
-                            var slicesLeft = scannerReaderFactory.GetUniformSlices(tagBeginLeft, tagBeginRight)?.FirstOrDefault();
-                            var slicsRight = scannerReaderFactory.GetUniformSlices(tagEndLeft, tagEndRight)?.FirstOrDefault();
-                            SerializeToDxf(cadFileDirectory, slicesLeft, slicsRight, feat);
+                            var leftSlice = scannerReaderFactory.GetUniformSlices(tagBeginLeft, tagBeginRight)?.FirstOrDefault();
+                            var rightSlice = scannerReaderFactory.GetUniformSlices(tagEndLeft, tagEndRight)?.FirstOrDefault();
+                            SerializeToDxf(cadFileDirectory, leftSlice, rightSlice, feat);
                         }
                     }
 

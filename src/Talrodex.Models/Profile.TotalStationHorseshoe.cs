@@ -90,22 +90,22 @@ namespace Talrodex.Models
 
                 var dxf = new netDxf.DxfDocument(DxfVersion.AutoCad2010);
 
-                Layer layer1 = new Layer("scan");
-                dxf.Layers.Add(layer1);
+                Layer scanLayer = new Layer("scan");
+                dxf.Layers.Add(scanLayer);
 
-                Layer layer2 = new Layer("track");
-                dxf.Layers.Add(layer2);
+                Layer trackLayer = new Layer("track");
+                dxf.Layers.Add(trackLayer);
 
-                Layer layer3 = new Layer("lable");
-                dxf.Layers.Add(layer3);
+                Layer lableLayer = new Layer("lable");
+                dxf.Layers.Add(lableLayer);
 
-                Layer layer4 = new Layer("guage");
-                layer4.Color = AciColor.Red;
-                dxf.Layers.Add(layer4);
+                Layer guageLayer = new Layer("guage");
+                guageLayer.Color = AciColor.Red;
+                dxf.Layers.Add(guageLayer);
 
-                Layer layer5 = new Layer("tunnel");
-                layer5.Color = AciColor.Cyan;
-                dxf.Layers.Add(layer5);
+                Layer tunnelLayer = new Layer("tunnel");
+                tunnelLayer.Color = AciColor.Cyan;
+                dxf.Layers.Add(tunnelLayer);
 
                 // 批量绘展点图
 
@@ -118,11 +118,11 @@ namespace Talrodex.Models
                     var y0 = (-1) * (i / cols) * pitch;  //top
 
                     LoadTotalStationHorseshoeProfile(fn, out double[,] profile, out PolyLine2D profilePolyline,
-                        out List<Point2D> wrongPoints, out Point2D bottomMidPoint, out Point2D roofMidPoint,
+                        out List<Point2D> wrongPoints, out Point2D leftTrackPoint, out Point2D rightTrackPoint,
                         out double[] note, out Point2D[] horseshoePolylineLabelPoints,
                         out double staticHorseshoeWidth, guagePolyline);
 
-                    var center = new Point2D((bottomMidPoint.X + roofMidPoint.X) * 0.5, (bottomMidPoint.Y + roofMidPoint.Y) * 0.5);
+                    var center = new Point2D((leftTrackPoint.X + rightTrackPoint.X) * 0.5, (leftTrackPoint.Y + rightTrackPoint.Y) * 0.5);
 
                     // 表身
 
@@ -291,18 +291,18 @@ namespace Talrodex.Models
                     point1.Layer = dxf.Layers.FirstOrDefault(l => l.Name == "track");
                     dxf.AddEntity(point1);
 
-                    var trackVertexList = new List<LwPolylineVertex>();
+                    var scanVertexList = new List<LwPolylineVertex>();
                     for (var j = 0; j < profile?.Length / 2 - 2; j++)
                     {
                         var x = profile[j, 0] + x0;
                         var y = profile[j, 1] + y0;
 
-                        trackVertexList.Add(new LwPolylineVertex(x, y));
+                        scanVertexList.Add(new LwPolylineVertex(x, y));
                     }
 
-                    var trackPolyline = new LwPolyline(trackVertexList);
-                    trackPolyline.Layer = dxf.Layers.FirstOrDefault(l => l.Name == "scan");
-                    dxf.AddEntity(trackPolyline);
+                    var scanPolyline = new LwPolyline(scanVertexList);
+                    scanPolyline.Layer = dxf.Layers.FirstOrDefault(l => l.Name == "scan");
+                    dxf.AddEntity(scanPolyline);
 
                     // 3. 添加闭合轮廓线
 
@@ -349,7 +349,7 @@ namespace Talrodex.Models
 
                     // 马蹄形宽度标记
 
-                    var textHeight = 0.2;
+                    var dimensionOffset = 0.2;
                     var bottomLeftPoint = horseshoePolylineLabelPoints[7];
                     var bottomRightPoint = horseshoePolylineLabelPoints[1];
                     var line_bottom = new Line(new netDxf.Vector2(bottomLeftPoint.X + x0, bottomLeftPoint.Y + y0), new netDxf.Vector2(bottomRightPoint.X + x0, bottomRightPoint.Y + y0));
@@ -357,7 +357,7 @@ namespace Talrodex.Models
                     line_bottom.Color = new AciColor(Color.Green);
                     dxf.AddEntity(line_bottom);
 
-                    AlignedDimension dim_bottom = new AlignedDimension(line_bottom, textHeight);
+                    AlignedDimension dim_bottom = new AlignedDimension(line_bottom, dimensionOffset);
                     dxf.AddEntity(dim_bottom);
 
 
@@ -371,7 +371,7 @@ namespace Talrodex.Models
                     line_top1.Color = new AciColor(Color.Green);
                     dxf.AddEntity(line_top1);
 
-                    AlignedDimension dim_top1 = new AlignedDimension(line_top1, textHeight);
+                    AlignedDimension dim_top1 = new AlignedDimension(line_top1, dimensionOffset);
                     dxf.AddEntity(dim_top1);
 
 
@@ -384,7 +384,7 @@ namespace Talrodex.Models
                     line_top2.Color = new AciColor(Color.Green);
                     dxf.AddEntity(line_top2);
 
-                    AlignedDimension dim_top2 = new AlignedDimension(line_top2, textHeight);
+                    AlignedDimension dim_top2 = new AlignedDimension(line_top2, dimensionOffset);
                     dxf.AddEntity(dim_top2);
 
 
@@ -397,7 +397,7 @@ namespace Talrodex.Models
                     line_height.Color = new AciColor(Color.Green);
                     dxf.AddEntity(line_height);
 
-                    LinearDimension dim_height = new LinearDimension(line_height, textHeight, 0);
+                    LinearDimension dim_height = new LinearDimension(line_height, dimensionOffset, 0);
                     dxf.AddEntity(dim_height);
 
                     // 水平线标记 1
@@ -408,7 +408,7 @@ namespace Talrodex.Models
                     line_left_top.Color = new AciColor(Color.Green);
                     dxf.AddEntity(line_left_top);
 
-                    LinearDimension dim_left_top = new LinearDimension(line_left_top, textHeight, 0);
+                    LinearDimension dim_left_top = new LinearDimension(line_left_top, dimensionOffset, 0);
                     dxf.AddEntity(dim_left_top);
 
                     // 水平线标记 2

@@ -329,9 +329,8 @@ namespace Talrodex.Models
                     for (var j = 0; j < horseshoePolylineClone.Vertexes.Count; j++)
                     {
                         var v = horseshoePolylineClone.Vertexes[j].Position;
-                        var np = new netDxf.Vector2(v.X + x0 + center.X, v.Y + y0 + center.Y);
 
-                        horseshoePolylineClone.Vertexes[j].Position = np;
+                        horseshoePolylineClone.Vertexes[j].Position = new netDxf.Vector2(v.X + x0 + center.X, v.Y + y0 + center.Y);
                     }
 
                     horseshoePolylineClone.Color = AciColor.Cyan;

@@ -628,7 +628,7 @@ namespace Talrodex.Models {
                         newIntensity, //回波强度
                         newincrementDegree,
                         newPointNumber,
-                        (byte[])null);
+                        null);
                     slices.Add(newSlice);
                 }
 
@@ -1152,16 +1152,16 @@ namespace Talrodex.Models {
                         Value = $"{value:0.0}mm"
                     };
                     if (i >= 90 && i < 270) {
-                        var x = FitCenterX + offsetX + (Convert.ToDouble(FitDiameter + 0.6) * 0.5 * Math.Cos(i / 180.0 * Math.PI));
-                        var y = FitCenterY + offsetY + (Convert.ToDouble(FitDiameter + 0.6) * 0.5 * Math.Sin(i / 180.0 * Math.PI));
+                        var x = FitCenterX + offsetX + ((FitDiameter + 0.6) * 0.5 * Math.Cos(i / 180.0 * Math.PI));
+                        var y = FitCenterY + offsetY + ((FitDiameter + 0.6) * 0.5 * Math.Sin(i / 180.0 * Math.PI));
                         dislocationValue.Rotation = (i + 180) % 360;
                         dislocationValue.Position = new Vector3(x, y, 0);
                     }
                     else {
                         var x = FitCenterX + offsetX +
-                                (Convert.ToDouble(FitDiameter + 0.1) * 0.5 * Math.Cos(i / 180.0 * Math.PI));
+                                ((FitDiameter + 0.1) * 0.5 * Math.Cos(i / 180.0 * Math.PI));
                         var y = FitCenterY + offsetY +
-                                (Convert.ToDouble(FitDiameter + 0.1) * 0.5 * Math.Sin(i / 180.0 * Math.PI));
+                                ((FitDiameter + 0.1) * 0.5 * Math.Sin(i / 180.0 * Math.PI));
                         dislocationValue.Rotation = i;
                         dislocationValue.Position = new Vector3(x, y, 0);
                     }
@@ -1831,7 +1831,7 @@ namespace Talrodex.Models {
             //确定有效错台数据的角度区间
             var minCircle = -90;
             var maxCircle = 270;
-            for (var i = Convert.ToInt32(270); i < 630; i++) {
+            for (var i = 270; i < 630; i++) {
                 var newAngle = i % 360;
                 if (!double.IsNaN(ringDislocation[newAngle])) {
                     if (newAngle >= 270) {
@@ -1862,7 +1862,7 @@ namespace Talrodex.Models {
                 var tempIndex = (i + 360) % 360;
                 var value = ringDislocation[tempIndex];
                 if (!double.IsNaN(value)) {
-                    inputAngleList.Add(Convert.ToDouble(i));
+                    inputAngleList.Add(i);
                     inputErrorList.Add(value);
                 }
             }
@@ -2124,7 +2124,7 @@ namespace Talrodex.Models {
                             var cirAngleE = (lr.RingDislocation[1] <= 180) ? lr.RingDislocation[1] : (lr.RingDislocation[1] - 360);
                             var newX = (int)(temImageBgLeft - image.Width * 0.1);
                             var newXEnd = (int)(temImageBgLeft + image.Width * 0.1);
-                            var newXCenter = (int)(temImageBgLeft);
+                            var newXCenter = temImageBgLeft;
 
                             var beginY = Math.Max((int)(300 + (image.Height * 0.5) - ((cirAngleB / 180.0) * Math.PI * lt.DefDiameter * 0.5 / 0.0015)), 300);
                             var endY = Math.Min((int)(300 + (image.Height * 0.5) - ((cirAngleE / 180.0) * Math.PI * lt.DefDiameter * 0.5 / 0.0015)), image.Height + 300);

@@ -546,9 +546,7 @@ namespace Talrodex.Models {
 
         /// <summary>.rls环片克隆</summary>
         public MetroCircleRing Clone() {
-            var memberwiseClone = MemberwiseClone();
-            var metroCircleRing = memberwiseClone as MetroCircleRing;
-            return metroCircleRing;
+            return MemberwiseClone() as MetroCircleRing;
         }
 
         /// <summary>
@@ -712,8 +710,7 @@ namespace Talrodex.Models {
             var tagName = TagRecord.StartMileageFormatString;
             var tagNumber = TagRecord.RingNumber;
             using (var sw = new StreamWriter(Path.Combine(saveDir, $"{tagName}_{tagNumber:0000}.rls"))) {
-                var temp = JsonConvert.SerializeObject(this);
-                sw.WriteLine(temp);
+                sw.WriteLine(JsonConvert.SerializeObject(this));
             }
         }
 
@@ -757,8 +754,7 @@ namespace Talrodex.Models {
                     ring.FitEllipseScale = scale;
                 }
 
-                var temp = JsonConvert.SerializeObject(ring);
-                System.IO.File.WriteAllText(ring.File, temp);
+                System.IO.File.WriteAllText(ring.File, JsonConvert.SerializeObject(ring));
             }
             catch (Exception ex) {
                 YUI.WPF.YControls.YMessageBox.ShowWindow(ex.Message, true);
@@ -1048,8 +1044,7 @@ namespace Talrodex.Models {
                 dxfDocument.AddEntity(text);
             }
 
-            string ellipseLable = "";
-            ellipseLable = $"里程={TagRecord.MiddleMileageFormatString},环号={TagRecord.RingNumber:D4},水平直径={FitDiameter:F4}m,最大直径={FitEllipseRa:F4}m,最小直径={FitEllipseRb:F4},椭圆度={FitEllipseScale * 1000:F1}‰";
+            string ellipseLable = $"里程={TagRecord.MiddleMileageFormatString},环号={TagRecord.RingNumber:D4},水平直径={FitDiameter:F4}m,最大直径={FitEllipseRa:F4}m,最小直径={FitEllipseRb:F4},椭圆度={FitEllipseScale * 1000:F1}‰";
             if (GuagePolyline?.VertexCount > 0) {
                 ellipseLable += outCat;
                 ellipseLable += outBreakPoint;
@@ -1583,11 +1578,9 @@ namespace Talrodex.Models {
                     }
                 }
 
-                var tmpAxisX = xList.ToArray();
-                var tmpAxisY = yList.ToArray();
                 var insideAxis = new DenseMatrix(xList.Count, 2);
-                insideAxis.SetColumn(0, tmpAxisX);
-                insideAxis.SetColumn(1, tmpAxisY);
+                insideAxis.SetColumn(0, xList.ToArray());
+                insideAxis.SetColumn(1, yList.ToArray());
 
                 //点的法向量
                 var normalAxis = PointCloudProcess.ComputeNormalVector(insideAxis, 5);
@@ -1881,12 +1874,10 @@ namespace Talrodex.Models {
             }
 
             //返回最大错台结果
-            var minFilterHasDislocationValue = minDislocation;
-            var outputHasDislocation = LeastSquareFit.CalulateMaxDislocationVector(vectorXy, minCircle, maxCircle, rateFactor, radius, minFilterHasDislocationValue, 4);
+            var outputHasDislocation = LeastSquareFit.CalulateMaxDislocationVector(vectorXy, minCircle, maxCircle, rateFactor, radius, minDislocation, 4);
             if (outputHasDislocation[2] < minArcLength) {
                 //降低阈值重新计算
-                var minFilterHasDislocationValue2 = minDislocation - tolerance;
-                outputHasDislocation = LeastSquareFit.CalulateMaxDislocationVector(vectorXy, minCircle, maxCircle, rateFactor, radius, minFilterHasDislocationValue2, 4);
+                outputHasDislocation = LeastSquareFit.CalulateMaxDislocationVector(vectorXy, minCircle, maxCircle, rateFactor, radius, minDislocation - tolerance, 4);
             }
 
             if (outputHasDislocation[2] >= minArcLength) {

@@ -659,16 +659,16 @@ namespace Talrodex.Models {
         /// <param name="circle">扫描的目标圆</param>
         /// <param name="minPower">最小回波强度阈值</param>
         private Matrix InitialFilterSlice(Slice slice, Vector circle, double minPower = 0.0001) {
-            Matrix leftSliceXyp = null;
+            Matrix filteredXyp = null;
             if (slice == null) {
-                return leftSliceXyp;
+                return filteredXyp;
             }
 
             LeastSquareFit.CircleFit(slice.Coord2D, circle, out var sliceXyp, true, 8, 5, 5, 1.5);
             if (sliceXyp != null && circle != null) {
                 //设计圆心和直径
                 var circleCenter = new Point2D(circle[0], circle[1]);
-                var distance = circle[2];
+                var diameter = circle[2];
 
                 //保留到圆心距离在有效范围内的点
                 var effectivePointLists = new List<Vector>();
@@ -677,20 +677,20 @@ namespace Talrodex.Models {
                     var point2D = new Point2D(row[0], row[1]);
                     var distanceTo = point2D.DistanceTo(circleCenter);
                     if (distanceTo > 0.3 &&
-                        distanceTo < distance) {
+                        distanceTo < diameter) {
                         effectivePointLists.Add(row);
                     }
                 }
 
                 if (effectivePointLists.Count > 0) {
-                    leftSliceXyp = Matrix.Build.Dense(effectivePointLists.Count, sliceXyp.ColumnCount);
+                    filteredXyp = Matrix.Build.Dense(effectivePointLists.Count, sliceXyp.ColumnCount);
                     for (var i = 0; i < effectivePointLists.Count; i++) {
-                        leftSliceXyp.SetRow(i, effectivePointLists[i]);
+                        filteredXyp.SetRow(i, effectivePointLists[i]);
                     }
                 }
             }
 
-            return leftSliceXyp;
+            return filteredXyp;
         }
 
         #endregion

@@ -721,9 +721,9 @@ namespace Talrodex.Models {
         public static MetroCircleRing DeserializeFromRls(string filePathName) {
             MetroCircleRing temRing = null;
             using (var jsonStreamReader = new StreamReader(filePathName)) {
-                var temp = jsonStreamReader.ReadLine();
+                var json = jsonStreamReader.ReadLine();
                 try {
-                    temRing = JsonConvert.DeserializeObject<MetroCircleRing>(temp);
+                    temRing = JsonConvert.DeserializeObject<MetroCircleRing>(json);
                 }
                 catch (Exception ex) {
                     YUI.WPF.YControls.YMessageBox.ShowWindow(ex.Message, true);
@@ -779,7 +779,7 @@ namespace Talrodex.Models {
                 return null;
             }
 
-            var trackGuagePonit = new Point2D(0, 0);
+            var origin = new Point2D(0, 0);
             var designPoint = new Point2D(fitCircle[0], fitCircle[1]);
             double diameter = fitCircle[2] < 0.01 ? 20 : fitCircle[2];
             var newCoords = new List<Point2D>();
@@ -793,7 +793,7 @@ namespace Talrodex.Models {
                 var x = Math.Round(matrix[row, 0], 4);
                 var y = Math.Round(matrix[row, 1], 4);
                 var newPoint = new Point2D(x, y);
-                if (newPoint.DistanceTo(trackGuagePonit) >= minRange
+                if (newPoint.DistanceTo(origin) >= minRange
                     && newPoint.DistanceTo(designPoint) <= maxRangeOfDiamter * diameter) {
                     newCoords.Add(newPoint);
                 }

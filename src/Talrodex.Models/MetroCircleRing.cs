@@ -828,13 +828,13 @@ namespace Talrodex.Models {
             double[,] coordXY = CenterSlice?.ZipCoord2D?.ToArray();
             SerializeRingSliceToDxf(SliceDxfDocument, coordXY, "", offsetX, offsetY, labelSegmentDislocationAndCatenary, unit);
 
-            DxfDocument afterRingDxfDocx = InitialSliceDxf(TagRecord?.SegmentInfos);
-            double[,] coordXY1 = CenterSlice?.Coord2D.ToArray();
+            DxfDocument ringDxfDocument = InitialSliceDxf(TagRecord?.SegmentInfos);
+            double[,] fullCoordXY = CenterSlice?.Coord2D.ToArray();
             string outSectionFile = TagRecord.RingNumber >= 0
                 ? $"{TagRecord.MiddleMileageFormatString}_{TagRecord.RingNumber:0000}.dxf"
                 : $"{TagRecord.MiddleMileageFormatString}.dxf";
             string outSectionFilePath = Path.Combine(ProjectDirectory.CadDirectory.FullName, outSectionFile);
-            SerializeRingSliceToDxf(afterRingDxfDocx, coordXY1, outSectionFilePath, 0, 0, labelSegmentDislocationAndCatenary, unit);
+            SerializeRingSliceToDxf(ringDxfDocument, fullCoordXY, outSectionFilePath, 0, 0, labelSegmentDislocationAndCatenary, unit);
             RingCount++;
         }
 
@@ -871,23 +871,23 @@ namespace Talrodex.Models {
                 dxfDocument.AddEntity(pointEntity);
             }
 
-            var maxDiameterPoint = MaxMinDiameterPoint[0];
-            var minDiameterPoint = MaxMinDiameterPoint[1];
-            var minVaultPoint = MaxMinDiameterPoint[2];
-            var maxVaultPoint = MaxMinDiameterPoint[3];
+            var maxDiameterStart = MaxMinDiameterPoint[0];
+            var maxDiameterEnd = MaxMinDiameterPoint[1];
+            var minDiameterStart = MaxMinDiameterPoint[2];
+            var minDiameterEnd = MaxMinDiameterPoint[3];
 
             #region 标记直径和椭圆
 
             var ellipseDiameter =
-                new Line(new Vector2(maxDiameterPoint.X + offsetX, maxDiameterPoint.Y + offsetY),
-                    new Vector2(minDiameterPoint.X + offsetX, minDiameterPoint.Y + offsetY))
+                new Line(new Vector2(maxDiameterStart.X + offsetX, maxDiameterStart.Y + offsetY),
+                    new Vector2(maxDiameterEnd.X + offsetX, maxDiameterEnd.Y + offsetY))
                 { Layer = layerEll, Color = AciColor.Red };
             dxfDocument.AddEntity(ellipseDiameter);
 
             var ellipseDiameterDim = new AlignedDimension(ellipseDiameter, dimScale) { Layer = layerEll };
             dxfDocument.AddEntity(ellipseDiameterDim);
 
-            var designDiameter =
+            var fitEllipse =
                 new Ellipse(
                     new Vector2(offsetX + FitEllipseCenterX, offsetY + FitEllipseCenterY),
                     FitEllipseRa, FitEllipseRb)
@@ -895,7 +895,7 @@ namespace Talrodex.Models {
                     Rotation = FitEllipseAngle + 90,
                     Layer = layerEll
                 };
-            dxfDocument.AddEntity(designDiameter);
+            dxfDocument.AddEntity(fitEllipse);
 
             if (!double.IsNaN(FitDiameter)) {
                 var lineDiameter = new Line(
@@ -914,13 +914,13 @@ namespace Talrodex.Models {
 
             string outCat = "", outBreakPoint = "";
             if (GuagePolyline?.VertexCount > 0) {
-                var pointLeft = new Point(TrackCenter.X + offsetX, TrackCenter.Y + offsetY, 0)
-                    { Layer = trackLayer };
-                dxfDocument.AddEntity(pointLeft);
-
-                var pointCenter = new Point(LeftInTrackPoint.X + offsetX, LeftInTrackPoint.Y + offsetY, 0)
+                var pointCenter = new Point(TrackCenter.X + offsetX, TrackCenter.Y + offsetY, 0)
                     { Layer = trackLayer };
                 dxfDocument.AddEntity(pointCenter);
+
+                var pointLeft = new Point(LeftInTrackPoint.X + offsetX, LeftInTrackPoint.Y + offsetY, 0)
+                    { Layer = trackLayer };
+                dxfDocument.AddEntity(pointLeft);
 
                 var pointRight = new Point(RightInTrackPoint.X + offsetX, RightInTrackPoint.Y + offsetY, 0)
                     { Layer = trackLayer };

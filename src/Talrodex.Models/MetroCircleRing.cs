@@ -1116,7 +1116,7 @@ namespace Talrodex.Models {
                 DislocationDxfDocument.AddEntity(entity);
             }
 
-            var ellText =
+            var dislocationLabel =
                 $"环号={prevRing.TagRecord.RingNumber:D4}-{TagRecord.RingNumber:D4},里程={TagRecord.EndMileageFormatString},起始角度={RingDislocation[0]:F0}°-{RingDislocation[1]:F0}°,弧长={RingDislocation[2]:F2}m,错台量={RingDislocation[3]:F1}mm";
             var text = new MText {
                 Position = new Vector3(FitCenterX + offsetX - (0.5 * unit), FitCenterY + offsetY - (0.5 * unit) - 0.2, 0),
@@ -1130,15 +1130,15 @@ namespace Talrodex.Models {
                 FontName = "宋体"
             };
             text.StartParagraph(paragraph);
-            text.Write(ellText, charOptions);
+            text.Write(dislocationLabel, charOptions);
             text.EndParagraph();
             text.Layer = DislocationDxfDocument.Layers.FirstOrDefault(l => l.Name == "lable");
             DislocationDxfDocument.AddEntity(text);
 
             //每5度取中位数标注错台
-            var vectorXy = Vector.Build.DenseOfArray(RingDislocationVector);
+            var dislocationVector = Vector.Build.DenseOfArray(RingDislocationVector);
             for (var i = 0; i < RingDislocationVector.Length - 5; i += 5) {
-                var item = vectorXy.SubVector(i, 5);
+                var item = dislocationVector.SubVector(i, 5);
                 var value = item.Median() * 1000;
                 if (!double.IsNaN(value)) {
                     var dislocationValue = new Text {

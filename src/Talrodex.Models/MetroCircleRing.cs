@@ -1327,8 +1327,8 @@ namespace Talrodex.Models {
             CalculateRingDislocation(prevRing, true, minArcLength, minDislocationValue, 0.005, 0.0001);
 
             //序列化到dxf文件
-            double offsetX = Math.Max(TagRecord.DefDiameter * 1.5, 15);
-            SerializeRingSliceToDxf(labelSegmentDislocationAndCatenary, offsetX, 20);
+            double unit = Math.Max(TagRecord.DefDiameter * 1.5, 15);
+            SerializeRingSliceToDxf(labelSegmentDislocationAndCatenary, unit, 20);
 
             //序列化到DislocationDxf文件
             SerializeRingDislocationToDxf(prevRing, 20, 15);

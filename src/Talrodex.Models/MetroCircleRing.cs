@@ -1392,21 +1392,21 @@ namespace Talrodex.Models {
                 Parallel.For(0, sampleSliceList.Count, iSlice => {
                     var sliceFitPara = new double[segmentCount + 2, 5];
                     var slice = sampleSliceList[iSlice];
-                    var sliceFitPara1 = LeastSquareFit.CircleFit(slice.Coord2D, circle, out var sliceCoordXy, true, 4, 5, 5, 1.5);
-                    if (sliceFitPara1 != null) {
+                    var sliceCircle = LeastSquareFit.CircleFit(slice.Coord2D, circle, out var sliceCoordXy, true, 4, 5, 5, 1.5);
+                    if (sliceCircle != null) {
                         double validPercent = 0;
                         Point2D leftIntersectPoint = default, rightIntersectPoint = default;
-                        var fitDiameter = LeastSquareFit.CalculateDiameter(sliceCoordXy, sliceFitPara1,
+                        var fitDiameter = LeastSquareFit.CalculateDiameter(sliceCoordXy, sliceCircle,
                             double.NaN, 0.7, 0.03, ref validPercent, ref leftIntersectPoint,
                             ref rightIntersectPoint);
-                        var mileage = sliceFitPara1[3];
+                        var mileage = sliceCircle[3];
                         //该断面与水平直径交点的坐标
                         leftIntersectPointArray[iSlice] = leftIntersectPoint;
                         rightIntersectPointArray[iSlice] = rightIntersectPoint;
 
                         //直径分量
-                        sliceFitPara[segmentCount, 0] = Math.Round(sliceFitPara1[0], 4);
-                        sliceFitPara[segmentCount, 1] = Math.Round(sliceFitPara1[1], 4);
+                        sliceFitPara[segmentCount, 0] = Math.Round(sliceCircle[0], 4);
+                        sliceFitPara[segmentCount, 1] = Math.Round(sliceCircle[1], 4);
                         sliceFitPara[segmentCount, 2] = Math.Round(fitDiameter, 4);
                         sliceFitPara[segmentCount, 3] = Math.Round(validPercent, 2);
                         sliceFitPara[segmentCount, 4] = Math.Round(mileage, 2);
@@ -1417,18 +1417,18 @@ namespace Talrodex.Models {
                         for (var i = 0; i < segmentCount; i++) {
                             var tmpSegment = TagRecord.SegmentInfos[i];
                             var nextSegment = TagRecord.SegmentInfos[(i + 1) % segmentCount];
-                            var sliceFitPara2 = LeastSquareFit.CircleFit(slice.GetCoord(tmpSegment.RowIndex, nextSegment.RowIndex), circle, out var sliceCoordXy2, false, 8, 5, 5, 1.5);
-                            if (sliceFitPara2 != null) {
-                                sliceFitPara[i, 0] = Math.Round(sliceFitPara2[0], 4);
-                                sliceFitPara[i, 1] = Math.Round(sliceFitPara2[1], 4);
-                                sliceFitPara[i, 2] = Math.Round(sliceFitPara2[2], 4);
-                                sliceFitPara[i, 3] = Math.Round(sliceFitPara2[3], 2);
+                            var segmentCircle = LeastSquareFit.CircleFit(slice.GetCoord(tmpSegment.RowIndex, nextSegment.RowIndex), circle, out var segmentCoordXy, false, 8, 5, 5, 1.5);
+                            if (segmentCircle != null) {
+                                sliceFitPara[i, 0] = Math.Round(segmentCircle[0], 4);
+                                sliceFitPara[i, 1] = Math.Round(segmentCircle[1], 4);
+                                sliceFitPara[i, 2] = Math.Round(segmentCircle[2], 4);
+                                sliceFitPara[i, 3] = Math.Round(segmentCircle[3], 2);
                             }
 
                             var angle = tmpSegment.StartAngle + (iSlice + 0.5) / sampleSliceList.Count * tmpSegment.WedgeAngle;
                             var dislocation =
                                 LeastSquareFit.CalculateSegmentDislocation(sliceCoordXy,
-                                    sliceFitPara1, angle, 2, 6.0d, 0.002);
+                                    sliceCircle, angle, 2, 6.0d, 0.002);
                             sliceFitPara[i, 4] = Math.Round(dislocation, 4);
                         }
                     }
@@ -1442,20 +1442,20 @@ namespace Talrodex.Models {
                     var sliceFitPara = new double[segmentCount + 2, 5];
                     var slice = sampleSliceList[iSlice];
 
-                    var sliceFitPara1 = LeastSquareFit.CircleFit(slice.Coord2D, circle, out var sliceCoordXy, true, 4, 5, 5, 1.5);
-                    if (sliceFitPara1 != null) {
+                    var sliceCircle = LeastSquareFit.CircleFit(slice.Coord2D, circle, out var sliceCoordXy, true, 4, 5, 5, 1.5);
+                    if (sliceCircle != null) {
                         double validPercent = 0;
                         Point2D leftIntersectPoint = default, rightIntersectPoint = default;
-                        var fitDiameter = LeastSquareFit.CalculateDiameter(sliceCoordXy, sliceFitPara1,
+                        var fitDiameter = LeastSquareFit.CalculateDiameter(sliceCoordXy, sliceCircle,
                             double.NaN, 0.7, 0.03, ref validPercent, ref leftIntersectPoint, ref rightIntersectPoint);
-                        var mileage = sliceFitPara1[3];
+                        var mileage = sliceCircle[3];
                         //该断面与水平直径交点的坐标
                         leftIntersectPointArray[iSlice] = leftIntersectPoint;
                         rightIntersectPointArray[iSlice] = rightIntersectPoint;
 
                         //直径分量
-                        sliceFitPara[segmentCount, 0] = Math.Round(sliceFitPara1[0], 4);
-                        sliceFitPara[segmentCount, 1] = Math.Round(sliceFitPara1[1], 4);
+                        sliceFitPara[segmentCount, 0] = Math.Round(sliceCircle[0], 4);
+                        sliceFitPara[segmentCount, 1] = Math.Round(sliceCircle[1], 4);
                         sliceFitPara[segmentCount, 2] = Math.Round(fitDiameter, 4);
                         sliceFitPara[segmentCount, 3] = Math.Round(validPercent, 2);
                         sliceFitPara[segmentCount, 4] = Math.Round(mileage, 2);
@@ -1466,17 +1466,17 @@ namespace Talrodex.Models {
                         for (var i = 0; i < segmentCount; i++) {
                             var tmpSegment = TagRecord.SegmentInfos[i];
                             var nextSegment = TagRecord.SegmentInfos[(i + 1) % segmentCount];
-                            var sliceFitPara2 = LeastSquareFit.CircleFit(slice.GetCoord(tmpSegment.RowIndex, nextSegment.RowIndex), circle, out var sliceCoordXy2, false, 8, 5, 5, 1.5);
-                            if (sliceFitPara2 != null) {
-                                sliceFitPara[i, 0] = Math.Round(sliceFitPara2[0], 4);
-                                sliceFitPara[i, 1] = Math.Round(sliceFitPara2[1], 4);
-                                sliceFitPara[i, 2] = Math.Round(sliceFitPara2[2], 4);
-                                sliceFitPara[i, 3] = Math.Round(sliceFitPara2[3], 2);
+                            var segmentCircle = LeastSquareFit.CircleFit(slice.GetCoord(tmpSegment.RowIndex, nextSegment.RowIndex), circle, out var segmentCoordXy, false, 8, 5, 5, 1.5);
+                            if (segmentCircle != null) {
+                                sliceFitPara[i, 0] = Math.Round(segmentCircle[0], 4);
+                                sliceFitPara[i, 1] = Math.Round(segmentCircle[1], 4);
+                                sliceFitPara[i, 2] = Math.Round(segmentCircle[2], 4);
+                                sliceFitPara[i, 3] = Math.Round(segmentCircle[3], 2);
                             }
 
                             var angle = tmpSegment.StartAngle + (iSlice + 0.5) / sampleSliceList.Count * tmpSegment.WedgeAngle;
                             var temDislocation =
-                                LeastSquareFit.CalculateSegmentDislocation(sliceCoordXy, sliceFitPara1, angle, 2, 6.0d, 0.002);
+                                LeastSquareFit.CalculateSegmentDislocation(sliceCoordXy, sliceCircle, angle, 2, 6.0d, 0.002);
                             sliceFitPara[i, 4] = Math.Round(temDislocation, 4);
                         }
                     }
@@ -1496,9 +1496,9 @@ namespace Talrodex.Models {
             //否则从拟合度较好的断面中选择
             if (selectIndex == -1) {
                 for (var i = 0; i < sampleSliceList.Count; i++) {
-                    var temp = sliceFitParaTmp[i];
-                    var validPercent = temp[segmentCount, 3];
-                    var diameter = temp[segmentCount, 2];
+                    var fitPara = sliceFitParaTmp[i];
+                    var validPercent = fitPara[segmentCount, 3];
+                    var diameter = fitPara[segmentCount, 2];
                     if (validPercent > 0.99 && diameter >= maxDiameter) {
                         selectIndex = i;
                         maxDiameter = diameter;
@@ -1508,9 +1508,9 @@ namespace Talrodex.Models {
             //否则从拟合度较差的断面中选择
             if (selectIndex == -1) {
                 for (var i = 0; i < sampleSliceList.Count; i++) {
-                    var temp = sliceFitParaTmp[i];
-                    var validPercent = temp[segmentCount, 3];
-                    var diameter = temp[segmentCount, 2];
+                    var fitPara = sliceFitParaTmp[i];
+                    var validPercent = fitPara[segmentCount, 3];
+                    var diameter = fitPara[segmentCount, 2];
                     if (validPercent >= 0.9 && diameter >= maxDiameter) {
                         selectIndex = i;
                         maxDiameter = diameter;
@@ -1533,9 +1533,9 @@ namespace Talrodex.Models {
                 //拟合直径取其余有效断面直径的均值
                 var diameterList = new List<double>();
                 for (var i = 0; i < sliceFitParaTmp.Length; i++) {
-                    var temp = sliceFitParaTmp[i];
-                    var diameter = temp[segmentCount, 2];
-                    var validPercent = temp[segmentCount, 3];
+                    var fitPara = sliceFitParaTmp[i];
+                    var diameter = fitPara[segmentCount, 2];
+                    var validPercent = fitPara[segmentCount, 3];
                     if (validPercent >= 0.9 && i != selectIndex && !double.IsNaN(diameter)) {
                         diameterList.Add(diameter);
                     }
@@ -1590,9 +1590,9 @@ namespace Talrodex.Models {
                 //保留法向量与径向接近平行的点
                 var pointList = new List<double[]>();
                 for (var i = 0; i < insideAxis.RowCount; i++) {
-                    var vector1 = new Vector2D(insideAxis[i, 0] - fitX, insideAxis[i, 1] - fitY);
-                    var vector2 = new Vector2D(normalAxis[i, 0], normalAxis[i, 1]);
-                    var angle = vector1.AngleTo(vector2).Degrees;
+                    var radialVector = new Vector2D(insideAxis[i, 0] - fitX, insideAxis[i, 1] - fitY);
+                    var normalVector = new Vector2D(normalAxis[i, 0], normalAxis[i, 1]);
+                    var angle = radialVector.AngleTo(normalVector).Degrees;
                     if (Math.Abs(angle) < 10 || Math.Abs(angle - 180) < 10) {
                         pointList.Add(new[] { insideAxis[i, 0], insideAxis[i, 1] });
                     }
@@ -1609,26 +1609,26 @@ namespace Talrodex.Models {
                 }
 
                 //按角度插值
-                var spline = CubicSpline.InterpolateAkima(vectorAngle, matrixDots.Column(0));
-                var spline1 = CubicSpline.InterpolateAkima(vectorAngle, matrixDots.Column(1));
-                var intervalAngle = vectorAngle.Max();
+                var splineX = CubicSpline.InterpolateAkima(vectorAngle, matrixDots.Column(0));
+                var splineY = CubicSpline.InterpolateAkima(vectorAngle, matrixDots.Column(1));
+                var maxAngle = vectorAngle.Max();
                 var axisSpline = new List<double[]>();
-                for (var rate = vectorAngle.Min(); rate < intervalAngle; rate = rate + 0.001) //使用0.001步长插值
+                for (var angle = vectorAngle.Min(); angle < maxAngle; angle = angle + 0.001) //使用0.001步长插值
                 {
-                    axisSpline.Add(new[] { spline.Interpolate(rate), spline1.Interpolate(rate) });
+                    axisSpline.Add(new[] { splineX.Interpolate(angle), splineY.Interpolate(angle) });
                 }
 
                 insideAxis = DenseMatrix.OfRowArrays(axisSpline);
 
-                var distance = PointCloudProcess.FindFarthestPoint(insideAxis.ToRowArrays(), out var getTwoTruePoint);
+                var distance = PointCloudProcess.FindFarthestPoint(insideAxis.ToRowArrays(), out var pointPairs);
                 var distanceList = distance.ToList();
                 distanceList.Sort();
-                var rate1 = colorType == 0 ? 0.9 : 0.7;
-                var distanceValue = distanceList[(int)(distanceList.Count * rate1)];
+                var distanceRatio = colorType == 0 ? 0.9 : 0.7;
+                var distanceValue = distanceList[(int)(distanceList.Count * distanceRatio)];
                 //最大直径
                 var pointTempIndex = Accord.Math.Matrix.IndexOf(distance, distanceValue);
-                var pointLeft = new Point2D(getTwoTruePoint[pointTempIndex, 0], getTwoTruePoint[pointTempIndex, 1]);
-                var pointRight = new Point2D(getTwoTruePoint[pointTempIndex, 2], getTwoTruePoint[pointTempIndex, 3]);
+                var pointLeft = new Point2D(pointPairs[pointTempIndex, 0], pointPairs[pointTempIndex, 1]);
+                var pointRight = new Point2D(pointPairs[pointTempIndex, 2], pointPairs[pointTempIndex, 3]);
                 var diameterFit = LeastSquareFit.EllipseFit(matrixDots, circle, 1, 8, 0.1, 3)[3] * 0.3 + TagRecord.DefDiameter * 0.7;
                 //最大直径不小于水平直径
                 if (distanceValue < FitDiameter)

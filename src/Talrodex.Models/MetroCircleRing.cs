@@ -1753,66 +1753,66 @@ namespace Talrodex.Models {
             }
 
             double rateFactor = (Math.PI * 2) / 360;
-            var temRadius = TagRecord.DefDiameter * 0.5;
-            var radius = temRadius * rateFactor;
+            var radius = TagRecord.DefDiameter * 0.5;
+            var arcPerDegree = radius * rateFactor;
             for (var i = 0; i < 360; i++) {
-                var rate = i * rateFactor;
-                var insideAxisX = (FitCenterX + (temRadius * Math.Cos(rate)));
-                var insideAxisY = (FitCenterY + (temRadius * Math.Sin(rate)));
+                var angle = i * rateFactor;
+                var insideAxisX = (FitCenterX + (radius * Math.Cos(angle)));
+                var insideAxisY = (FitCenterY + (radius * Math.Sin(angle)));
 
                 var pointCenter = new Point2D(FitCenterX, FitCenterY);
-                var point1 = new Point2D(insideAxisX, insideAxisY);
-                var line2d = new Line2D(pointCenter, point1);
-                var minDistance = 0.1d;
-                var minDistance1 = 0.1d;
-                var startIndex = -1;
-                var endIndex = -1;
-                Point2D point12d = default;
-                Point2D point22d = default;
-                var count = 0;
-                var iCount = 0;
+                var circlePoint = new Point2D(insideAxisX, insideAxisY);
+                var line2d = new Line2D(pointCenter, circlePoint);
+                var leftMinDistance = 0.1d;
+                var rightMinDistance = 0.1d;
+                var leftIndex = -1;
+                var rightIndex = -1;
+                Point2D leftPoint = default;
+                Point2D rightPoint = default;
+                var leftLowPowerCount = 0;
+                var rightLowPowerCount = 0;
                 for (var j = 0; j < leftMatrix.RowCount; j++) {
                     var point = new Point2D(leftMatrix[j, 0], leftMatrix[j, 1]);
-                    var distance = point.DistanceTo(point1);
+                    var distance = point.DistanceTo(circlePoint);
                     var power = leftMatrix[j, 2];
-                    if (distance < minDistance && power < minAcceptPower) {
-                        count++;
+                    if (distance < leftMinDistance && power < minAcceptPower) {
+                        leftLowPowerCount++;
                     }
 
-                    if (distance < minDistance && power >= minAcceptPower) {
-                        startIndex = j;
-                        point12d = point;
-                        minDistance = distance;
+                    if (distance < leftMinDistance && power >= minAcceptPower) {
+                        leftIndex = j;
+                        leftPoint = point;
+                        leftMinDistance = distance;
                     }
 
-                    if (count >= 5) {
-                        startIndex = -1;
+                    if (leftLowPowerCount >= 5) {
+                        leftIndex = -1;
                     }
                 }
 
                 for (var j = 0; j < rightMatrix.RowCount; j++) {
                     var point = new Point2D(rightMatrix[j, 0], rightMatrix[j, 1]);
-                    var distance = point.DistanceTo(point1);
+                    var distance = point.DistanceTo(circlePoint);
                     var power = rightMatrix[j, 2];
-                    if (distance < minDistance1 && power < minAcceptPower) {
-                        iCount++;
+                    if (distance < rightMinDistance && power < minAcceptPower) {
+                        rightLowPowerCount++;
                     }
 
-                    if (distance < minDistance1 && power >= minAcceptPower) {
-                        endIndex = j;
-                        point22d = point;
-                        minDistance1 = distance;
+                    if (distance < rightMinDistance && power >= minAcceptPower) {
+                        rightIndex = j;
+                        rightPoint = point;
+                        rightMinDistance = distance;
                     }
 
-                    if (iCount >= 5) {
-                        endIndex = -1;
+                    if (rightLowPowerCount >= 5) {
+                        rightIndex = -1;
                     }
                 }
 
-                if (startIndex != -1 && endIndex != -1) {
-                    var pointLine1 = line2d.ClosestPointTo(point12d, false);
-                    var pointLine2 = line2d.ClosestPointTo(point22d, false);
-                    var interval = point12d.DistanceTo(point22d);
+                if (leftIndex != -1 && rightIndex != -1) {
+                    var pointLine1 = line2d.ClosestPointTo(leftPoint, false);
+                    var pointLine2 = line2d.ClosestPointTo(rightPoint, false);
+                    var interval = leftPoint.DistanceTo(rightPoint);
                     var dislocation = Math.Round(pointLine1.DistanceTo(pointLine2), 4);
 
                     if (interval < 0.06 && dislocation < 0.06) {
@@ -1867,17 +1867,17 @@ namespace Talrodex.Models {
             }
 
             var spline = LinearSpline.InterpolateSorted(xAngle, yErr);
-            var vectorXy = Vector.Build.Dense(360, 0);
+            var interpolatedDislocation = Vector.Build.Dense(360, 0);
             for (var i = minCircle; i <= maxCircle; i++) {
                 var tempIndex = (i + 360) % 360;
-                vectorXy[tempIndex] = spline.Interpolate(i);
+                interpolatedDislocation[tempIndex] = spline.Interpolate(i);
             }
 
             //返回最大错台结果
-            var outputHasDislocation = LeastSquareFit.CalulateMaxDislocationVector(vectorXy, minCircle, maxCircle, rateFactor, radius, minDislocation, 4);
+            var outputHasDislocation = LeastSquareFit.CalulateMaxDislocationVector(interpolatedDislocation, minCircle, maxCircle, rateFactor, arcPerDegree, minDislocation, 4);
             if (outputHasDislocation[2] < minArcLength) {
                 //降低阈值重新计算
-                outputHasDislocation = LeastSquareFit.CalulateMaxDislocationVector(vectorXy, minCircle, maxCircle, rateFactor, radius, minDislocation - tolerance, 4);
+                outputHasDislocation = LeastSquareFit.CalulateMaxDislocationVector(interpolatedDislocation, minCircle, maxCircle, rateFactor, arcPerDegree, minDislocation - tolerance, 4);
             }
 
             if (outputHasDislocation[2] >= minArcLength) {

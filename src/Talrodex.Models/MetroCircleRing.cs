@@ -1992,8 +1992,8 @@ namespace Talrodex.Models {
 
             //更新.tag文件
             try {
-                var ss = tagList.Where(p => !newTagList.Select(g => g?.RingNumber).Contains(p?.RingNumber)).ToList();
-                newTagList.AddRange(ss);
+                var unprocessedTags = tagList.Where(p => !newTagList.Select(g => g?.RingNumber).Contains(p?.RingNumber)).ToList();
+                newTagList.AddRange(unprocessedTags);
 
                 Tag.SerializeToTagFile(projectDirectory, newTagList, true, 5000);
             }
@@ -2011,7 +2011,7 @@ namespace Talrodex.Models {
             string imageDir = projectDirectory.ImageDirectory.FullName;
             var images = projectDirectory.GetOrderdSingleOrthoImageFiles();
             var rings = SliceHelper.LoadFromPath(projectDirectory.SliceDirectory.FullName);
-            var segedRings = rings.OrderBy(ring => ring.TagRecord.Mileage).ToArray();
+            var sortedRings = rings.OrderBy(ring => ring.TagRecord.Mileage).ToArray();
 
             if (images == null || images.Count() == 0 || rings == null || rings.Count() == 0 || images?.Count() != rings?.Count()) {
                 YUI.WPF.YControls.YMessageBox.ShowWindow($"合并正射影像失败！影像文件数量为空，或影像数量与.rls文件数量不一致！", "合并失败", true);
@@ -2021,8 +2021,8 @@ namespace Talrodex.Models {
             var tmpImageList = new List<System.Drawing.Image>();
             var tmpTagList = new List<Tag>();
             var tmpRingList = new List<MetroCircleRing>();
-            for (var i = 0; i < segedRings.Count(); i++) {
-                var sourceRing = segedRings[i].Clone();
+            for (var i = 0; i < sortedRings.Count(); i++) {
+                var sourceRing = sortedRings[i].Clone();
                 //查找影像
                 var filePath = images.FirstOrDefault(f => Path.GetFileNameWithoutExtension(f.FullName).Contains(sourceRing.TagRecord.StartMileageFormatString)
                 || Path.GetFileNameWithoutExtension(f.FullName).Contains(sourceRing.TagRecord.RingNumber.ToString("0000")))?.FullName;
@@ -2037,16 +2037,16 @@ namespace Talrodex.Models {
                     tmpRingList.Add(sourceRing);
                 }
                 var isContinuous = true;
-                if (i < (segedRings.Count() - 1)) {
-                    var next = segedRings[i + 1];
+                if (i < (sortedRings.Count() - 1)) {
+                    var next = sortedRings[i + 1];
                     isContinuous = Math.Abs(sourceRing.TagRecord.Mileage - next.TagRecord.Mileage) < (sourceRing.TagRecord.DefWidth + 0.01);
                 }
 
-                if (isContinuous == false || tmpImageList.Count == ringsInImage || i == (segedRings.Count() - 1)) {
+                if (isContinuous == false || tmpImageList.Count == ringsInImage || i == (sortedRings.Count() - 1)) {
                     var realWidth = 0; var realHeight = 0;
                     var startTag = tmpTagList.FirstOrDefault();
                     var endTag = tmpTagList.LastOrDefault();
-                    var headloop = startTag?.DefWidth * 0.5;
+                    var halfWidth = startTag?.DefWidth * 0.5;
                     var scanAngle = rings.First().TagRecord.ScanAngle;
                     foreach (System.Drawing.Image item in tmpImageList) {
                         realWidth += item.Width;
@@ -2230,7 +2230,7 @@ namespace Talrodex.Models {
 
                         stringFormatText.Alignment = StringAlignment.Near;
                         g.DrawString("0", new Font("宋体", 30), Brushes.Black, scaleDigitalLable, stringFormatText);
-                        g.DrawString($"{headloop:0.00}", new Font("宋体", 30), Brushes.Black, scaleHalfDigitalLable, stringFormatText);
+                        g.DrawString($"{halfWidth:0.00}", new Font("宋体", 30), Brushes.Black, scaleHalfDigitalLable, stringFormatText);
                         g.DrawString($"{startTag?.DefWidth:0.00m}", new Font("宋体", 30), Brushes.Black, scaleValueLable, stringFormatText);
 
                         var workerRect = new System.Drawing.RectangleF(

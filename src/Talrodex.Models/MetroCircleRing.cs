@@ -546,9 +546,7 @@ namespace Talrodex.Models {
 
         /// <summary>.rls环片克隆</summary>
         public MetroCircleRing Clone() {
-            var memberwiseClone = MemberwiseClone();
-            var metroCircleRing = memberwiseClone as MetroCircleRing;
-            return metroCircleRing;
+            return MemberwiseClone() as MetroCircleRing;
         }
 
         /// <summary>
@@ -628,7 +626,7 @@ namespace Talrodex.Models {
                         newIntensity, //回波强度
                         newincrementDegree,
                         newPointNumber,
-                        (byte[])null);
+                        null);
                     slices.Add(newSlice);
                 }
 
@@ -661,16 +659,16 @@ namespace Talrodex.Models {
         /// <param name="circle">扫描的目标圆</param>
         /// <param name="minPower">最小回波强度阈值</param>
         private Matrix InitialFilterSlice(Slice slice, Vector circle, double minPower = 0.0001) {
-            Matrix leftSliceXyp = null;
+            Matrix filteredXyp = null;
             if (slice == null) {
-                return leftSliceXyp;
+                return filteredXyp;
             }
 
             LeastSquareFit.CircleFit(slice.Coord2D, circle, out var sliceXyp, true, 8, 5, 5, 1.5);
             if (sliceXyp != null && circle != null) {
                 //设计圆心和直径
                 var circleCenter = new Point2D(circle[0], circle[1]);
-                var distance = circle[2];
+                var diameter = circle[2];
 
                 //保留到圆心距离在有效范围内的点
                 var effectivePointLists = new List<Vector>();
@@ -679,20 +677,20 @@ namespace Talrodex.Models {
                     var point2D = new Point2D(row[0], row[1]);
                     var distanceTo = point2D.DistanceTo(circleCenter);
                     if (distanceTo > 0.3 &&
-                        distanceTo < distance) {
+                        distanceTo < diameter) {
                         effectivePointLists.Add(row);
                     }
                 }
 
                 if (effectivePointLists.Count > 0) {
-                    leftSliceXyp = Matrix.Build.Dense(effectivePointLists.Count, sliceXyp.ColumnCount);
+                    filteredXyp = Matrix.Build.Dense(effectivePointLists.Count, sliceXyp.ColumnCount);
                     for (var i = 0; i < effectivePointLists.Count; i++) {
-                        leftSliceXyp.SetRow(i, effectivePointLists[i]);
+                        filteredXyp.SetRow(i, effectivePointLists[i]);
                     }
                 }
             }
 
-            return leftSliceXyp;
+            return filteredXyp;
         }
 
         #endregion
@@ -712,8 +710,7 @@ namespace Talrodex.Models {
             var tagName = TagRecord.StartMileageFormatString;
             var tagNumber = TagRecord.RingNumber;
             using (var sw = new StreamWriter(Path.Combine(saveDir, $"{tagName}_{tagNumber:0000}.rls"))) {
-                var temp = JsonConvert.SerializeObject(this);
-                sw.WriteLine(temp);
+                sw.WriteLine(JsonConvert.SerializeObject(this));
             }
         }
 
@@ -724,9 +721,9 @@ namespace Talrodex.Models {
         public static MetroCircleRing DeserializeFromRls(string filePathName) {
             MetroCircleRing temRing = null;
             using (var jsonStreamReader = new StreamReader(filePathName)) {
-                var temp = jsonStreamReader.ReadLine();
+                var json = jsonStreamReader.ReadLine();
                 try {
-                    temRing = JsonConvert.DeserializeObject<MetroCircleRing>(temp);
+                    temRing = JsonConvert.DeserializeObject<MetroCircleRing>(json);
                 }
                 catch (Exception ex) {
                     YUI.WPF.YControls.YMessageBox.ShowWindow(ex.Message, true);
@@ -757,8 +754,7 @@ namespace Talrodex.Models {
                     ring.FitEllipseScale = scale;
                 }
 
-                var temp = JsonConvert.SerializeObject(ring);
-                System.IO.File.WriteAllText(ring.File, temp);
+                System.IO.File.WriteAllText(ring.File, JsonConvert.SerializeObject(ring));
             }
             catch (Exception ex) {
                 YUI.WPF.YControls.YMessageBox.ShowWindow(ex.Message, true);
@@ -783,7 +779,7 @@ namespace Talrodex.Models {
                 return null;
             }
 
-            var trackGuagePonit = new Point2D(0, 0);
+            var origin = new Point2D(0, 0);
             var designPoint = new Point2D(fitCircle[0], fitCircle[1]);
             double diameter = fitCircle[2] < 0.01 ? 20 : fitCircle[2];
             var newCoords = new List<Point2D>();
@@ -797,7 +793,7 @@ namespace Talrodex.Models {
                 var x = Math.Round(matrix[row, 0], 4);
                 var y = Math.Round(matrix[row, 1], 4);
                 var newPoint = new Point2D(x, y);
-                if (newPoint.DistanceTo(trackGuagePonit) >= minRange
+                if (newPoint.DistanceTo(origin) >= minRange
                     && newPoint.DistanceTo(designPoint) <= maxRangeOfDiamter * diameter) {
                     newCoords.Add(newPoint);
                 }
@@ -832,13 +828,13 @@ namespace Talrodex.Models {
             double[,] coordXY = CenterSlice?.ZipCoord2D?.ToArray();
             SerializeRingSliceToDxf(SliceDxfDocument, coordXY, "", offsetX, offsetY, labelSegmentDislocationAndCatenary, unit);
 
-            DxfDocument afterRingDxfDocx = InitialSliceDxf(TagRecord?.SegmentInfos);
-            double[,] coordXY1 = CenterSlice?.Coord2D.ToArray();
+            DxfDocument ringDxfDocument = InitialSliceDxf(TagRecord?.SegmentInfos);
+            double[,] fullCoordXY = CenterSlice?.Coord2D.ToArray();
             string outSectionFile = TagRecord.RingNumber >= 0
                 ? $"{TagRecord.MiddleMileageFormatString}_{TagRecord.RingNumber:0000}.dxf"
                 : $"{TagRecord.MiddleMileageFormatString}.dxf";
             string outSectionFilePath = Path.Combine(ProjectDirectory.CadDirectory.FullName, outSectionFile);
-            SerializeRingSliceToDxf(afterRingDxfDocx, coordXY1, outSectionFilePath, 0, 0, labelSegmentDislocationAndCatenary, unit);
+            SerializeRingSliceToDxf(ringDxfDocument, fullCoordXY, outSectionFilePath, 0, 0, labelSegmentDislocationAndCatenary, unit);
             RingCount++;
         }
 
@@ -875,23 +871,23 @@ namespace Talrodex.Models {
                 dxfDocument.AddEntity(pointEntity);
             }
 
-            var maxDiameterPoint = MaxMinDiameterPoint[0];
-            var minDiameterPoint = MaxMinDiameterPoint[1];
-            var minVaultPoint = MaxMinDiameterPoint[2];
-            var maxVaultPoint = MaxMinDiameterPoint[3];
+            var maxDiameterStart = MaxMinDiameterPoint[0];
+            var maxDiameterEnd = MaxMinDiameterPoint[1];
+            var minDiameterStart = MaxMinDiameterPoint[2];
+            var minDiameterEnd = MaxMinDiameterPoint[3];
 
             #region 标记直径和椭圆
 
             var ellipseDiameter =
-                new Line(new Vector2(maxDiameterPoint.X + offsetX, maxDiameterPoint.Y + offsetY),
-                    new Vector2(minDiameterPoint.X + offsetX, minDiameterPoint.Y + offsetY))
+                new Line(new Vector2(maxDiameterStart.X + offsetX, maxDiameterStart.Y + offsetY),
+                    new Vector2(maxDiameterEnd.X + offsetX, maxDiameterEnd.Y + offsetY))
                 { Layer = layerEll, Color = AciColor.Red };
             dxfDocument.AddEntity(ellipseDiameter);
 
             var ellipseDiameterDim = new AlignedDimension(ellipseDiameter, dimScale) { Layer = layerEll };
             dxfDocument.AddEntity(ellipseDiameterDim);
 
-            var designDiameter =
+            var fitEllipse =
                 new Ellipse(
                     new Vector2(offsetX + FitEllipseCenterX, offsetY + FitEllipseCenterY),
                     FitEllipseRa, FitEllipseRb)
@@ -899,7 +895,7 @@ namespace Talrodex.Models {
                     Rotation = FitEllipseAngle + 90,
                     Layer = layerEll
                 };
-            dxfDocument.AddEntity(designDiameter);
+            dxfDocument.AddEntity(fitEllipse);
 
             if (!double.IsNaN(FitDiameter)) {
                 var lineDiameter = new Line(
@@ -918,13 +914,13 @@ namespace Talrodex.Models {
 
             string outCat = "", outBreakPoint = "";
             if (GuagePolyline?.VertexCount > 0) {
-                var pointLeft = new Point(TrackCenter.X + offsetX, TrackCenter.Y + offsetY, 0)
-                    { Layer = trackLayer };
-                dxfDocument.AddEntity(pointLeft);
-
-                var pointCenter = new Point(LeftInTrackPoint.X + offsetX, LeftInTrackPoint.Y + offsetY, 0)
+                var pointCenter = new Point(TrackCenter.X + offsetX, TrackCenter.Y + offsetY, 0)
                     { Layer = trackLayer };
                 dxfDocument.AddEntity(pointCenter);
+
+                var pointLeft = new Point(LeftInTrackPoint.X + offsetX, LeftInTrackPoint.Y + offsetY, 0)
+                    { Layer = trackLayer };
+                dxfDocument.AddEntity(pointLeft);
 
                 var pointRight = new Point(RightInTrackPoint.X + offsetX, RightInTrackPoint.Y + offsetY, 0)
                     { Layer = trackLayer };
@@ -1048,8 +1044,7 @@ namespace Talrodex.Models {
                 dxfDocument.AddEntity(text);
             }
 
-            string ellipseLable = "";
-            ellipseLable = $"里程={TagRecord.MiddleMileageFormatString},环号={TagRecord.RingNumber:D4},水平直径={FitDiameter:F4}m,最大直径={FitEllipseRa:F4}m,最小直径={FitEllipseRb:F4},椭圆度={FitEllipseScale * 1000:F1}‰";
+            string ellipseLable = $"里程={TagRecord.MiddleMileageFormatString},环号={TagRecord.RingNumber:D4},水平直径={FitDiameter:F4}m,最大直径={FitEllipseRa:F4}m,最小直径={FitEllipseRb:F4},椭圆度={FitEllipseScale * 1000:F1}‰";
             if (GuagePolyline?.VertexCount > 0) {
                 ellipseLable += outCat;
                 ellipseLable += outBreakPoint;
@@ -1121,7 +1116,7 @@ namespace Talrodex.Models {
                 DislocationDxfDocument.AddEntity(entity);
             }
 
-            var ellText =
+            var dislocationLabel =
                 $"环号={prevRing.TagRecord.RingNumber:D4}-{TagRecord.RingNumber:D4},里程={TagRecord.EndMileageFormatString},起始角度={RingDislocation[0]:F0}°-{RingDislocation[1]:F0}°,弧长={RingDislocation[2]:F2}m,错台量={RingDislocation[3]:F1}mm";
             var text = new MText {
                 Position = new Vector3(FitCenterX + offsetX - (0.5 * unit), FitCenterY + offsetY - (0.5 * unit) - 0.2, 0),
@@ -1135,15 +1130,15 @@ namespace Talrodex.Models {
                 FontName = "宋体"
             };
             text.StartParagraph(paragraph);
-            text.Write(ellText, charOptions);
+            text.Write(dislocationLabel, charOptions);
             text.EndParagraph();
             text.Layer = DislocationDxfDocument.Layers.FirstOrDefault(l => l.Name == "lable");
             DislocationDxfDocument.AddEntity(text);
 
             //每5度取中位数标注错台
-            var vectorXy = Vector.Build.DenseOfArray(RingDislocationVector);
+            var dislocationVector = Vector.Build.DenseOfArray(RingDislocationVector);
             for (var i = 0; i < RingDislocationVector.Length - 5; i += 5) {
-                var item = vectorXy.SubVector(i, 5);
+                var item = dislocationVector.SubVector(i, 5);
                 var value = item.Median() * 1000;
                 if (!double.IsNaN(value)) {
                     var dislocationValue = new Text {
@@ -1152,16 +1147,16 @@ namespace Talrodex.Models {
                         Value = $"{value:0.0}mm"
                     };
                     if (i >= 90 && i < 270) {
-                        var x = FitCenterX + offsetX + (Convert.ToDouble(FitDiameter + 0.6) * 0.5 * Math.Cos(i / 180.0 * Math.PI));
-                        var y = FitCenterY + offsetY + (Convert.ToDouble(FitDiameter + 0.6) * 0.5 * Math.Sin(i / 180.0 * Math.PI));
+                        var x = FitCenterX + offsetX + ((FitDiameter + 0.6) * 0.5 * Math.Cos(i / 180.0 * Math.PI));
+                        var y = FitCenterY + offsetY + ((FitDiameter + 0.6) * 0.5 * Math.Sin(i / 180.0 * Math.PI));
                         dislocationValue.Rotation = (i + 180) % 360;
                         dislocationValue.Position = new Vector3(x, y, 0);
                     }
                     else {
                         var x = FitCenterX + offsetX +
-                                (Convert.ToDouble(FitDiameter + 0.1) * 0.5 * Math.Cos(i / 180.0 * Math.PI));
+                                ((FitDiameter + 0.1) * 0.5 * Math.Cos(i / 180.0 * Math.PI));
                         var y = FitCenterY + offsetY +
-                                (Convert.ToDouble(FitDiameter + 0.1) * 0.5 * Math.Sin(i / 180.0 * Math.PI));
+                                ((FitDiameter + 0.1) * 0.5 * Math.Sin(i / 180.0 * Math.PI));
                         dislocationValue.Rotation = i;
                         dislocationValue.Position = new Vector3(x, y, 0);
                     }
@@ -1332,8 +1327,8 @@ namespace Talrodex.Models {
             CalculateRingDislocation(prevRing, true, minArcLength, minDislocationValue, 0.005, 0.0001);
 
             //序列化到dxf文件
-            double offsetX = Math.Max(TagRecord.DefDiameter * 1.5, 15);
-            SerializeRingSliceToDxf(labelSegmentDislocationAndCatenary, offsetX, 20);
+            double unit = Math.Max(TagRecord.DefDiameter * 1.5, 15);
+            SerializeRingSliceToDxf(labelSegmentDislocationAndCatenary, unit, 20);
 
             //序列化到DislocationDxf文件
             SerializeRingDislocationToDxf(prevRing, 20, 15);
@@ -1397,21 +1392,21 @@ namespace Talrodex.Models {
                 Parallel.For(0, sampleSliceList.Count, iSlice => {
                     var sliceFitPara = new double[segmentCount + 2, 5];
                     var slice = sampleSliceList[iSlice];
-                    var sliceFitPara1 = LeastSquareFit.CircleFit(slice.Coord2D, circle, out var sliceCoordXy, true, 4, 5, 5, 1.5);
-                    if (sliceFitPara1 != null) {
+                    var sliceCircle = LeastSquareFit.CircleFit(slice.Coord2D, circle, out var sliceCoordXy, true, 4, 5, 5, 1.5);
+                    if (sliceCircle != null) {
                         double validPercent = 0;
                         Point2D leftIntersectPoint = default, rightIntersectPoint = default;
-                        var fitDiameter = LeastSquareFit.CalculateDiameter(sliceCoordXy, sliceFitPara1,
+                        var fitDiameter = LeastSquareFit.CalculateDiameter(sliceCoordXy, sliceCircle,
                             double.NaN, 0.7, 0.03, ref validPercent, ref leftIntersectPoint,
                             ref rightIntersectPoint);
-                        var mileage = sliceFitPara1[3];
+                        var mileage = sliceCircle[3];
                         //该断面与水平直径交点的坐标
                         leftIntersectPointArray[iSlice] = leftIntersectPoint;
                         rightIntersectPointArray[iSlice] = rightIntersectPoint;
 
                         //直径分量
-                        sliceFitPara[segmentCount, 0] = Math.Round(sliceFitPara1[0], 4);
-                        sliceFitPara[segmentCount, 1] = Math.Round(sliceFitPara1[1], 4);
+                        sliceFitPara[segmentCount, 0] = Math.Round(sliceCircle[0], 4);
+                        sliceFitPara[segmentCount, 1] = Math.Round(sliceCircle[1], 4);
                         sliceFitPara[segmentCount, 2] = Math.Round(fitDiameter, 4);
                         sliceFitPara[segmentCount, 3] = Math.Round(validPercent, 2);
                         sliceFitPara[segmentCount, 4] = Math.Round(mileage, 2);
@@ -1422,18 +1417,18 @@ namespace Talrodex.Models {
                         for (var i = 0; i < segmentCount; i++) {
                             var tmpSegment = TagRecord.SegmentInfos[i];
                             var nextSegment = TagRecord.SegmentInfos[(i + 1) % segmentCount];
-                            var sliceFitPara2 = LeastSquareFit.CircleFit(slice.GetCoord(tmpSegment.RowIndex, nextSegment.RowIndex), circle, out var sliceCoordXy2, false, 8, 5, 5, 1.5);
-                            if (sliceFitPara2 != null) {
-                                sliceFitPara[i, 0] = Math.Round(sliceFitPara2[0], 4);
-                                sliceFitPara[i, 1] = Math.Round(sliceFitPara2[1], 4);
-                                sliceFitPara[i, 2] = Math.Round(sliceFitPara2[2], 4);
-                                sliceFitPara[i, 3] = Math.Round(sliceFitPara2[3], 2);
+                            var segmentCircle = LeastSquareFit.CircleFit(slice.GetCoord(tmpSegment.RowIndex, nextSegment.RowIndex), circle, out var segmentCoordXy, false, 8, 5, 5, 1.5);
+                            if (segmentCircle != null) {
+                                sliceFitPara[i, 0] = Math.Round(segmentCircle[0], 4);
+                                sliceFitPara[i, 1] = Math.Round(segmentCircle[1], 4);
+                                sliceFitPara[i, 2] = Math.Round(segmentCircle[2], 4);
+                                sliceFitPara[i, 3] = Math.Round(segmentCircle[3], 2);
                             }
 
                             var angle = tmpSegment.StartAngle + (iSlice + 0.5) / sampleSliceList.Count * tmpSegment.WedgeAngle;
                             var dislocation =
                                 LeastSquareFit.CalculateSegmentDislocation(sliceCoordXy,
-                                    sliceFitPara1, angle, 2, 6.0d, 0.002);
+                                    sliceCircle, angle, 2, 6.0d, 0.002);
                             sliceFitPara[i, 4] = Math.Round(dislocation, 4);
                         }
                     }
@@ -1447,20 +1442,20 @@ namespace Talrodex.Models {
                     var sliceFitPara = new double[segmentCount + 2, 5];
                     var slice = sampleSliceList[iSlice];
 
-                    var sliceFitPara1 = LeastSquareFit.CircleFit(slice.Coord2D, circle, out var sliceCoordXy, true, 4, 5, 5, 1.5);
-                    if (sliceFitPara1 != null) {
+                    var sliceCircle = LeastSquareFit.CircleFit(slice.Coord2D, circle, out var sliceCoordXy, true, 4, 5, 5, 1.5);
+                    if (sliceCircle != null) {
                         double validPercent = 0;
                         Point2D leftIntersectPoint = default, rightIntersectPoint = default;
-                        var fitDiameter = LeastSquareFit.CalculateDiameter(sliceCoordXy, sliceFitPara1,
+                        var fitDiameter = LeastSquareFit.CalculateDiameter(sliceCoordXy, sliceCircle,
                             double.NaN, 0.7, 0.03, ref validPercent, ref leftIntersectPoint, ref rightIntersectPoint);
-                        var mileage = sliceFitPara1[3];
+                        var mileage = sliceCircle[3];
                         //该断面与水平直径交点的坐标
                         leftIntersectPointArray[iSlice] = leftIntersectPoint;
                         rightIntersectPointArray[iSlice] = rightIntersectPoint;
 
                         //直径分量
-                        sliceFitPara[segmentCount, 0] = Math.Round(sliceFitPara1[0], 4);
-                        sliceFitPara[segmentCount, 1] = Math.Round(sliceFitPara1[1], 4);
+                        sliceFitPara[segmentCount, 0] = Math.Round(sliceCircle[0], 4);
+                        sliceFitPara[segmentCount, 1] = Math.Round(sliceCircle[1], 4);
                         sliceFitPara[segmentCount, 2] = Math.Round(fitDiameter, 4);
                         sliceFitPara[segmentCount, 3] = Math.Round(validPercent, 2);
                         sliceFitPara[segmentCount, 4] = Math.Round(mileage, 2);
@@ -1471,17 +1466,17 @@ namespace Talrodex.Models {
                         for (var i = 0; i < segmentCount; i++) {
                             var tmpSegment = TagRecord.SegmentInfos[i];
                             var nextSegment = TagRecord.SegmentInfos[(i + 1) % segmentCount];
-                            var sliceFitPara2 = LeastSquareFit.CircleFit(slice.GetCoord(tmpSegment.RowIndex, nextSegment.RowIndex), circle, out var sliceCoordXy2, false, 8, 5, 5, 1.5);
-                            if (sliceFitPara2 != null) {
-                                sliceFitPara[i, 0] = Math.Round(sliceFitPara2[0], 4);
-                                sliceFitPara[i, 1] = Math.Round(sliceFitPara2[1], 4);
-                                sliceFitPara[i, 2] = Math.Round(sliceFitPara2[2], 4);
-                                sliceFitPara[i, 3] = Math.Round(sliceFitPara2[3], 2);
+                            var segmentCircle = LeastSquareFit.CircleFit(slice.GetCoord(tmpSegment.RowIndex, nextSegment.RowIndex), circle, out var segmentCoordXy, false, 8, 5, 5, 1.5);
+                            if (segmentCircle != null) {
+                                sliceFitPara[i, 0] = Math.Round(segmentCircle[0], 4);
+                                sliceFitPara[i, 1] = Math.Round(segmentCircle[1], 4);
+                                sliceFitPara[i, 2] = Math.Round(segmentCircle[2], 4);
+                                sliceFitPara[i, 3] = Math.Round(segmentCircle[3], 2);
                             }
 
                             var angle = tmpSegment.StartAngle + (iSlice + 0.5) / sampleSliceList.Count * tmpSegment.WedgeAngle;
                             var temDislocation =
-                                LeastSquareFit.CalculateSegmentDislocation(sliceCoordXy, sliceFitPara1, angle, 2, 6.0d, 0.002);
+                                LeastSquareFit.CalculateSegmentDislocation(sliceCoordXy, sliceCircle, angle, 2, 6.0d, 0.002);
                             sliceFitPara[i, 4] = Math.Round(temDislocation, 4);
                         }
                     }
@@ -1501,9 +1496,9 @@ namespace Talrodex.Models {
             //否则从拟合度较好的断面中选择
             if (selectIndex == -1) {
                 for (var i = 0; i < sampleSliceList.Count; i++) {
-                    var temp = sliceFitParaTmp[i];
-                    var validPercent = temp[segmentCount, 3];
-                    var diameter = temp[segmentCount, 2];
+                    var fitPara = sliceFitParaTmp[i];
+                    var validPercent = fitPara[segmentCount, 3];
+                    var diameter = fitPara[segmentCount, 2];
                     if (validPercent > 0.99 && diameter >= maxDiameter) {
                         selectIndex = i;
                         maxDiameter = diameter;
@@ -1513,9 +1508,9 @@ namespace Talrodex.Models {
             //否则从拟合度较差的断面中选择
             if (selectIndex == -1) {
                 for (var i = 0; i < sampleSliceList.Count; i++) {
-                    var temp = sliceFitParaTmp[i];
-                    var validPercent = temp[segmentCount, 3];
-                    var diameter = temp[segmentCount, 2];
+                    var fitPara = sliceFitParaTmp[i];
+                    var validPercent = fitPara[segmentCount, 3];
+                    var diameter = fitPara[segmentCount, 2];
                     if (validPercent >= 0.9 && diameter >= maxDiameter) {
                         selectIndex = i;
                         maxDiameter = diameter;
@@ -1538,9 +1533,9 @@ namespace Talrodex.Models {
                 //拟合直径取其余有效断面直径的均值
                 var diameterList = new List<double>();
                 for (var i = 0; i < sliceFitParaTmp.Length; i++) {
-                    var temp = sliceFitParaTmp[i];
-                    var diameter = temp[segmentCount, 2];
-                    var validPercent = temp[segmentCount, 3];
+                    var fitPara = sliceFitParaTmp[i];
+                    var diameter = fitPara[segmentCount, 2];
+                    var validPercent = fitPara[segmentCount, 3];
                     if (validPercent >= 0.9 && i != selectIndex && !double.IsNaN(diameter)) {
                         diameterList.Add(diameter);
                     }
@@ -1583,11 +1578,9 @@ namespace Talrodex.Models {
                     }
                 }
 
-                var tmpAxisX = xList.ToArray();
-                var tmpAxisY = yList.ToArray();
                 var insideAxis = new DenseMatrix(xList.Count, 2);
-                insideAxis.SetColumn(0, tmpAxisX);
-                insideAxis.SetColumn(1, tmpAxisY);
+                insideAxis.SetColumn(0, xList.ToArray());
+                insideAxis.SetColumn(1, yList.ToArray());
 
                 //点的法向量
                 var normalAxis = PointCloudProcess.ComputeNormalVector(insideAxis, 5);
@@ -1597,9 +1590,9 @@ namespace Talrodex.Models {
                 //保留法向量与径向接近平行的点
                 var pointList = new List<double[]>();
                 for (var i = 0; i < insideAxis.RowCount; i++) {
-                    var vector1 = new Vector2D(insideAxis[i, 0] - fitX, insideAxis[i, 1] - fitY);
-                    var vector2 = new Vector2D(normalAxis[i, 0], normalAxis[i, 1]);
-                    var angle = vector1.AngleTo(vector2).Degrees;
+                    var radialVector = new Vector2D(insideAxis[i, 0] - fitX, insideAxis[i, 1] - fitY);
+                    var normalVector = new Vector2D(normalAxis[i, 0], normalAxis[i, 1]);
+                    var angle = radialVector.AngleTo(normalVector).Degrees;
                     if (Math.Abs(angle) < 10 || Math.Abs(angle - 180) < 10) {
                         pointList.Add(new[] { insideAxis[i, 0], insideAxis[i, 1] });
                     }
@@ -1616,26 +1609,26 @@ namespace Talrodex.Models {
                 }
 
                 //按角度插值
-                var spline = CubicSpline.InterpolateAkima(vectorAngle, matrixDots.Column(0));
-                var spline1 = CubicSpline.InterpolateAkima(vectorAngle, matrixDots.Column(1));
-                var intervalAngle = vectorAngle.Max();
+                var splineX = CubicSpline.InterpolateAkima(vectorAngle, matrixDots.Column(0));
+                var splineY = CubicSpline.InterpolateAkima(vectorAngle, matrixDots.Column(1));
+                var maxAngle = vectorAngle.Max();
                 var axisSpline = new List<double[]>();
-                for (var rate = vectorAngle.Min(); rate < intervalAngle; rate = rate + 0.001) //使用0.001步长插值
+                for (var angle = vectorAngle.Min(); angle < maxAngle; angle = angle + 0.001) //使用0.001步长插值
                 {
-                    axisSpline.Add(new[] { spline.Interpolate(rate), spline1.Interpolate(rate) });
+                    axisSpline.Add(new[] { splineX.Interpolate(angle), splineY.Interpolate(angle) });
                 }
 
                 insideAxis = DenseMatrix.OfRowArrays(axisSpline);
 
-                var distance = PointCloudProcess.FindFarthestPoint(insideAxis.ToRowArrays(), out var getTwoTruePoint);
+                var distance = PointCloudProcess.FindFarthestPoint(insideAxis.ToRowArrays(), out var pointPairs);
                 var distanceList = distance.ToList();
                 distanceList.Sort();
-                var rate1 = colorType == 0 ? 0.9 : 0.7;
-                var distanceValue = distanceList[(int)(distanceList.Count * rate1)];
+                var distanceRatio = colorType == 0 ? 0.9 : 0.7;
+                var distanceValue = distanceList[(int)(distanceList.Count * distanceRatio)];
                 //最大直径
                 var pointTempIndex = Accord.Math.Matrix.IndexOf(distance, distanceValue);
-                var pointLeft = new Point2D(getTwoTruePoint[pointTempIndex, 0], getTwoTruePoint[pointTempIndex, 1]);
-                var pointRight = new Point2D(getTwoTruePoint[pointTempIndex, 2], getTwoTruePoint[pointTempIndex, 3]);
+                var pointLeft = new Point2D(pointPairs[pointTempIndex, 0], pointPairs[pointTempIndex, 1]);
+                var pointRight = new Point2D(pointPairs[pointTempIndex, 2], pointPairs[pointTempIndex, 3]);
                 var diameterFit = LeastSquareFit.EllipseFit(matrixDots, circle, 1, 8, 0.1, 3)[3] * 0.3 + TagRecord.DefDiameter * 0.7;
                 //最大直径不小于水平直径
                 if (distanceValue < FitDiameter)
@@ -1760,66 +1753,66 @@ namespace Talrodex.Models {
             }
 
             double rateFactor = (Math.PI * 2) / 360;
-            var temRadius = TagRecord.DefDiameter * 0.5;
-            var radius = temRadius * rateFactor;
+            var radius = TagRecord.DefDiameter * 0.5;
+            var arcPerDegree = radius * rateFactor;
             for (var i = 0; i < 360; i++) {
-                var rate = i * rateFactor;
-                var insideAxisX = (FitCenterX + (temRadius * Math.Cos(rate)));
-                var insideAxisY = (FitCenterY + (temRadius * Math.Sin(rate)));
+                var angle = i * rateFactor;
+                var insideAxisX = (FitCenterX + (radius * Math.Cos(angle)));
+                var insideAxisY = (FitCenterY + (radius * Math.Sin(angle)));
 
                 var pointCenter = new Point2D(FitCenterX, FitCenterY);
-                var point1 = new Point2D(insideAxisX, insideAxisY);
-                var line2d = new Line2D(pointCenter, point1);
-                var minDistance = 0.1d;
-                var minDistance1 = 0.1d;
-                var startIndex = -1;
-                var endIndex = -1;
-                Point2D point12d = default;
-                Point2D point22d = default;
-                var count = 0;
-                var iCount = 0;
+                var circlePoint = new Point2D(insideAxisX, insideAxisY);
+                var line2d = new Line2D(pointCenter, circlePoint);
+                var leftMinDistance = 0.1d;
+                var rightMinDistance = 0.1d;
+                var leftIndex = -1;
+                var rightIndex = -1;
+                Point2D leftPoint = default;
+                Point2D rightPoint = default;
+                var leftLowPowerCount = 0;
+                var rightLowPowerCount = 0;
                 for (var j = 0; j < leftMatrix.RowCount; j++) {
                     var point = new Point2D(leftMatrix[j, 0], leftMatrix[j, 1]);
-                    var distance = point.DistanceTo(point1);
+                    var distance = point.DistanceTo(circlePoint);
                     var power = leftMatrix[j, 2];
-                    if (distance < minDistance && power < minAcceptPower) {
-                        count++;
+                    if (distance < leftMinDistance && power < minAcceptPower) {
+                        leftLowPowerCount++;
                     }
 
-                    if (distance < minDistance && power >= minAcceptPower) {
-                        startIndex = j;
-                        point12d = point;
-                        minDistance = distance;
+                    if (distance < leftMinDistance && power >= minAcceptPower) {
+                        leftIndex = j;
+                        leftPoint = point;
+                        leftMinDistance = distance;
                     }
 
-                    if (count >= 5) {
-                        startIndex = -1;
+                    if (leftLowPowerCount >= 5) {
+                        leftIndex = -1;
                     }
                 }
 
                 for (var j = 0; j < rightMatrix.RowCount; j++) {
                     var point = new Point2D(rightMatrix[j, 0], rightMatrix[j, 1]);
-                    var distance = point.DistanceTo(point1);
+                    var distance = point.DistanceTo(circlePoint);
                     var power = rightMatrix[j, 2];
-                    if (distance < minDistance1 && power < minAcceptPower) {
-                        iCount++;
+                    if (distance < rightMinDistance && power < minAcceptPower) {
+                        rightLowPowerCount++;
                     }
 
-                    if (distance < minDistance1 && power >= minAcceptPower) {
-                        endIndex = j;
-                        point22d = point;
-                        minDistance1 = distance;
+                    if (distance < rightMinDistance && power >= minAcceptPower) {
+                        rightIndex = j;
+                        rightPoint = point;
+                        rightMinDistance = distance;
                     }
 
-                    if (iCount >= 5) {
-                        endIndex = -1;
+                    if (rightLowPowerCount >= 5) {
+                        rightIndex = -1;
                     }
                 }
 
-                if (startIndex != -1 && endIndex != -1) {
-                    var pointLine1 = line2d.ClosestPointTo(point12d, false);
-                    var pointLine2 = line2d.ClosestPointTo(point22d, false);
-                    var interval = point12d.DistanceTo(point22d);
+                if (leftIndex != -1 && rightIndex != -1) {
+                    var pointLine1 = line2d.ClosestPointTo(leftPoint, false);
+                    var pointLine2 = line2d.ClosestPointTo(rightPoint, false);
+                    var interval = leftPoint.DistanceTo(rightPoint);
                     var dislocation = Math.Round(pointLine1.DistanceTo(pointLine2), 4);
 
                     if (interval < 0.06 && dislocation < 0.06) {
@@ -1831,7 +1824,7 @@ namespace Talrodex.Models {
             //确定有效错台数据的角度区间
             var minCircle = -90;
             var maxCircle = 270;
-            for (var i = Convert.ToInt32(270); i < 630; i++) {
+            for (var i = 270; i < 630; i++) {
                 var newAngle = i % 360;
                 if (!double.IsNaN(ringDislocation[newAngle])) {
                     if (newAngle >= 270) {
@@ -1862,7 +1855,7 @@ namespace Talrodex.Models {
                 var tempIndex = (i + 360) % 360;
                 var value = ringDislocation[tempIndex];
                 if (!double.IsNaN(value)) {
-                    inputAngleList.Add(Convert.ToDouble(i));
+                    inputAngleList.Add(i);
                     inputErrorList.Add(value);
                 }
             }
@@ -1874,19 +1867,17 @@ namespace Talrodex.Models {
             }
 
             var spline = LinearSpline.InterpolateSorted(xAngle, yErr);
-            var vectorXy = Vector.Build.Dense(360, 0);
+            var interpolatedDislocation = Vector.Build.Dense(360, 0);
             for (var i = minCircle; i <= maxCircle; i++) {
                 var tempIndex = (i + 360) % 360;
-                vectorXy[tempIndex] = spline.Interpolate(i);
+                interpolatedDislocation[tempIndex] = spline.Interpolate(i);
             }
 
             //返回最大错台结果
-            var minFilterHasDislocationValue = minDislocation;
-            var outputHasDislocation = LeastSquareFit.CalulateMaxDislocationVector(vectorXy, minCircle, maxCircle, rateFactor, radius, minFilterHasDislocationValue, 4);
+            var outputHasDislocation = LeastSquareFit.CalulateMaxDislocationVector(interpolatedDislocation, minCircle, maxCircle, rateFactor, arcPerDegree, minDislocation, 4);
             if (outputHasDislocation[2] < minArcLength) {
                 //降低阈值重新计算
-                var minFilterHasDislocationValue2 = minDislocation - tolerance;
-                outputHasDislocation = LeastSquareFit.CalulateMaxDislocationVector(vectorXy, minCircle, maxCircle, rateFactor, radius, minFilterHasDislocationValue2, 4);
+                outputHasDislocation = LeastSquareFit.CalulateMaxDislocationVector(interpolatedDislocation, minCircle, maxCircle, rateFactor, arcPerDegree, minDislocation - tolerance, 4);
             }
 
             if (outputHasDislocation[2] >= minArcLength) {
@@ -2001,8 +1992,8 @@ namespace Talrodex.Models {
 
             //更新.tag文件
             try {
-                var ss = tagList.Where(p => !newTagList.Select(g => g?.RingNumber).Contains(p?.RingNumber)).ToList();
-                newTagList.AddRange(ss);
+                var unprocessedTags = tagList.Where(p => !newTagList.Select(g => g?.RingNumber).Contains(p?.RingNumber)).ToList();
+                newTagList.AddRange(unprocessedTags);
 
                 Tag.SerializeToTagFile(projectDirectory, newTagList, true, 5000);
             }
@@ -2020,7 +2011,7 @@ namespace Talrodex.Models {
             string imageDir = projectDirectory.ImageDirectory.FullName;
             var images = projectDirectory.GetOrderdSingleOrthoImageFiles();
             var rings = SliceHelper.LoadFromPath(projectDirectory.SliceDirectory.FullName);
-            var segedRings = rings.OrderBy(ring => ring.TagRecord.Mileage).ToArray();
+            var sortedRings = rings.OrderBy(ring => ring.TagRecord.Mileage).ToArray();
 
             if (images == null || images.Count() == 0 || rings == null || rings.Count() == 0 || images?.Count() != rings?.Count()) {
                 YUI.WPF.YControls.YMessageBox.ShowWindow($"合并正射影像失败！影像文件数量为空，或影像数量与.rls文件数量不一致！", "合并失败", true);
@@ -2030,8 +2021,8 @@ namespace Talrodex.Models {
             var tmpImageList = new List<System.Drawing.Image>();
             var tmpTagList = new List<Tag>();
             var tmpRingList = new List<MetroCircleRing>();
-            for (var i = 0; i < segedRings.Count(); i++) {
-                var sourceRing = segedRings[i].Clone();
+            for (var i = 0; i < sortedRings.Count(); i++) {
+                var sourceRing = sortedRings[i].Clone();
                 //查找影像
                 var filePath = images.FirstOrDefault(f => Path.GetFileNameWithoutExtension(f.FullName).Contains(sourceRing.TagRecord.StartMileageFormatString)
                 || Path.GetFileNameWithoutExtension(f.FullName).Contains(sourceRing.TagRecord.RingNumber.ToString("0000")))?.FullName;
@@ -2046,16 +2037,16 @@ namespace Talrodex.Models {
                     tmpRingList.Add(sourceRing);
                 }
                 var isContinuous = true;
-                if (i < (segedRings.Count() - 1)) {
-                    var next = segedRings[i + 1];
+                if (i < (sortedRings.Count() - 1)) {
+                    var next = sortedRings[i + 1];
                     isContinuous = Math.Abs(sourceRing.TagRecord.Mileage - next.TagRecord.Mileage) < (sourceRing.TagRecord.DefWidth + 0.01);
                 }
 
-                if (isContinuous == false || tmpImageList.Count == ringsInImage || i == (segedRings.Count() - 1)) {
+                if (isContinuous == false || tmpImageList.Count == ringsInImage || i == (sortedRings.Count() - 1)) {
                     var realWidth = 0; var realHeight = 0;
                     var startTag = tmpTagList.FirstOrDefault();
                     var endTag = tmpTagList.LastOrDefault();
-                    var headloop = startTag?.DefWidth * 0.5;
+                    var halfWidth = startTag?.DefWidth * 0.5;
                     var scanAngle = rings.First().TagRecord.ScanAngle;
                     foreach (System.Drawing.Image item in tmpImageList) {
                         realWidth += item.Width;
@@ -2124,7 +2115,7 @@ namespace Talrodex.Models {
                             var cirAngleE = (lr.RingDislocation[1] <= 180) ? lr.RingDislocation[1] : (lr.RingDislocation[1] - 360);
                             var newX = (int)(temImageBgLeft - image.Width * 0.1);
                             var newXEnd = (int)(temImageBgLeft + image.Width * 0.1);
-                            var newXCenter = (int)(temImageBgLeft);
+                            var newXCenter = temImageBgLeft;
 
                             var beginY = Math.Max((int)(300 + (image.Height * 0.5) - ((cirAngleB / 180.0) * Math.PI * lt.DefDiameter * 0.5 / 0.0015)), 300);
                             var endY = Math.Min((int)(300 + (image.Height * 0.5) - ((cirAngleE / 180.0) * Math.PI * lt.DefDiameter * 0.5 / 0.0015)), image.Height + 300);
@@ -2239,7 +2230,7 @@ namespace Talrodex.Models {
 
                         stringFormatText.Alignment = StringAlignment.Near;
                         g.DrawString("0", new Font("宋体", 30), Brushes.Black, scaleDigitalLable, stringFormatText);
-                        g.DrawString($"{headloop:0.00}", new Font("宋体", 30), Brushes.Black, scaleHalfDigitalLable, stringFormatText);
+                        g.DrawString($"{halfWidth:0.00}", new Font("宋体", 30), Brushes.Black, scaleHalfDigitalLable, stringFormatText);
                         g.DrawString($"{startTag?.DefWidth:0.00m}", new Font("宋体", 30), Brushes.Black, scaleValueLable, stringFormatText);
 
                         var workerRect = new System.Drawing.RectangleF(

@@ -283,63 +283,63 @@ namespace Talrodex.Models
             trackSuperHeight = double.NaN;
             catenary = double.NaN;
             if (slice == null || slice.ScanPointNumber <= 0) return;
-            int NumberOfPoints = slice.ScanPointNumber;
-            Vector<double> EnhPolor = Vector<double>.Build.Dense(NumberOfPoints);
-            byte[] TempColor = new byte[4];
-            TempColor[0] = 0;//该路条纹的激光发射端其实z轴坐标
+            int pointNumber = slice.ScanPointNumber;
+            Vector<double> pseudoColor = Vector<double>.Build.Dense(pointNumber);
+            byte[] colorBytes = new byte[4];
+            colorBytes[0] = 0;//该路条纹的激光发射端其实z轴坐标
             byte[] intensity = slice.Intensity;
             Vector<double> vec_CoordY = slice.CoordY;
 
-            int Indx_bss_e = 50;
-            int Indx_ts_s = 250;
-            int Indx_ts_e = 8300;
-            int Indx_bss_s = 8500;
+            int leftBedEnd = 50;
+            int leftRailEnd = 250;
+            int rightBedEnd = 8300;
+            int rightRailEnd = 8500;
 
             //现场路条顺序：左一-右二-左二-右一-中,所在位置：扫描行：最开始-276-477-9175-9376~最末尾
             #region 将左侧扫描仪的道床激光点染色
-            for (int i = 0; i < Indx_bss_e; i++)
+            for (int i = 0; i < leftBedEnd; i++)
             {
-                TempColor[1] = 0;
-                TempColor[2] = intensity[i];
-                TempColor[3] = 254;//BGR
-                EnhPolor[i] = BitConverter.ToInt32(TempColor, 0);
+                colorBytes[1] = 0;
+                colorBytes[2] = intensity[i];
+                colorBytes[3] = 254;//BGR
+                pseudoColor[i] = BitConverter.ToInt32(colorBytes, 0);
             }
             #endregion
             #region 将左侧扫描仪的轨道激光点染色
-            for (int i = Indx_bss_e; i < Indx_ts_s; i++)
+            for (int i = leftBedEnd; i < leftRailEnd; i++)
             {
-                EnhPolor[i] = EnhanceTrackBalt(intensity[i], vec_CoordY[i]);
+                pseudoColor[i] = EnhanceTrackBalt(intensity[i], vec_CoordY[i]);
             }
             #endregion
             //----以上行号均为左侧扫描仪拍摄到的扫描行  
             #region 将右侧扫描仪的道床激光点染色
-            for (int i = Indx_ts_s; i < Indx_ts_e; i++)
+            for (int i = leftRailEnd; i < rightBedEnd; i++)
             {
-                TempColor[1] = intensity[i];
-                TempColor[2] = intensity[i];
-                TempColor[3] = intensity[i];
-                EnhPolor[i] = BitConverter.ToInt32(TempColor, 0);
+                colorBytes[1] = intensity[i];
+                colorBytes[2] = intensity[i];
+                colorBytes[3] = intensity[i];
+                pseudoColor[i] = BitConverter.ToInt32(colorBytes, 0);
             }
             #endregion
             #region 将右侧扫描仪的轨道激光点染色
-            for (int i = Indx_ts_e; i < Indx_bss_s; i++)
+            for (int i = rightBedEnd; i < rightRailEnd; i++)
             {
-                EnhPolor[i] = EnhanceTrackBalt(intensity[i], vec_CoordY[i]);
+                pseudoColor[i] = EnhanceTrackBalt(intensity[i], vec_CoordY[i]);
             }
             #endregion
             #region 将天空线染色
-            for (int i = Indx_bss_s; i < NumberOfPoints; i++)
+            for (int i = rightRailEnd; i < pointNumber; i++)
             {
-                TempColor[1] = intensity[i];
-                TempColor[2] = intensity[i];
-                TempColor[3] = intensity[i];
-                EnhPolor[i] = BitConverter.ToInt32(TempColor, 0);
+                colorBytes[1] = intensity[i];
+                colorBytes[2] = intensity[i];
+                colorBytes[3] = intensity[i];
+                pseudoColor[i] = BitConverter.ToInt32(colorBytes, 0);
             }
             #endregion
-            slice.PseudoColor = EnhPolor;
+            slice.PseudoColor = pseudoColor;
             //根据正射影像计算气隙
             Point2D rightTrack = IdentifyRightTrack(slice, 0, 10);
-            Point2D leftTrack = IdentifyLeftTrack(slice, NumberOfPoints - 11, 10);
+            Point2D leftTrack = IdentifyLeftTrack(slice, pointNumber - 11, 10);
             Point2D cat = IdentifyCatenary(slice);
             double centerCoordX = (leftTrack.X + rightTrack.X) / 2.0;
             double centerCoordY = (leftTrack.Y + rightTrack.Y) / 2.0;
@@ -361,33 +361,33 @@ namespace Talrodex.Models
         /// <returns></returns>
         private static int EnhanceTrackBalt(Byte intensity, double height)
         {
-            Byte[] TempColor = new Byte[4];
-            TempColor[0] = 0;//该路条纹的激光发射端其实z轴坐标
+            Byte[] colorBytes = new Byte[4];
+            colorBytes[0] = 0;//该路条纹的激光发射端其实z轴坐标
             if (intensity < 64)
             {
-                TempColor[1] = PseduoHColor(height);
-                TempColor[2] = (Byte)(4 * intensity);
-                TempColor[3] = 254;//BGR
+                colorBytes[1] = PseduoHColor(height);
+                colorBytes[2] = (Byte)(4 * intensity);
+                colorBytes[3] = 254;//BGR
             }
             else if (intensity < 128)
             {
-                TempColor[1] = PseduoHColor(height);
-                TempColor[2] = 254;
-                TempColor[3] = (Byte)(-4 * intensity + 510);
+                colorBytes[1] = PseduoHColor(height);
+                colorBytes[2] = 254;
+                colorBytes[3] = (Byte)(-4 * intensity + 510);
             }
             else if (intensity < 192)
             {
-                TempColor[1] = (Byte)(4 * intensity - 510);
-                TempColor[2] = 254;
-                TempColor[3] = 0;
+                colorBytes[1] = (Byte)(4 * intensity - 510);
+                colorBytes[2] = 254;
+                colorBytes[3] = 0;
             }
             else
             {
-                TempColor[1] = 254;
-                TempColor[2] = (Byte)(-4 * intensity + 1020);
-                TempColor[3] = PseduoHColor(height);
+                colorBytes[1] = 254;
+                colorBytes[2] = (Byte)(-4 * intensity + 1020);
+                colorBytes[3] = PseduoHColor(height);
             }
-            return BitConverter.ToInt32(TempColor, 0);
+            return BitConverter.ToInt32(colorBytes, 0);
         }
         /// <summary>
         /// 伪彩色，转换

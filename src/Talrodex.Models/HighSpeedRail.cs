@@ -265,12 +265,10 @@ namespace Talrodex.Models
             int leftIndex = index + startIndex - 30;
             int rightIndex = index + endIndex + 30;
 
-            Vector<double> vec_CatenaryIntensity = slice.PseudoColor;
             for (int i = leftIndex; i < rightIndex; i++)
             {
-                vec_CatenaryIntensity[i] = color;
+                slice.PseudoColor[i] = color;
             }
-            slice.PseudoColor = vec_CatenaryIntensity;
             return catenaryPt;
         }
         /// <summary>
@@ -419,9 +417,8 @@ namespace Talrodex.Models
         private static Byte[] YToGreenByte(Vector<double> vecY, byte[] intensity, double lowH = -2.0, double upH = 10.0)
         {
             if (vecY == null || vecY.Count <= 0) return null;
-            int that = vecY.Count;
             Byte[] result = new Byte[vecY.Count];
-            for (int i = 0; i < that; i++)
+            for (int i = 0; i < vecY.Count; i++)
             {
                 double h = vecY[i];
                 if (h < lowH)

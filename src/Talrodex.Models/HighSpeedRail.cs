@@ -62,7 +62,7 @@ namespace Talrodex.Models
             double radInterval = scannerWorkStatus.ScanRadInterval;
             Point2D originPoint = new Point2D(0, 0);
             //中间部分
-            List<Point2D> clockwisectlists = new List<Point2D>()
+            List<Point2D> middlePts = new List<Point2D>()
             {
                 new Point2D(0.7575,0.16),
                 new Point2D(0.7175,0.16),
@@ -71,8 +71,8 @@ namespace Talrodex.Models
                 new Point2D(-0.7175,0.16),
                 new Point2D(-0.7575,0.16),
             };
-            PolyLine2D polyLineClockwisect = new PolyLine2D(clockwisectlists);
-            UniversalProjection middleProj = new UniversalProjection(polyLineClockwisect, rowNum, radInterval, originPoint, resolution);
+            PolyLine2D polyLineMiddle = new PolyLine2D(middlePts);
+            UniversalProjection middleProj = new UniversalProjection(polyLineMiddle, rowNum, radInterval, originPoint, resolution);
             BatchProcessUniversalProjection(scanDirectory, scannerWorkStatus, middleProj, startRowIndex, endRowIndex);
         }
         /// <summary>

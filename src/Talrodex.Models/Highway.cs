@@ -45,8 +45,7 @@ namespace Talrodex.Models
             {
                 try
                 {
-                    var result1 = YJsonHelper.DeserializeToList<StrokeInfo>(File.ReadAllText(strokeJsonFileName));
-                    List<StrokeInfo> strokeInfos = result1?.ToList();
+                    List<StrokeInfo> strokeInfos = YJsonHelper.DeserializeToList<StrokeInfo>(File.ReadAllText(strokeJsonFileName))?.ToList();
                     if (strokeInfos == null || strokeInfos.Count <= 0)
                     {
                         return true;

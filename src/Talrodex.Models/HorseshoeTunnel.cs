@@ -60,7 +60,7 @@ namespace Talrodex.Models
             for (int i = 0; i < imageFiles.Count(); i++)
             {
                 Image image = Image.FromFile(imageFiles[i].FullName);
-                var rowIndex = image.Width;
+                var ringWidth = image.Width;
                 images.Add(image);
                 if (images.Count == ringsInImage || i == imageFiles.Count() - 1)
                 {
@@ -70,10 +70,10 @@ namespace Talrodex.Models
                     //计算图像宽高
                     int imageWidth = 0;
                     int imageHeight = 0;
-                    foreach (var image1 in images)
+                    foreach (var ringImage in images)
                     {
-                        imageWidth += image1.Width;
-                        imageHeight = image1.Height > imageHeight ? image1.Height : imageHeight;
+                        imageWidth += ringImage.Width;
+                        imageHeight = ringImage.Height > imageHeight ? ringImage.Height : imageHeight;
                     }
                     if (images.Count < ringsInImage)
                         imageWidth = images.First().Width * ringsInImage;
@@ -134,32 +134,32 @@ namespace Talrodex.Models
                         graphics.DrawString(title, new Font("黑体", 100), Brushes.Black, titleRect, centerAlign);
 
                         //添加比例尺
-                        Pen blackPen = new Pen(Brushes.Blue, 3);
+                        Pen bluePen = new Pen(Brushes.Blue, 3);
                         StringFormat stringFormat = new StringFormat();
                         stringFormat.Alignment = StringAlignment.Center;
                         string scaleString = "比例尺";
                         var sub = images.Skip(Math.Max(0, images.Count() - 4));
                         int startDrawScaleWidth = imageWidth - 100 - sub.Sum(img => img.Width);
-                        RectangleF scaleRect = new RectangleF(startDrawScaleWidth, imageHeight - 100, rowIndex, 100);
+                        RectangleF scaleRect = new RectangleF(startDrawScaleWidth, imageHeight - 100, ringWidth, 100);
                         stringFormat.Alignment = StringAlignment.Center;
                         graphics.DrawString(scaleString, new Font("宋体", 30), Brushes.Black, scaleRect, stringFormat);
                         Point p1 = new Point(startDrawScaleWidth, imageHeight - 200);
-                        Point p2 = new Point(startDrawScaleWidth + rowIndex / 2, imageHeight - 200);
-                        Point p3 = new Point(startDrawScaleWidth + rowIndex, imageHeight - 200);
+                        Point p2 = new Point(startDrawScaleWidth + ringWidth / 2, imageHeight - 200);
+                        Point p3 = new Point(startDrawScaleWidth + ringWidth, imageHeight - 200);
                         Point p4 = new Point(startDrawScaleWidth, imageHeight - 250);
-                        Point p5 = new Point(startDrawScaleWidth + rowIndex / 2, imageHeight - 250);
-                        Point p6 = new Point(startDrawScaleWidth + rowIndex, imageHeight - 250);
-                        graphics.DrawLine(blackPen, p1, p2);
-                        graphics.DrawLine(blackPen, p2, p3);
-                        graphics.DrawLine(blackPen, p4, p1);
-                        graphics.DrawLine(blackPen, p5, p2);
-                        graphics.DrawLine(blackPen, p6, p3);
+                        Point p5 = new Point(startDrawScaleWidth + ringWidth / 2, imageHeight - 250);
+                        Point p6 = new Point(startDrawScaleWidth + ringWidth, imageHeight - 250);
+                        graphics.DrawLine(bluePen, p1, p2);
+                        graphics.DrawLine(bluePen, p2, p3);
+                        graphics.DrawLine(bluePen, p4, p1);
+                        graphics.DrawLine(bluePen, p5, p2);
+                        graphics.DrawLine(bluePen, p6, p3);
 
                         //添加操作员和日期
-                        RectangleF rectBader = new RectangleF((int)(imageWidth * 0.95 - 2000), imageHeight - 200, 2000, 100);
-                        StringFormat stringFormatBader = new StringFormat();
-                        stringFormatBader.Alignment = StringAlignment.Far;
-                        graphics.DrawString(worker, new Font("宋体", 40), Brushes.Black, rectBader, stringFormatBader);
+                        RectangleF rectWorker = new RectangleF((int)(imageWidth * 0.95 - 2000), imageHeight - 200, 2000, 100);
+                        StringFormat stringFormatWorker = new StringFormat();
+                        stringFormatWorker.Alignment = StringAlignment.Far;
+                        graphics.DrawString(worker, new Font("宋体", 40), Brushes.Black, rectWorker, stringFormatWorker);
                         RectangleF rectDateTime = new RectangleF((int)(imageWidth * 0.95 - 600), imageHeight - 100, 600, 100);
                         StringFormat stringFormatDateTime = new StringFormat();
                         stringFormatDateTime.Alignment = StringAlignment.Far;

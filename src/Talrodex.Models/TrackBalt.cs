@@ -272,15 +272,15 @@ namespace Talrodex.Models
                     }
                 }
 
-                var img_irg = ImageEnhance.InterpolateMobile2DImage(imgArrayL, length, trackBaltCenterIndex, trackStartIndex, trackEndIndex, resolution, scanAngle, trackPointNumber, instrumentHeight, standardGauge);
-                var img_irg_r = ImageEnhance.InterpolateMobile2DImage(imgArrayR, length, trackBaltCenterIndex, trackStartIndex, trackEndIndex, resolution, scanAngle, trackPointNumber, instrumentHeight, standardGauge);
+                var imgL = ImageEnhance.InterpolateMobile2DImage(imgArrayL, length, trackBaltCenterIndex, trackStartIndex, trackEndIndex, resolution, scanAngle, trackPointNumber, instrumentHeight, standardGauge);
+                var imgR = ImageEnhance.InterpolateMobile2DImage(imgArrayR, length, trackBaltCenterIndex, trackStartIndex, trackEndIndex, resolution, scanAngle, trackPointNumber, instrumentHeight, standardGauge);
 
                 //扫描盲区对应的行数
-                int intensityReturn = (int)(instrumentHeight * Math.Atan((360 - scanAngle) * 0.5 / 180 * Math.PI) * 2 / resolution);
-                var output_row = img_irg_r.RowCount;
+                int blindRows = (int)(instrumentHeight * Math.Atan((360 - scanAngle) * 0.5 / 180 * Math.PI) * 2 / resolution);
+                var output_row = imgR.RowCount;
 
-                int rows = img_irg.RowCount + intensityReturn + output_row;
-                int cols = img_irg.ColumnCount;
+                int rows = imgL.RowCount + blindRows + output_row;
+                int cols = imgL.ColumnCount;
 
                 var rgImage = Matrix<double>.Build.Dense(rows, cols, 255);
 
@@ -292,12 +292,12 @@ namespace Talrodex.Models
                 //右轨
                 for (int i = 0; i < output_row; i++)
                 {
-                    var rowVector = img_irg_r.Row(i);
+                    var rowVector = imgR.Row(i);
                     rgImage.SetRow(output_row - i - 1, rowVector);
                 }
 
                 //轨道腰带左轨
-                rgImage.SetSubMatrix(output_row + intensityReturn, 0, img_irg);
+                rgImage.SetSubMatrix(output_row + blindRows, 0, imgL);
                 outputImg = ImageEnhance.CreateImageFromMatrix(rgImage, PixelFormat.Format8bppIndexed);
             }
             catch (Exception e)

@@ -320,13 +320,13 @@ namespace Talrodex.Models
         /// <param name="trackBaltCenterIndex"></param>
         public static void SaveTrackBaltImage(List<Slice> srcSlices, Tag tagRecord, ScannerWorkStatus scannerWorkStatus, DirectoryInfo trackDirectory, Point2D trackCenter, double standardGauge, double resolution = 0.001, int trackBaltCenterIndex = 0)
         {
-            int leftStartIndex = scannerWorkStatus.RightTrackStartIndex;
-            int rightIndexEnd = scannerWorkStatus.RightTrackEndIndex;
+            int trackStartIndex = scannerWorkStatus.RightTrackStartIndex;
+            int trackEndIndex = scannerWorkStatus.RightTrackEndIndex;
             double instrumentHeight = Math.Abs(trackCenter.Y);
 
             if (scannerWorkStatus.SaveTrackBaltImage)
             {
-                var outputImg = CreateTrackBaltImage(srcSlices, trackBaltCenterIndex, leftStartIndex, rightIndexEnd, resolution, instrumentHeight, standardGauge);
+                var outputImg = CreateTrackBaltImage(srcSlices, trackBaltCenterIndex, trackStartIndex, trackEndIndex, resolution, instrumentHeight, standardGauge);
                 var outputPath = Path.Combine(trackDirectory.FullName, $"{tagRecord.StartMileageFormatString}_{tagRecord.RingNumber.ToString("0000")}.png");
 
                 //如果影像出现空，返回函数

@@ -380,21 +380,21 @@ namespace Talrodex.Models
                 //无配对影像的环也可结束一组
                 if (images.Count > 0)
                 {
-                    bool isOne = true;
+                    bool isContinuous = true;
                     if (i < circleRings.Count() - 1)
                     {
                         var nextRing = circleRings[i + 1];
-                        isOne = Math.Abs(circleRing.TagRecord.Mileage - nextRing.TagRecord.Mileage) < circleRing.TagRecord.DefWidth + 0.01;
+                        isContinuous = Math.Abs(circleRing.TagRecord.Mileage - nextRing.TagRecord.Mileage) < circleRing.TagRecord.DefWidth + 0.01;
                     }
                     //判断是否读完
-                    if (!isOne || images.Count == ringsInImage || i == circleRings.Count() - 1)
+                    if (!isContinuous || images.Count == ringsInImage || i == circleRings.Count() - 1)
                     {
                         //创建空白底图
                         int width = 0;
                         int height = 0;
 
-                        int a_width = images.First().Width;
-                        int a_height = images.First().Height;
+                        int ringWidth = images.First().Width;
+                        int ringHeight = images.First().Height;
 
                         foreach (var ringImage in images)
                         {
@@ -437,10 +437,10 @@ namespace Talrodex.Models
                                 start_width += image.Width;
 
                                 //里程标注
-                                var rectangleF_zoom = new RectangleF(100 + j * a_width, 300 + a_height, 600, 100);
+                                var rectangleF_zoom = new RectangleF(100 + j * ringWidth, 300 + ringHeight, 600, 100);
 
-                                var zoomP1 = new Point(100 + j * a_width, 300 + a_height);
-                                var zoomP2 = new Point(100 + j * a_width, 330 + a_height);
+                                var zoomP1 = new Point(100 + j * ringWidth, 300 + ringHeight);
+                                var zoomP2 = new Point(100 + j * ringWidth, 330 + ringHeight);
                                 using (var zoomPen = new Pen(Brushes.Blue, 3))
                                     g.DrawLine(zoomPen, zoomP1, zoomP2);
 
@@ -478,26 +478,26 @@ namespace Talrodex.Models
                             g.DrawLine(pen, y_bottom_point, y_bottom_point_t);
                             g.DrawLine(pen, y_top_point, y_top_point_t);
 
-                            var rectangle_top = new Rectangle(new Point(y_bottom_point_t.X - 40, y_bottom_point_t.Y + 10), new Size(100, 100));
-                            var rectangle_down = new Rectangle(new Point(y_top_point_t.X - 40, y_top_point_t.Y + 10), new Size(100, 100));
+                            var rectangle_right = new Rectangle(new Point(y_bottom_point_t.X - 40, y_bottom_point_t.Y + 10), new Size(100, 100));
+                            var rectangle_left = new Rectangle(new Point(y_top_point_t.X - 40, y_top_point_t.Y + 10), new Size(100, 100));
                             mainSf.Alignment = StringAlignment.Near;
-                            g.DrawString("右轨", new Font("宋体", 15), Brushes.Black, rectangle_top, mainSf);
-                            g.DrawString("左轨", new Font("宋体", 15), Brushes.Black, rectangle_down, mainSf);
+                            g.DrawString("右轨", new Font("宋体", 15), Brushes.Black, rectangle_right, mainSf);
+                            g.DrawString("左轨", new Font("宋体", 15), Brushes.Black, rectangle_left, mainSf);
 
 
                             //比例尺
                             string zoom_text = $"比例尺";
-                            RectangleF rectangleF_1 = new RectangleF((int)(a_width * ringsInImage * 0.8 + 100), height - 100, 1500, 100);
+                            RectangleF rectangleF_1 = new RectangleF((int)(ringWidth * ringsInImage * 0.8 + 100), height - 100, 1500, 100);
 
                             mainSf.Alignment = StringAlignment.Center;
                             g.DrawString(zoom_text, new Font("宋体", 50), Brushes.Black, rectangleF_1, mainSf);
 
-                            var point_1 = new Point((int)(a_width * ringsInImage * 0.8) + 100, height - 200);
-                            var point_2 = new Point((int)(a_width * ringsInImage * 0.8) + 850, height - 200);
-                            var point_3 = new Point((int)(a_width * ringsInImage * 0.8) + 1600, height - 200);
-                            var point_4 = new Point((int)(a_width * ringsInImage * 0.8) + 100, height - 250);
-                            var point_5 = new Point((int)(a_width * ringsInImage * 0.8) + 850, height - 250);
-                            var point_6 = new Point((int)(a_width * ringsInImage * 0.8) + 1600, height - 250);
+                            var point_1 = new Point((int)(ringWidth * ringsInImage * 0.8) + 100, height - 200);
+                            var point_2 = new Point((int)(ringWidth * ringsInImage * 0.8) + 850, height - 200);
+                            var point_3 = new Point((int)(ringWidth * ringsInImage * 0.8) + 1600, height - 200);
+                            var point_4 = new Point((int)(ringWidth * ringsInImage * 0.8) + 100, height - 250);
+                            var point_5 = new Point((int)(ringWidth * ringsInImage * 0.8) + 850, height - 250);
+                            var point_6 = new Point((int)(ringWidth * ringsInImage * 0.8) + 1600, height - 250);
                             g.DrawLine(pen, point_1, point_2);
                             g.DrawLine(pen, point_2, point_3);
                             g.DrawLine(pen, point_4, point_1);

@@ -452,12 +452,9 @@ namespace Talrodex.Models
 
                             }
 
-                            var firstRingNumber = tags.FirstOrDefault();
-                            var lastRingNumber = tags.LastOrDefault();
-
                             //拼接文字头
-                            var top_number = firstRingNumber.RingNumber.ToString() + " - " + lastRingNumber.RingNumber.ToString();
-                            var top_mileage = firstRingNumber.StartMileageFormatString + '-' + lastRingNumber.EndMileageFormatString;
+                            var top_number = firstTag.RingNumber.ToString() + " - " + lastTag.RingNumber.ToString();
+                            var top_mileage = firstTag.StartMileageFormatString + '-' + lastTag.EndMileageFormatString;
                             var top_text = $"{headText}轨道激光扫描影像图 （ {top_number} , {top_mileage} ）";
 
                             RectangleF rectangle = new RectangleF((int)(width * 0.4), 80, (int)(width * 0.3), 200);

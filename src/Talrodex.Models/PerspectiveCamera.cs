@@ -209,10 +209,10 @@ namespace Talrodex.Models
             double viewStartMileage = ProcessSliceQueue.Peek().Min(slice => slice.Mileage);
             double viewEndMileage = ProcessSliceQueue.Peek().Max(slice => slice.Mileage);
             double viewMaxMileage = ProcessSliceQueue.LastOrDefault().LastOrDefault().Mileage;
-            int slicesCount = slices == null ? Math.Max(1, (int)((viewEndMileage - viewStartMileage) / cameraParameter.FrameSpeed)) : //最后一个标记：至少一帧，断面组短于一帧步长时视点也前移
+            int frameCount = slices == null ? Math.Max(1, (int)((viewEndMileage - viewStartMileage) / cameraParameter.FrameSpeed)) : //最后一个标记：至少一帧，断面组短于一帧步长时视点也前移
                 (int)((viewMaxMileage - viewZ - cameraParameter.FarViewDistance) / cameraParameter.FrameSpeed); //不是最后一个标记
 
-            if (slicesCount > 0)
+            if (frameCount > 0)
             {
                 var viewPointMileage = viewZ; //视点里程（m）
                 string zone = scannerReaderFactory.TagList?.FirstOrDefault()?.Zone;
@@ -221,7 +221,7 @@ namespace Talrodex.Models
                 if (parallelComputing) //并行计算
                 {
                     ConcurrentBag<PerspectiveFrame> frames = new ConcurrentBag<PerspectiveFrame>();
-                    Parallel.For(0, slicesCount, idx =>
+                    Parallel.For(0, frameCount, idx =>
                     {
                         double mileage = viewPointMileage + idx * cameraParameter.FrameSpeed;
                         string locationDescription = "区间 = " + zone + "  ,  里程 = " + Tag.ConvertFormatMileageString(mileage, lineUpDown, 2); //工程位置
@@ -233,7 +233,7 @@ namespace Talrodex.Models
                 else
                 {
                     List<PerspectiveFrame> frames = new List<PerspectiveFrame>();
-                    for (int idx = 0; idx < slicesCount; idx++)
+                    for (int idx = 0; idx < frameCount; idx++)
                     {
                         double mileage = viewPointMileage + idx * cameraParameter.FrameSpeed;
                         string locationDescription = "区间 = " + zone + "  ,  里程 = " + Tag.ConvertFormatMileageString(mileage, lineUpDown, 2); //工程位置
@@ -248,7 +248,7 @@ namespace Talrodex.Models
                     item.bmp.Dispose();
                 }
                 //移动视点
-                viewZ = viewZ + slicesCount * cameraParameter.FrameSpeed;
+                viewZ = viewZ + frameCount * cameraParameter.FrameSpeed;
                 //检查渲染完成量
                 if (viewZ > viewEndMileage) //超出一定区域即移除断面组
                 {

@@ -618,7 +618,7 @@ namespace Talrodex.Models
             int frameWidth = cameraParameter.FrameWidth;
             int frameHeight = cameraParameter.FrameHeight;
             Bitmap bitmap = new Bitmap(frameWidth, frameHeight);
-            RectangleF srcRect = new RectangleF(0f, 0f, frameWidth, frameHeight);
+            RectangleF desRect = new RectangleF(0f, 0f, frameWidth, frameHeight);
             int imageHeight = endHeight - startHeight;
             int imageWidth = (int)(1.0 * frameWidth / frameHeight * imageHeight);
 
@@ -636,32 +636,32 @@ namespace Talrodex.Models
             {
                 while (fileQueue.Count > 0)
                 {
-                    string fileFullName1 = fileQueue.Dequeue().FullName;
-                    string fileFullName2 = fileQueue.Count > 0 ? fileQueue.Peek().FullName : null;
+                    string currentFileName = fileQueue.Dequeue().FullName;
+                    string nextFileName = fileQueue.Count > 0 ? fileQueue.Peek().FullName : null;
 
-                    int imageWidth1 = image.Width;
-                    while (startWidth+ imageWidth < imageWidth1)
+                    int currentImageWidth = image.Width;
+                    while (startWidth+ imageWidth < currentImageWidth)
                     {
                         var rect = new RectangleF(startWidth, startHeight, imageWidth, imageHeight);
                         using (Graphics graphics = Graphics.FromImage(bitmap))
                         {
-                            graphics.DrawImage(image, srcRect, rect, GraphicsUnit.Pixel);
+                            graphics.DrawImage(image, desRect, rect, GraphicsUnit.Pixel);
                         }
 
                         videoFileWriter.WriteVideoFrame(bitmap);
                         startWidth += step;
                     }
-                    if (fileFullName2 == null)
+                    if (nextFileName == null)
                     {
                         break;
                     }
-                    nextImage = new Bitmap(fileFullName2);
-                    while (startWidth < imageWidth1)
+                    nextImage = new Bitmap(nextFileName);
+                    while (startWidth < currentImageWidth)
                     {
-                        var rect1 = new Rectangle(startWidth, startHeight, imageWidth1 - startWidth, imageHeight);
-                        var rect2 = new Rectangle(1, startHeight, imageWidth - (imageWidth1 - startWidth), imageHeight);
+                        var rect1 = new Rectangle(startWidth, startHeight, currentImageWidth - startWidth, imageHeight);
+                        var rect2 = new Rectangle(1, startHeight, imageWidth - (currentImageWidth - startWidth), imageHeight);
                         //两个图片拼接一起
-                        double rat = (imageWidth1 - startWidth) * 1.0 / imageWidth;
+                        double rat = (currentImageWidth - startWidth) * 1.0 / imageWidth;
 
                         var desRect1 = new RectangleF(0, 0, (float)(frameWidth * rat), frameHeight);
                         var desRect2 = new RectangleF((float)(frameWidth * rat), 0, (float)(frameWidth * (1 - rat)), frameHeight);
@@ -674,10 +674,10 @@ namespace Talrodex.Models
                         videoFileWriter.WriteVideoFrame(bitmap);
                         startWidth += step;
                     }
-                    startWidth -= imageWidth1;
+                    startWidth -= currentImageWidth;
                     image.Dispose();
                     image = nextImage; //本次循环完成后，重新开始循环
-                    ProgressChanged?.Invoke(new Progress() { Complete = totalCount - fileQueue.Count, Total = totalCount, CurrentFile = Path.GetFileName(fileFullName1) }); //汇报渲染进度
+                    ProgressChanged?.Invoke(new Progress() { Complete = totalCount - fileQueue.Count, Total = totalCount, CurrentFile = Path.GetFileName(currentFileName) }); //汇报渲染进度
                 }
             }
             finally

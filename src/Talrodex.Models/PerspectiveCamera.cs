@@ -346,10 +346,10 @@ namespace Talrodex.Models
                     graphics.DrawString(strRingNumber, font, Brushes.Red, rectRingNumber, format);
 
                     //⑤拟合内径
-                    Rectangle rectRingRadius = new Rectangle((int)(width * 0.6) + fontWidth * 2, (int)(height * 0.1) + borderHeight, fontWidth * 3, borderHeight);
-                    graphics.DrawRectangle(pen, rectRingRadius);
+                    Rectangle rectFitDiameter = new Rectangle((int)(width * 0.6) + fontWidth * 2, (int)(height * 0.1) + borderHeight, fontWidth * 3, borderHeight);
+                    graphics.DrawRectangle(pen, rectFitDiameter);
                     string strFitDiameter = templateRing == null ? "" : templateRing.FitDiameter.ToString("0.0000（m）");
-                    graphics.DrawString(strFitDiameter, font, Brushes.Red, rectRingRadius, format);
+                    graphics.DrawString(strFitDiameter, font, Brushes.Red, rectFitDiameter, format);
 
                     //⑥环片后错台
                     Rectangle rectRingDislocation = new Rectangle((int)(width * 0.6), (int)(height * 0.1) + (2 * borderHeight), fontWidth, borderHeight);

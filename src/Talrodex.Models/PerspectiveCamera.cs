@@ -209,10 +209,10 @@ namespace Talrodex.Models
             double viewStartMileage = ProcessSliceQueue.Peek().Min(slice => slice.Mileage);
             double viewEndMileage = ProcessSliceQueue.Peek().Max(slice => slice.Mileage);
             double viewMaxMileage = ProcessSliceQueue.LastOrDefault().LastOrDefault().Mileage;
-            int slicesCount = slices == null ? Math.Max(1, (int)((viewEndMileage - viewStartMileage) / cameraParameter.FrameSpeed)) : //最后一个标记：至少一帧，断面组短于一帧步长时视点也前移
+            int frameCount = slices == null ? Math.Max(1, (int)((viewEndMileage - viewStartMileage) / cameraParameter.FrameSpeed)) : //最后一个标记：至少一帧，断面组短于一帧步长时视点也前移
                 (int)((viewMaxMileage - viewZ - cameraParameter.FarViewDistance) / cameraParameter.FrameSpeed); //不是最后一个标记
 
-            if (slicesCount > 0)
+            if (frameCount > 0)
             {
                 var viewPointMileage = viewZ; //视点里程（m）
                 string zone = scannerReaderFactory.TagList?.FirstOrDefault()?.Zone;
@@ -221,7 +221,7 @@ namespace Talrodex.Models
                 if (parallelComputing) //并行计算
                 {
                     ConcurrentBag<PerspectiveFrame> frames = new ConcurrentBag<PerspectiveFrame>();
-                    Parallel.For(0, slicesCount, idx =>
+                    Parallel.For(0, frameCount, idx =>
                     {
                         double mileage = viewPointMileage + idx * cameraParameter.FrameSpeed;
                         string locationDescription = "区间 = " + zone + "  ,  里程 = " + Tag.ConvertFormatMileageString(mileage, lineUpDown, 2); //工程位置
@@ -233,7 +233,7 @@ namespace Talrodex.Models
                 else
                 {
                     List<PerspectiveFrame> frames = new List<PerspectiveFrame>();
-                    for (int idx = 0; idx < slicesCount; idx++)
+                    for (int idx = 0; idx < frameCount; idx++)
                     {
                         double mileage = viewPointMileage + idx * cameraParameter.FrameSpeed;
                         string locationDescription = "区间 = " + zone + "  ,  里程 = " + Tag.ConvertFormatMileageString(mileage, lineUpDown, 2); //工程位置
@@ -248,7 +248,7 @@ namespace Talrodex.Models
                     item.bmp.Dispose();
                 }
                 //移动视点
-                viewZ = viewZ + slicesCount * cameraParameter.FrameSpeed;
+                viewZ = viewZ + frameCount * cameraParameter.FrameSpeed;
                 //检查渲染完成量
                 if (viewZ > viewEndMileage) //超出一定区域即移除断面组
                 {
@@ -346,10 +346,10 @@ namespace Talrodex.Models
                     graphics.DrawString(strRingNumber, font, Brushes.Red, rectRingNumber, format);
 
                     //⑤拟合内径
-                    Rectangle rectRingRadius = new Rectangle((int)(width * 0.6) + fontWidth * 2, (int)(height * 0.1) + borderHeight, fontWidth * 3, borderHeight);
-                    graphics.DrawRectangle(pen, rectRingRadius);
+                    Rectangle rectFitDiameter = new Rectangle((int)(width * 0.6) + fontWidth * 2, (int)(height * 0.1) + borderHeight, fontWidth * 3, borderHeight);
+                    graphics.DrawRectangle(pen, rectFitDiameter);
                     string strFitDiameter = templateRing == null ? "" : templateRing.FitDiameter.ToString("0.0000（m）");
-                    graphics.DrawString(strFitDiameter, font, Brushes.Red, rectRingRadius, format);
+                    graphics.DrawString(strFitDiameter, font, Brushes.Red, rectFitDiameter, format);
 
                     //⑥环片后错台
                     Rectangle rectRingDislocation = new Rectangle((int)(width * 0.6), (int)(height * 0.1) + (2 * borderHeight), fontWidth, borderHeight);
@@ -618,7 +618,7 @@ namespace Talrodex.Models
             int frameWidth = cameraParameter.FrameWidth;
             int frameHeight = cameraParameter.FrameHeight;
             Bitmap bitmap = new Bitmap(frameWidth, frameHeight);
-            RectangleF srcRect = new RectangleF(0f, 0f, frameWidth, frameHeight);
+            RectangleF desRect = new RectangleF(0f, 0f, frameWidth, frameHeight);
             int imageHeight = endHeight - startHeight;
             int imageWidth = (int)(1.0 * frameWidth / frameHeight * imageHeight);
 
@@ -636,32 +636,32 @@ namespace Talrodex.Models
             {
                 while (fileQueue.Count > 0)
                 {
-                    string fileFullName1 = fileQueue.Dequeue().FullName;
-                    string fileFullName2 = fileQueue.Count > 0 ? fileQueue.Peek().FullName : null;
+                    string currentFileName = fileQueue.Dequeue().FullName;
+                    string nextFileName = fileQueue.Count > 0 ? fileQueue.Peek().FullName : null;
 
-                    int imageWidth1 = image.Width;
-                    while (startWidth+ imageWidth < imageWidth1)
+                    int currentImageWidth = image.Width;
+                    while (startWidth+ imageWidth < currentImageWidth)
                     {
                         var rect = new RectangleF(startWidth, startHeight, imageWidth, imageHeight);
                         using (Graphics graphics = Graphics.FromImage(bitmap))
                         {
-                            graphics.DrawImage(image, srcRect, rect, GraphicsUnit.Pixel);
+                            graphics.DrawImage(image, desRect, rect, GraphicsUnit.Pixel);
                         }
 
                         videoFileWriter.WriteVideoFrame(bitmap);
                         startWidth += step;
                     }
-                    if (fileFullName2 == null)
+                    if (nextFileName == null)
                     {
                         break;
                     }
-                    nextImage = new Bitmap(fileFullName2);
-                    while (startWidth < imageWidth1)
+                    nextImage = new Bitmap(nextFileName);
+                    while (startWidth < currentImageWidth)
                     {
-                        var rect1 = new Rectangle(startWidth, startHeight, imageWidth1 - startWidth, imageHeight);
-                        var rect2 = new Rectangle(1, startHeight, imageWidth - (imageWidth1 - startWidth), imageHeight);
+                        var rect1 = new Rectangle(startWidth, startHeight, currentImageWidth - startWidth, imageHeight);
+                        var rect2 = new Rectangle(1, startHeight, imageWidth - (currentImageWidth - startWidth), imageHeight);
                         //两个图片拼接一起
-                        double rat = (imageWidth1 - startWidth) * 1.0 / imageWidth;
+                        double rat = (currentImageWidth - startWidth) * 1.0 / imageWidth;
 
                         var desRect1 = new RectangleF(0, 0, (float)(frameWidth * rat), frameHeight);
                         var desRect2 = new RectangleF((float)(frameWidth * rat), 0, (float)(frameWidth * (1 - rat)), frameHeight);
@@ -674,10 +674,10 @@ namespace Talrodex.Models
                         videoFileWriter.WriteVideoFrame(bitmap);
                         startWidth += step;
                     }
-                    startWidth -= imageWidth1;
+                    startWidth -= currentImageWidth;
                     image.Dispose();
                     image = nextImage; //本次循环完成后，重新开始循环
-                    ProgressChanged?.Invoke(new Progress() { Complete = totalCount - fileQueue.Count, Total = totalCount, CurrentFile = Path.GetFileName(fileFullName1) }); //汇报渲染进度
+                    ProgressChanged?.Invoke(new Progress() { Complete = totalCount - fileQueue.Count, Total = totalCount, CurrentFile = Path.GetFileName(currentFileName) }); //汇报渲染进度
                 }
             }
             finally

@@ -272,15 +272,15 @@ namespace Talrodex.Models
                     }
                 }
 
-                var img_irg = ImageEnhance.InterpolateMobile2DImage(imgArrayL, length, trackBaltCenterIndex, trackStartIndex, trackEndIndex, resolution, scanAngle, trackPointNumber, instrumentHeight, standardGauge);
-                var img_irg_r = ImageEnhance.InterpolateMobile2DImage(imgArrayR, length, trackBaltCenterIndex, trackStartIndex, trackEndIndex, resolution, scanAngle, trackPointNumber, instrumentHeight, standardGauge);
+                var imgL = ImageEnhance.InterpolateMobile2DImage(imgArrayL, length, trackBaltCenterIndex, trackStartIndex, trackEndIndex, resolution, scanAngle, trackPointNumber, instrumentHeight, standardGauge);
+                var imgR = ImageEnhance.InterpolateMobile2DImage(imgArrayR, length, trackBaltCenterIndex, trackStartIndex, trackEndIndex, resolution, scanAngle, trackPointNumber, instrumentHeight, standardGauge);
 
                 //扫描盲区对应的行数
-                int intensityReturn = (int)(instrumentHeight * Math.Atan((360 - scanAngle) * 0.5 / 180 * Math.PI) * 2 / resolution);
-                var output_row = img_irg_r.RowCount;
+                int blindRows = (int)(instrumentHeight * Math.Atan((360 - scanAngle) * 0.5 / 180 * Math.PI) * 2 / resolution);
+                var output_row = imgR.RowCount;
 
-                int rows = img_irg.RowCount + intensityReturn + output_row;
-                int cols = img_irg.ColumnCount;
+                int rows = imgL.RowCount + blindRows + output_row;
+                int cols = imgL.ColumnCount;
 
                 var rgImage = Matrix<double>.Build.Dense(rows, cols, 255);
 
@@ -292,12 +292,12 @@ namespace Talrodex.Models
                 //右轨
                 for (int i = 0; i < output_row; i++)
                 {
-                    var rowVector = img_irg_r.Row(i);
+                    var rowVector = imgR.Row(i);
                     rgImage.SetRow(output_row - i - 1, rowVector);
                 }
 
                 //轨道腰带左轨
-                rgImage.SetSubMatrix(output_row + intensityReturn, 0, img_irg);
+                rgImage.SetSubMatrix(output_row + blindRows, 0, imgL);
                 outputImg = ImageEnhance.CreateImageFromMatrix(rgImage, PixelFormat.Format8bppIndexed);
             }
             catch (Exception e)
@@ -320,13 +320,13 @@ namespace Talrodex.Models
         /// <param name="trackBaltCenterIndex"></param>
         public static void SaveTrackBaltImage(List<Slice> srcSlices, Tag tagRecord, ScannerWorkStatus scannerWorkStatus, DirectoryInfo trackDirectory, Point2D trackCenter, double standardGauge, double resolution = 0.001, int trackBaltCenterIndex = 0)
         {
-            int leftStartIndex = scannerWorkStatus.RightTrackStartIndex;
-            int rightIndexEnd = scannerWorkStatus.RightTrackEndIndex;
+            int trackStartIndex = scannerWorkStatus.RightTrackStartIndex;
+            int trackEndIndex = scannerWorkStatus.RightTrackEndIndex;
             double instrumentHeight = Math.Abs(trackCenter.Y);
 
             if (scannerWorkStatus.SaveTrackBaltImage)
             {
-                var outputImg = CreateTrackBaltImage(srcSlices, trackBaltCenterIndex, leftStartIndex, rightIndexEnd, resolution, instrumentHeight, standardGauge);
+                var outputImg = CreateTrackBaltImage(srcSlices, trackBaltCenterIndex, trackStartIndex, trackEndIndex, resolution, instrumentHeight, standardGauge);
                 var outputPath = Path.Combine(trackDirectory.FullName, $"{tagRecord.StartMileageFormatString}_{tagRecord.RingNumber.ToString("0000")}.png");
 
                 //如果影像出现空，返回函数
@@ -380,21 +380,21 @@ namespace Talrodex.Models
                 //无配对影像的环也可结束一组
                 if (images.Count > 0)
                 {
-                    bool isOne = true;
+                    bool isContinuous = true;
                     if (i < circleRings.Count() - 1)
                     {
                         var nextRing = circleRings[i + 1];
-                        isOne = Math.Abs(circleRing.TagRecord.Mileage - nextRing.TagRecord.Mileage) < circleRing.TagRecord.DefWidth + 0.01;
+                        isContinuous = Math.Abs(circleRing.TagRecord.Mileage - nextRing.TagRecord.Mileage) < circleRing.TagRecord.DefWidth + 0.01;
                     }
                     //判断是否读完
-                    if (!isOne || images.Count == ringsInImage || i == circleRings.Count() - 1)
+                    if (!isContinuous || images.Count == ringsInImage || i == circleRings.Count() - 1)
                     {
                         //创建空白底图
                         int width = 0;
                         int height = 0;
 
-                        int a_width = images.First().Width;
-                        int a_height = images.First().Height;
+                        int ringWidth = images.First().Width;
+                        int ringHeight = images.First().Height;
 
                         foreach (var ringImage in images)
                         {
@@ -437,10 +437,10 @@ namespace Talrodex.Models
                                 start_width += image.Width;
 
                                 //里程标注
-                                var rectangleF_zoom = new RectangleF(100 + j * a_width, 300 + a_height, 600, 100);
+                                var rectangleF_zoom = new RectangleF(100 + j * ringWidth, 300 + ringHeight, 600, 100);
 
-                                var zoomP1 = new Point(100 + j * a_width, 300 + a_height);
-                                var zoomP2 = new Point(100 + j * a_width, 330 + a_height);
+                                var zoomP1 = new Point(100 + j * ringWidth, 300 + ringHeight);
+                                var zoomP2 = new Point(100 + j * ringWidth, 330 + ringHeight);
                                 using (var zoomPen = new Pen(Brushes.Blue, 3))
                                     g.DrawLine(zoomPen, zoomP1, zoomP2);
 
@@ -452,12 +452,9 @@ namespace Talrodex.Models
 
                             }
 
-                            var firstRingNumber = tags.FirstOrDefault();
-                            var lastRingNumber = tags.LastOrDefault();
-
                             //拼接文字头
-                            var top_number = firstRingNumber.RingNumber.ToString() + " - " + lastRingNumber.RingNumber.ToString();
-                            var top_mileage = firstRingNumber.StartMileageFormatString + '-' + lastRingNumber.EndMileageFormatString;
+                            var top_number = firstTag.RingNumber.ToString() + " - " + lastTag.RingNumber.ToString();
+                            var top_mileage = firstTag.StartMileageFormatString + '-' + lastTag.EndMileageFormatString;
                             var top_text = $"{headText}轨道激光扫描影像图 （ {top_number} , {top_mileage} ）";
 
                             RectangleF rectangle = new RectangleF((int)(width * 0.4), 80, (int)(width * 0.3), 200);
@@ -478,26 +475,26 @@ namespace Talrodex.Models
                             g.DrawLine(pen, y_bottom_point, y_bottom_point_t);
                             g.DrawLine(pen, y_top_point, y_top_point_t);
 
-                            var rectangle_top = new Rectangle(new Point(y_bottom_point_t.X - 40, y_bottom_point_t.Y + 10), new Size(100, 100));
-                            var rectangle_down = new Rectangle(new Point(y_top_point_t.X - 40, y_top_point_t.Y + 10), new Size(100, 100));
+                            var rectangle_right = new Rectangle(new Point(y_bottom_point_t.X - 40, y_bottom_point_t.Y + 10), new Size(100, 100));
+                            var rectangle_left = new Rectangle(new Point(y_top_point_t.X - 40, y_top_point_t.Y + 10), new Size(100, 100));
                             mainSf.Alignment = StringAlignment.Near;
-                            g.DrawString("右轨", new Font("宋体", 15), Brushes.Black, rectangle_top, mainSf);
-                            g.DrawString("左轨", new Font("宋体", 15), Brushes.Black, rectangle_down, mainSf);
+                            g.DrawString("右轨", new Font("宋体", 15), Brushes.Black, rectangle_right, mainSf);
+                            g.DrawString("左轨", new Font("宋体", 15), Brushes.Black, rectangle_left, mainSf);
 
 
                             //比例尺
                             string zoom_text = $"比例尺";
-                            RectangleF rectangleF_1 = new RectangleF((int)(a_width * ringsInImage * 0.8 + 100), height - 100, 1500, 100);
+                            RectangleF rectangleF_1 = new RectangleF((int)(ringWidth * ringsInImage * 0.8 + 100), height - 100, 1500, 100);
 
                             mainSf.Alignment = StringAlignment.Center;
                             g.DrawString(zoom_text, new Font("宋体", 50), Brushes.Black, rectangleF_1, mainSf);
 
-                            var point_1 = new Point((int)(a_width * ringsInImage * 0.8) + 100, height - 200);
-                            var point_2 = new Point((int)(a_width * ringsInImage * 0.8) + 850, height - 200);
-                            var point_3 = new Point((int)(a_width * ringsInImage * 0.8) + 1600, height - 200);
-                            var point_4 = new Point((int)(a_width * ringsInImage * 0.8) + 100, height - 250);
-                            var point_5 = new Point((int)(a_width * ringsInImage * 0.8) + 850, height - 250);
-                            var point_6 = new Point((int)(a_width * ringsInImage * 0.8) + 1600, height - 250);
+                            var point_1 = new Point((int)(ringWidth * ringsInImage * 0.8) + 100, height - 200);
+                            var point_2 = new Point((int)(ringWidth * ringsInImage * 0.8) + 850, height - 200);
+                            var point_3 = new Point((int)(ringWidth * ringsInImage * 0.8) + 1600, height - 200);
+                            var point_4 = new Point((int)(ringWidth * ringsInImage * 0.8) + 100, height - 250);
+                            var point_5 = new Point((int)(ringWidth * ringsInImage * 0.8) + 850, height - 250);
+                            var point_6 = new Point((int)(ringWidth * ringsInImage * 0.8) + 1600, height - 250);
                             g.DrawLine(pen, point_1, point_2);
                             g.DrawLine(pen, point_2, point_3);
                             g.DrawLine(pen, point_4, point_1);

@@ -171,8 +171,9 @@ namespace Talrodex.Models.Tests
             Las.ExportSpacePointCloudToLas(project, Status(), pos, transform, LidarFormat.Las, Start.AddSeconds(10).ToLocalTime(), Start.AddSeconds(11).ToLocalTime(), true, true, 10, 10);
 
             Assert.Equal("scan_0000.las", project.ScanDirectory.GetFiles("*.las").Single().Name);
-            Assert.True(Read(Path.Combine(project.ScanDirectory.FullName, "scan_0000.las")).Count > 1000);
-            Assert.InRange(Read(Path.Combine(project.ScanDirectory.FullName, "scan_0000.las")).Points.Min(Along), 1.999, 2.001);
+            var segment = Read(Path.Combine(project.ScanDirectory.FullName, "scan_0000.las"));
+            Assert.True(segment.Count > 1000);
+            Assert.InRange(segment.Points.Min(Along), 1.999, 2.001);
             Assert.Contains("导出分段点云完毕!", output.ToString());
         }
 
